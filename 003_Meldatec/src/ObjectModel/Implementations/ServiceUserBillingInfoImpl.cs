@@ -1,0 +1,252 @@
+namespace Meldatec.ObjectModel.Implementations
+{
+    using System;
+
+    /// <summary>
+    /// Local cache record of one user's billing details, built from a database row or from the web
+    /// service type, and converted back for sending.
+    /// </summary>
+    [Serializable]
+    public class ServiceUserBillingInfoImpl : ServiceUserBillingInfo
+    {
+        // Fields
+        private MediaService.BillingType _BillingType;
+        private double _BillingRate;
+        private DateTime? _LastBilled;
+        private DateTime? _BilledThrough;
+        private bool _AutoRenew;
+        private int _Version;
+        private long _UserID;
+
+        // Methods
+        public ServiceUserBillingInfoImpl()
+        {
+        }
+
+        /// <summary>
+        /// Used when the row loader fills the object through LoadFrom; the cache must be set first
+        /// so OnLoad and property events reach it.
+        /// </summary>
+        public ServiceUserBillingInfoImpl(Backend.DataCache dataCache)
+        {
+            base.DataCache = dataCache;
+        }
+
+        /// <summary>
+        /// Copies every field straight from the service record; no change events are raised because
+        /// the backing fields are set directly.
+        /// </summary>
+        public ServiceUserBillingInfoImpl(Backend.DataCache dataCache, MediaService.RegisteredUserBillingInfo source)
+        {
+            base.DataCache = dataCache;
+            this._BillingType = source.billing_type;
+            // The cast to double is a no-op when billing_rate is already a double, and a widening
+            // conversion otherwise.
+            this._BillingRate = (double) source.billing_rate;
+            this._LastBilled = source.last_billed;
+            this._BilledThrough = source.billed_through;
+            this._AutoRenew = source.auto_renew;
+            this._Version = source.version;
+            this._UserID = source.uid;
+        }
+
+        /// <summary>
+        /// Sets the object's cache to the one passed in as a side effect, so a converted object
+        /// ends up attached to the caller's cache.
+        /// </summary>
+        public override MediaService.RegisteredUserBillingInfo ConvertTo(Backend.DataCache dataCache)
+        {
+            MediaService.RegisteredUserBillingInfo info1 = new MediaService.RegisteredUserBillingInfo();
+            base.DataCache = dataCache;
+            info1.billing_type = this._BillingType;
+            info1.billing_rate = (double) this._BillingRate;
+            info1.last_billed = this._LastBilled;
+            info1.billed_through = this._BilledThrough;
+            info1.auto_renew = this._AutoRenew;
+            info1.version = this._Version;
+            info1.uid = this._UserID;
+            return info1;
+        }
+
+        /// <summary>
+        /// Column order must match the DatabaseBacking indexes on the properties: 0 UserID, 1
+        /// BillingType, 2 BillingRate, 3 LastBilled, 4 BilledThrough, 5 AutoRenew, 6 Version.
+        /// </summary>
+        public override bool LoadFrom(System.Data.IDataReader reader)
+        {
+            // BillingType is stored as its integer value, so a stored number with no matching enum
+            // member still loads without error.
+            this._BillingType = (MediaService.BillingType) reader.GetInt32(1);
+            this._BillingRate = (double) reader.GetDouble(2);
+            // A NULL column becomes a null DateTime, which the service type carries through
+            // unchanged.
+            this._LastBilled = reader.IsDBNull(3) ? null : new DateTime?(reader.GetDateTime(3));
+            this._BilledThrough = reader.IsDBNull(4) ? null : new DateTime?(reader.GetDateTime(4));
+            this._AutoRenew = reader.GetBoolean(5);
+            this._Version = reader.GetInt32(6);
+            this._UserID = reader.GetInt64(0);
+            // OnLoad runs only after every field is filled, so anything it triggers sees the
+            // complete row.
+            base.OnLoad();
+            return true;
+        }
+
+        /// <summary>
+        /// Billing info has no child records; OnReadRelations is reached only when the caller still
+        /// allows at least one more level.
+        /// </summary>
+        public override bool ReadRelations(Backend.DataConnection dc, int maxDepth)
+        {
+            if (maxDepth > 0)
+            {
+                base.OnReadRelations(dc);
+            }
+            return true;
+        }
+
+        // Properties
+        [Backend.DatabaseBacking(5, typeof(bool))]
+        public override bool AutoRenew
+        {
+            get
+            {
+                return this._AutoRenew;
+            }
+            set
+            {
+                if (this._AutoRenew != value)
+                {
+                    bool flag1 = this._AutoRenew;
+                    this._AutoRenew = value;
+                    this.RaisePropertyChanged("AutoRenew", flag1, value);
+                }
+            }
+        }
+
+        [Backend.DatabaseBacking(4, typeof(DateTime))]
+        public override DateTime? BilledThrough
+        {
+            get
+            {
+                return this._BilledThrough;
+            }
+            set
+            {
+                DateTime? time2;
+                DateTime? time1 = this._BilledThrough;
+                DateTime? time3 = value;
+                // Two values differ when exactly one is null, or when both hold dates that differ;
+                // null to null raises no event.
+                if (((time1.HasValue != time3.HasValue) || (time1.HasValue && (time1.GetValueOrDefault() != time3.GetValueOrDefault()))))
+                {
+                    time2 = this._BilledThrough;
+                    this._BilledThrough = value;
+                    this.RaisePropertyChanged("BilledThrough", time2, value);
+                }
+            }
+        }
+
+        [Backend.DatabaseBacking(2, typeof(double))]
+        public override double BillingRate
+        {
+            get
+            {
+                return this._BillingRate;
+            }
+            set
+            {
+                if (this._BillingRate != value)
+                {
+                    double num1 = this._BillingRate;
+                    this._BillingRate = value;
+                    this.RaisePropertyChanged("BillingRate", num1, value);
+                }
+            }
+        }
+
+        [Backend.DatabaseBacking(1, typeof(int))]
+        public override MediaService.BillingType BillingType
+        {
+            get
+            {
+                return this._BillingType;
+            }
+            set
+            {
+                if (this._BillingType != value)
+                {
+                    MediaService.BillingType type1 = this._BillingType;
+                    this._BillingType = value;
+                    this.RaisePropertyChanged("BillingType", type1, value);
+                }
+            }
+        }
+
+        [Backend.DatabaseBacking(3, typeof(DateTime))]
+        public override DateTime? LastBilled
+        {
+            get
+            {
+                return this._LastBilled;
+            }
+            set
+            {
+                DateTime? time2;
+                DateTime? time1 = this._LastBilled;
+                DateTime? time3 = value;
+                if (((time1.HasValue != time3.HasValue) || (time1.HasValue && (time1.GetValueOrDefault() != time3.GetValueOrDefault()))))
+                {
+                    time2 = this._LastBilled;
+                    this._LastBilled = value;
+                    this.RaisePropertyChanged("LastBilled", time2, value);
+                }
+            }
+        }
+
+        [Backend.DatabaseBacking(0, typeof(long))]
+        public override long UserID
+        {
+            get
+            {
+                return this._UserID;
+            }
+            set
+            {
+                if (this._UserID != value)
+                {
+                    long num1 = this._UserID;
+                    this._UserID = value;
+                    this.RaisePropertyChanged("UserID", num1, value);
+                }
+            }
+        }
+
+        [Backend.DatabaseBacking(6, typeof(int))]
+        public override int Version
+        {
+            get
+            {
+                return this._Version;
+            }
+            set
+            {
+                if (this._Version != value)
+                {
+                    int num1 = this._Version;
+                    this._Version = value;
+                    this.RaisePropertyChanged("Version", num1, value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The base class reads and writes the version through this alias, so setting it raises a
+        /// change event under the name Version.
+        /// </summary>
+        public override int InternalVersion
+        {
+            get { return Version; }
+            set { Version = value; }
+        }
+    }
+}
