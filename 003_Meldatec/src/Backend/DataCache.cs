@@ -700,8 +700,8 @@ namespace Meldatec.Backend
                 }
                 else
                 {
-                    fieldNames.Append(property.PropertyName);
-                    fieldNames.Append(',');
+                    // Column names are bracketed, as one of them (Default) is an SQL keyword.
+                    fieldNames.AppendFormat("[{0}],", property.PropertyName);
 
                     parameterName = "@" + property.PropertyName;
                     parameterNames.Append(parameterName);
@@ -1508,10 +1508,9 @@ namespace Meldatec.Backend
             {
                 IDbCommand cmd = dc.Command;
 
-                // The rendition type enum is formatted as its name, so the result depends on how
-                // SQL Server Compact compares that value with the RenditionType column.
+                // The rendition type is stored as its number.
                 cmd.CommandText = String.Format("SELECT UniqueID FROM Images AS i WHERE NOT EXISTS ( SELECT UniqueID FROM ImageRenditions AS ir WHERE ir.ImageID=i.UniqueID AND RenditionType={0} )",
-                    ImageRenditionType.Full);
+                    (int)ImageRenditionType.Full);
 
                 using (IDataReader reader = cmd.ExecuteReader())
                 {
@@ -1561,7 +1560,7 @@ namespace Meldatec.Backend
 		public long? AlbumContainingImage(DataConnection dc, long serviceImageId)
 		{
 			IDbCommand cmd = dc.Command;
-			cmd.CommandText = String.Format("SELECT AlbumID FROM Images WHERE ImageID={0}", serviceImageId);
+			cmd.CommandText = String.Format("SELECT AlbumID FROM Images WHERE ServiceID={0}", serviceImageId);
 
 			object ret = cmd.ExecuteScalar();
 

@@ -146,22 +146,27 @@ namespace Meldatec.Collections {
 			if (_isBatching)
 				return;
 			NotifyCollectionChangedEventHandler handler = CollectionChanged;
-			if (handler != null) {
-				Application app = Application.Current;
-				if (app != null) {
-					if (app.Dispatcher.Thread == System.Threading.Thread.CurrentThread)
-						handler(this, e);
-					else
-						app.Dispatcher.Invoke(DispatcherPriority.DataBind,
-							new DummyDelegate(() => {
-								// The handler field is read again on the UI thread because
-								// subscribers may have changed while the call was waiting to be
-								// run. Exceptions from handlers are swallowed so the writer keeps
-								// going.
-								try { if (CollectionChanged != null) CollectionChanged(this, e); }
-								catch (System.Exception) {/*The world is ending; just keep going.*/}
-							}));
-				}
+			if (handler != null)
+				RaiseCollectionChanged(handler, e);
+		}
+
+		// Only reached when someone listens, so the WPF Application is not needed where no one does
+		// (the runtime resolves it when it compiles this method).
+		private void RaiseCollectionChanged (NotifyCollectionChangedEventHandler handler, NotifyCollectionChangedEventArgs e) {
+			Application app = Application.Current;
+			if (app != null) {
+				if (app.Dispatcher.Thread == System.Threading.Thread.CurrentThread)
+					handler(this, e);
+				else
+					app.Dispatcher.Invoke(DispatcherPriority.DataBind,
+						new DummyDelegate(() => {
+							// The handler field is read again on the UI thread because
+							// subscribers may have changed while the call was waiting to be
+							// run. Exceptions from handlers are swallowed so the writer keeps
+							// going.
+							try { if (CollectionChanged != null) CollectionChanged(this, e); }
+							catch (System.Exception) {/*The world is ending; just keep going.*/}
+						}));
 			}
 		}
 
@@ -196,18 +201,21 @@ namespace Meldatec.Collections {
 			if (_isBatching) 
 				return;
 			PropertyChangedEventHandler handler = PropertyChanged;
-			if (handler != null) {
-				Application app = Application.Current;
-				if (app != null) {
-					if (app.Dispatcher.Thread == System.Threading.Thread.CurrentThread)
-						handler(this, e);
-					else
-						app.Dispatcher.Invoke(DispatcherPriority.DataBind,
-							new DummyDelegate(() => {
-								try { if (PropertyChanged != null) PropertyChanged(this, e); }
-								catch (System.Exception) { /*The world is ending; just keep going.*/}
-							}));
-				}
+			if (handler != null)
+				RaisePropertyChanged(handler, e);
+		}
+
+		private void RaisePropertyChanged (PropertyChangedEventHandler handler, PropertyChangedEventArgs e) {
+			Application app = Application.Current;
+			if (app != null) {
+				if (app.Dispatcher.Thread == System.Threading.Thread.CurrentThread)
+					handler(this, e);
+				else
+					app.Dispatcher.Invoke(DispatcherPriority.DataBind,
+						new DummyDelegate(() => {
+							try { if (PropertyChanged != null) PropertyChanged(this, e); }
+							catch (System.Exception) { /*The world is ending; just keep going.*/}
+						}));
 			}
 		}
 

@@ -86,6 +86,47 @@ namespace Meldatec.ObjectModel
             }
         }
 
+        // The non-generic forms fill this object's own relations; key is its own key.
+        protected void FillChildren(long? key)
+        {
+            FillChildren(key, 1);
+        }
+
+        protected void FillChildren(DataConnection dc, long? key)
+        {
+            FillChildren(dc, key, 1);
+        }
+
+        protected void FillChildren(long? key, int maxDepth)
+        {
+            if (DataCache == null)
+                return;
+
+            using (DataConnection dc = DataConnection.FromThreadContext(DataCache))
+                FillChildren(dc, key, maxDepth);
+        }
+
+        /// <summary>
+        /// Reads the relations of this object (the one the key names) to maxDepth. The fill lock
+        /// stops the OnReadRelations that ReadRelations calls from filling again.
+        /// </summary>
+        private void FillChildren(DataConnection dc, long? key, int maxDepth)
+        {
+            if (DataCache == null)
+                return;
+
+            lock (this)
+            {
+                if (Interlocked.CompareExchange(ref FillLock, 1, 0) == 1)
+                    return;
+
+                ReadRelations(dc, maxDepth);
+                ChildFillDepth = Math.Max(ChildFillDepth, maxDepth);
+
+                Interlocked.Decrement(ref FillLock);
+            }
+        }
+
         internal bool IsEditing
         {
             get
@@ -154,6 +195,11 @@ namespace Meldatec.ObjectModel
             remove { _propertyChanged -= value; }
         }
 
+        protected void RaisePropertyChanged(string propertyName, object oldValue, object newValue)
+        {
+            RaisePropertyChanged(propertyName, oldValue, newValue, false);
+        }
+
         protected void RaisePropertyChanged(string propertyName, object oldValue, object newValue,
             bool isSerializedObject)
         {
@@ -168,6 +214,13 @@ namespace Meldatec.ObjectModel
             if (_propertyChanged == null)
                 return;
 
+            RaisePropertyChangedOnDispatcher(propertyName);
+        }
+
+        // Only reached when someone listens, so the WPF Application is not needed where no one
+        // does (the runtime resolves it when it compiles this method).
+        private void RaisePropertyChangedOnDispatcher(string propertyName)
+        {
             Application app = Application.Current;
             if (app == null)
                 return;
@@ -419,6 +472,31 @@ namespace Meldatec.ObjectModel
                 if (current_master != null)
                     current_master.OnReadRelations(dc);
             }
+        }
+
+        /// <summary>
+        /// True when both arrays hold equal elements in the same order. With nullEqualsEmpty a
+        /// null array equals an empty one.
+        /// </summary>
+        public static bool CompareArrays<T>(T[] a, T[] b, bool nullEqualsEmpty)
+        {
+            if (a == b)
+                return true;
+
+            if (a == null || b == null)
+                return nullEqualsEmpty && (a ?? b).Length == 0;
+
+            if (a.Length != b.Length)
+                return false;
+
+            EqualityComparer<T> comparer = EqualityComparer<T>.Default;
+            for (int i = 0; i < a.Length; i++)
+            {
+                if (!comparer.Equals(a[i], b[i]))
+                    return false;
+            }
+
+            return true;
         }
 
         public static object ReadSerializedObject(byte[] buffer)
