@@ -1,0 +1,42 @@
+namespace MeldatecUtilities.Metadata
+{
+    /// <summary>EXIF tag ids (as System.Drawing property item ids) that are read or shown.</summary>
+    public enum KnownEXIFIDCodes
+    {
+        GpsLatitudeRef = 0x0001,
+        GpsLatitude = 0x0002,
+        GpsLongitudeRef = 0x0003,
+        GpsLongitude = 0x0004,
+        GpsAltitude = 0x0006,
+        ImageDescription = 0x010E,
+        EquipMake = 0x010F,
+        EquipModel = 0x0110,
+        Orientation = 0x0112,
+        XResolution = 0x011A,
+        YResolution = 0x011B,
+        ResolutionUnit = 0x0128,
+        SoftwareUsed = 0x0131,
+        DateTime = 0x0132,
+        Artist = 0x013B,
+        Copyright = 0x8298,
+        ExifExposureTime = 0x829A,
+        ExifFNumber = 0x829D,
+        ExifExposureProg = 0x8822,
+        ExifISOSpeed = 0x8827,
+        ExifDTOrig = 0x9003,
+        ExifDTDigitized = 0x9004,
+        ExifExposureBias = 0x9204,
+        ExifMaxAperture = 0x9205,
+        ExifMeteringMode = 0x9207,
+        ExifLightSource = 0x9208,
+        ExifFlash = 0x9209,
+        ExifFocalLength = 0x920A,
+        ExifUserComment = 0x9286,
+        ExifColorSpace = 0xA001,
+        ExifPixXDim = 0xA002,
+        ExifPixYDim = 0xA003,
+        ExifExposureMode = 0xA402,
+        ExifWhiteBalance = 0xA403,
+        ExifFocalLengthIn35mm = 0xA405,
+    }
+}
