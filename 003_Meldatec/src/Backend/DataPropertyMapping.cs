@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Meldatec.ObjectModel;
-using Meldatec.ObjectModel.Samples;
 
 namespace Meldatec.Backend
 {

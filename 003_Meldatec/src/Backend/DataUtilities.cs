@@ -5,7 +5,6 @@ using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using Meldatec.ObjectModel;
-using Meldatec.ObjectModel.Samples;
 
 namespace Meldatec.Backend
 {

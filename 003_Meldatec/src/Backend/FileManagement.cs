@@ -3,7 +3,6 @@ using System.Data;
 using System.IO;
 using System.Threading;
 using Meldatec.ObjectModel;
-using Meldatec.Services;
 
 namespace Meldatec.Backend
 {

@@ -1,6 +1,5 @@
 using System;
 using MeldatecUtilities;
-using Meldatec.Services;
 
 namespace Meldatec.Backend
 {

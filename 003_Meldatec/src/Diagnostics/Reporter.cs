@@ -178,7 +178,7 @@ namespace Meldatec.Diagnostics
                     }
                 }
 
-                TimeSpan elapsed = block.Elapsed;
+                double elapsed = block.Elapsed;
             }
 
             // Trigger another thread to send diagnostics log files, if we should.

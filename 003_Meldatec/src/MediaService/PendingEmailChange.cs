@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Xml.Serialization;
-using Meldatec.HumanInterface;
 
 namespace Meldatec.MediaService
 {

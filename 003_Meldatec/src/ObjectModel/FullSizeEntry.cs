@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using MeldatecUtilities;
 using Meldatec;
-using Meldatec.Exceptions;
 using Meldatec.Backend;
 
 namespace Meldatec.ObjectModel

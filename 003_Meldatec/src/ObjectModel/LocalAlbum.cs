@@ -1,6 +1,5 @@
 using System;
 using MeldatecUtilities;
-using Meldatec.Exceptions;
 using Meldatec.Backend;
 using Meldatec.Collections;
 

@@ -1,5 +1,4 @@
 using System;
-using Meldatec.Exceptions;
 using Meldatec.Backend;
 
 namespace Meldatec.ObjectModel

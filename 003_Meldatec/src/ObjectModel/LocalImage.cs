@@ -329,7 +329,7 @@ namespace Meldatec.ObjectModel
 		{
 			get
 			{
-				return HasRendition(ImageRenditionType.Original);
+				return HasRendition(ImageRenditionType.Modified);
 			}
 		}
 

@@ -6,7 +6,6 @@ using MeldatecUtilities;
 namespace Meldatec.Utilities
 {
   using MediaTypeEnum = Meldatec.MediaService.RenditionMediaType;
-  using Meldatec.MediaService;
 
   public static class FileUtils
   {

@@ -3,7 +3,6 @@ using System.Data;
 using System.Xml.Serialization;
 using Meldatec.Backend;
 using Meldatec.MediaService;
-using Meldatec.Utils;
 namespace Meldatec.ObjectModel.Implementations
 {
   /// <summary>

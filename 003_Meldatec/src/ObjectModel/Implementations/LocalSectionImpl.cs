@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using Meldatec.Backend;
 using Meldatec.MediaService;
-using Meldatec.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
