@@ -107,12 +107,13 @@ namespace Meldatec.ObjectModel
         }
 
         /// <summary>
-        /// Reads the relations of this object (the one the key names) to maxDepth. The fill lock
-        /// stops the OnReadRelations that ReadRelations calls from filling again.
+        /// Reads the relations of this object (the one the key names) to maxDepth, unless it is
+        /// filled that deep already. The fill lock stops the OnReadRelations that ReadRelations
+        /// calls from filling again.
         /// </summary>
         private void FillChildren(DataConnection dc, long? key, int maxDepth)
         {
-            if (DataCache == null)
+            if (DataCache == null || ChildFillDepth >= maxDepth)
                 return;
 
             lock (this)
