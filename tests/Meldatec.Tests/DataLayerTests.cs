@@ -156,5 +156,194 @@ namespace Meldatec.Tests
             Assert.Equal(3000, info.original_width);
             Assert.Equal(640, loadedRendition.ConvertTo(reopened).width);
         }
+
+        // Sections come back in the album's stored order (its LocalOrder), not in the order the
+        // rows were written; an order that no longer matches the sections marks the album for
+        // validation and still shows every section.
+        [Fact]
+        public void SectionsFollowTheAlbumsOrderString()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            LocalAlbum ordered = StoreAlbum(cache, "Ordered", new[] { "First", "Second", "Third" });
+            LocalAlbum stale = StoreAlbum(cache, "Stale", new[] { "One", "Two" });
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                long[] ids = StringOrdinal.ToArray(ordered.LocalOrder);
+                using (UpdateContext context = new UpdateContext(ordered))
+                {
+                    ordered.LocalOrder = StringOrdinal.FromArray(new[] { ids[2], ids[0], ids[1] });
+                    Assert.True(context.Commit<LocalAlbum>(dc));
+                }
+                using (UpdateContext context = new UpdateContext(stale))
+                {
+                    stale.LocalOrder = StringOrdinal.FromArray(new[] { StringOrdinal.ToArray(stale.LocalOrder)[0], 999999L });
+                    Assert.True(context.Commit<LocalAlbum>(dc));
+                }
+            }
+
+            LocalRoot root = new DataCache(userId).GetLocalRoot();
+            LocalAlbum loaded = root.GetAlbum(ordered.UniqueID);
+            Assert.Equal(new[] { "Third", "First", "Second" }, Names(loaded.Sections));
+            Assert.Equal(3, loaded.Version);
+
+            LocalAlbum loadedStale = root.GetAlbum(stale.UniqueID);
+            Assert.Equal(2, loadedStale.Sections.Count);
+            Assert.Equal(0, loadedStale.Version);
+        }
+
+        static string[] Names(IEnumerable<LocalSection> sections)
+        {
+            List<string> names = new List<string>();
+            foreach (LocalSection section in sections)
+                names.Add(section.Name);
+            return names.ToArray();
+        }
+
+        [Fact]
+        public void RemovedObjectsAreGoneFromTheFileAndTheMemoryStore()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            LocalAlbum album = StoreAlbum(cache, "Trip", new[] { "Main" });
+            LocalSection section = album.Sections[0];
+            LocalImage kept = StoreImage(cache, album, section, 600001, "kept", "/photos/kept.jpg");
+            LocalImage removed = StoreImage(cache, album, section, 600002, "removed", "/photos/removed.jpg");
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                Assert.True(cache.AllExist<LocalImage>(dc, new[] { kept.UniqueID, removed.UniqueID }));
+                Assert.True(cache.RemoveObject<LocalImage>(dc, removed.UniqueID));
+                Assert.False(cache.Exists<LocalImage>(dc, removed.UniqueID));
+                Assert.False(cache.AllExist<LocalImage>(dc, new[] { kept.UniqueID, removed.UniqueID }));
+                Assert.Null(cache.GetObject<LocalImage>(dc, removed.UniqueID, 0));
+                // Nothing left to remove under that key.
+                Assert.False(cache.RemoveObject<LocalImage>(dc, removed.UniqueID));
+
+                Assert.True(cache.RemoveObjects<LocalImageRendition>(dc, "ImageID=" + removed.UniqueID));
+                Assert.Empty(cache.GetObjects<LocalImageRendition>(dc, "ImageID", removed.UniqueID, 0));
+            }
+
+            LocalImage only = Assert.Single(new DataCache(userId).GetObject<LocalSection>(section.UniqueID, 2).Images);
+            Assert.Equal(kept.UniqueID, only.UniqueID);
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                Assert.True(cache.RemoveAll<LocalImage>(dc));
+                Assert.False(cache.Exists<LocalImage>(dc, kept.UniqueID));
+            }
+        }
+
+        [Fact]
+        public void DatabaseFileStatusTellsAGoodAMissingAndARepairedFile()
+        {
+            long userId = NewUser();
+            Assert.Equal(DatabaseFileStatus.Ok, DataManagement.QueryDatabaseFileStatus(userId));
+            Assert.Equal(DatabaseFileStatus.Missing, DataManagement.QueryDatabaseFileStatus(userId + 100000));
+
+            DataCache cache = new DataCache(userId);
+            LocalAlbum album = StoreAlbum(cache, "Damaged", new[] { "Main" });
+
+            // Overwrite the page that holds the Albums table with garbage.
+            string path = Paths.GetDatabasePath(userId);
+            long page;
+            using (System.Data.IDbConnection connection = DataCache.CreateConnection(path))
+            using (System.Data.IDbCommand command = connection.CreateCommand())
+            {
+                command.CommandText = "PRAGMA page_size";
+                long pageSize = Convert.ToInt64(command.ExecuteScalar());
+                command.CommandText = "SELECT rootpage FROM sqlite_master WHERE name='Albums'";
+                page = (Convert.ToInt64(command.ExecuteScalar()) - 1) * pageSize;
+                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Write))
+                {
+                    file.Position = page;
+                    byte[] garbage = new byte[pageSize];
+                    for (int i = 0; i < garbage.Length; i++)
+                        garbage[i] = 0xA5;
+                    file.Write(garbage, 0, garbage.Length);
+                }
+            }
+
+            // The damaged rows are dropped and the rest of the cache opens again, as Cache.Load
+            // goes on to read it.
+            Assert.Equal(DatabaseFileStatus.Ok, DataManagement.QueryDatabaseFileStatus(userId));
+            DataCache reopened = new DataCache(userId);
+            using (DataConnection dc = DataConnection.OneUse(reopened))
+            {
+                Assert.Equal(DataManagement.CurrentSchemaVersion, reopened.GetObject<DataSystemInfo>(dc, null, 0).SchemaVersion);
+                Assert.False(reopened.Exists<LocalAlbum>(dc, album.UniqueID));
+                Assert.True(reopened.Exists<LocalSection>(dc, album.Sections[0].UniqueID));
+            }
+        }
+
+        [Fact]
+        public void PackDatabaseGivesBackTheSpaceOfRemovedRows()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            LocalAlbum album = StoreAlbum(cache, "Big", new[] { "Main" });
+            for (int i = 0; i < 40; i++)
+                StoreImage(cache, album, album.Sections[0], 700000 + i, new string('x', 8000), "/photos/" + i + ".jpg");
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+                Assert.True(cache.RemoveObjects<LocalImage>(dc, "AlbumID=" + album.UniqueID));
+
+            string path = Paths.GetDatabasePath(userId);
+            long before = new FileInfo(path).Length;
+            DataManagement.PackDatabase(userId);
+            long after = new FileInfo(path).Length;
+
+            Assert.True(after < before - 200000, before + " -> " + after);
+            Assert.Equal("Big", new DataCache(userId).GetObject<LocalAlbum>(album.UniqueID, 0).Name);
+        }
+
+        [Fact]
+        public void LocalSearchFindsStoredAlbumsAndImages()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            LocalAlbum beach = StoreAlbum(cache, "Summer Beach", new[] { "Main" });
+            LocalAlbum city = StoreAlbum(cache, "City", new[] { "Main" });
+            LocalImage sunset = StoreImage(cache, beach, beach.Sections[0], 800001, "Sunset over the sea", "/photos/trip/dsc001.jpg");
+            LocalImage tower = StoreImage(cache, city, city.Sections[0], 800002, null, "/photos/city/trip-tower.jpg");
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                Assert.Equal(new[] { beach.UniqueID }, cache.SearchAlbums(dc, new[] { "beach", "summer" }));
+                Assert.Empty(cache.SearchAlbums(dc, new[] { "beach", "city" }));
+
+                Assert.Equal(new[] { sunset.UniqueID }, cache.SearchImages(dc, new[] { "sunset" }, true, true, false));
+                // Without full paths only the file's own name counts: "trip" is in the folder of
+                // the first image but in the name of the second.
+                Assert.Equal(new[] { tower.UniqueID }, cache.SearchImages(dc, new[] { "trip" }, true, true, false));
+                long[] withPaths = cache.SearchImages(dc, new[] { "trip" }, true, true, true);
+                Array.Sort(withPaths);
+                Assert.Equal(new[] { sunset.UniqueID, tower.UniqueID }, withPaths);
+
+                Assert.Equal(city.UniqueID, cache.AlbumContainingImage(dc, 800002));
+                Assert.Null(cache.AlbumContainingImage(dc, 800009));
+            }
+        }
+
+        [Fact]
+        public void ImagesWithoutAFullRenditionAreListedAsMissingTheirFullSize()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            LocalAlbum album = StoreAlbum(cache, "Fulls", new[] { "Main" });
+            LocalImage withFull = StoreImage(cache, album, album.Sections[0], 900001, null, "/photos/a.jpg");
+            LocalImage webOnly = StoreImage(cache, album, album.Sections[0], 900002, null, "/photos/b.jpg");
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                LocalImageRendition full = Factory.Create<LocalImageRendition>(cache);
+                full.UniqueID = cache.AllocateID();
+                full.ImageID = withFull.UniqueID;
+                full.RenditionType = ImageRenditionType.Full;
+                Assert.True(cache.AddObject(dc, full));
+            }
+
+            Assert.Equal(new[] { webOnly.UniqueID }, cache.GetImagesMissingFullsize());
+        }
     }
 }
