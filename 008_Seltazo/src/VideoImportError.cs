@@ -15,5 +15,15 @@ namespace Seltazo
 		GenericError,
 		TimedOut,
 		Aborted,
+		
+		// The names the importer queue switches on: the same outcomes under its words, and
+		// distinct values for the ones this importer never reports.
+		Success = Ok,
+		ImportMissingFile = FileNotFound,
+		ImportInvalidFile = UnknownFormat,
+		CannotOpenFile = Aborted + 1,
+		OpenExceptions,
+		CannotSaveFile,
+		SaveExceptions,
 	}
 }
