@@ -204,13 +204,13 @@ namespace Seltazo
                     lenArray[i, j] = ParseUshort(br);
                 }
             }
-            // The alpha plane's lengths are read only to move past the table; its row data is
-            // never decoded.
-            if (numChannels == 4)
+            // The lengths of the alpha and any further planes are read only to move past the
+            // table; their row data is never decoded.
+            for (int j = 3; j < numChannels; j++)
             {
                 for (int i = 0; i < bm.Height; i++)
                 {
-                    lenArray[i, 3] = ParseUshort(br);
+                    lenArray[i, j] = ParseUshort(br);
                 }
             }
 

@@ -367,7 +367,8 @@ namespace Seltazo
 			}
 			
 			// Released before the Dexter stage, which opens the file separately.
-			Marshal.ReleaseComObject(filterGraphManager);
+			if(Marshal.IsComObject(filterGraphManager))
+				Marshal.ReleaseComObject(filterGraphManager);
 			filterGraphManager = null;
 
             result.Width = width;
@@ -477,7 +478,7 @@ namespace Seltazo
 		
         /// <summary>
         /// Sets Error to Ok before loading, so a successful load leaves the result marked Ok. MPEG
-        /// extensions are matched case-sensitively, and anything else gets the QuickTime icon.
+        /// extensions get the MPEG icon, and anything else gets the QuickTime icon.
         /// </summary>
         private static void LoadStaticImage(VideoImportResult result, string filename)
         {
@@ -486,7 +487,7 @@ namespace Seltazo
             {
                 if (filename != null)
                 {
-                    string fileExt = MeldatecUtilities.StringUtils.GetExtension(filename);
+                    string fileExt = MeldatecUtilities.StringUtils.GetExtension(filename).ToLower();
                     if (fileExt == ".mpeg" || fileExt == ".mpg" || fileExt == ".mp2" || fileExt == ".mpe")
                     {
                         result.Thumbnail = Resources.mpegicon;
