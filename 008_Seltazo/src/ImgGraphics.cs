@@ -75,7 +75,6 @@ namespace Seltazo
 			}
 
 			Bitmap scaled = new Bitmap(width, height, PixelFormat.Format24bppRgb);
-			scaled.SetResolution(source.HorizontalResolution, source.VerticalResolution);
 			using(Graphics g = Graphics.FromImage(scaled))
 			{
 				g.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -113,11 +112,11 @@ namespace Seltazo
 			double sin = Math.Abs(Math.Sin(radians));
 			// A w×h rectangle turned by the angle needs w·cos + h·sin by w·sin + h·cos of room.
 			double factor = Math.Min(width / (width * cos + height * sin), height / (width * sin + height * cos));
-			int newWidth = Math.Max(1, (int)Math.Floor(width * factor));
-			int newHeight = Math.Max(1, (int)Math.Floor(height * factor));
+			// The small allowance keeps rounding errors (cos 90° is not exactly 0) from costing a pixel.
+			int newWidth = Math.Max(1, (int)Math.Floor(width * factor + 1e-9));
+			int newHeight = Math.Max(1, (int)Math.Floor(height * factor + 1e-9));
 
 			Bitmap rotated = new Bitmap(newWidth, newHeight, PixelFormat.Format32bppArgb);
-			rotated.SetResolution(source.HorizontalResolution, source.VerticalResolution);
 			using(Graphics g = Graphics.FromImage(rotated))
 			{
 				g.InterpolationMode = InterpolationMode.HighQualityBicubic;
