@@ -17,6 +17,7 @@ namespace Meldatec.ShellWrapper
             // The log file is fixed in the temp folder, so every launch writes to the same path.
             TextWriterTraceListener myListener = new TextWriterTraceListener(outFile);
             Trace.Listeners.Add(myListener);
+            Trace.AutoFlush = true;
             
             // write args out
             foreach (string s in args)
