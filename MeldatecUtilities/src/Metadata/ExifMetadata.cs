@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO;
 
 namespace MeldatecUtilities.Metadata
 {
@@ -61,8 +60,7 @@ namespace MeldatecUtilities.Metadata
         {
             try
             {
-                using (FileStream stream = File.OpenRead(fileName))
-                using (Image image = Image.FromStream(stream, false, false))
+                using (Image image = Image.FromFile(fileName))
                     return Array.ConvertAll(image.PropertyItems, item => new ExifPropertyItem(item));
             }
             catch (Exception)
