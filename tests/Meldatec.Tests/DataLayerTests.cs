@@ -12,15 +12,25 @@ namespace Meldatec.Tests
 {
     // The program keeps every user's database under the cache root; here that root is a temporary
     // folder (Mono puts LocalApplicationData under XDG_DATA_HOME), and each test has its own user.
-    public class DataLayerTests
+    public class DataLayerTests : IClassFixture<DataLayerTests.CacheRoot>
     {
-        static long _nextUserId = 1000;
-
-        static DataLayerTests()
+        public class CacheRoot : IDisposable
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "meldatec-tests-" + Guid.NewGuid().ToString("N")));
-            FactoryImpl.Setup();
+            readonly string _root = Path.Combine(Path.GetTempPath(), "meldatec-tests-" + Guid.NewGuid().ToString("N"));
+
+            public CacheRoot()
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+                FactoryImpl.Setup();
+            }
+
+            public void Dispose()
+            {
+                Directory.Delete(_root, true);
+            }
         }
+
+        static long _nextUserId = 1000;
 
         static long NewUser()
         {
