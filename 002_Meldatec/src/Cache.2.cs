@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using Meldatec.Backend;
 using Meldatec.Collections;
 using Meldatec.Operations;
-using Meldatec.Backend.Operations;
 using Meldatec.Backend.Queues;
 using Meldatec.ObjectModel;
 using Meldatec.Utilities;
 using MeldatecUtilities;
 using System.Data;
 using System.IO;
-using Meldatec.Globals;
 
 namespace Meldatec
 {

@@ -5,12 +5,9 @@ using System.IO;
 using System.Windows;
 using Meldatec.Backend;
 using Meldatec.Backend.Queues;
-using Meldatec.Base;
 using Meldatec.Collections;
 using Meldatec.Diagnostics;
-using Meldatec.Displayables;
 using Meldatec.Imaging;
-using Meldatec.IPC;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Meldatec.Operations;
@@ -292,7 +289,7 @@ namespace Meldatec
         /// <summary>
         /// Either an empty id list or an empty change set is a successful no-op.
         /// </summary>
-        public CacheResult UpdateAlbums(long[] albumIds, LocalAlbum template, ObjectChange[] changes)
+        public CacheResult UpdateAlbums(long[] albumIds, LocalAlbum template, params ObjectChange[] changes)
         {
             if (albumIds.Length == 0)
             {
@@ -319,7 +316,7 @@ namespace Meldatec
             return UpdateLocalCore<LocalSection, UpdateSectionsImpl>(operation, new long[] { value.UniqueID }, value, changes);
         }
 
-        public CacheResult UpdateSections(long albumId, long[] sectionIds, LocalSection template, ObjectChange[] changes)
+        public CacheResult UpdateSections(long albumId, long[] sectionIds, LocalSection template, params ObjectChange[] changes)
         {
             if (sectionIds.Length == 0)
             {
@@ -339,7 +336,7 @@ namespace Meldatec
         /// A Hide change set to true clears covers and featured entries for this image before the
         /// edit is queued. Setting Hide to false restores nothing.
         /// </summary>
-        public CacheResult UpdateImage(LocalImage value, ObjectChange[] changes)
+        public CacheResult UpdateImage(LocalImage value, params ObjectChange[] changes)
         {
             if (changes.Length == 0)
             {

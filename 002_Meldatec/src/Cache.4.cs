@@ -128,7 +128,7 @@ namespace Meldatec
                                     // quality for its own type and committed straight away,
                                     // outside the background transaction.
                                     srcRendition.Quality = Transformer.GetPreferredQuality(srcRendition.RenditionType);
-                                    modContext.Commit(dc);
+                                    modContext.Commit<LocalImageRendition>(dc);
                                 }
                             }
                         }
@@ -385,7 +385,7 @@ namespace Meldatec
                                 // Left not present, so the file must be produced again from the
                                 // new sizes.
                                 rendition.IsPresent = false;
-                                context.Commit(connection);
+                                context.Commit<LocalImageRendition>(connection);
                             }
                             else
                             {
@@ -406,7 +406,7 @@ namespace Meldatec
                                 rendition.FileSize = new FileInfo(tempPath).Length;
                                 rendition.IsPresent = true;
 
-                                bool committed = context.Commit(connection);
+                                bool committed = context.Commit<LocalImageRendition>(connection);
 
                                 if (committed)
                                 {
@@ -421,7 +421,7 @@ namespace Meldatec
                                         {
                                             if (_bdb.Contains(image.AlbumID, image.UniqueID, image.Version, (int)prevSize))
                                             {
-                                                if (_bdb.Write(image.AlbumID, image.UniqueID, image.Version, tempPath) == AccessResult.Failure)
+                                                if (_bdb.Write(image.AlbumID, image.UniqueID, image.Version, tempPath) != AccessResult.Success)
                                                 {
                                                     copyToBin = false;
                                                 }

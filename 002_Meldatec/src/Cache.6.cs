@@ -20,19 +20,14 @@ using Meldatec.Backend;
 using Meldatec.Imaging;
 using Meldatec.Credentials;
 using Meldatec.Diagnostics;
-using Database = Meldatec.Backend.Database;
-using MeldatecException = Meldatec.Backend.MeldatecException;
-using Meldatec.WinMsg;
 
 namespace Meldatec
 {
     public partial class Cache : IDisposable, ISink
     {
         private delegate CacheResult OperationBackgroundTask(object[] parameters);
-        private delegate void AcquireOnMainThreadDelegate(ImportType type, string path);
         private delegate void DummyDelegate();
         private delegate void ReorderObjectDelegate(DataConnection dc);
-        private delegate void UpdateObjectDelegate(DataConnection dc, long uniqueId, ObjectChange[] changes);
 
         private class BackgroundTask
         {

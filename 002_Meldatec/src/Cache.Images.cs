@@ -15,7 +15,6 @@ using Meldatec.Operations;
 using Meldatec.Backend;
 using Meldatec.BinaryDB;
 using Meldatec.Backend.Queues;
-using Meldatec.Backend.Requests;
 using Meldatec.Utilities;
 
 using MeldatecUtilities;
@@ -193,13 +192,13 @@ namespace Meldatec
 
             // Either album may no longer be in the data cache. A null result just skips the
             // invalidation.
-            LocalAlbum sourceAlbum = _dataCache.GetObject<LocalAlbum>(sourceAlbumId, ObjectSynchronizationSelection.ValuesOnly);
+            LocalAlbum sourceAlbum = _dataCache.GetObject<LocalAlbum>(sourceAlbumId, 0);
             if (sourceAlbum != null)
             {
                 sourceAlbum.Invalidate();
             }
 
-            LocalAlbum targetAlbum = _dataCache.GetObject<LocalAlbum>(targetAlbumId, ObjectSynchronizationSelection.ValuesOnly);
+            LocalAlbum targetAlbum = _dataCache.GetObject<LocalAlbum>(targetAlbumId, 0);
             if (targetAlbum != null)
             {
                 targetAlbum.Invalidate();
@@ -376,7 +375,7 @@ namespace Meldatec
                 }
             }
 
-            LocalAlbum targetAlbum = _dataCache.GetObject<LocalAlbum>(targetAlbumId, ObjectSynchronizationSelection.ValuesOnly);
+            LocalAlbum targetAlbum = _dataCache.GetObject<LocalAlbum>(targetAlbumId, 0);
             if (targetAlbum != null)
             {
                 targetAlbum.Invalidate();

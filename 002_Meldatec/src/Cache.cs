@@ -7,17 +7,12 @@ using System.Threading;
 using System.Web.Services.Protocols;
 using System.Windows.Threading;
 using Meldatec.BinaryDB;
-using Meldatec.CDSGateway;
 using Meldatec.Collections;
 using Meldatec.Credentials;
-using Meldatec.CredentialsService;
 using Meldatec.Diagnostics;
-using Meldatec.Exceptions;
 using Meldatec.Operations;
 using Meldatec.UI;
 using Meldatec.Utilities;
-using Meldatec.Xml;
-using Uploader = Meldatec.MediaService.Uploader;
 using System.Windows;
 using Meldatec.Backend;
 using System.Data;
@@ -59,6 +54,20 @@ namespace Meldatec
 		BinaryDBConnection _bdb;
 		System.Timers.Timer _validateTimer;
 		bool _isDisposed;
+		bool _isActive;
+		MeldatecNode _homeNode;
+		MeldatecNode _mediaNode;
+		// background tasks (Cache.6)
+		object _syncRoot;
+		Queue<BackgroundTask> _pendingTasks;
+		AutoResetEvent _taskRequest;
+		// handlers behind the retrieval events (Cache.5) and CredentialsChanged (Cache.6)
+		EventHandler<ItemRetrievedEventArgs<LocalAlbum>> bl;
+		EventHandler<RenditionRetrievedEventArgs> bm;
+		EventHandler<AlbumRenditionsRetrievedEventArgs> bn;
+		EventHandler<ItemRetrievedEventArgs<LocalImageExif>> bo;
+		EventHandler<ItemRetrievedEventArgs<ServiceStyle>> bp;
+		EventHandler bq;
 
 		#endregion
 
@@ -385,7 +394,7 @@ namespace Meldatec
             // ThumbnailDB callers must handle null.
             var thumbdb = new BinaryDBConnection(new[] { 8 * 1024, BdbFreeCount, 32 * 1024 }, BdbFreeCount, BdbAlbumCount, BdbImageCount, true);
 			var result = thumbdb.Open(Path.Combine(Paths.GetFileCachePath(UserID), "Thumbnails.phandb"), true); // read-only
-			if (result != OpenResult.Opened)
+			if (result != OpenResult.Success)
 				_bdb = null;
 			else
 				_bdb = thumbdb;

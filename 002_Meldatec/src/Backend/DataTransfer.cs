@@ -14,7 +14,6 @@ using Meldatec.Credentials;
 using Meldatec.Instrumentation;
 using MediaService = Meldatec.MediaService;
 using ObjectModel = Meldatec.ObjectModel;
-using CommandBuilder = Meldatec.DataCache.CommandBuilder;
 using System.Diagnostics;
 
 namespace Meldatec.Backend
@@ -826,7 +825,7 @@ namespace Meldatec.Backend
 										if (thisImageId != null)
 										{
 											downloadedImages.Add(thisImageId.Value);
-											var localImage = Cache.DataCache.GetObject<ObjectModel.LocalImage>(dataPortal, thisImageId.Value, CommandBuilder.Renditions);
+											var localImage = Cache.DataCache.GetObject<ObjectModel.LocalImage>(dataPortal, thisImageId.Value, 1);
 											if (localImage != null)
 											{
 												var localImageRenditionState = localImage.FindRendition(renditionType);

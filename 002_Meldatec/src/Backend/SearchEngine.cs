@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Meldatec.Diagnostics;
-using Meldatec.Interfaces;
 using Meldatec.ObjectModel;
 using Meldatec.MediaService;
-using Meldatec.Timing;
 
 namespace Meldatec.Backend
 {

@@ -521,7 +521,7 @@ namespace Meldatec.Imaging
 						Int32 readSize = 0;
 						AccessResult result;
 						lock (_bdb.SyncRoot)
-							result = _bdb.Read(image.AlbumID, rendition.ImageID, image.Version, (Int32)rendition.FileSize, _threadBuffer.Buffer, ref readSize);
+							result = _bdb.Read(image.AlbumID, rendition.ImageID, image.Version, (Int32)rendition.FileSize, _threadBuffer.Buffer, out readSize);
 
 						if (result == AccessResult.Success)
 						{

@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Meldatec.ObjectModel;
 using Meldatec.MediaService;
-using Meldatec.Components;
 using Meldatec.Collections;
 using Meldatec.UI;
 using System.Threading;

@@ -110,7 +110,7 @@ namespace Meldatec.Operations
                 UpdateVersion<LocalAlbum>(newServiceAlbum.version);
 
                 // Update system password
-                LocalAlbum newAlbum2 = Cache.DataCache.GetObject<LocalAlbum>(Connection, Operation.AlbumID.Value, (int)LocalAlbum.ConsFlags.Sections);
+                LocalAlbum newAlbum2 = Cache.DataCache.GetObject<LocalAlbum>(Connection, Operation.AlbumID.Value, 1);
                 if (newAlbum2 != null)
                 {
                     ObjectChange[] albumChanges;

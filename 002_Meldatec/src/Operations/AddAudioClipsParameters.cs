@@ -2,10 +2,8 @@ using System;
 
 using Meldatec.MediaService;
 
-using LocalAssemblyInfo = Meldatec.AssemblyInfo;
 using Meldatec.ObjectModel;
 using System.Windows;
-using TagLib;
 
 namespace Meldatec.Operations
 {

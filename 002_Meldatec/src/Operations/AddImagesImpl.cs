@@ -127,7 +127,7 @@ namespace Meldatec.Operations
                         // missing from the cache is skipped.
                         if (!renditionLookup.TryGetValue(image.UniqueID, out renditions))
                         {
-                            LocalImage imageSync = Cache.DataCache.GetObject<LocalImage>(Connection, image.UniqueID, (int)LocalImage.ConsFlags.Children);
+                            LocalImage imageSync = Cache.DataCache.GetObject<LocalImage>(Connection, image.UniqueID, 1);
                             if (imageSync == null)
                             {
                                 // Remove image, something is busted
@@ -135,7 +135,7 @@ namespace Meldatec.Operations
                                 continue;
                             }
                             overrideImage = imageSync;
-                            overrideExif = Cache.DataCache.GetObject<LocalImageExif>(Connection, image.UniqueID, (int)LocalImageExif.ConsFlags.None);
+                            overrideExif = Cache.DataCache.GetObject<LocalImageExif>(Connection, image.UniqueID, 0);
                             renditions = imageSync.Renditions.ToArray();
                         }
                     }
@@ -301,7 +301,7 @@ namespace Meldatec.Operations
                         ++j;
 
                         // Enqueue full-size import if needed, since user can edit rendition file and service will not know without a re-upload, normal import has been pre-queued
-                        LocalImage image = Cache.DataCache.GetObject<LocalImage>(Connection, newImage.UniqueID, (int)LocalImage.ConsFlags.Children);
+                        LocalImage image = Cache.DataCache.GetObject<LocalImage>(Connection, newImage.UniqueID, 1);
                         if (image != null)
                         {
                             // Download FullSize only if Normal is not present but NormalImport is and the import was successful
@@ -312,7 +312,7 @@ namespace Meldatec.Operations
                             // queued only when ErrorFlag is None, and videos get high priority.
                             if (normal == null && normalImport != null)
                             {
-                                if (image.ErrorFlag == (int)LocalImage.Error.None)
+                                if (image.ErrorFlag == 0)
                                 {
                                     FullSizeEntry entry = Factory.Create<FullSizeEntry>(Cache.DataCache);
                                     entry.UniqueID = Cache.AllocateID();
@@ -373,7 +373,7 @@ namespace Meldatec.Operations
 
         private void RemoveDeadImage(LocalImage image)
         {
-            LocalAlbum album = Cache.DataCache.GetObject<LocalAlbum>(Connection, Operation.AlbumID.Value, (int)(LocalAlbum.ConsFlags.Sections | LocalAlbum.ConsFlags.Images));
+            LocalAlbum album = Cache.DataCache.GetObject<LocalAlbum>(Connection, Operation.AlbumID.Value, 2);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using Meldatec.Backend;
-using Meldatec.Localization;
 using Meldatec.ObjectModel;
 
 using MeldatecUtilities;
@@ -19,7 +18,7 @@ namespace Meldatec.Operations {
 		/// the state the service returns before any chunk is sent.
 		/// </summary>
 		public static Operation Create(DataCache dataCache, LocalAudioClip clip, long stateId) {
-			Operation operation = Operation.Create(dataCache, typeof(AudioClipUploadImpl), OperationPriority.Control, null, clipID: clip.UniqueID);
+			Operation operation = Operation.Create(dataCache, typeof(AudioClipUploadImpl), OperationPriority.Control, null, null, null, null, null, clip.UniqueID);
 
 			AudioClipUploadParameters parameters = new AudioClipUploadParameters();
 			parameters.StateID = stateId;
@@ -41,7 +40,7 @@ namespace Meldatec.Operations {
 			if (!AssertParameter(serviceClipID != null)) return ParameterError("clipId == null");
 
 			// A clip removed locally before the job runs counts as done, not as a failure.
-			if (Cache.DataCache.GetObject<LocalAudioClip>(Connection, Operation.AudioClipID.Value) == null) {
+			if (Cache.DataCache.GetObject<LocalAudioClip>(Connection, Operation.AudioClipID.Value, 0) == null) {
 				Log.Write(string.Format("AudioClipUpload::ExecuteCore: clip {0} ({1}) no longer present, ignoring", clipId, serviceClipID.Value));
 				return OperationResult.Success;
 			}
@@ -146,16 +145,16 @@ namespace Meldatec.Operations {
 				using (UpdateContext context = new UpdateContext(root)) {
 					// The new root audio version is committed before the cached file is deleted.
 					root.AudioVersion = uploadCompleteResult.new_version;
-					context.Commit(Connection);
+					context.Commit<LocalRoot>(Connection);
 				}
 
 				bin.DeleteAudio(clipId);
 
-				LocalAudioClip clip = Cache.DataCache.GetObject<LocalAudioClip>(Connection, clipId);
+				LocalAudioClip clip = Cache.DataCache.GetObject<LocalAudioClip>(Connection, clipId, 0);
 				if (clip != null) {
 					using (UpdateContext context = new UpdateContext(clip)) {
 						clip.Converted = uploadCompleteResult.audio_clip.converted;
-						context.Commit(Connection);
+						context.Commit<LocalAudioClip>(Connection);
 					}
 
 					clip.Invalidate();

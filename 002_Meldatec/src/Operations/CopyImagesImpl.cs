@@ -143,7 +143,7 @@ namespace Meldatec.Operations
                     svcImageIds[i] = newImageInfo.image_id;
 
                     // target images exist
-                    LocalImage localImage = Cache.DataCache.GetObject<LocalImage>(Connection, targetImageId, ReadAccess.Low);
+                    LocalImage localImage = Cache.DataCache.GetObject<LocalImage>(Connection, targetImageId, 0);
                     // A target image removed locally in the meantime is skipped, but its service
                     // ID mapping is still recorded below.
                     if (localImage != null)

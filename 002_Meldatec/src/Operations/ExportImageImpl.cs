@@ -25,7 +25,7 @@ namespace Meldatec.Operations
 
         public static Operation Create(DataCache dataCache, long albumId, long sectionId, long imageId, ExportEntry entry)
         {
-            var op = Operation.Create(dataCache, typeof(ExportImageImpl), OperationPriority.Normal, null, albumId, sectionId, imageId);
+            var op = Operation.Create(dataCache, typeof(ExportImageImpl), OperationPriority.Normal, null, albumId, sectionId, imageId, null, null);
             ExportImageParameters p = new ExportImageParameters();
             p.Entry = entry;
             op.TemporaryParameters = p;

@@ -1,9 +1,6 @@
 using Meldatec.Backend;
 using Meldatec.Backend.Queues;
-using Meldatec.IPC;
-using Meldatec.Localization;
 using Meldatec.ObjectModel;
-using Meldatec.ObjectModel.Selectors;
 
 namespace Meldatec.Operations {
 	/// <summary>

@@ -32,7 +32,7 @@ namespace Meldatec.Operations
         public static Operation Create(DataCache dataCache, long albumId, long sectionId, long[] imageIds, 
             FastDictionaryList<Meldatec.MediaService.ImageRenditionType, ExportSectionItem> images, ExportEntry entry)
         {
-            Operation op = Operation.Create(dataCache, typeof(ExportSectionImpl), OperationPriority.Normal, null, new long[] { albumId }, new long[] { sectionId }, imageIds);
+            Operation op = Operation.Create(dataCache, typeof(ExportSectionImpl), OperationPriority.Normal, null, new long[] { albumId }, new long[] { sectionId }, imageIds, null, null);
             ExportSectionParameters p = new ExportSectionParameters();
             p.Entry = entry;
             p.Images = images;

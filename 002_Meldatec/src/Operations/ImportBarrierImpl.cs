@@ -57,7 +57,7 @@ namespace Meldatec.Operations
             // The album may be gone locally by now. Then there is nothing to date and the
             // operation succeeds without a service call; this and the other early successes below
             // also skip the image error notification.
-            LocalAlbum localAlbum = Cache.DataCache.GetObject<LocalAlbum>(Connection, localAlbumId, ReadAccess.Field);
+            LocalAlbum localAlbum = Cache.DataCache.GetObject<LocalAlbum>(Connection, localAlbumId, 0);
             if (localAlbum == null)
                 return OperationResult.Success;
 
@@ -152,7 +152,7 @@ namespace Meldatec.Operations
                 DictionaryList<int, LocalImage> errorBuckets = new DictionaryList<int,LocalImage>();
                 foreach (long imageID in parameters.ImageIDs)
                 {
-                    LocalImage image = Cache.DataCache.GetObject<LocalImage>(Connection, imageID, ReadAccess.None);
+                    LocalImage image = Cache.DataCache.GetObject<LocalImage>(Connection, imageID, 0);
                     // Images are grouped by ErrorFlag. Only positive flags are collected, and
                     // images missing from the cache are skipped.
                     if ((image != null) && (image.ErrorFlag > 0))

@@ -1,12 +1,6 @@
 using System;
 using System.Drawing.Imaging;
 
-using Meldatec.ErrorCodes;
-using Meldatec.Exceptions;
-using Meldatec.Interface;
-using Meldatec.Library.AlbumBackend;
-using Meldatec.Library.ImageRendition;
-using Meldatec.Logging;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 

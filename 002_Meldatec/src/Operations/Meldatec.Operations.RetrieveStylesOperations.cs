@@ -1,14 +1,7 @@
 using System;
 
-using Meldatec.ErrorCodes;
-using Meldatec.Exceptions;
-using Meldatec.Library.AlbumBackend;
-using Meldatec.Logging;
-using Meldatec.Library.FrontendComponents.PreviewOrder;
 
-using Meldatec.Library.PreviewOrderBackend; 
 
-using Meldatec.Library.AlbumTemplate;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 

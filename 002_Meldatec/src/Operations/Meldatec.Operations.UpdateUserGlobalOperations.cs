@@ -1,8 +1,5 @@
 using System;
 
-using Meldatec.ErrorCodes;
-using Meldatec.Exceptions;
-using Meldatec.Logging;
 using Meldatec.ObjectModel;
 
 using Meldatec.MediaService;

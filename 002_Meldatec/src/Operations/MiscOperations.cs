@@ -6,7 +6,6 @@ using MeldatecUtilities;
 
 using Meldatec.Backend;
 using Meldatec.ObjectModel;
-using Meldatec.Localization;
 
 namespace Meldatec.Operations {
 
@@ -167,7 +166,7 @@ namespace Meldatec.Operations {
 				OperationChange.Create<LocalImage>(targetImageId, ChangeType.Absolute)
 			};
 
-			Operation operation = Operation.Create(dataCache, typeof(SetProfileImageImpl), OperationPriority.Control, changes, new long[] {sourceAlbumId, targetAlbumId}, new long[] {sourceSectionId, targetSectionId}, new long[] {sourceImageId, targetImageId});
+			Operation operation = Operation.Create(dataCache, typeof(SetProfileImageImpl), OperationPriority.Control, changes, new long[] {sourceAlbumId, targetAlbumId}, new long[] {sourceSectionId, targetSectionId}, new long[] {sourceImageId, targetImageId}, null, null);
 
 			SetProfileImageParameters parameters = new SetProfileImageParameters();
 			parameters.TargetImageID = targetImageId;

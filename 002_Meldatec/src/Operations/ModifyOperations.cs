@@ -178,7 +178,7 @@ namespace Meldatec.Operations {
                 // on this operation's connection.
                 using ( UpdateContext context = new UpdateContext( root ) ) {
                     root.AudioVersion = newRootVersionObj.Value;
-                    context.Commit( Connection );
+                    context.Commit<LocalRoot>( Connection );
                 }
             } else {
                 return GeneralError( serviceCode );
@@ -290,7 +290,7 @@ namespace Meldatec.Operations {
                 // The same root audio version that a delete updates is updated here as well.
                 using ( UpdateContext context = new UpdateContext( root ) ) {
                     root.AudioVersion = newRootVersion.Value;
-                    context.Commit( Connection );
+                    context.Commit<LocalRoot>( Connection );
                 }
             } else {
                 return GeneralError( serviceCode );
@@ -377,8 +377,8 @@ namespace Meldatec.Operations {
                 imgTransform.transform_type = transform.transform_type;
                 imgTransform.parameter = transform.parameter;
                 imgTransform.imageSize = new MediaService.PhanSize( transform.orig_width, transform.orig_height );
-                imgTransform.crop_transform = new MediaService.PhanRect( transform.crop_location_x,
-                    transform.crop_location_y, transform.crop_width, transform.crop_height );
+                imgTransform.crop_transform = new MediaService.PhanRect( transform.crop_location_x ?? 0,
+                    transform.crop_location_y ?? 0, transform.crop_width ?? 0, transform.crop_height ?? 0 );
                 imgTransforms[i] = imgTransform;
             }
             MediaService.ReturnCode serviceCode = MediaService.ReturnCode.UnknownTransientError;
@@ -417,7 +417,7 @@ namespace Meldatec.Operations {
                 // The image is reloaded after the versions are stored. If it no longer exists
                 // locally, the info update and the refetch are skipped.
                 LocalImage image = Cache.DataCache.GetObject<LocalImage>( Connection,
-                    Operation.ImageID.Value, LoadDetail.Properties );
+                    Operation.ImageID.Value, 0 );
                 if ( image != null ) {
                     UpdateImageInfo( image, newImageInfo, true );
                     // A refetch happens only when asked for, and only if no revert or other

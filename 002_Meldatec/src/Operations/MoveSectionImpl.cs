@@ -28,7 +28,7 @@ namespace Meldatec.Operations
             // AlbumIDs is ordered [source, target]. sourceIDs[0]/[1], albumVersions[0]/[1] and the
             // versions written back after success all rely on that order.
             var op = Operation.Create(dataCache, typeof(MoveSectionImpl), OperationPriority.Normal, changes,
-                new long[] { sourceAlbumId, targetAlbumId }, new long[] { sectionId }, imageIds);
+                new long[] { sourceAlbumId, targetAlbumId }, new long[] { sectionId }, imageIds, null, null);
             var parameters = new MoveSectionParameters();
             parameters.TargetOrdinal = targetOrdinal;
             op.AddParameters(parameters);

@@ -74,7 +74,7 @@ namespace Meldatec.Operations
             {
                 // The EXIF object is keyed by the local image ID. An existing one is updated in
                 // place, otherwise a new one is added.
-                LocalImageExif exif = Cache.DataCache.GetObject<LocalImageExif>(Connection, localImageExifId, ReadAccess.None);
+                LocalImageExif exif = Cache.DataCache.GetObject<LocalImageExif>(Connection, localImageExifId, 0);
                 if (exif != null)
                 {
                     using (UpdateContext commit = new UpdateContext(exif))

@@ -22,7 +22,7 @@ namespace Meldatec.Operations
 
 		public static Operation Create(DataCache dataCache, long[] styleIds, int[] versions)
 		{
-			Operation op = Operation.Create(dataCache, typeof(RetrieveStylesImpl), OperationPriority.Low);
+			Operation op = Operation.Create(dataCache, typeof(RetrieveStylesImpl), OperationPriority.Low, null);
 			RetrieveStylesParameters parameters = new RetrieveStylesParameters();
 			parameters.StyleIDs = styleIds;
 			parameters.Versions = versions;

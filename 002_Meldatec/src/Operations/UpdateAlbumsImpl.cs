@@ -3,13 +3,9 @@ using System.IO;
 using Meldatec.Backend;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
-using Meldatec.Logging;
-using Meldatec.Network;
 using MeldatecUtilities;
 using Path = System.IO.Path;
 using Seltazo;
-using Seltazo.Util;
-using ProjectType = Meldatec.Base.ApplicationManifest.ProjectType;
 
 namespace Meldatec.Operations
 {
@@ -30,7 +26,7 @@ namespace Meldatec.Operations
       for (int i = 0; i < albumIds.Length; i++)
         changes[i] = OperationChange.Create<LocalAlbum>(albumIds[i], fields);
 
-      Operation operation = Operation.Create(dataCache, typeof(UpdateAlbumsImpl), OperationPriority.High, changes, albumIds);
+      Operation operation = Operation.Create(dataCache, typeof(UpdateAlbumsImpl), OperationPriority.High, changes, albumIds, null, null, null, null);
       UpdateAlbumsParameters parameters = new UpdateAlbumsParameters { Template = template, Fields = fields };
       operation.AddParameters(parameters);
       return operation;

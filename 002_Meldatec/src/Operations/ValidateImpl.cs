@@ -2,7 +2,6 @@ using System;
 using Meldatec.Backend;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
-using Meldatec.Logging;
 
 namespace Meldatec.Operations
 {

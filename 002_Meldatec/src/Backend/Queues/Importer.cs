@@ -1205,7 +1205,7 @@ namespace Meldatec.Backend.Queues
         {
             using (DataConnection dc = DataConnection.FromThreadContext(_cache.DataCache))
             {
-                LocalImage image = _cache.DataCache.GetObject<LocalImage>(dc, uniqueId, TriState.Yes);
+                LocalImage image = _cache.DataCache.GetObject<LocalImage>(dc, uniqueId, 1);
                 if (image == null)
                 {
                     return false;
@@ -1225,7 +1225,7 @@ namespace Meldatec.Backend.Queues
                         {
                             if (image.FullImportRendition != null)
                             {
-                                LocalImageExif existingExif = _cache.DataCache.GetObject<LocalImageExif>(dc, uniqueId, TriState.No);
+                                LocalImageExif existingExif = _cache.DataCache.GetObject<LocalImageExif>(dc, uniqueId, 0);
                                 _cache.WorkQueue.UpdateAddImagesImpl(dc, image.UniqueID, image, image.Renditions.ToArray(), existingExif);
                                 success = true;
                                 return true;
@@ -1234,7 +1234,7 @@ namespace Meldatec.Backend.Queues
                             {
                                 if (image.NormalRendition != null || image.NormalImportRendition != null)
                                 {
-                                    LocalImageExif existingExif = _cache.DataCache.GetObject<LocalImageExif>(dc, uniqueId, TriState.No);
+                                    LocalImageExif existingExif = _cache.DataCache.GetObject<LocalImageExif>(dc, uniqueId, 0);
                                     _cache.WorkQueue.UpdateAddImagesImpl(dc, image.UniqueID, image, image.Renditions.ToArray(), existingExif);
                                     success = true;
                                     return true;
@@ -1256,7 +1256,7 @@ namespace Meldatec.Backend.Queues
                             }
                             if (!result)
                             {
-                                if (_cache.DataCache.GetObject<LocalImage>(dc, image.UniqueID, TriState.No) == null)
+                                if (_cache.DataCache.GetObject<LocalImage>(dc, image.UniqueID, 0) == null)
                                 {
                                     return false;
                                 }
@@ -1640,7 +1640,7 @@ namespace Meldatec.Backend.Queues
                     bitmap = System.Drawing.Image.FromStream(rotatedMemstrea, true, true) as System.Drawing.Bitmap;
                 }
 
-                imageExif = dc.DataCache.GetObject<LocalImageExif>(dc, image.UniqueID, TriState.No);
+                imageExif = dc.DataCache.GetObject<LocalImageExif>(dc, image.UniqueID, 0);
                 if (imageExif != null)
                 {
                     using (UpdateContext context = new UpdateContext(imageExif))

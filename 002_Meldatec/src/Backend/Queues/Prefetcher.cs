@@ -38,8 +38,8 @@ namespace Meldatec.Backend.Queues
 		{
 			get { return
 				Connectivity.IsOnlineFast && Cache.IsActive &&
-				Cache.WorkQueue.State == Queues.QueueState.Paused &&	// Cache work queue performs queries; make sure those finish quickly
-				Cache.FullSizeQueue.State == Queues.QueueState.Paused;	// Cache full size queue uses network bandwidth; make sure those finish quickly
+				Cache.WorkQueue.State == QueueState.Paused &&	// Cache work queue performs queries; make sure those finish quickly
+				Cache.FullSizeQueue.State == QueueState.Paused;	// Cache full size queue uses network bandwidth; make sure those finish quickly
 			}
 		}
 
@@ -55,12 +55,12 @@ namespace Meldatec.Backend.Queues
 			{
 				// Don't do prefetching unless the cache is online with a fast connection, is active, and isn't performing user-initiated tasks
 				_isWorking = false;
-				_state = Queues.QueueState.Paused;
+				_state = QueueState.Paused;
 				return;
 			}
 
 			_isWorking = true;
-			_state = Queues.QueueState.Running;
+			_state = QueueState.Running;
 
 			try
 			{
@@ -88,7 +88,7 @@ namespace Meldatec.Backend.Queues
 			finally
 			{
 				_isWorking = false;
-				_state = Queues.QueueState.Paused;
+				_state = QueueState.Paused;
 			}
 		}
 

@@ -1,13 +1,8 @@
 using System;
 
 using Meldatec.MediaService;
-using Meldatec.ServiceResponse;
-using Meldatec.Utilities.Extensions;
 using Meldatec.ObjectModel;
 using Meldatec.Operations;
-using Meldatec.Queues;
-using Meldatec.Interfaces;
-using Meldatec.Communications.Proxies;
 
 using Meldatec.Utilities;
 

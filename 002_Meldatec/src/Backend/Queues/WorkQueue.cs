@@ -799,7 +799,7 @@ namespace Meldatec.Backend.Queues
                     catch (Exception e)
                     {
                         dt.Rollback();
-                        Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.Complete", e, true));
+                        Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.Complete", e, true), false);
                         return false;
                     }
                 }
@@ -863,7 +863,7 @@ namespace Meldatec.Backend.Queues
                     catch (Exception e)
                     {
                         dt.Rollback();
-                        Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.AbortAll", e, true));
+                        Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.AbortAll", e, true), false);
                         return;
                     }
                 }
@@ -1203,7 +1203,7 @@ namespace Meldatec.Backend.Queues
                 }
                 catch (Exception e)
                 {
-                    Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.WorkQueueWorker", e, true));
+                    Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.WorkQueueWorker", e, true), false);
                 }
                 finally
                 {
@@ -1279,7 +1279,7 @@ namespace Meldatec.Backend.Queues
                 // operation completes and the error dialog is shown.
                 result = OperationResult.GeneralFailure;
                 WorkQueueLog("RunOne", "impl.Execute failed with exception: {0}", e);
-                Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.RunOne", e, true));
+                Reporter.Report(ReportEvent.FromException(_cache.Credentials, "WorkQueue.RunOne", e, true), false);
             }
 
             //

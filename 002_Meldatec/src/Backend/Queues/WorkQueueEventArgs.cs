@@ -2,7 +2,6 @@ using System;
 
 using Meldatec.ObjectModel;
 using Meldatec.Operations;
-using Meldatec.Queues;
 
 namespace Meldatec.Backend.Queues
 {
