@@ -281,7 +281,7 @@ namespace Meldatec.UI.DragDrop
 
             // DoDragDrop blocks until the drop completes or is cancelled, so the reset below runs
             // only after the whole drag is over.
-            DragDropEffects resultantEffect = DragDrop.DoDragDrop(_draggedElement, data, effects);
+            DragDropEffects resultantEffect = System.Windows.DragDrop.DoDragDrop(_draggedElement, data, effects);
             // FinishDrag receives the effect actually applied, for example None when the drop was
             // cancelled.
             dragSourceAdvisor.FinishDrag(_draggedElement, resultantEffect);

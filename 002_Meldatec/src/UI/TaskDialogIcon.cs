@@ -1,0 +1,14 @@
+namespace Meldatec.UI
+{
+    /// <summary>
+    /// The system icon shown beside a TaskDialog's main instruction.
+    /// </summary>
+    public enum TaskDialogIcon
+    {
+        None,
+        Information,
+        Question,
+        Warning,
+        Error
+    }
+}
