@@ -19,7 +19,7 @@ namespace Meldatec.Diagnostics {
 		}
 
 		void PopulateUsers( ) {
-			List<long> ids = Paths.GetUserIDs( );
+			long[] ids = Paths.GetUserIDs( );
 			foreach ( long id in ids ) {
 				userListBox.Items.Add( id );
 			}

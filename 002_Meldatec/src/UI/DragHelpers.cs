@@ -4,14 +4,11 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using Meldatec.Backend;
-using Meldatec.Backend.Subscription;
-using Meldatec.Base.Diagnostics;
 using Meldatec.Collections;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Meldatec.UI.Dialogs;
 using MeldatecUtilities;
-using Category=Meldatec.ObjectModel.Category;
 
 namespace Meldatec.UI
 {

@@ -13,9 +13,7 @@ using Meldatec.Diagnostics;
 using Meldatec.Imaging;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
-using Meldatec.UI.ImageLoading;
 using Meldatec.UI.Utilities;
-using Meldatec.UI.ViewModels;
 using Meldatec.Utilities;
 
 using MeldatecUtilities;

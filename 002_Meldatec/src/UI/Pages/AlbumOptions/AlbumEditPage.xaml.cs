@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
 using Meldatec.Backend;
-using Meldatec.Base;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Meldatec.Utilities;
@@ -104,8 +103,6 @@ namespace Meldatec.UI.Pages.AlbumOptions
       public AlbumEditPage(MainWindow mainWindow) : base()
       {
          InitializeComponent();
-
-         Loaded += AlbumEditPage_Loaded;
 
          this.MainWindow = mainWindow;
 

@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Linq.Expressions;
-using Meldatec.Base;
 using Meldatec.Credentials;
 using Meldatec.UI.Utilities;
 using Meldatec.UI.Converters;

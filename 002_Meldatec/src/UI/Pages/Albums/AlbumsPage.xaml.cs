@@ -11,13 +11,10 @@ using System.Windows.Interop;
 using Meldatec.ObjectModel;
 using Meldatec.UI.Dialogs;
 using Meldatec.UI.Dialogs.MusicLibrary;
-using Meldatec.UI.Controls.ImageViewer;
 using MeldatecUtilities;
 using Meldatec.Backend;
 using Meldatec.MediaService;
-using Meldatec.Media;
 using Meldatec.Collections;
-using Meldatec.Credentials.Soap;
 
 using WinForms = System.Windows.Forms;
 using Microsoft.Win32;
@@ -755,6 +752,17 @@ namespace Meldatec.UI.Pages.Albums
         #endregion
 
         #region Misc
+
+        public static readonly RoutedUICommand SwitchUserCommand;
+        public static readonly RoutedUICommand SignOutCommand;
+        public static readonly RoutedUICommand BugCommand;
+        public static readonly RoutedUICommand SupportWebsiteCommand;
+        public static readonly RoutedUICommand DiagnosticsCommand;
+        public static readonly RoutedUICommand RecheckFullsizeCommand;
+        public static readonly RoutedUICommand ValidateNowCommand;
+        public static readonly RoutedUICommand ForceFullSizeCommand;
+        public static readonly RoutedUICommand ClearAllOperationsCommand;
+        public static readonly RoutedUICommand GarbageCollectCommand;
 
         public void SwitchUserCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {

@@ -464,7 +464,7 @@ namespace Meldatec.UI.Pages.Albums
       /// The sender is the root Grid of the ThumbnailListBox control template. Its TemplatedParent
       /// is therefore the list box, and the cast fails for any other grid.
       /// </summary>
-      private Grid GetGridParentListBox(Grid grid)
+      private ThumbnailListBox GetGridParentListBox(Grid grid)
       {
          // ThumbnailListBox, root Grid specified in CustomTemplate for ListBox
          return (ThumbnailListBox)grid.TemplatedParent;

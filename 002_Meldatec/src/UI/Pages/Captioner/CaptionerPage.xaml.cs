@@ -8,18 +8,11 @@ using System.Windows.Media.Imaging;
 using System.Windows.Data;
 using System.Windows.Threading;
 
-using Meldatec.API;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Meldatec.UI.Utilities;
 using Meldatec.Collections;
-using Meldatec.UI.Pages.AlbumsList;
-using Meldatec.UI.Pages.AlbumsList.Detail;
-using Meldatec.UI.Pages.AlbumsList.HomeSelector;
 using Meldatec.UI.Pages.Captioner;
-using Meldatec.UI.Pages.Uploader;
-using Meldatec.UI.Pages.AlbumChooser;
-using Meldatec.UI.Notification;
 using Meldatec.UI.Pages.Editor;
 
 namespace Meldatec.UI.Pages.Captioner

@@ -4,7 +4,6 @@ namespace Meldatec.UI.Pages.Editor
     using Meldatec.Backend;
     using Meldatec.Collections;
     using Meldatec.Imaging;
-    using Meldatec.Logic;
     using Meldatec.MediaService;
     using Meldatec.ObjectModel;
     using Meldatec.UI.Controls;

@@ -7,7 +7,6 @@ using Meldatec.UI.Pages.Albums;
 using Meldatec.ObjectModel;
 using Meldatec.Utilities;
 using Meldatec.Backend;
-using Meldatec.UI.Pages.Library;
 
 namespace Meldatec.UI.Pages.NUX
 {
