@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 
 namespace Meldatec.UI.Controls
 {
@@ -16,6 +17,11 @@ namespace Meldatec.UI.Controls
             double epsilon = (Math.Abs(value1) + Math.Abs(value2) + 10.0) * 2.2204460492503131e-016;
             double delta = value1 - value2;
             return (-epsilon < delta) && (epsilon > delta);
+        }
+
+        public static bool AreClose(Point point1, Point point2)
+        {
+            return AreClose(point1.X, point2.X) && AreClose(point1.Y, point2.Y);
         }
     }
 }

@@ -121,9 +121,9 @@ namespace Meldatec.UI.DragDrop
             return result;
         }
 
-        public static void SetDragSourceAdvisor(DependencyObject obj, bool isSet)
+        public static void SetDragSourceAdvisor(DependencyObject obj, IDragSourceAdvisor advisor)
         {
-            obj.SetValue(DragSourceAdvisorProperty, isSet);
+            obj.SetValue(DragSourceAdvisorProperty, advisor);
         }
 
         /// <summary>
@@ -184,9 +184,9 @@ namespace Meldatec.UI.DragDrop
             return result;
         }
 
-        public static void SetDropTargetAdvisor(DependencyObject obj, bool isSet)
+        public static void SetDropTargetAdvisor(DependencyObject obj, IDropTargetAdvisor advisor)
         {
-            obj.SetValue(DropTargetAdvisorProperty, isSet);
+            obj.SetValue(DropTargetAdvisorProperty, advisor);
         }
 
         private static void OnDropTargetAdvisorChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
