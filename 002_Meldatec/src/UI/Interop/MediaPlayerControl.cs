@@ -67,6 +67,34 @@ namespace Meldatec.UI.Interop
 		public event EventHandler Ended;
 		public event EventHandler Buffering;
 
+		/// <summary>
+		/// Plays SourceUrl. False when no player can be made, so the caller can hand the file to
+		/// another application.
+		/// </summary>
+		public bool Start()
+		{
+			if (!IsSupported)
+				return false;
+
+			try
+			{
+				if (_wmp == null)
+				{
+					_wmp = new WindowsMediaPlayerClass();
+					_wmp.PlayStateChange += WmpPlayStateChange;
+				}
+
+				_wmp.URL = _sourceUrl;
+				_wmp.play();
+			}
+			catch
+			{
+				return false;
+			}
+
+			return true;
+		}
+
 		public void Stop()
 		{
 			// With no player, Stop does nothing and raises no Ended.

@@ -1,0 +1,4 @@
+namespace Meldatec.UI.Interop
+{
+    public delegate void SubItemEventHandler(object sender, SubItemEventArgs e);
+}

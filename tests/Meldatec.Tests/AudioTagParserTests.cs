@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using Meldatec.UI.Dialogs.MusicLibrary;
+using Xunit;
+
+namespace Meldatec.Tests
+{
+    /// <summary>
+    /// Adding music reads the title, artist and album from the file's own tags.
+    /// </summary>
+    public class AudioTagParserTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "tags-" + Guid.NewGuid().ToString("N"));
+
+        public AudioTagParserTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        /// <summary>An MP3 whose ID3v2.3 tag (Latin-1 text) is written by TagLibSharp, followed by some audio bytes.</summary>
+        string WriteMp3(string title, string artist, string album)
+        {
+            TagLib.Id3v2.Tag.DefaultVersion = 3;
+            TagLib.Id3v2.Tag.ForceDefaultVersion = true;
+            TagLib.Id3v2.Tag.DefaultEncoding = TagLib.StringType.Latin1;
+            TagLib.Id3v2.Tag.ForceDefaultEncoding = true;
+
+            var tag = new TagLib.Id3v2.Tag();
+            tag.Title = title;
+            tag.Performers = new[] { artist };
+            tag.Album = album;
+            tag.Track = 7;
+
+            string path = Path.Combine(_dir, "track.mp3");
+            using (var stream = File.Create(path))
+            {
+                byte[] data = tag.Render().Data;
+                stream.Write(data, 0, data.Length);
+                stream.Write(new byte[] { 0xFF, 0xFB, 0x90, 0x64 }, 0, 4);
+                stream.Write(new byte[4096], 0, 4096);
+            }
+            return path;
+        }
+
+        [Fact]
+        public void ReadsTheId3v2TagOfAnMp3()
+        {
+            AudioInfo info = AudioTagParser.ParseFile(WriteMp3("Morning Tide", "The Harbour Band", "Coastlines"));
+
+            Assert.Equal("Morning Tide", info.Title);
+            Assert.Equal("The Harbour Band", info.Artist);
+            Assert.Equal("Coastlines", info.Album);
+            Assert.Equal(7, info.TrackNumber);
+            Assert.False(info.IsProtected);
+        }
+    }
+}
