@@ -1,9 +1,5 @@
 using System.Windows;
-using Meldatec.Base.Utility;
-using Meldatec.ScreenReader;
 using System.Windows.Automation;
-using Meldatec.UI.DynamicControls;
-using Meldatec.Client;
 using Meldatec.ObjectModel;
 
 namespace Meldatec.UI.Dialogs
