@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using Meldatec.API.Backend;
 using Meldatec.Backend;
 using Meldatec.ObjectModel;
 using Meldatec.UI.Interop;
