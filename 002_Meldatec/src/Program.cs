@@ -2,23 +2,32 @@ namespace Meldatec
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
     using System.Windows;
+    using System.Windows.Input;
     using System.Windows.Threading;
+    using Meldatec.Backend;
+    using Meldatec.Diagnostics;
+    using Meldatec.Shell;
     using Meldatec.UI;
+    using Meldatec.UI.Dialogs;
+    using Meldatec.Updating;
 
     /// <exclude/>
     public class App : Application
     {
         /// <summary>
-        /// Set by code outside this class. The application's Windows collection is read separately
-        /// by CurrentModelWindow.
+        /// Set by the model loop while MainWindow is open. The application's Windows collection is
+        /// read separately by CurrentModelWindow.
         /// </summary>
         public MainWindow RealMainWindow;
 
+        ImportListener _importListener;
 
         /// <summary>
         /// Hooks the application lifetime events here, before Run is called, so Startup is not
-        /// missed. The handlers below are currently empty.
+        /// missed.
         /// </summary>
         public App()
         {
@@ -41,12 +50,133 @@ namespace Meldatec
             app.Run();
         }
 
+        /// <summary>
+        /// Loads the settings, starts the update check and the import hand-over, then runs the
+        /// model windows one after another until one of them ends the program.
+        /// </summary>
         void App_Startup(object sender, StartupEventArgs e)
         {
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            Program.InSafeMode = Array.Exists(e.Args, arg => string.Equals(arg, "/safe", StringComparison.OrdinalIgnoreCase))
+                || (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+
+            UserSettings.Load(Path.Combine(Paths.GetRootCachePath(), "UserSettings.xml"));
+            UpdateState.Load();
+            UpdateState.Detected += UpdateState_Detected;
+            Reporter.CurrentVersionString = Cache.ClientVersion;
+            Program.BeginUpdateDetection(Meldatec.Properties.Settings.Default.UpdateURL, Cache.AppVersion);
+
+            // The still-image launch is registered with Windows' Sti.dll, which exists nowhere else.
+            try { Acquisition.Register(); }
+            catch (Exception) { }
+            _importListener = new ImportListener(Launcher.PipeName);
+            ImportListener.EnqueueCommandLine(e.Args);
+
+            if (Program.InSafeMode)
+                RunSafeMode();
+
+            Connectivity.NetworkSettings = UserSettings.Instance.NetworkSettings;
+            Connectivity.NetworkSettingsChanged += Connectivity_NetworkSettingsChanged;
+
+            RunModelWindows(UpdateState.IsUpdatePending ? null : Program.AutoLogin());
+            Shutdown();
+        }
+
+        /// <summary>
+        /// Safe mode starts with the local caches: the one picked is opened in the diagnostics
+        /// window or deleted, until the picker is cancelled; then the network settings.
+        /// </summary>
+        void RunSafeMode()
+        {
+            while (true)
+            {
+                DebugUserPicker picker = new DebugUserPicker();
+                if (picker.ShowDialog() != true)
+                    break;
+                if (picker.Action == DebugUserAction.Delete)
+                    DataManagement.DeleteUser(picker.UserID.Value);
+                else
+                    new DebugWindow(picker.UserID.Value).ShowDialog();
+            }
+            new NetworkTools().ShowDialog();
+        }
+
+        /// <summary>
+        /// The model loop: the update download while an update is pending, else the sign-in
+        /// dialog unless a cache is signed in, else MainWindow for that cache. After MainWindow
+        /// its ModelAction says whether to exit, sign in again or download the update.
+        /// </summary>
+        void RunModelWindows(Cache cache)
+        {
+            while (!Dispatcher.HasShutdownStarted)
+            {
+                if (UpdateState.IsUpdatePending)
+                {
+                    if (cache != null)
+                        cache.Dispose();
+                    UpdateDownloadDialog download = new UpdateDownloadDialog();
+                    download.ShowDialog();
+                    // The package is the setup program, saved under a temporary name.
+                    if (download.ModelAction == ModelAction.ExitForUpdate)
+                        Process.Start(new ProcessStartInfo(UpdateState.UpdatePackageFile) { UseShellExecute = false });
+                    return;
+                }
+
+                if (cache == null)
+                {
+                    LoginDialog login = new LoginDialog();
+                    login.ShowDialog();
+                    if (login.ModelAction == ModelAction.ShowMainWindow)
+                        cache = login.Cache;
+                    else if (login.ModelAction != ModelAction.DownloadUpdate)
+                        return;
+                    continue;
+                }
+
+                MainWindow main = new MainWindow(cache);
+                RealMainWindow = main;
+                MainWindow = main;
+                main.ShowDialog();
+                RealMainWindow = null;
+                cache.Dispose();
+                cache = null;
+                if (main.ModelAction == ModelAction.Exit)
+                    return;
+            }
+        }
+
+        /// <summary>
+        /// Runs on the update check's thread: a required update closes the open model window,
+        /// which leads the loop to the update download.
+        /// </summary>
+        void UpdateState_Detected(object sender, UpdateDetectedEventArgs e)
+        {
+            if (!e.IsUpdateRequired)
+                return;
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                IModelWindow window = CurrentModelWindow;
+                if (window != null)
+                    window.UpdateRequired();
+            }));
+        }
+
+        /// <summary>
+        /// Connectivity found other settings that reach the service; they are kept for the next
+        /// start.
+        /// </summary>
+        void Connectivity_NetworkSettingsChanged(object sender, EventArgs e)
+        {
+            UserSettings.Instance.NetworkSettings = Connectivity.NetworkSettings;
+            UserSettings.Instance.Save();
         }
 
         void App_Exit(object sender, ExitEventArgs e)
         {
+            if (_importListener != null)
+                _importListener.Dispose();
+            if (UserSettings.Instance != null)
+                UserSettings.Instance.Save();
         }
 
         void App_SessionEnding(object sender, SessionEndingCancelEventArgs e)
@@ -59,6 +189,8 @@ namespace Meldatec
         /// </summary>
         void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
+            Reporter.Report(ReportEvent.FromException(RealMainWindow != null ? RealMainWindow.Cache.Credentials : null,
+                "App.DispatcherUnhandledException", e.Exception, false), false);
         }
 
         void App_Activated(object sender, EventArgs e)

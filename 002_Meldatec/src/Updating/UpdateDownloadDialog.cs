@@ -90,7 +90,7 @@ namespace Meldatec.Updating
 
         static string GetPackageUrl(Version version)
         {
-            return string.Format("https://updates.meldatec.example/updates/WindowsClient/{0}/MeldatecSetup.exe", version);
+            return string.Format("{0}{1}/MeldatecSetup.exe", Meldatec.Properties.Settings.Default.UpdateURL, version);
         }
 
         void Begin()

@@ -44,5 +44,19 @@ namespace Meldatec.Properties
                 return (string)this["MediaServiceURL"];
             }
         }
+
+        /// <summary>
+        /// The update location: version.txt (see Program.DetectUpdate) and a folder per version
+        /// holding MeldatecSetup.exe.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("http://localhost:80/updates/WindowsClient/")]
+        public string UpdateURL
+        {
+            get
+            {
+                return (string)this["UpdateURL"];
+            }
+        }
     }
 }
