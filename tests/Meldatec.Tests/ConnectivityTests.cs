@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Meldatec.Tests
 {
+    [Collection("Service settings")]
     public class ConnectivityTests
     {
         [Fact]
