@@ -107,7 +107,8 @@ namespace MediaServiceStandIn
                 }
                 lock (_clients)
                     _clients.Add(client);
-                ThreadPool.QueueUserWorkItem(Serve, client);
+                // A thread of its own, not the pool's: a kept-alive connection waits on it.
+                new Thread(Serve) { IsBackground = true, Name = "MediaServiceStandIn connection" }.Start(client);
             }
         }
 
@@ -116,7 +117,7 @@ namespace MediaServiceStandIn
             TcpClient client = (TcpClient)state;
             try
             {
-                client.ReceiveTimeout = 60000;
+                client.ReceiveTimeout = 30000;
                 Stream stream = client.GetStream();
                 byte[] first = new byte[1];
                 if (client.Client.Receive(first, SocketFlags.Peek) != 1)
