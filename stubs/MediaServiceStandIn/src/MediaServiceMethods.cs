@@ -24,6 +24,11 @@ namespace MediaServiceStandIn
 
         #region Helpers
 
+        private static readonly HashSet<string> ServiceOwned = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "version", "uid", "owner_uid", "album_id", "section_id", "image_id", "group_id", "audio_clip_id",
+        };
+
         /// <summary>
         /// Copies the named fields from the request's object onto the stored one. Ids, owners and
         /// versions are the service's to set and are left alone. False when a name is no field.
@@ -37,8 +42,7 @@ namespace MediaServiceStandIn
                 PropertyInfo property = target.GetType().GetProperty(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (property == null || !property.CanWrite)
                     return false;
-                string name = property.Name.ToLowerInvariant();
-                if (name == "version" || name == "uid" || name == "owner_uid" || name.EndsWith("_id") && (name == "album_id" || name == "section_id" || name == "image_id" || name == "group_id" || name == "audio_clip_id"))
+                if (ServiceOwned.Contains(property.Name))
                     continue;
                 property.SetValue(target, property.GetValue(source));
             }

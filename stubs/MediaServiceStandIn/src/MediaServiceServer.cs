@@ -57,9 +57,15 @@ namespace MediaServiceStandIn
             get { return _port; }
         }
 
+        /// <summary>
+        /// Starts listening. A stopped server can start again: it keeps its data and its port, so
+        /// a test can take the service away and bring it back.
+        /// </summary>
         public void Start()
         {
+            _stopping = false;
             _listener = new TcpListener(_address, _port);
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _listener.Start();
             _port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             Data.HostName = HostName;
