@@ -118,9 +118,13 @@ namespace Meldatec
                     // Update or remove objects in database
                     if (deleteMode == DeleteMode.ToPurgatory)
                     {
-                        foreach (long sectionID in removedImageIDs)
+                        foreach (long imageID in removedImageIDs)
                         {
-                            _dataCache.RemoveObject<LocalImage>(dc, sectionID);
+                            _dataCache.RemoveObject<LocalImage>(dc, imageID);
+                        }
+                        foreach (long sectionID in removedSectionIDs)
+                        {
+                            _dataCache.RemoveObject<LocalSection>(dc, sectionID);
                         }
                         _dataCache.RemoveObject<LocalAlbum>(dc, album.UniqueID);
                     }

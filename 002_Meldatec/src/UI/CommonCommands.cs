@@ -350,7 +350,7 @@ namespace Meldatec.UI
             LocalAlbum targetAlbum = LocalAlbum.CreateDefault(localRoot);
             targetAlbum.Name = initialAlbumName;
             targetAlbum.InFamilyGroup = false;
-            targetAlbum.InFamilyGroup = false;
+            targetAlbum.InFriendsGroup = false;
             targetAlbum.Description = section.Description;
             if (album != localRoot.RecycleAlbum)
             {

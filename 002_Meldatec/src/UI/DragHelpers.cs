@@ -265,7 +265,7 @@ namespace Meldatec.UI
 			LocalSection sourceSection = sourceSectionId == targetSection.UniqueID ? targetSection : null;
 
 			List<LocalImage> imageList2 = new List<LocalImage>( imageIds.Length );
-			ulong sizeSum = 0;
+			long sizeSum = 0;
 			using( DataConnection conn = DataConnection.FromThreadContext( cache.DataCache ) )
 			{
 				if( sourceSection == null )
