@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
 namespace Meldatec.UI
@@ -37,7 +36,7 @@ namespace Meldatec.UI
 
             Icon systemIcon = GetSystemIcon(icon);
             if (systemIcon != null)
-                IconImage.Source = Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                IconImage.Source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             else
                 IconImage.Visibility = Visibility.Collapsed;
 
