@@ -34,32 +34,39 @@ namespace Meldatec.UI
             Value = value;
         }
 
-        public PositionData(Window window)
+        /// <summary>
+        /// The position of a Window, or the width of a ColumnDefinition / height of a
+        /// RowDefinition. (Typed DependencyObject so that reading the settings file needs no
+        /// more than WindowsBase.)
+        /// </summary>
+        public PositionData(DependencyObject element)
         {
-            Rect bounds = (window.WindowState == WindowState.Normal)
-                ? new Rect(window.Left, window.Top, window.ActualWidth, window.ActualHeight)
-                : window.RestoreBounds;
-            if (!bounds.IsEmpty)
+            Window window = element as Window;
+            if (window != null)
             {
-                Left = bounds.Left;
-                Top = bounds.Top;
-                Width = bounds.Width;
-                Height = bounds.Height;
+                Rect bounds = (window.WindowState == WindowState.Normal)
+                    ? new Rect(window.Left, window.Top, window.ActualWidth, window.ActualHeight)
+                    : window.RestoreBounds;
+                if (!bounds.IsEmpty)
+                {
+                    Left = bounds.Left;
+                    Top = bounds.Top;
+                    Width = bounds.Width;
+                    Height = bounds.Height;
+                }
+                IsMaximized = (window.WindowState == WindowState.Maximized);
             }
-            IsMaximized = (window.WindowState == WindowState.Maximized);
+            else if (element is ColumnDefinition)
+            {
+                SetLength(((ColumnDefinition)element).Width);
+            }
+            else if (element is RowDefinition)
+            {
+                SetLength(((RowDefinition)element).Height);
+            }
         }
 
-        public PositionData(ColumnDefinition column)
-            : this(column.Width)
-        {
-        }
-
-        public PositionData(RowDefinition row)
-            : this(row.Height)
-        {
-        }
-
-        private PositionData(GridLength length)
+        private void SetLength(GridLength length)
         {
             if (!length.IsAuto)
             {
