@@ -6,6 +6,7 @@ namespace Meldatec.UI.Controls
 	using System.Windows.Media.Animation;
 	using System.Windows.Shapes;
 	using System.Windows.Threading;
+	using Microsoft.Windows.Themes;
 	
 	public class DiscriminatingGrid : Grid
 	{
@@ -18,7 +19,7 @@ namespace Meldatec.UI.Controls
 		{
 			// silence grid events from these types until it goes through some other non-Grid visual
 			
-			if (e.OriginalSource is DropShadowChrome)
+			if (e.OriginalSource is SystemDropShadowChrome)
 			{
 				e.Handled = true;
 			}
