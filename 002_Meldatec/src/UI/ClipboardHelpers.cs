@@ -87,14 +87,12 @@ namespace Meldatec.UI
         }
 
         /// <summary>
-        /// Forgets the cut or copied items and takes them off the clipboard.
+        /// Forgets the cut or copied items, so what is left of them on the clipboard can no
+        /// longer be pasted. (Called from any thread, so it does not touch the clipboard.)
         /// </summary>
         public static void Reset()
         {
-            bool held = IsClipboardValid;
             _items = null;
-            if (held)
-                TryClear();
         }
 
         public static void TryClear()
