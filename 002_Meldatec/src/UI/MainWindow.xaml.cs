@@ -216,13 +216,11 @@ namespace Meldatec.UI
 
         /// <summary>
         /// Ends the session on a sign-out, else tells the service this client is going inactive.
-        /// App disposes the cache afterwards.
+        /// The exports window, which this window owns, has closed with it. App disposes the cache
+        /// afterwards.
         /// </summary>
         private void MainWindow_Closed(object sender, EventArgs e)
         {
-            if (_exportsDialog != null)
-                _exportsDialog.Close();
-
             if (_logout)
                 _cache.BeginLogout(false);
             else
