@@ -692,7 +692,7 @@ namespace Meldatec.UI
                 }
 
                 // portrait videos cannot be played by windows media or quicktime, use the web preview
-                if (image.VideoOrientation != VideoOrientationType.Landscape)
+                if (image.VideoOrientation != 0)
                 {
                     alt = type;
                     type = PlayType.Web;

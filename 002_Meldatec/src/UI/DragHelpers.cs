@@ -270,7 +270,7 @@ namespace Meldatec.UI
 			{
 				if( sourceSection == null )
 				{
-					sourceSection = cache.DataCache.GetObject<LocalSection>( conn, sourceSectionId, DataLoad.Members );
+					sourceSection = cache.DataCache.GetObject<LocalSection>( conn, sourceSectionId, 1 );
 					if( sourceSection == null )
 						return;
 				}
@@ -280,7 +280,7 @@ namespace Meldatec.UI
 				imageIds = ReorderSubset( sourceSection.LocalOrder, imageIds );
 				foreach( long id in imageIds )
 				{
-					LocalImage image = cache.DataCache.GetObject<LocalImage>( conn, id, DataLoad.Images );
+					LocalImage image = cache.DataCache.GetObject<LocalImage>( conn, id, 1 );
 					if( image != null )
 					{
 						imageList2.Add( image );

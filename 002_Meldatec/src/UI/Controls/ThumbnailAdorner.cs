@@ -117,7 +117,7 @@ namespace Meldatec.UI.Controls {
             bool captioned = !string.IsNullOrEmpty(dataContext.Caption);
             bool notUploaded = dataContext.OriginalNotUploaded;
             // Only the Upload bit of ErrorFlag is tested.
-            bool errored = 0 != (dataContext.ErrorFlag & LocalImage.ErrorType.Upload);
+            bool errored = 0 != (dataContext.ErrorFlag & 1);
 
             double x = _pixelOffset.X;
             double y = _pixelOffset.Y;

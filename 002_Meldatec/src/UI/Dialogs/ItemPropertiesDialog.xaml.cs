@@ -175,7 +175,7 @@ namespace Meldatec.UI.Dialogs
                         TaskDialog.Show(this, "Unable to Get External Link", "The width and height of this image could not be determined. Please try again later once the thumbnail appears.", "Meldatec External Link", TaskDialogButtons.OK, TaskDialogIcon.Error);
                         return;
                     }
-                    if (image.ErrorFlag != ErrorReason.NoError)
+                    if (image.ErrorFlag != 0)
                     {
                         TaskDialog.Show(this, "Unable to Get External Link", "The video file has an error (duration too long, file format not valid, etc).", "Meldatec External Link", TaskDialogButtons.OK, TaskDialogIcon.Error);
                         return;

@@ -868,7 +868,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // If this is in a recycle album, this command cannot run
-            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, LoadOptions.LoadMetadataOnly);
+            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 0);
             if ((album != null) && (album.AlbumType == Meldatec.MediaService.AlbumType.recycle))
             {
                 return;
@@ -921,7 +921,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // If this album has only 1 section, we cannot delete it
-            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, LoadOptions.LoadMetadataOnly);
+            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 0);
             if ((album != null) && (album.Sections.Count == 1))
             {
                 return;
@@ -943,7 +943,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // Get the album containing the target section, return if none
-            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, LoadOptions.LoadMetadataOnly);
+            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 0);
             if (album == null)
             {
                 return;
@@ -966,7 +966,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // The parent album
-            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, LoadOptions.LoadSectionsOnly);
+            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 1);
             if (album == null)
             {
                 return;
@@ -995,7 +995,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // Get the album containing the target section, return if none
-            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, LoadOptions.LoadSectionsOnly);
+            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 1);
             if (album == null)
             {
                 return;
@@ -1037,7 +1037,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // Get the album containing the target section, return if none
-            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, LoadOptions.LoadMetadataOnly);
+            LocalAlbum album = MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 0);
             if (album == null)
             {
                 return;

@@ -164,7 +164,7 @@ namespace Meldatec.UI.Pages.Albums
             }
 
             // Get album
-            LocalAlbum sourceAlbum = mainWindow.Cache.DataCache.GetObject<LocalAlbum>(sourceAlbumId, LocalObjectType.Album);
+            LocalAlbum sourceAlbum = mainWindow.Cache.DataCache.GetObject<LocalAlbum>(sourceAlbumId, 0);
             // Either lookup can fail if the album or section went away during the drag; the drop
             // is then ignored.
             if (sourceAlbum == null) return;
