@@ -76,7 +76,8 @@ namespace Meldatec
             // Update other objects in memory cache to reflect this change
             foreach (long sectionId in removedSectionIDs)
             {
-                List<long> removedImageIDs2 = removedImageIDsBySection[sectionId];
+                List<long> removedImageIDs2;
+                removedImageIDsBySection.TryGetValue(sectionId, out removedImageIDs2);
                 UpdateAllOnRemoveImages(true, true, album.UniqueID, sectionId, removedImageIDs2 != null ? removedImageIDs2.ToArray() : new long[0]);
             }
 
