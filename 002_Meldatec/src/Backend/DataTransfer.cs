@@ -386,6 +386,8 @@ namespace Meldatec.Backend
 						break;
 
 					case MediaService.FileUploadError.ChecksumError:
+					case MediaService.FileUploadError.StateError:
+					case MediaService.FileUploadError.ServiceUnavailable:
 					case MediaService.FileUploadError.FileTooBig:
 					case MediaService.FileUploadError.FileTooSmall:
 					case MediaService.FileUploadError.FrameSizeTooSmall:
