@@ -121,9 +121,9 @@ namespace Meldatec.UI.DragDrop
             return result;
         }
 
-        public static void SetDragSourceAdvisor(DependencyObject obj, bool isSet)
+        public static void SetDragSourceAdvisor(DependencyObject obj, IDragSourceAdvisor advisor)
         {
-            obj.SetValue(DragSourceAdvisorProperty, isSet);
+            obj.SetValue(DragSourceAdvisorProperty, advisor);
         }
 
         /// <summary>
@@ -184,9 +184,9 @@ namespace Meldatec.UI.DragDrop
             return result;
         }
 
-        public static void SetDropTargetAdvisor(DependencyObject obj, bool isSet)
+        public static void SetDropTargetAdvisor(DependencyObject obj, IDropTargetAdvisor advisor)
         {
-            obj.SetValue(DropTargetAdvisorProperty, isSet);
+            obj.SetValue(DropTargetAdvisorProperty, advisor);
         }
 
         private static void OnDropTargetAdvisorChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
@@ -281,7 +281,7 @@ namespace Meldatec.UI.DragDrop
 
             // DoDragDrop blocks until the drop completes or is cancelled, so the reset below runs
             // only after the whole drag is over.
-            DragDropEffects resultantEffect = DragDrop.DoDragDrop(_draggedElement, data, effects);
+            DragDropEffects resultantEffect = System.Windows.DragDrop.DoDragDrop(_draggedElement, data, effects);
             // FinishDrag receives the effect actually applied, for example None when the drop was
             // cancelled.
             dragSourceAdvisor.FinishDrag(_draggedElement, resultantEffect);
