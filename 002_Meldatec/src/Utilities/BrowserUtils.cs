@@ -155,7 +155,7 @@ namespace Meldatec.Utilities
             return WebsiteRoot + site + "/album/" + albumId;
         }
 
-        private static string GetSessionUri(string uri, string sessionCookie)
+        public static string GetSessionUri(string uri, string sessionCookie)
         {
             if (String.IsNullOrEmpty(sessionCookie))
                 return uri;

@@ -653,7 +653,7 @@ namespace Meldatec.UI.Dialogs.MusicLibrary
 			newClip.Copyright = StringUtils.truncate( newClip.Copyright, 128 );
 			newClip.Title = StringUtils.truncate( newClip.Title, 128 );
 
-			if ( _cache.AddAudioClips( new LocalAudioClip[] { newClip } ) == ResponseStatus.Ok )
+			if ( _cache.AddAudioClips( new LocalAudioClip[] { newClip } ) == CacheResult.Success )
 			{
 				this.RefreshListing();
 

@@ -301,7 +301,7 @@ namespace Meldatec.UI.Pages.Albums
                     }
 
                     // Add it
-                    if (cache.AddAlbum(destAlbum) != LocalObjectCommitInfo.Success) return;
+                    if (cache.AddAlbum(destAlbum) != CacheResult.Success) return;
 
                     // Get the section from this album
                     destSection = destAlbum.Sections[0];

@@ -936,7 +936,7 @@ namespace Meldatec.UI.Pages.Albums
                     return;
                 }
 
-                if (MainWindow.Cache.AddAlbum(album) != PersonalResult.Success)
+                if (MainWindow.Cache.AddAlbum(album) != CacheResult.Success)
                 {
                     return;
                 }
