@@ -234,6 +234,14 @@ namespace Meldatec
         /// </summary>
         public void RequestStatusUpdate()
         {
+            if (StatusUpdate != null)
+                RaiseStatusUpdateOnDispatcher();
+        }
+
+        // Only reached when someone listens, so the WPF Application is not needed where no one
+        // does (the runtime resolves it when it compiles this method).
+        void RaiseStatusUpdateOnDispatcher()
+        {
             var app = System.Windows.Application.Current;
             if (app == null || app.Dispatcher == null)
                 return;

@@ -2,8 +2,10 @@
 // It holds only the members Meldatec calls and hands the work to SQLite (Microsoft.Data.Sqlite on the
 // system's libsqlite3). It answers the program's SQL unchanged, as SQL Server Compact does: values come
 // back typed by the declared column type (INT as Int32, TINYINT as Byte, BIT as Boolean), COUNT comes
-// back as Int32, a command joins its connection's open transaction, a connection only opens an existing
-// file, and SqlCeEngine creates, verifies, repairs and compacts the database file.
+// back as Int32, a command joins its connection's open transaction, a transaction begun inside another
+// nests in it, a connection only opens an existing file, and SqlCeEngine creates, verifies, repairs and
+// compacts the database file. SQLite locks the whole file where SQL Server Compact locks rows, so the
+// connections one thread has open to a file at once share one SQLite connection and its transaction.
 
 using System.Collections;
 using System.Collections.Generic;
@@ -21,13 +23,27 @@ namespace System.Data.SqlServerCe
 	public sealed class SqlCeConnection : DbConnection
 	{
 		private string _connectionString;
-		private SqliteConnection _connection;
-		private SqliteTransaction _transaction;
+		// SQLite locks the whole file for a writer where SQL Server Compact locks rows, so a second
+		// connection a thread opens to a file while its first is open (as DataConnection.OneUse does
+		// inside another's transaction) shares the first's SQLite connection and transaction.
+		private sealed class Shared
+		{
+			public string Key;
+			public SqliteConnection Connection;
+			public SqliteTransaction Transaction;
+			public int Depth;
+			public int Users;
+		}
+
+		private static readonly Dictionary<string, Shared> _open = new Dictionary<string, Shared>();
+		private Shared _shared;
 
 		public SqlCeConnection(string connectionString)
 		{
 			_connectionString = connectionString;
 		}
+
+		private SqliteConnection _connection { get { return _shared == null ? null : _shared.Connection; } }
 
 		public override string ConnectionString { get { return _connectionString; } set { _connectionString = value; } }
 		public override string Database { get { return String.Empty; } }
@@ -38,15 +54,36 @@ namespace System.Data.SqlServerCe
 		// SQL Server Compact opens only a database file that exists; CreateDatabase makes one.
 		public override void Open()
 		{
-			_connection = OpenSqlite(GetPath(_connectionString), SqliteOpenMode.ReadWrite);
+			string path = GetPath(_connectionString);
+			string key = Threading.Thread.CurrentThread.ManagedThreadId + "|" + Path.GetFullPath(path);
+			lock (_open)
+			{
+				Shared shared;
+				if (_open.TryGetValue(key, out shared))
+				{
+					shared.Users++;
+					_shared = shared;
+					return;
+				}
+			}
+			SqliteConnection connection = OpenSqlite(path, SqliteOpenMode.ReadWrite);
+			lock (_open)
+				_open[key] = _shared = new Shared { Key = key, Connection = connection, Users = 1 };
 		}
 
 		public override void Close()
 		{
-			if (_connection != null)
-				_connection.Dispose();
-			_connection = null;
-			_transaction = null;
+			if (_shared == null)
+				return;
+			lock (_open)
+			{
+				if (--_shared.Users == 0)
+				{
+					_open.Remove(_shared.Key);
+					_shared.Connection.Dispose();
+				}
+			}
+			_shared = null;
 		}
 
 		public override void ChangeDatabase(string databaseName)
@@ -54,10 +91,44 @@ namespace System.Data.SqlServerCe
 			throw new NotSupportedException();
 		}
 
+		// SQL Server Compact nests a transaction begun inside another; here the inner ones are savepoints.
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
 		{
-			_transaction = _connection.BeginTransaction();
-			return _transaction;
+			if (_shared.Transaction == null)
+			{
+				_shared.Transaction = _connection.BeginTransaction();
+				_shared.Depth = 0;
+				return new SqlCeTransaction(this, null);
+			}
+			string savepoint = "nested" + (++_shared.Depth);
+			Execute("SAVEPOINT " + savepoint);
+			return new SqlCeTransaction(this, savepoint);
+		}
+
+		internal void End(string savepoint, bool commit)
+		{
+			if (savepoint == null)
+			{
+				if (commit)
+					_shared.Transaction.Commit();
+				else
+					_shared.Transaction.Rollback();
+				_shared.Transaction = null;
+				return;
+			}
+			if (!commit)
+				Execute("ROLLBACK TO " + savepoint);
+			Execute("RELEASE " + savepoint);
+			_shared.Depth--;
+		}
+
+		private void Execute(string sql)
+		{
+			using (SqliteCommand command = CreateSqliteCommand(null))
+			{
+				command.CommandText = sql;
+				command.ExecuteNonQuery();
+			}
 		}
 
 		protected override DbCommand CreateDbCommand()
@@ -79,7 +150,7 @@ namespace System.Data.SqlServerCe
 				throw new InvalidOperationException("The connection is not open.");
 
 			SqliteCommand command = _connection.CreateCommand();
-			SqliteTransaction current = (transaction as SqliteTransaction) ?? _transaction;
+			SqliteTransaction current = _shared.Transaction;
 			if (current != null && current.Connection != null)
 				command.Transaction = current;
 			return command;
@@ -105,6 +176,48 @@ namespace System.Data.SqlServerCe
 				throw;
 			}
 			return connection;
+		}
+	}
+
+	public sealed class SqlCeTransaction : DbTransaction
+	{
+		private readonly SqlCeConnection _connection;
+		private readonly string _savepoint;
+		private bool _done;
+
+		internal SqlCeTransaction(SqlCeConnection connection, string savepoint)
+		{
+			_connection = connection;
+			_savepoint = savepoint;
+		}
+
+		public override IsolationLevel IsolationLevel { get { return IsolationLevel.Serializable; } }
+		protected override DbConnection DbConnection { get { return _connection; } }
+
+		public override void Commit()
+		{
+			End(true);
+		}
+
+		public override void Rollback()
+		{
+			End(false);
+		}
+
+		private void End(bool commit)
+		{
+			if (_done)
+				throw new InvalidOperationException("The transaction has already ended.");
+			_done = true;
+			_connection.End(_savepoint, commit);
+		}
+
+		// A transaction left open is rolled back.
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && !_done && _connection.State == ConnectionState.Open)
+				End(false);
+			base.Dispose(disposing);
 		}
 	}
 

@@ -308,14 +308,7 @@ namespace Meldatec.Operations
 				// Force offline even if the user is not allowing us
 				Connectivity.ForceOffline();
 
-				Application app = Application.Current;
-				if ( app != null ) {
-					// BeginInvoke queues the dialog on the UI thread at idle priority and returns
-					// at once, so this operation finishes without waiting for the user's choice.
-					app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle,
-						new ShowUserMessageDelegate(ShowUserMessage), contentHeader,
-						contentText, showContactSupport, allowWorkOffline, loginRequired);
-				}
+				BeginShowUserMessage(contentHeader, contentText, showContactSupport, allowWorkOffline, loginRequired);
 			}
 
 			// Settings are loaded and a validation pass is queued only after the service has been
@@ -325,6 +318,19 @@ namespace Meldatec.Operations
 				Cache.WorkQueue.EnqueueValidate(Connection);
 			}
 			return OperationResult.Success;
+		}
+
+		// Apart from ExecuteCore, which must load where there is no WPF.
+		private void BeginShowUserMessage(string header, string content, bool showContactSupport, bool allowWorkOffline, bool loginRequired)
+		{
+			Application app = Application.Current;
+			if ( app != null ) {
+				// BeginInvoke queues the dialog on the UI thread at idle priority and returns
+				// at once, so this operation finishes without waiting for the user's choice.
+				app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle,
+					new ShowUserMessageDelegate(ShowUserMessage), header,
+					content, showContactSupport, allowWorkOffline, loginRequired);
+			}
 		}
 
 		private delegate void ShowUserMessageDelegate(string header, string content, bool showContactSupport, bool allowWorkOffline, bool loginRequired);

@@ -262,7 +262,8 @@ namespace MediaServiceStandIn
             Dictionary<long, AlbumAndVersion> known = (client.albums ?? new AlbumAndVersion[0]).GroupBy(a => a.album_id).ToDictionary(g => g.Key, g => g.First());
             List<StoredAlbum> albums = Data.AlbumsOf(user).ToList();
             results.totalAlbums = albums.Count;
-            results.new_albums = albums.Where(a => !known.ContainsKey(a.Info.album_id)).Select(a => Data.Describe(a, false, false)).ToArray();
+            // A new album comes with its image infos (the client reads them for every section of one).
+            results.new_albums = albums.Where(a => !known.ContainsKey(a.Info.album_id)).Select(a => Data.Describe(a, true, false)).ToArray();
             results.outdated_albums = albums.Where(a => known.ContainsKey(a.Info.album_id) && known[a.Info.album_id].version != a.Info.version)
                 .Select(a => Data.Describe(a, known[a.Info.album_id].need_image_infos, false)).ToArray();
             results.deleted_albums = known.Keys.Where(id => !albums.Any(a => a.Info.album_id == id)).ToArray();

@@ -1145,9 +1145,7 @@ namespace Meldatec.Backend.Queues
                         // With no Application, nothing releases the semaphore or clears
                         // _isDialogUp. From then on, this worker and the others wait on the
                         // dialog.
-                        Application app = Application.Current;
-                        if (app != null)
-                            app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDiskFullDialogDelegate(ShowDiskFullDialog));
+                        BeginShowDiskFullDialog();
 
                         continue;
                     }
@@ -1382,12 +1380,18 @@ namespace Meldatec.Backend.Queues
                 _dialogSemaphore.WaitOne();
                 _isDialogUp = true;
 
-                Application app = Application.Current;
-                if (app != null)
-                    app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDialogDelegate(ShowResultDialog), operation, impl, result);
+                BeginShowResultDialog(operation, impl, result);
             }
 
             return true;
+        }
+
+        // Apart from RunOne, which must load where there is no WPF.
+        private void BeginShowResultDialog(Operation operation, OperationImpl impl, OperationResult result)
+        {
+            Application app = Application.Current;
+            if (app != null)
+                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDialogDelegate(ShowResultDialog), operation, impl, result);
         }
 
         /// <summary>
@@ -1493,6 +1497,14 @@ namespace Meldatec.Backend.Queues
         }
 
         private delegate void ShowDiskFullDialogDelegate();
+        // Apart from WorkQueueWorker, which must load where there is no WPF.
+        private void BeginShowDiskFullDialog()
+        {
+            Application app = Application.Current;
+            if (app != null)
+                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDiskFullDialogDelegate(ShowDiskFullDialog));
+        }
+
         /// <summary>
         /// Runs on the dispatcher thread. It owns the release of the semaphore taken by the worker
         /// and must clear _isDialogUp on every path that does not throw.

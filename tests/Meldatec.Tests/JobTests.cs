@@ -1,0 +1,82 @@
+using System;
+using System.Linq;
+using Meldatec.Backend;
+using Meldatec.MediaService;
+using Meldatec.ObjectModel;
+using Xunit;
+
+namespace Meldatec.Tests
+{
+    /// <summary>
+    /// One test per job below the screens, against the media service stand-in, through the
+    /// signed-in Cache that Engine builds (see there for which parts of Cache.Load it leaves out).
+    /// </summary>
+    [Collection("Service settings")]
+    public class JobTests
+    {
+        // The service's own view, through a second proxy with the same session.
+        static MediaService.MediaService Service(Engine engine)
+        {
+            return new MediaService.MediaService { Url = engine.StandIn.Server.ServiceUrl };
+        }
+
+        static Album ServerAlbum(Engine engine, long albumServiceId)
+        {
+            Album album;
+            using (MediaService.MediaService service = Service(engine))
+                Assert.Equal(ReturnCode.Success, service.GetAlbum(engine.Cache.SessionCookie, engine.Cache.UserID, albumServiceId, true, out album));
+            return album;
+        }
+
+        static LocalAlbum NewAlbum(Engine engine, string name)
+        {
+            LocalAlbum album = LocalAlbum.CreateDefault(engine.Cache.GetLocalRoot());
+            album.Name = name;
+            Assert.Equal(CacheResult.Success, engine.Cache.AddAlbum(album));
+            engine.Settle();
+            return album;
+        }
+
+        [Fact]
+        public void SignsInCreatesTheLocalDatabaseAndSignsInAgainWithTheSavedSession()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.ErrorIncorrectPassword, engine.SignIn("wrong"));
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                Assert.Equal(DatabaseFileStatus.Ok, DataManagement.QueryDatabaseFileStatus(engine.Cache.UserID));
+                Assert.True(engine.Cache.IsActive);
+                // The first validation brought the account's own albums (the recycle bin).
+                Assert.Contains(engine.Cache.GetLocalRoot().Albums, a => a.AlbumType == AlbumType.RecycleBin);
+
+                LocalAlbum album = NewAlbum(engine, "Kept");
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Contains(engine.Cache.GetLocalRoot().Albums, a => a.Name == "Kept" && a.ServiceID == album.ServiceID);
+
+                engine.StandIn.Server.Data.ExpireSessions(engine.Cache.UserID);
+                Assert.Equal(ReturnCode.BadSession, engine.SignInAgain());
+            }
+        }
+
+        [Fact]
+        public void ANewAlbumReachesTheServiceAndAServerSideRenameComesBackWithTheNextSync()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalAlbum album = NewAlbum(engine, "Summer");
+                Assert.NotNull(album.ServiceID);
+                Album server = ServerAlbum(engine, album.ServiceID.Value);
+                Assert.Equal("Summer", server.name);
+                Assert.Single(server.sections);
+
+                int[] versions;
+                using (MediaService.MediaService service = Service(engine))
+                    Assert.Equal(ReturnCode.Success, service.UpdateAlbums(engine.Cache.SessionCookie, engine.Cache.UserID, new[] { server.album_id }, new[] { server.version }, new Album { name = "Summer 2024" }, new[] { "name" }, out versions));
+
+                Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+                Assert.Equal("Summer 2024", engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID).Name);
+            }
+        }
+    }
+}
