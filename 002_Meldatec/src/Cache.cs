@@ -234,6 +234,15 @@ namespace Meldatec
         /// </summary>
         public void RequestStatusUpdate()
         {
+            if (StatusUpdate == null)
+                return;
+
+            RaiseStatusUpdateOnDispatcher();
+        }
+
+        // Only reached when someone listens, so RequestStatusUpdate itself names no WPF type.
+        void RaiseStatusUpdateOnDispatcher()
+        {
             var app = System.Windows.Application.Current;
             if (app == null || app.Dispatcher == null)
                 return;

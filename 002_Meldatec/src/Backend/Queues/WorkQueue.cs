@@ -1142,12 +1142,7 @@ namespace Meldatec.Backend.Queues
                         _dialogSemaphore.WaitOne();
                         _isDialogUp = true;
 
-                        // With no Application, nothing releases the semaphore or clears
-                        // _isDialogUp. From then on, this worker and the others wait on the
-                        // dialog.
-                        Application app = Application.Current;
-                        if (app != null)
-                            app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDiskFullDialogDelegate(ShowDiskFullDialog));
+                        BeginShowDiskFullDialog();
 
                         continue;
                     }
@@ -1382,12 +1377,28 @@ namespace Meldatec.Backend.Queues
                 _dialogSemaphore.WaitOne();
                 _isDialogUp = true;
 
-                Application app = Application.Current;
-                if (app != null)
-                    app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDialogDelegate(ShowResultDialog), operation, impl, result);
+                BeginShowResultDialog(operation, impl, result);
             }
 
             return true;
+        }
+
+        // The dialogs are posted to the WPF dispatcher from their own methods, so that the worker
+        // loop and RunOne do not name WPF types themselves.
+        private void BeginShowResultDialog(Operation operation, OperationImpl impl, OperationResult result)
+        {
+            Application app = Application.Current;
+            if (app != null)
+                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDialogDelegate(ShowResultDialog), operation, impl, result);
+        }
+
+        private void BeginShowDiskFullDialog()
+        {
+            // With no Application, nothing releases the semaphore or clears _isDialogUp. From then
+            // on, this worker and the others wait on the dialog.
+            Application app = Application.Current;
+            if (app != null)
+                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDiskFullDialogDelegate(ShowDiskFullDialog));
         }
 
         /// <summary>
