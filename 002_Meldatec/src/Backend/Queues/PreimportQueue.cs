@@ -27,7 +27,7 @@ namespace Meldatec.Backend.Queues
 	{
 		private bool _isImage;
 		private bool _isVideo;
-		public readonly string FileName;
+		public string FileName { get; }
 		public PreimportFileStatus Status;
 		public System.IO.FileInfo FileInfo;
 		public string AttachedFileName;
