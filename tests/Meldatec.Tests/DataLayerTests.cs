@@ -14,25 +14,23 @@ namespace Meldatec.Tests
     // folder (Mono puts LocalApplicationData under XDG_DATA_HOME), and each test has its own user.
     public class DataLayerTests : IClassFixture<DataLayerTests.CacheRoot>
     {
-        public class CacheRoot : IDisposable
+        // The program reads the cache root once a process, so every test class shares this one.
+        public class CacheRoot
         {
-            readonly string _root = Path.Combine(Path.GetTempPath(), "meldatec-tests-" + Guid.NewGuid().ToString("N"));
+            static readonly string _root = Path.Combine(Path.GetTempPath(), "meldatec-tests-" + Guid.NewGuid().ToString("N"));
 
-            public CacheRoot()
+            static CacheRoot()
             {
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
                 FactoryImpl.Setup();
-            }
-
-            public void Dispose()
-            {
-                Directory.Delete(_root, true);
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(_root, true);
             }
         }
 
-        static long _nextUserId = 1000;
+        // Above the ids the media service stand-in gives its accounts, which have their own users here.
+        static long _nextUserId = 100000;
 
-        static long NewUser()
+        internal static long NewUser()
         {
             long userId = Interlocked.Increment(ref _nextUserId);
             DataManagement.CreateUser(userId);
@@ -41,7 +39,7 @@ namespace Meldatec.Tests
 
         // An album as the service sends it, converted and stored the way Validator and
         // RetrieveAlbumImpl do: ConvertFrom, local ids from AllocateID, then AddObject.
-        static LocalAlbum StoreAlbum(DataCache cache, string name, string[] sectionNames)
+        internal static LocalAlbum StoreAlbum(DataCache cache, string name, string[] sectionNames)
         {
             LocalAlbum album = cache.ConvertFrom<LocalAlbum, Album>(new Album
             {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Security;
 using MediaServiceStandIn;
@@ -7,7 +8,7 @@ namespace Meldatec.Tests
 {
     /// <summary>
     /// Starts the media service stand-in on a free loopback port with one account, points the
-    /// program's service settings at it and trusts its certificate in this process; Dispose puts
+    /// program's service settings at it, loads user settings of its own (plain HTTP, no proxy) and trusts its certificate in this process; Dispose puts
     /// the settings back and stops it. Tests that use it, or change the service settings, share
     /// the "Service settings" collection so they do not run at the same time.
     /// </summary>
@@ -21,6 +22,7 @@ namespace Meldatec.Tests
 
         readonly object _defaultUrl, _mediaUrl;
         readonly RemoteCertificateValidationCallback _validation;
+        readonly string _userSettings = Path.Combine(Path.GetTempPath(), "Meldatec.Settings." + Path.GetRandomFileName() + ".xml");
 
         public StandIn()
         {
@@ -32,6 +34,7 @@ namespace Meldatec.Tests
             _mediaUrl = settings["MediaServiceURL"];
             settings["DefaultServiceURL"] = Server.ServiceUrl;
             settings["MediaServiceURL"] = Server.ServiceUrl;
+            UserSettings.Load(_userSettings);
 
             _validation = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
@@ -44,6 +47,7 @@ namespace Meldatec.Tests
             Properties.Settings.Default["DefaultServiceURL"] = _defaultUrl;
             Properties.Settings.Default["MediaServiceURL"] = _mediaUrl;
             Server.Stop();
+            File.Delete(_userSettings);
         }
     }
 }
