@@ -234,12 +234,13 @@ namespace Meldatec
         /// </summary>
         public void RequestStatusUpdate()
         {
-            if (StatusUpdate != null)
-                RaiseStatusUpdateOnDispatcher();
+            if (StatusUpdate == null)
+                return;
+
+            RaiseStatusUpdateOnDispatcher();
         }
 
-        // Only reached when someone listens, so the WPF Application is not needed where no one
-        // does (the runtime resolves it when it compiles this method).
+        // Only reached when someone listens, so RequestStatusUpdate itself names no WPF type.
         void RaiseStatusUpdateOnDispatcher()
         {
             var app = System.Windows.Application.Current;

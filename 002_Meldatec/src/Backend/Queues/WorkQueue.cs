@@ -1142,9 +1142,6 @@ namespace Meldatec.Backend.Queues
                         _dialogSemaphore.WaitOne();
                         _isDialogUp = true;
 
-                        // With no Application, nothing releases the semaphore or clears
-                        // _isDialogUp. From then on, this worker and the others wait on the
-                        // dialog.
                         BeginShowDiskFullDialog();
 
                         continue;
@@ -1386,12 +1383,22 @@ namespace Meldatec.Backend.Queues
             return true;
         }
 
-        // Apart from RunOne, which must load where there is no WPF.
+        // The dialogs are posted to the WPF dispatcher from their own methods, so that the worker
+        // loop and RunOne do not name WPF types themselves.
         private void BeginShowResultDialog(Operation operation, OperationImpl impl, OperationResult result)
         {
             Application app = Application.Current;
             if (app != null)
                 app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDialogDelegate(ShowResultDialog), operation, impl, result);
+        }
+
+        private void BeginShowDiskFullDialog()
+        {
+            // With no Application, nothing releases the semaphore or clears _isDialogUp. From then
+            // on, this worker and the others wait on the dialog.
+            Application app = Application.Current;
+            if (app != null)
+                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDiskFullDialogDelegate(ShowDiskFullDialog));
         }
 
         /// <summary>
@@ -1497,14 +1504,6 @@ namespace Meldatec.Backend.Queues
         }
 
         private delegate void ShowDiskFullDialogDelegate();
-        // Apart from WorkQueueWorker, which must load where there is no WPF.
-        private void BeginShowDiskFullDialog()
-        {
-            Application app = Application.Current;
-            if (app != null)
-                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ShowDiskFullDialogDelegate(ShowDiskFullDialog));
-        }
-
         /// <summary>
         /// Runs on the dispatcher thread. It owns the release of the semaphore taken by the worker
         /// and must clear _isDialogUp on every path that does not throw.
