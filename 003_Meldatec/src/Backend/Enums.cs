@@ -19,16 +19,21 @@ namespace Meldatec.Backend
 	}
 
 	/// <summary>
-	/// The kind of a queued operation, stored in Operations.Opcode; every kind has its own value.
+	/// The kind of a queued operation, stored in Operations.Opcode and looked up in the work queue's
+	/// conflict table; the name an operation class carries and the table's name for that kind share a value.
 	/// </summary>
 	public enum OperationOpcode
 	{
 		CreateAlbum = 1,
 		HideAlbum = 2,
+		RemoveAlbum = HideAlbum,
 		UnhideAlbum = 3,
 		GetAlbums = 4,
+		RetrieveAlbum = GetAlbums,
 		SetAlbumDetails = 5,
+		UpdateAlbums = SetAlbumDetails,
 		SetAlbumLayout = 6,
+		ReorderSections = SetAlbumLayout,
 		SetAlbumOptions = 7,
 		CreateSections = 8,
 		ADD_SECTION = CreateSections,
@@ -36,32 +41,28 @@ namespace Meldatec.Backend
 		AddImages = 10,
 		ADD_IMAGES = AddImages,
 		SetImageDetails = 11,
+		UpdateImages = SetImageDetails,
 		CreateImageRenditions = 12,
+		ImageUpload = CreateImageRenditions,
 		CreateImageNotes = 13,
 		CreateImageFaces = 14,
 		AddAudioFile = 15,
+		AddAudioClips = AddAudioFile,
 		AudioTrack = 16,
-		AddAudioClips = 17,
 		AudioClipUpload = 18,
 		RemoveAudioClip = 19,
 		CopyImages = 20,
 		MoveImages = 21,
 		RemoveImages = 22,
 		ReorderImages = 23,
-		ReorderSections = 24,
 		RemoveSection = 25,
-		RemoveAlbum = 26,
-		UpdateAlbums = 27,
 		UpdateAlbumGroups = 28,
 		UpdateSections = 29,
-		UpdateImages = 30,
 		TransformImage = 31,
 		ImagePost = 32,
-		ImageUpload = 33,
 		ImportBarrier = 34,
 		ExportImage = 35,
 		ExportSection = 36,
-		RetrieveAlbum = 37,
 		RetrieveRenditions = 38,
 		RetrieveExif = 39,
 		RetrieveStyles = 40,
