@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using Meldatec.Backend;
+using Meldatec.MediaService;
+using Meldatec.ObjectModel;
+using Xunit;
+
+namespace Meldatec.Tests
+{
+    /// <summary>
+    /// The image, website, account and search jobs below the screens, through the signed-in Cache
+    /// that Engine builds, as the screens call them. Images are made on the service and brought
+    /// down by the Validator (the importer's image path names WPF types).
+    /// </summary>
+    [Collection("Service settings")]
+    public class ImageJobTests
+    {
+        // A new album with the given captions as images in its first section, made on the service and synced down.
+        static LocalSection AlbumWithImages(Engine engine, string name, params string[] captions)
+        {
+            LocalAlbum album = JobTests.NewAlbum(engine, name);
+            Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+            ImageInfo[] images = captions.Select(c => new ImageInfo { section_id = server.sections[0].section_id, caption = c, original_filename = c + ".jpg", original_width = 4, original_height = 3 }).ToArray();
+            int? version;
+            ImageInfo[] added;
+            FileUploadState[] states;
+            using (MediaService.MediaService service = JobTests.Service(engine))
+                Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, server.album_id, server.version, images, null, null, images.Select(i => 100L).ToArray(), false, null, out version, out added, out states));
+            Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+            return Section(engine, album.UniqueID);
+        }
+
+        // The album's first section with its images, loaded as DragHelpers loads a source section.
+        static LocalSection Section(Engine engine, long albumId)
+        {
+            LocalAlbum album = engine.Cache.GetLocalRoot().GetAlbum(albumId);
+            using (DataConnection conn = DataConnection.FromThreadContext(engine.Cache.DataCache))
+                return engine.Cache.DataCache.GetObject<LocalSection>(conn, album.Sections[0].UniqueID, 1);
+        }
+
+        static ImageInfo[] ServerImages(Engine engine, LocalSection section)
+        {
+            return JobTests.ServerAlbum(engine, engine.Cache.GetLocalRoot().GetAlbum(section.AlbumID).ServiceID.Value).sections[0].image_infos ?? new ImageInfo[0];
+        }
+
+        [Fact]
+        public void CaptionsSetOnOneImageOrOnSeveralReachTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalSection section = AlbumWithImages(engine, "Captions", "one", "two", "three");
+                LocalImage[] images = section.Images.ToArray();
+
+                // As the captioner page does: one image, its change recorded by an UpdateContext.
+                ObjectChange[] changes;
+                using (UpdateContext update = new UpdateContext(images[0]))
+                {
+                    images[0].Caption = "Beach";
+                    changes = update.Changes.ToArray();
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateImage(images[0], changes));
+
+                // As the thumbnail panel does: several images from a delta and a named change.
+                LocalImage delta = Factory.Create<LocalImage>();
+                delta.Caption = "Sunset";
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateImages(section.AlbumID, section.UniqueID, new[] { images[1].UniqueID, images[2].UniqueID }, delta, new[] { new ObjectChange("Caption", "Sunset") }));
+                engine.Settle();
+
+                Assert.Equal(new[] { "Beach", "Sunset", "Sunset" }, ServerImages(engine, section).OrderBy(i => i.image_id).Select(i => i.caption));
+                // The local database has them too (a new Cache reads it afresh).
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(new[] { "Beach", "Sunset", "Sunset" }, Section(engine, section.AlbumID).Images.OrderBy(i => i.ServiceID).Select(i => i.Caption));
+            }
+        }
+    }
+}
