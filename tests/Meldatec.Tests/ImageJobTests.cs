@@ -73,5 +73,34 @@ namespace Meldatec.Tests
                 Assert.Equal(new[] { "Beach", "Sunset", "Sunset" }, Section(engine, section.AlbumID).Images.OrderBy(i => i.ServiceID).Select(i => i.Caption));
             }
         }
+
+        [Fact]
+        public void ImagesMovedAndCopiedToAnotherAlbumAreMovedAndCopiedOnTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalSection source = AlbumWithImages(engine, "From", "one", "two", "three");
+                LocalSection target = Section(engine, JobTests.NewAlbum(engine, "To").UniqueID);
+                LocalImage[] images = source.Images.OrderBy(i => i.ServiceID).ToArray();
+                long movedId = images[0].ServiceID.Value, copiedId = images[1].ServiceID.Value;
+
+                // As a drop does (DragHelpers.HandleImageDrop): sections and images loaded from the data cache.
+                Assert.Equal(CacheResult.Success, engine.Cache.MoveImages(source.AlbumID, source, new[] { images[0] }, target.AlbumID, target, null));
+                Assert.Equal(CacheResult.Success, engine.Cache.CopyImages(source.AlbumID, source, new[] { images[1] }, target.AlbumID, target, null));
+                engine.Settle();
+
+                ImageInfo[] from = ServerImages(engine, source), to = ServerImages(engine, target);
+                Assert.Equal(new[] { "two", "three" }, from.Select(i => i.caption));
+                Assert.Equal(new[] { "one", "two" }, to.Select(i => i.caption));
+                Assert.Equal(movedId, to[0].image_id);
+                Assert.NotEqual(copiedId, to[1].image_id);
+
+                // The local database agrees, the copy under the service's new id.
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(new[] { "two", "three" }, Section(engine, source.AlbumID).Images.Select(i => i.Caption));
+                Assert.Equal(to.Select(i => (long?)i.image_id), Section(engine, target.AlbumID).Images.Select(i => i.ServiceID));
+            }
+        }
     }
 }
