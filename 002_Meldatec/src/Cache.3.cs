@@ -70,7 +70,7 @@ namespace Meldatec
                 }
                 else
                 {
-                    match = uniqueIds.Contains(item.UniqueID);
+                    match = item.LocalID != null && uniqueIds.Contains(item.LocalID.Value);
                 }
 
                 if (match)

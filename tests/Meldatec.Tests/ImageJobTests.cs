@@ -102,5 +102,63 @@ namespace Meldatec.Tests
                 Assert.Equal(to.Select(i => (long?)i.image_id), Section(engine, target.AlbumID).Images.Select(i => i.ServiceID));
             }
         }
+
+        static SynchronizeClientResults ServerUser(Engine engine)
+        {
+            SynchronizeClientResults results;
+            using (MediaService.MediaService service = JobTests.Service(engine))
+                Assert.Equal(ReturnCode.Success, service.SynchronizeClient(engine.Cache.SessionCookie, engine.Cache.UserID, new ClientVersions(), out results));
+            return results;
+        }
+
+        [Fact]
+        public void FeaturedImagesAndWebsiteInfoReachTheServiceAndHiddenImagesLeaveTheFeaturedList()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalSection section = AlbumWithImages(engine, "Featured", "one", "two", "three");
+                LocalImage[] images = section.Images.ToArray();
+                LocalRoot root = engine.Cache.GetLocalRoot();
+
+                // As the thumbnail panel's "feature" command does, then its switch to the selected images.
+                LocalFeaturedImage[] added = images.Select(image =>
+                {
+                    LocalFeaturedImage featured = Factory.Create<LocalFeaturedImage>(root.DataCache);
+                    featured.UniqueID = engine.Cache.AllocateID();
+                    featured.AlbumID = section.AlbumID;
+                    featured.ServiceID = image.ServiceID;
+                    featured.LocalID = image.UniqueID;
+                    root.FeaturedImages.Add(featured);
+                    return featured;
+                }).ToArray();
+                Assert.Equal(CacheResult.Success, engine.Cache.AddFeaturedImages(root.FeaturedImages.ToArray(), added));
+                ObjectChange[] changes;
+                using (UpdateContext context = new UpdateContext(root.WebsiteInfo))
+                {
+                    root.WebsiteInfo.LeadImageMode = FeaturedImageMode.All_selected_in_Sections;
+                    root.WebsiteInfo.Title = "Our trips";
+                    changes = context.Changes.ToArray();
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateWebsiteInfo(root.WebsiteInfo, changes));
+                engine.Settle();
+
+                RegisteredUserWebsiteInfo website = ServerUser(engine).registered_user_website_info;
+                Assert.Equal(FeaturedImageMode.All_selected_in_Sections, website.lead_image_mode);
+                Assert.Equal("Our trips", website.title);
+                Assert.Equal(images.Select(i => i.ServiceID.Value), website.featured_images.OrderBy(f => f.ordinal).Select(f => f.image_id));
+
+                // Hiding two of them (the thumbnail panel's toggle) takes them off the featured list.
+                LocalImage delta = Factory.Create<LocalImage>();
+                delta.Hide = true;
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateImages(section.AlbumID, section.UniqueID, new[] { images[0].UniqueID, images[1].UniqueID }, delta, new[] { new ObjectChange("Hide", true) }));
+                engine.Settle();
+
+                Assert.Equal(new[] { images[2].ServiceID.Value }, ServerUser(engine).registered_user_website_info.featured_images.Select(f => f.image_id));
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(new[] { images[2].UniqueID }, engine.Cache.GetLocalRoot().FeaturedImages.Select(f => f.LocalID.Value));
+                Assert.Equal("Our trips", engine.Cache.GetLocalRoot().WebsiteInfo.Title);
+            }
+        }
     }
 }
