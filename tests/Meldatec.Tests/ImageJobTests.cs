@@ -160,5 +160,33 @@ namespace Meldatec.Tests
                 Assert.Equal("Our trips", engine.Cache.GetLocalRoot().WebsiteInfo.Title);
             }
         }
+
+        [Fact]
+        public void AccountInfoFromTheOptionsDialogReachesTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalRoot root = engine.Cache.GetLocalRoot();
+
+                // As the options dialog saves its caption and date choices.
+                ObjectChange[] changes;
+                using (UpdateContext context = new UpdateContext(root.AccountInfo))
+                {
+                    root.AccountInfo.AutoCaption = false;
+                    root.AccountInfo.AutoCaptionFromFilename = true;
+                    root.AccountInfo.BannedAutoCaptionStrings = "DSC|IMG";
+                    root.AccountInfo.AutoDate = false;
+                    changes = context.Changes.ToArray();
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateAccountInfo(root.AccountInfo, changes));
+                engine.Settle();
+
+                RegisteredUserAccountInfo account = ServerUser(engine).registered_user_account_info;
+                Assert.Equal(new object[] { false, true, "DSC|IMG", false }, new object[] { account.autocaption, account.autocaption_from_filename, account.banned_auto_caption_strings, account.auto_date });
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal("DSC|IMG", engine.Cache.GetLocalRoot().AccountInfo.BannedAutoCaptionStrings);
+            }
+        }
     }
 }
