@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using Meldatec.Backend;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
@@ -19,7 +21,13 @@ namespace Meldatec.Tests
         static LocalSection AlbumWithImages(Engine engine, string name, params string[] captions)
         {
             LocalAlbum album = JobTests.NewAlbum(engine, name);
-            Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+            NewServerImages(engine, JobTests.ServerAlbum(engine, album.ServiceID.Value), captions);
+            return Section(engine, album.UniqueID);
+        }
+
+        // Images with the given captions made in the album's first section on the service, then a sync.
+        static void NewServerImages(Engine engine, Album server, params string[] captions)
+        {
             ImageInfo[] images = captions.Select(c => new ImageInfo { section_id = server.sections[0].section_id, caption = c, original_filename = c + ".jpg", original_width = 4, original_height = 3 }).ToArray();
             int? version;
             ImageInfo[] added;
@@ -27,7 +35,6 @@ namespace Meldatec.Tests
             using (MediaService.MediaService service = JobTests.Service(engine))
                 Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, server.album_id, server.version, images, null, null, images.Select(i => 100L).ToArray(), false, null, out version, out added, out states));
             Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
-            return Section(engine, album.UniqueID);
         }
 
         // The album's first section with its images, loaded as DragHelpers loads a source section.
@@ -186,6 +193,48 @@ namespace Meldatec.Tests
                 Assert.Equal(new object[] { false, true, "DSC|IMG", false }, new object[] { account.autocaption, account.autocaption_from_filename, account.banned_auto_caption_strings, account.auto_date });
                 Assert.Equal(ReturnCode.OK, engine.SignInAgain());
                 Assert.Equal("DSC|IMG", engine.Cache.GetLocalRoot().AccountInfo.BannedAutoCaptionStrings);
+            }
+        }
+
+        [Fact]
+        public void ASearchFindsLocalAlbumsAndImagesAndAsksTheServiceForAlbumsNotOnThisComputer()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalSection local = AlbumWithImages(engine, "Lake trip", "swimming in the lake", "sunset");
+                // An album made elsewhere, listed here without its contents. The stand-in sends all of a new
+                // album's image infos, so the Validator stores it as present; while it is still empty it is
+                // marked as the Validator stores one whose infos did not all come.
+                Album remote;
+                using (MediaService.MediaService service = JobTests.Service(engine))
+                    Assert.Equal(ReturnCode.Success, service.NewAlbum(engine.Cache.SessionCookie, engine.Cache.UserID, new Album { name = "Mountains", sections = new[] { new Section { name = "Day one" } } }, false, out remote));
+                Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+                LocalAlbum listed = engine.Cache.GetLocalRoot().Albums.Single(a => a.ServiceID == remote.album_id);
+                using (DataConnection conn = DataConnection.FromThreadContext(engine.Cache.DataCache))
+                using (UpdateContext update = new UpdateContext(listed))
+                {
+                    listed.IsPresent = false;
+                    update.Commit<LocalAlbum>(conn);
+                }
+                NewServerImages(engine, JobTests.ServerAlbum(engine, remote.album_id), "the lake at dawn", "summit");
+
+                // As the search panel does: begin, subscribe, start; hits and status come on the search thread.
+                SearchContext context = engine.Cache.SearchEngine.BeginSearch(new SearchQuery(SearchMode.All, "lake", true, true, false));
+                ConcurrentQueue<SearchResult> hits = new ConcurrentQueue<SearchResult>();
+                ManualResetEvent done = new ManualResetEvent(false);
+                context.Hit += (sender, results) => Array.ForEach(results, hits.Enqueue);
+                context.StatusChanged += (sender, status) => { if (status >= SearchStatus.Completed) done.Set(); };
+                context.Start();
+                Assert.True(done.WaitOne(30000));
+
+                Assert.Equal(SearchStatus.Completed, context.Status);
+                Assert.False(context.IsIncomplete);
+                Assert.Contains(hits, h => h.IsLocal && h.Type == SearchResultType.Album && h.UniqueID == local.AlbumID);
+                Assert.Contains(hits, h => h.IsLocal && h.Type == SearchResultType.Image && h.UniqueID == local.Images[0].UniqueID);
+                SearchResult found = Assert.Single(hits, h => !h.IsLocal);
+                Assert.Equal(new object[] { "Mountains", "the lake at dawn" }, new object[] { found.RemoteAlbum.name, found.RemoteImage.caption });
+                Assert.Equal(3, hits.Count);
             }
         }
     }

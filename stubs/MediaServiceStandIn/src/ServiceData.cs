@@ -332,7 +332,8 @@ namespace MediaServiceStandIn
             section.Info.num_images = section.Images.Count;
             section.Info.image_order = new StringOrdinal(section.Images.Select(i => i.Info.image_id).ToArray()).ToString();
             section.Info.backup_size = section.Images.Sum(i => i.Info.original_filesize);
-            section.Info.image_infos = withImages ? section.Images.Select(Describe).ToArray() : null;
+            // Not asked for, the list is empty rather than missing: the client's Validator reads its length for every section.
+            section.Info.image_infos = withImages ? section.Images.Select(Describe).ToArray() : new ImageInfo[0];
             return section.Info;
         }
 
