@@ -47,7 +47,7 @@ namespace Meldatec.Tests
 
         static ImageInfo[] ServerImages(Engine engine, LocalSection section)
         {
-            return JobTests.ServerAlbum(engine, engine.Cache.GetLocalRoot().GetAlbum(section.AlbumID).ServiceID.Value).sections[0].image_infos ?? new ImageInfo[0];
+            return JobTests.ServerAlbum(engine, engine.Cache.GetLocalRoot().GetAlbum(section.AlbumID).ServiceID.Value).sections[0].image_infos;
         }
 
         [Fact]
