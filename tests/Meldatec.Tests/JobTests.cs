@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Meldatec.Backend;
+using Meldatec.Backend.Queues;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Xunit;
@@ -76,6 +80,51 @@ namespace Meldatec.Tests
 
                 Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
                 Assert.Equal("Summer 2024", engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID).Name);
+            }
+        }
+
+        [Fact]
+        public void AnImportedVideoGetsItsRenditionsAndReachesTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalAlbum album = NewAlbum(engine, "Clips");
+                LocalSection section = album.Sections[0];
+                string clip = Path.Combine(Path.GetTempPath(), "meldatec-" + Guid.NewGuid().ToString("N") + ".mp4");
+                using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x480:rate=10:duration=2 -c:v mpeg4 \"" + clip + "\"") { UseShellExecute = false }))
+                    ffmpeg.WaitForExit();
+
+                // As the add-files command does, while the work queue waits (as when offline):
+                // SQLite has one writer, so the queue's AddImages transaction must not wait on
+                // the import worker's (SQL Server Compact locks rows).
+                engine.Cache.WorkQueue.Pause();
+                PreimportResult preimport = engine.Cache.Importer.PreimportFiles(album, section, new[] { clip });
+                Assert.Equal(PreimportStatus.Success, preimport.Status);
+                engine.Cache.Importer.ImportFiles(album, section, null, preimport, false);
+                LocalImage image = null;
+                for (int i = 0; i < 300 && (image == null || image.PendingImport); i++)
+                {
+                    Thread.Sleep(100);
+                    using (DataConnection dc = DataConnection.OneUse(engine.Cache.DataCache))
+                        image = engine.Cache.DataCache.GetObject<LocalImage>(dc, section.Images[0].UniqueID, 1);
+                }
+                Assert.False(image.PendingImport);
+                Assert.Equal(new FileInfo(clip).Length, image.FullRendition.FileSize);
+                Assert.NotNull(image.ThumbnailRendition);
+
+                // The image is made on the service and its normal rendition uploaded; the
+                // service makes its thumbnails from those bytes. (The upload then hands the
+                // full-size file to FullSizeQueue, which Engine cannot build.)
+                engine.Cache.WorkQueue.Resume();
+                ImageInfo server = null;
+                for (int i = 0; i < 300 && (server == null || !server.renditions.Any(r => r.rendition_type == ImageRenditionType.Thumbnail640x480)); i++)
+                {
+                    Thread.Sleep(100);
+                    server = ServerAlbum(engine, album.ServiceID.Value).sections[0].image_infos?.FirstOrDefault();
+                }
+                Assert.Contains(server.renditions, r => r.rendition_type == ImageRenditionType.Thumbnail640x480);
+                File.Delete(clip);
             }
         }
     }

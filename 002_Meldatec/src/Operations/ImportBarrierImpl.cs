@@ -163,14 +163,7 @@ namespace Meldatec.Operations
                     // NOTE: show error notificaiton
                     try
                     {
-                        Application app = Application.Current;
-                        if (app != null)
-                        {
-                            // The dialog is posted to the dispatcher at idle priority so it runs
-                            // on the UI thread. With no WPF application there is nothing to show,
-                            // and failures here are swallowed so they never fail the operation.
-                            app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ErrorDialogDelegate(ErrorDialog), errorBuckets);
-                        }
+                        PostErrorDialog(errorBuckets);
                     }
                     catch
                     {
@@ -179,6 +172,19 @@ namespace Meldatec.Operations
             }
 
             return OperationResult.Success;
+        }
+
+        // The dispatcher post, in a method of its own so ExecuteCore loads where WPF is absent.
+        private void PostErrorDialog(DictionaryList<int, LocalImage> errorBuckets)
+        {
+            Application app = Application.Current;
+            if (app != null)
+            {
+                // The dialog is posted to the dispatcher at idle priority so it runs
+                // on the UI thread. With no WPF application there is nothing to show,
+                // and failures here are swallowed so they never fail the operation.
+                app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ErrorDialogDelegate(ErrorDialog), errorBuckets);
+            }
         }
 
         private delegate void ErrorDialogDelegate(DictionaryList<int, LocalImage> errorBuckets);

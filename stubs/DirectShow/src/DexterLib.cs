@@ -8,7 +8,7 @@ using QuartzTypeLib;
 namespace DexterLib
 {
 	/// <summary>
-	/// Opens a media file, selects one of its streams and writes a frame of it as a BMP file.
+	/// Opens a media file, selects one of its streams and writes a frame of it as an image file.
 	/// </summary>
 	public class MediaDetClass
 	{
@@ -46,7 +46,9 @@ namespace DexterLib
 
 		/// <summary>
 		/// Writes the frame at StreamTime seconds, scaled to Width by Height (the stream's own size
-		/// when either is 0), as a 24-bit BMP file. Throws when there is no frame at that time.
+		/// when either is 0), as a 24-bit image file. Throws when there is no frame at that time.
+		/// The file is a PNG at 96 dpi: GDI+ on Linux reads a BMP's resolution as 0 dpi, which
+		/// Bitmap.SetResolution then refuses, where Windows reads it as 96 dpi.
 		/// </summary>
 		public void WriteBitmapBits(double StreamTime, int Width, int Height, string Filename)
 		{
@@ -55,7 +57,7 @@ namespace DexterLib
 			string size = (Width > 0 && Height > 0) ? " -s " + Width + "x" + Height : "";
 			byte[] bitmap = FFmpeg.Run("ffmpeg", "-v error -nostdin -ss " + StreamTime.ToString("R", CultureInfo.InvariantCulture)
 				+ " -i " + FFmpeg.Quote(_filename) + " -map 0:" + _currentStream + " -frames:v 1" + size
-				+ " -pix_fmt bgr24 -f image2pipe -c:v bmp pipe:1");
+				+ " -pix_fmt rgb24 -f image2pipe -c:v png -dpi 96 pipe:1");
 			if(bitmap.Length == 0)
 				throw new InvalidOperationException("No frame at " + StreamTime + " s in " + _filename);
 			File.WriteAllBytes(Filename, bitmap);

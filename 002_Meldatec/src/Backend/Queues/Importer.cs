@@ -454,20 +454,6 @@ namespace Meldatec.Backend.Queues
             foreach (PreimportFile preimportFile in preimportResult.Files)
             {
                 string attachedFileName = preimportFile.AttachedFileName;
-                BitmapFrame attachedFrame = null;
-                // Metadata at this stage comes only from a video's attached .thm file. Image files
-                // are read later, on the worker thread. A .thm that cannot be decoded is ignored.
-                if (preimportFile.IsVideo && attachedFileName != null)
-                {
-                    try
-                    {
-                        BitmapDecoder attachedDecoder = BitmapDecoder.Create(new Uri(attachedFileName), BitmapCreateOptions.None, BitmapCacheOption.None);
-                        attachedFrame = attachedDecoder.Frames[0];
-                    }
-                    catch
-                    {
-                    }
-                }
 
                 LocalImage image = Factory.Create<LocalImage>(_cache.DataCache);
                 image.OriginalFilename = preimportFile.FileName;
@@ -477,29 +463,11 @@ namespace Meldatec.Backend.Queues
 
                 LocalImageExif exif = Factory.Create<LocalImageExif>(_cache.DataCache);
 
-                if (attachedFrame != null)
+                // Metadata at this stage comes only from a video's attached .thm file. Image files
+                // are read later, on the worker thread.
+                if (preimportFile.IsVideo && attachedFileName != null)
                 {
-                    string caption = null;
-                    Rotation rotation = Rotation.Rotate0;
-                    string exifText = null;
-                    DateTime? dateTaken = null;
-
-                    BitmapMetadata metadata = attachedFrame.Metadata as BitmapMetadata;
-                    double longitude = 0;
-                    double latitude = 0;
-                    if (metadata != null)
-                    {
-                        // ReadMetadata is given the .thm path, so its EXIF text, dates and GPS
-                        // come from the thumbnail file and not from the video.
-                        ReadMetadata(metadata, attachedFileName, out caption, out rotation, out exifText, out dateTaken, out latitude, out longitude);
-                    }
-                    exif.ExifText = exifText;
-                    exif.ExifDate = dateTaken;
-
-                    image.Caption = caption;
-                    image.ImageDate = dateTaken;
-                    image.Latitude = latitude;
-                    image.Longitude = longitude;
+                    ReadAttachedMetadata(attachedFileName, image, exif);
                 }
 
                 entries.Add(new Cache.AddImageEntry(image, exif, preimportFile));
@@ -509,6 +477,48 @@ namespace Meldatec.Backend.Queues
             // created images are not returned; callers always get null.
             _cache.AddImages(album, section, targetOrdinal, entries);
             return null;
+        }
+
+        /// <summary>
+        /// The WPF decoding of a video's attached .thm file, in a method of its own so ImportFiles
+        /// loads where WPF is absent. A .thm that cannot be decoded is ignored.
+        /// </summary>
+        private void ReadAttachedMetadata(string attachedFileName, LocalImage image, LocalImageExif exif)
+        {
+            BitmapFrame attachedFrame = null;
+            try
+            {
+                BitmapDecoder attachedDecoder = BitmapDecoder.Create(new Uri(attachedFileName), BitmapCreateOptions.None, BitmapCacheOption.None);
+                attachedFrame = attachedDecoder.Frames[0];
+            }
+            catch
+            {
+            }
+
+            if (attachedFrame != null)
+            {
+                string caption = null;
+                Rotation rotation = Rotation.Rotate0;
+                string exifText = null;
+                DateTime? dateTaken = null;
+
+                BitmapMetadata metadata = attachedFrame.Metadata as BitmapMetadata;
+                double longitude = 0;
+                double latitude = 0;
+                if (metadata != null)
+                {
+                    // ReadMetadata is given the .thm path, so its EXIF text, dates and GPS
+                    // come from the thumbnail file and not from the video.
+                    ReadMetadata(metadata, attachedFileName, out caption, out rotation, out exifText, out dateTaken, out latitude, out longitude);
+                }
+                exif.ExifText = exifText;
+                exif.ExifDate = dateTaken;
+
+                image.Caption = caption;
+                image.ImageDate = dateTaken;
+                image.Latitude = latitude;
+                image.Longitude = longitude;
+            }
         }
 
         /// <summary>
@@ -1604,40 +1614,10 @@ namespace Meldatec.Backend.Queues
 
             if (bitmap != null)
             {
-                BitmapMetadata metadata = null;
-                Rotation rotation = Rotation.Rotate0;
                 string exifText = null;
                 if (!image.IsVideo)
                 {
-                    try
-                    {
-                        MemoryStream jpegMemstream = new MemoryStream(buffer.Buffer, false);
-                        BitmapFrame frame = BitmapFrame.Create(jpegMemstream, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.None);
-                        metadata = frame.Metadata as BitmapMetadata;
-                        if (metadata != null)
-                        {
-                            // Overwrites the caption taken from the .thm or set during preimport
-                            // with whatever the file's own metadata gives, which may be null.
-                            ReadMetadata(metadata, srcPath, out caption, out rotation, out exifText, out exifDateTaken, out imageLatitude, out imageLongitude);
-                        }
-                    }
-                    catch
-                    {
-                    }
-                }
-
-
-
-                // A rotated JPEG changes the stored file, its size, its hash and the decoded
-                // bitmap, so all four are refreshed from the new bytes.
-                if (!image.IsVideo && rotation != Rotation.Rotate0)
-                {
-                    int size = LosslessRotate(_cache, image, recycledRenditionId.Value, rotation, buffer, out exifText);
-                    srcInfo = new FileInfo(_cache.FileCache.Imports.GetFilePath(image.UniqueID, recycledRenditionId.Value));
-                    hash = Convert.ToBase64String(Hash.HashByteArray(buffer.Buffer, 0, size));
-
-                    MemoryStream rotatedMemstrea = new MemoryStream(buffer.Buffer, false);
-                    bitmap = System.Drawing.Image.FromStream(rotatedMemstrea, true, true) as System.Drawing.Bitmap;
+                    ReadMetadataAndRotate(image, srcPath, recycledRenditionId, buffer, ref caption, ref exifText, ref exifDateTaken, ref imageLatitude, ref imageLongitude, ref srcInfo, ref hash, ref bitmap);
                 }
 
                 imageExif = dc.DataCache.GetObject<LocalImageExif>(dc, image.UniqueID, 0);
@@ -1885,6 +1865,48 @@ namespace Meldatec.Backend.Queues
 
 
 
+
+        /// <summary>
+        /// The WPF metadata read of PopulateItem and the lossless rotation it asks for, in a
+        /// method of its own so PopulateItem loads where WPF is absent. Called for images only.
+        /// </summary>
+        private void ReadMetadataAndRotate(LocalImage image, string srcPath, long? recycledRenditionId, ThreadBuffer buffer, ref string caption, ref string exifText, ref DateTime? exifDateTaken, ref double imageLatitude, ref double imageLongitude, ref FileInfo srcInfo, ref string hash, ref System.Drawing.Bitmap bitmap)
+        {
+            BitmapMetadata metadata = null;
+            Rotation rotation = Rotation.Rotate0;
+            if (!image.IsVideo)
+            {
+                try
+                {
+                    MemoryStream jpegMemstream = new MemoryStream(buffer.Buffer, false);
+                    BitmapFrame frame = BitmapFrame.Create(jpegMemstream, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.None);
+                    metadata = frame.Metadata as BitmapMetadata;
+                    if (metadata != null)
+                    {
+                        // Overwrites the caption taken from the .thm or set during preimport
+                        // with whatever the file's own metadata gives, which may be null.
+                        ReadMetadata(metadata, srcPath, out caption, out rotation, out exifText, out exifDateTaken, out imageLatitude, out imageLongitude);
+                    }
+                }
+                catch
+                {
+                }
+            }
+
+
+
+            // A rotated JPEG changes the stored file, its size, its hash and the decoded
+            // bitmap, so all four are refreshed from the new bytes.
+            if (!image.IsVideo && rotation != Rotation.Rotate0)
+            {
+                int size = LosslessRotate(_cache, image, recycledRenditionId.Value, rotation, buffer, out exifText);
+                srcInfo = new FileInfo(_cache.FileCache.Imports.GetFilePath(image.UniqueID, recycledRenditionId.Value));
+                hash = Convert.ToBase64String(Hash.HashByteArray(buffer.Buffer, 0, size));
+
+                MemoryStream rotatedMemstrea = new MemoryStream(buffer.Buffer, false);
+                bitmap = System.Drawing.Image.FromStream(rotatedMemstrea, true, true) as System.Drawing.Bitmap;
+            }
+        }
 
         /// <summary>
         /// Used by the common PopulateItem path, this method creates a rendition without having
