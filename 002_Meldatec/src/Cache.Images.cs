@@ -518,7 +518,7 @@ namespace Meldatec
 				localRoot.AudioClips.Add(clip);
 			}
 
-			EnqueueBackgroundTask(new OperationBackgroundTask(AddAudioClipsBackgroundTask), clips);
+			EnqueueBackgroundTask(new OperationBackgroundTask(AddAudioClipsBackgroundTask), (object)clips);
 
 			return CacheResult.Success;
 		}
