@@ -352,7 +352,6 @@ namespace Meldatec.Backend
             AllowRetries = true;
             if (!_oldConnectedState)
             {
-                _oldConnectedState = true;
                 IntervalDirection interval = HandleTestResult(true, true);
                 AdjustPeriodicTestingInterval(interval);
             }
