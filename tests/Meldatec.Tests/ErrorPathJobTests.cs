@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Meldatec.Backend;
+using Meldatec.Backend.Queues;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Xunit;
@@ -68,6 +70,44 @@ namespace Meldatec.Tests
                 {
                     Connectivity.Connected -= connected;
                     Connectivity.Disconnected -= disconnected;
+                }
+            }
+        }
+        [Fact]
+        public void AnAccountFilledUpOnTheServiceRefusesTheNextImport()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                string photo = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".jpg");
+                using (FileStream stream = new FileStream(photo, FileMode.Create))
+                    stream.SetLength(100 * 1024);
+                try
+                {
+                    // The account's quota is a setting of the service's; SetActive (queued as
+                    // Cache's Connected handler does) loads it.
+                    engine.StandIn.Server.Data.SetUserSetting(engine.Cache.UserID, "user.capacity", "400000");
+                    using (DataConnection dc = DataConnection.FromThreadContext(engine.Cache.DataCache))
+                        engine.Cache.WorkQueue.EnqueueSetActive(dc);
+                    engine.Settle();
+                    LocalAlbum album = JobTests.NewAlbum(engine, "Full");
+                    Assert.Equal(PreimportStatus.Success, engine.Cache.Importer.PreimportFiles(album, album.Sections[0], new[] { photo }).Status);
+
+                    // A music clip fills most of it; the next sync brings the service's space used.
+                    Assert.Equal(CacheResult.Success, engine.Cache.AddAudioClips(MusicJobTests.NewClip("Long song", 300 * 1024)));
+                    engine.Settle();
+                    Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+                    Assert.Equal(300 * 1024, engine.Cache.GetLocalRoot().TotalSpaceUsed);
+                    Assert.Equal(PreimportStatus.ExceedsAccountCapacity, engine.Cache.Importer.PreimportFiles(album, album.Sections[0], new[] { photo }).Status);
+                }
+                finally
+                {
+                    // The settings are the process's: put back the default quota for the tests after.
+                    engine.StandIn.Server.Data.SetUserSetting(engine.Cache.UserID, "user.capacity", null);
+                    using (DataConnection dc = DataConnection.FromThreadContext(engine.Cache.DataCache))
+                    using (MediaService.MediaService service = new MediaService.MediaService { Url = engine.StandIn.Server.ServiceUrl })
+                        ApplicationSettings.FromService(dc, engine.Cache.SessionCookie, engine.Cache.UserID, service);
+                    File.Delete(photo);
                 }
             }
         }

@@ -28,7 +28,7 @@ namespace Meldatec.Tests
             return album;
         }
 
-        static LocalAlbum NewAlbum(Engine engine, string name)
+        internal static LocalAlbum NewAlbum(Engine engine, string name)
         {
             LocalAlbum album = LocalAlbum.CreateDefault(engine.Cache.GetLocalRoot());
             album.Name = name;
