@@ -7,6 +7,7 @@ using Meldatec.Backend;
 using Meldatec.Backend.Queues;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
+using Meldatec.Operations;
 using Xunit;
 
 namespace Meldatec.Tests
@@ -73,6 +74,7 @@ namespace Meldatec.Tests
                 }
             }
         }
+
         [Fact]
         public void AnAccountFilledUpOnTheServiceRefusesTheNextImport()
         {
@@ -109,6 +111,34 @@ namespace Meldatec.Tests
                         ApplicationSettings.FromService(dc, engine.Cache.SessionCookie, engine.Cache.UserID, service);
                     File.Delete(photo);
                 }
+            }
+        }
+
+        [Fact]
+        public void AMusicUploadTheServiceRefusesIsDroppedAndTheClipListIsValidatedAgain()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                OperationResult? upload = null;
+                bool validateQueued = false;
+                engine.Cache.WorkQueue.RanOne += (sender, e) => { if (e.Operation.Type == typeof(AudioClipUploadImpl).ToString()) upload = e.Result; };
+                engine.Cache.WorkQueue.Enqueued += (sender, e) => validateQueued |= e.Operation.Type == typeof(ValidateImpl).ToString();
+                // The clip's file grew after it was picked: the service refuses bytes beyond the size announced.
+                LocalAudioClip clip = MusicJobTests.NewClip("Grown", 300 * 1024);
+                clip.FileSize -= 1024;
+                Assert.Equal(CacheResult.Success, engine.Cache.AddAudioClips(clip));
+
+                // A failure, not a retry (after it the error dialog, which needs WPF, holds the queue
+                // under the tests); the clip list is queued for validation, the clip and its file stay.
+                WaitFor(() => upload.HasValue);
+                Assert.Equal(OperationResult.ServiceFailure, upload);
+                Assert.True(validateQueued);
+                Assert.Contains(clip, engine.Cache.GetLocalRoot().AudioClips);
+                Assert.NotNull(engine.Cache.FileCache[clip.UniqueID]);
+                SynchronizeClientResults server = MusicJobTests.Service(engine);
+                Assert.Contains(server.audio_clips, c => c.audio_clip_id == clip.ServiceID.Value);
+                Assert.Equal(0, server.registered_user_local.space_used);
             }
         }
     }

@@ -15,13 +15,14 @@ namespace Meldatec.Tests
     [Collection("Service settings")]
     public class MusicJobTests
     {
-        // The account's clips as the service holds them, through a second proxy.
-        internal static AudioClip[] ServerClips(Engine engine)
+        // The account's clips and space used as the service holds them, through a second proxy.
+        internal static SynchronizeClientResults Service(Engine engine)
         {
             SynchronizeClientResults results;
             using (MediaService.MediaService service = new MediaService.MediaService { Url = engine.StandIn.Server.ServiceUrl })
                 Assert.Equal(ReturnCode.Success, service.SynchronizeClient(engine.Cache.SessionCookie, engine.Cache.UserID, new ClientVersions { audio_version = 0 }, out results));
-            return results.audio_clips ?? new AudioClip[0];
+            results.audio_clips = results.audio_clips ?? new AudioClip[0];
+            return results;
         }
 
         // A clip as ImportMusicDialog.AudioTrack makes it from an .mp3 file.
@@ -50,9 +51,9 @@ namespace Meldatec.Tests
                 engine.Settle();
 
                 Assert.NotNull(clip.ServiceID);
-                AudioClip server = ServerClips(engine).Single(c => c.audio_clip_id == clip.ServiceID.Value);
-                Assert.Equal("Rain", server.title);
-                Assert.Equal(AudioStatus.Ready, server.converted); // the bytes arrived whole (hash checked)
+                SynchronizeClientResults server = Service(engine);
+                Assert.Equal("Rain", server.audio_clips.Single(c => c.audio_clip_id == clip.ServiceID.Value).title);
+                Assert.Equal(300 * 1024, server.registered_user_local.space_used); // the bytes arrived whole (hash checked)
                 Assert.Null(engine.Cache.FileCache[clip.UniqueID]); // and the local copy is dropped
 
                 ObjectChange[] changes;
@@ -63,11 +64,11 @@ namespace Meldatec.Tests
                 }
                 Assert.Equal(CacheResult.Success, engine.Cache.UpdateAudioClip(clip, changes));
                 engine.Settle();
-                Assert.Equal("Rain at night", ServerClips(engine).Single(c => c.audio_clip_id == clip.ServiceID.Value).title);
+                Assert.Equal("Rain at night", Service(engine).audio_clips.Single(c => c.audio_clip_id == clip.ServiceID.Value).title);
 
                 Assert.Equal(CacheResult.Success, engine.Cache.RemoveAudioClips(clip));
                 engine.Settle();
-                Assert.DoesNotContain(ServerClips(engine), c => c.audio_clip_id == clip.ServiceID.Value);
+                Assert.DoesNotContain(Service(engine).audio_clips, c => c.audio_clip_id == clip.ServiceID.Value);
                 Assert.DoesNotContain(engine.Cache.GetLocalRoot().AudioClips, c => c.UniqueID == clip.UniqueID);
             }
         }
