@@ -71,6 +71,7 @@ namespace Meldatec.Tests
                 {
                     Connectivity.Connected -= connected;
                     Connectivity.Disconnected -= disconnected;
+                    Connectivity.ForceOffline(); // as the process started: the other tests find it so
                 }
             }
         }
