@@ -15,12 +15,12 @@ namespace Meldatec.Tests
     public class JobTests
     {
         // The service's own view, through a second proxy with the same session.
-        static MediaService.MediaService Service(Engine engine)
+        internal static MediaService.MediaService Service(Engine engine)
         {
             return new MediaService.MediaService { Url = engine.StandIn.Server.ServiceUrl };
         }
 
-        static Album ServerAlbum(Engine engine, long albumServiceId)
+        internal static Album ServerAlbum(Engine engine, long albumServiceId)
         {
             Album album;
             using (MediaService.MediaService service = Service(engine))
@@ -28,7 +28,7 @@ namespace Meldatec.Tests
             return album;
         }
 
-        static LocalAlbum NewAlbum(Engine engine, string name)
+        internal static LocalAlbum NewAlbum(Engine engine, string name)
         {
             LocalAlbum album = LocalAlbum.CreateDefault(engine.Cache.GetLocalRoot());
             album.Name = name;

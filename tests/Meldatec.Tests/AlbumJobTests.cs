@@ -1,0 +1,60 @@
+using System;
+using System.Linq;
+using Meldatec.Backend;
+using Meldatec.MediaService;
+using Meldatec.ObjectModel;
+using MeldatecUtilities;
+using Xunit;
+
+namespace Meldatec.Tests
+{
+    /// <summary>
+    /// The album, section and trash jobs, through the signed-in Cache that Engine builds, called
+    /// as the screens call them (CommonCommands, AlbumListingAdvisor, ThumbnailPanel).
+    /// </summary>
+    [Collection("Service settings")]
+    public class AlbumJobTests
+    {
+        static LocalSection AddSection(Engine engine, LocalAlbum album, string name)
+        {
+            LocalSection section = LocalSection.CreateDefault(engine.Cache.GetLocalRoot(), album);
+            section.Name = name;
+            Assert.Equal(CacheResult.Success, engine.Cache.AddSection(album, section));
+            engine.Settle();
+            return section;
+        }
+
+        // Images made on the server (no upload) and brought down by the periodic sync.
+        static void ServerImages(Engine engine, LocalAlbum album, LocalSection section, params DateTime[] dates)
+        {
+            Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+            ImageInfo[] infos = dates.Select((d, i) => new ImageInfo { section_id = section.ServiceID.Value, image_date = d, original_filename = "img" + i + ".jpg", original_filesize = 10 }).ToArray();
+            int? version;
+            ImageInfo[] added;
+            FileUploadState[] states;
+            using (MediaService.MediaService service = JobTests.Service(engine))
+                Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, server.album_id, server.version, infos, null, null, infos.Select(i => 10L).ToArray(), false, null, out version, out added, out states));
+            Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+            engine.Settle();
+            Assert.Equal(dates.Length, section.Images.Count);
+        }
+
+        [Fact]
+        public void AddSectionReachesTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalAlbum album = JobTests.NewAlbum(engine, "Trip");
+                LocalSection section = AddSection(engine, album, "Day two");
+
+                Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+                Assert.Equal(new[] { "Main Section", "Day two" }, server.sections.Select(s => s.name));
+                Assert.Equal(server.sections[1].section_id, section.ServiceID);
+                Assert.Equal(StringOrdinal.FromArray(album.Sections.Select(s => s.UniqueID).ToArray()), album.LocalOrder);
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(new[] { "Main Section", "Day two" }, engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID).Sections.Select(s => s.Name));
+            }
+        }
+    }
+}
