@@ -56,5 +56,38 @@ namespace Meldatec.Tests
                 Assert.Equal(new[] { "Main Section", "Day two" }, engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID).Sections.Select(s => s.Name));
             }
         }
+
+        [Fact]
+        public void RenameAndRedateReachTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalAlbum album = JobTests.NewAlbum(engine, "Trip");
+                ObjectChange[] changes;
+                using (UpdateContext ctx = new UpdateContext(album))
+                {
+                    album.Name = "Trip to the coast";
+                    changes = ctx.Changes.ToArray();
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateAlbum(album, changes));
+                engine.Settle();
+                ServerImages(engine, album, album.Sections[0], new DateTime(2023, 5, 9, 9, 0, 0), new DateTime(2023, 5, 2, 14, 30, 0));
+                Assert.True(album.AutoDate);
+                Assert.NotEqual(2023, JobTests.ServerAlbum(engine, album.ServiceID.Value).start_date.Year);
+                Assert.Equal(CacheResult.Success, engine.Cache.RedateAlbum(album.UniqueID));
+                engine.Settle();
+
+                Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+                Assert.Equal("Trip to the coast", server.name);
+                Assert.Equal(new DateTime(2023, 5, 2), server.start_date.Date);
+                Assert.Equal(new DateTime(2023, 5, 9), server.end_date.Date);
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                LocalAlbum local = engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID);
+                Assert.Equal("Trip to the coast", local.Name);
+                Assert.Equal(new DateTime(2023, 5, 2), local.StartDate.Date);
+                Assert.Equal(new DateTime(2023, 5, 9), local.EndDate.Date);
+            }
+        }
     }
 }
