@@ -89,5 +89,43 @@ namespace Meldatec.Tests
                 Assert.Equal(new DateTime(2023, 5, 9), local.EndDate.Date);
             }
         }
+
+        [Fact]
+        public void ReorderSectionsAndImagesReachTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalAlbum album = JobTests.NewAlbum(engine, "Trip");
+                LocalSection second = AddSection(engine, album, "Second");
+                ServerImages(engine, album, second, new DateTime(2023, 5, 1), new DateTime(2023, 5, 2), new DateTime(2023, 5, 3));
+
+                // As AlbumListingAdvisor.ReorderSection drops "Second" first.
+                string sectionOrder;
+                lock (album.Sections.SyncRoot)
+                {
+                    album.Sections.Move(1, 0);
+                    sectionOrder = StringOrdinal.FromArray(StringOrdinal.ExtractOrder<LocalSection>(album.Sections, MemberType.Property, "UniqueID"));
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.ReorderSections(album, sectionOrder));
+                // As ThumbnailPanel's reverse sort.
+                string imageOrder;
+                lock (second.Images.SyncRoot)
+                {
+                    second.Images.Reverse();
+                    imageOrder = StringOrdinal.FromArray(StringOrdinal.ExtractOrder<LocalImage>(second.Images, MemberType.Property, "UniqueID"));
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.ReorderImages(second, imageOrder));
+                engine.Settle();
+
+                Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+                Assert.Equal(new[] { "Second", "Main Section" }, server.sections.Select(s => s.name));
+                Assert.Equal(new[] { "img2.jpg", "img1.jpg", "img0.jpg" }, server.sections[0].image_infos.Select(i => i.original_filename));
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                LocalAlbum local = engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID);
+                Assert.Equal(new[] { "Second", "Main Section" }, local.Sections.Select(s => s.Name));
+                Assert.Equal(new[] { "img2.jpg", "img1.jpg", "img0.jpg" }, local.Sections[0].Images.Select(i => i.OriginalFilename));
+            }
+        }
     }
 }
