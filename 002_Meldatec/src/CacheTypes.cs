@@ -24,8 +24,9 @@ namespace Meldatec
     }
 
     /// <summary>
-    /// How items are removed. ToTrash (the UI's "Move to Trash") and ToRecycleBin (what Cache
-    /// tests) are one value; ToPurgatory purges.
+    /// How items are removed. ToTrash (the UI's "Move to Trash"), ToRecycleBin (what Cache
+    /// tests) and AssumeSuccess (what the remove album/section operations read) are one value;
+    /// ToPurgatory purges.
     /// </summary>
     public enum DeleteMode
     {
@@ -34,6 +35,6 @@ namespace Meldatec
         ToPurgatory,
         FromPurgatory,
         WriteThrough,
-        AssumeSuccess,
+        AssumeSuccess = ToTrash,
     }
 }

@@ -127,5 +127,104 @@ namespace Meldatec.Tests
                 Assert.Equal(new[] { "img2.jpg", "img1.jpg", "img0.jpg" }, local.Sections[0].Images.Select(i => i.OriginalFilename));
             }
         }
+
+        static ReturnCode TryServerAlbum(Engine engine, long albumServiceId, out Album album)
+        {
+            using (MediaService.MediaService service = JobTests.Service(engine))
+                return service.GetAlbum(engine.Cache.SessionCookie, engine.Cache.UserID, albumServiceId, true, out album);
+        }
+
+        [Fact]
+        public void ImagesASectionAndAnAlbumGoToTheTrashAndComeBack()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalRoot root = engine.Cache.GetLocalRoot();
+                LocalAlbum album = JobTests.NewAlbum(engine, "Trip");
+                LocalSection second = AddSection(engine, album, "Second");
+                ServerImages(engine, album, album.Sections[0], new DateTime(2023, 5, 1), new DateTime(2023, 5, 2));
+
+                // As CommonCommands.RemoveImages, RemoveSection and RemoveAlbum with "Move to Trash".
+                LocalImage image = album.Sections[0].Images[0];
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveImages(album.Sections[0], new[] { image }, DeleteMode.ToTrash));
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveSection(album, second, DeleteMode.ToTrash));
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveAlbum(album, DeleteMode.ToTrash));
+                engine.Settle();
+                Album bin = JobTests.ServerAlbum(engine, root.RecycleAlbum.ServiceID.Value);
+                Assert.Contains(bin.sections[0].image_infos, i => i.image_id == image.ServiceID);
+                Assert.Contains(bin.sections, s => s.section_id == second.ServiceID);
+                Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+                Assert.Equal(AlbumType.RecycleBin, server.album_type);
+                Assert.Equal(new[] { "Main Section" }, server.sections.Select(s => s.name));
+                Assert.Equal(new[] { "img1.jpg" }, server.sections[0].image_infos.Select(i => i.original_filename));
+                Assert.Equal(AlbumType.RecycleBin, album.AlbumType);
+                Assert.Contains(second, root.RecycleAlbum.Sections);
+
+                // Back, as CommonCommands.UndeleteAlbum and UndeleteSection.
+                ObjectChange[] changes;
+                using (UpdateContext ctx = new UpdateContext(album))
+                {
+                    album.AlbumType = AlbumType.User;
+                    changes = ctx.Changes.ToArray();
+                }
+                album.DeletedDate = null;
+                root.SortAlbums();
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateAlbum(album, changes));
+                LocalAlbum target = LocalAlbum.CreateDefault(root);
+                target.Name = second.Name;
+                target.InFamilyGroup = false;
+                target.InFriendsGroup = false;
+                target.Description = second.Description;
+                Assert.Equal(CacheResult.Success, engine.Cache.AddAlbum(target));
+                root.SortAlbums();
+                Assert.Equal(CacheResult.Success, engine.Cache.MoveSection(root.RecycleAlbum, target, second, null));
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveSection(target, target.Sections[0], DeleteMode.ToPurgatory));
+                engine.Cache.RedateAlbum(target);
+                engine.Settle();
+
+                Assert.Equal(AlbumType.User, JobTests.ServerAlbum(engine, album.ServiceID.Value).album_type);
+                Assert.Equal(new[] { second.ServiceID }, JobTests.ServerAlbum(engine, target.ServiceID.Value).sections.Select(s => (long?)s.section_id));
+                Assert.DoesNotContain(JobTests.ServerAlbum(engine, root.RecycleAlbum.ServiceID.Value).sections, s => s.section_id == second.ServiceID);
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                root = engine.Cache.GetLocalRoot();
+                Assert.Equal(AlbumType.User, root.GetAlbum(album.UniqueID).AlbumType);
+                Assert.Equal(new[] { second.UniqueID }, root.GetAlbum(target.UniqueID).Sections.Select(s => s.UniqueID));
+                Assert.DoesNotContain(root.RecycleAlbum.Sections, s => s.UniqueID == second.UniqueID);
+            }
+        }
+
+        [Fact]
+        public void ASectionAndAnAlbumArePurgedFromTheTrash()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalRoot root = engine.Cache.GetLocalRoot();
+                LocalAlbum album = JobTests.NewAlbum(engine, "Old");
+                LocalSection second = AddSection(engine, album, "Second");
+                ServerImages(engine, album, second, new DateTime(2023, 5, 1));
+                LocalImage image = second.Images[0];
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveSection(album, second, DeleteMode.ToTrash));
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveAlbum(album, DeleteMode.ToTrash));
+                engine.Settle();
+
+                // As CommonCommands.RemoveSection and RemoveAlbum on what is in the trash: "Delete Forever".
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveSection(root.RecycleAlbum, second, DeleteMode.ToPurgatory));
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveAlbum(album, DeleteMode.ToPurgatory));
+                engine.Settle();
+
+                Album server;
+                Assert.NotEqual(ReturnCode.Success, TryServerAlbum(engine, album.ServiceID.Value, out server));
+                Album bin = JobTests.ServerAlbum(engine, root.RecycleAlbum.ServiceID.Value);
+                Assert.DoesNotContain(bin.sections, s => s.section_id == second.ServiceID);
+                Assert.DoesNotContain(bin.sections.SelectMany(s => s.image_infos), i => i.image_id == image.ServiceID);
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                root = engine.Cache.GetLocalRoot();
+                Assert.Null(root.GetAlbum(album.UniqueID));
+                Assert.DoesNotContain(root.RecycleAlbum.Sections, s => s.UniqueID == second.UniqueID);
+                Assert.Null(engine.Cache.DataCache.GetObject<LocalImage>(image.UniqueID, 1));
+            }
+        }
     }
 }

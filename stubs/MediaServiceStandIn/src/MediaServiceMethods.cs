@@ -400,7 +400,9 @@ namespace MediaServiceStandIn
                 return ReturnCode.GeneralError;
             if (album.Info.version != album_version)
                 return ReturnCode.StaleVersion;
-            album.Info.deleted_date = DateTime.UtcNow;
+            // A trashed album stays listed, as an album of the trash, until it is purged or its
+            // type is set back.
+            album.Info.album_type = AlbumType.RecycleBin;
             new_album_version = Data.Touch(album);
             if (to_purgatory)
                 Data.Albums.Remove(album_id);
@@ -515,13 +517,14 @@ namespace MediaServiceStandIn
             List<ImageAndVersion> moved = new List<ImageAndVersion>();
             if (!to_purgatory && album_id != user.Global.recycle_bin_id)
             {
+                // The section itself goes to the recycle bin, after the bin's own first section
+                // of loose images, and can be moved out again.
                 StoredAlbum recycle = Data.RecycleBin(user);
-                StoredSection bin = recycle.Sections[0];
+                section.Info.album_id = recycle.Info.album_id;
+                recycle.Sections.Add(section);
                 foreach (StoredImage image in section.Images)
                 {
                     image.Info.album_id = recycle.Info.album_id;
-                    image.Info.section_id = bin.Info.section_id;
-                    bin.Images.Add(image);
                     moved.Add(new ImageAndVersion { image_id = image.Info.image_id, version = Data.Touch(image) });
                 }
                 new_recycle_album_version = Data.Touch(recycle);

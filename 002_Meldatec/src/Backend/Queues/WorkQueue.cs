@@ -2121,6 +2121,10 @@ namespace Meldatec.Backend.Queues
             AddConflictEntry(OperationOpcode.SetAlbumOptions, OperationOpcode.MoveSection, Conflict.Always);
             AddConflictEntry(OperationOpcode.SetAlbumOptions, OperationOpcode.SetAlbumOptions, Conflict.Always);
 
+            // A section removal waits for the creation of its album (a restored section's new
+            // album loses its default section at once); against any other opcode it is Always.
+            AddConflictEntry(OperationOpcode.RemoveSection, OperationOpcode.CreateAlbum, Conflict.Album);
+
             AddConflictEntry(OperationOpcode.AudioTrack, OperationOpcode.AudioTrack, Conflict.Coalesce);
             AddConflictEntry(OperationOpcode.AudioTrack, OperationOpcode.AddAudioFile, Conflict.Always);
 
