@@ -694,7 +694,7 @@ namespace Meldatec
 
                     switch (deleteMode)
                     {
-                        case DeleteMode.ToPurgatory:
+                        case DeleteMode.ToTrash:
                             {
                                 // If the recycle album is present, the image is moved into it with
                                 // a deleted date. Otherwise it is dropped from memory, and its
@@ -723,9 +723,9 @@ namespace Meldatec
                                 break;
                             }
 
-                        // FromPurgatory makes no per-image change here; the image is only taken
-                        // off the section.
-                        case DeleteMode.FromPurgatory:
+                        // A purge makes no per-image change here; the image is only taken off
+                        // the section (the background task removes it).
+                        case DeleteMode.ToPurgatory:
                             {
                                 break;
                             }
@@ -736,7 +736,7 @@ namespace Meldatec
                     newSize += image.OriginalFileSize;
                 }
 
-                if (deleteMode == DeleteMode.ToPurgatory && recycleBin.IsPresent)
+                if (deleteMode == DeleteMode.ToTrash && recycleBin.IsPresent)
                 {
                     // The recycle bin order and size grow only when images were really moved into
                     // it.

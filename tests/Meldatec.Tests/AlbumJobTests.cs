@@ -160,6 +160,7 @@ namespace Meldatec.Tests
                 Assert.Equal(new[] { "img1.jpg" }, server.sections[0].image_infos.Select(i => i.original_filename));
                 Assert.Equal(AlbumType.RecycleBin, album.AlbumType);
                 Assert.Contains(second, root.RecycleAlbum.Sections);
+                Assert.Contains(image, root.RecycleAlbum.Sections[0].Images);
 
                 // Back, as CommonCommands.UndeleteAlbum and UndeleteSection.
                 ObjectChange[] changes;
@@ -189,6 +190,7 @@ namespace Meldatec.Tests
                 Assert.Equal(ReturnCode.OK, engine.SignInAgain());
                 root = engine.Cache.GetLocalRoot();
                 Assert.Equal(AlbumType.User, root.GetAlbum(album.UniqueID).AlbumType);
+                Assert.Equal(new[] { "img1.jpg" }, root.GetAlbum(album.UniqueID).Sections[0].Images.Select(i => i.OriginalFilename));
                 Assert.Equal(new[] { second.UniqueID }, root.GetAlbum(target.UniqueID).Sections.Select(s => s.UniqueID));
                 Assert.DoesNotContain(root.RecycleAlbum.Sections, s => s.UniqueID == second.UniqueID);
             }
