@@ -27,14 +27,7 @@ namespace Meldatec.Tests
         // Images made on the server (no upload) and brought down by the periodic sync.
         static void ServerImages(Engine engine, LocalAlbum album, LocalSection section, params DateTime[] dates)
         {
-            Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
-            ImageInfo[] infos = dates.Select((d, i) => new ImageInfo { section_id = section.ServiceID.Value, image_date = d, original_filename = "img" + i + ".jpg", original_filesize = 10 }).ToArray();
-            int? version;
-            ImageInfo[] added;
-            FileUploadState[] states;
-            using (MediaService.MediaService service = JobTests.Service(engine))
-                Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, server.album_id, server.version, infos, null, null, infos.Select(i => 10L).ToArray(), false, null, out version, out added, out states));
-            Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+            JobTests.NewServerImages(engine, album.ServiceID.Value, dates.Select((d, i) => new ImageInfo { section_id = section.ServiceID.Value, image_date = d, original_filename = "img" + i + ".jpg", original_filesize = 10 }).ToArray());
             engine.Settle();
             Assert.Equal(dates.Length, section.Images.Count);
         }

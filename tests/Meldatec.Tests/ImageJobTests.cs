@@ -28,13 +28,7 @@ namespace Meldatec.Tests
         // Images with the given captions made in the album's first section on the service, then a sync.
         static void NewServerImages(Engine engine, Album server, params string[] captions)
         {
-            ImageInfo[] images = captions.Select(c => new ImageInfo { section_id = server.sections[0].section_id, caption = c, original_filename = c + ".jpg", original_width = 4, original_height = 3 }).ToArray();
-            int? version;
-            ImageInfo[] added;
-            FileUploadState[] states;
-            using (MediaService.MediaService service = JobTests.Service(engine))
-                Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, server.album_id, server.version, images, null, null, images.Select(i => 100L).ToArray(), false, null, out version, out added, out states));
-            Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+            JobTests.NewServerImages(engine, server.album_id, captions.Select(c => new ImageInfo { section_id = server.sections[0].section_id, caption = c, original_filename = c + ".jpg", original_width = 4, original_height = 3, original_filesize = 100 }).ToArray());
         }
 
         // The album's first section with its images, loaded as DragHelpers loads a source section.

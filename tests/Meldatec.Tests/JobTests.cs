@@ -32,6 +32,18 @@ namespace Meldatec.Tests
             return album;
         }
 
+        // Images made on the service (no upload) and brought down by the periodic sync.
+        internal static void NewServerImages(Engine engine, long albumServiceId, ImageInfo[] images)
+        {
+            Album server = ServerAlbum(engine, albumServiceId);
+            int? version;
+            ImageInfo[] added;
+            FileUploadState[] states;
+            using (MediaService.MediaService service = Service(engine))
+                Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, server.album_id, server.version, images, null, null, images.Select(i => i.original_filesize).ToArray(), false, null, out version, out added, out states));
+            Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+        }
+
         internal static LocalAlbum NewAlbum(Engine engine, string name)
         {
             LocalAlbum album = LocalAlbum.CreateDefault(engine.Cache.GetLocalRoot());
