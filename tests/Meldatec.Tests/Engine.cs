@@ -18,7 +18,7 @@ namespace Meldatec.Tests
     /// constructors and worker threads name WPF types. So this signs in as Cache.Login does and
     /// then makes, in Load's order and into Cache's own fields, the parts Load makes before them:
     /// DataCache, FileCache, MiscCache, Importer, WorkQueue, the background task thread, Validator,
-    /// DataTransfer, Exporter, SearchEngine and the thumbnail store; then goes online as Cache's Connected handler does (see Open).
+    /// DataTransfer, the thumbnail store, Exporter and SearchEngine; then goes online as Cache's Connected handler does (see Open).
     /// The jobs then run through Cache's own methods or, where one of those names WPF, through the
     /// operation its background task would queue.
     /// </summary>
@@ -97,11 +97,11 @@ namespace Meldatec.Tests
             Set("_validator", new Validator(Cache));
             Set("_dataTransfer", new DataTransfer(Cache));
             Cache.GetLocalRoot().SortAlbums();
-            Set("_exporter", new Exporter(Cache));
-            Set("_searchEngine", new SearchEngine(Cache));
             BinaryDBConnection thumbnails = new BinaryDBConnection(new[] { 8 * 1024, 16384, 32 * 1024 }, 16384, 1024, 5120, true);
             if (thumbnails.Open(Path.Combine(Paths.GetFileCachePath(Cache.UserID), "Thumbnails.phandb"), true) == OpenResult.Success)
                 Set("_bdb", thumbnails);
+            Set("_exporter", new Exporter(Cache));
+            Set("_searchEngine", new SearchEngine(Cache));
             if (created)
             {
                 ReturnCode code = Cache.Validator.Validate();

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Meldatec.Backend;
 using Meldatec.Backend.Queues;
 using Meldatec.MediaService;
@@ -19,13 +18,6 @@ namespace Meldatec.Tests
     [Collection("Service settings")]
     public class ErrorPathJobTests
     {
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 400 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
         // Cache's Connected/Disconnected handlers, as Cache.Load hooks them onto Connectivity.
         static ConnectivityEventHandler Handler(Engine engine, string name)
         {
@@ -50,7 +42,7 @@ namespace Meldatec.Tests
                     Assert.Equal(CacheResult.Success, engine.Cache.AddAlbum(album));
 
                     // The failed call took the program offline and its operation waits in the queue.
-                    WaitFor(() => !engine.Cache.IsActive);
+                    JobTests.WaitFor(() => !engine.Cache.IsActive);
                     Assert.False(Connectivity.IsOnlineFast);
                     Assert.Equal(1, engine.Cache.WorkQueue.Count);
                     Assert.Null(album.ServiceID);
@@ -62,10 +54,7 @@ namespace Meldatec.Tests
                     Assert.True(engine.Cache.IsActive);
                     engine.Settle();
                     Assert.NotNull(album.ServiceID);
-                    Album server;
-                    using (MediaService.MediaService service = new MediaService.MediaService { Url = engine.StandIn.Server.ServiceUrl })
-                        Assert.Equal(ReturnCode.Success, service.GetAlbum(engine.Cache.SessionCookie, engine.Cache.UserID, album.ServiceID.Value, true, out server));
-                    Assert.Equal("Made offline", server.name);
+                    Assert.Equal("Made offline", JobTests.ServerAlbum(engine, album.ServiceID.Value).name);
                 }
                 finally
                 {
@@ -132,7 +121,7 @@ namespace Meldatec.Tests
 
                 // A failure, not a retry (after it the error dialog, which needs WPF, holds the queue
                 // under the tests); the clip list is queued for validation, the clip and its file stay.
-                WaitFor(() => upload.HasValue);
+                JobTests.WaitFor(() => upload.HasValue);
                 Assert.Equal(OperationResult.ServiceFailure, upload);
                 Assert.True(validateQueued);
                 Assert.Contains(clip, engine.Cache.GetLocalRoot().AudioClips);

@@ -32,6 +32,13 @@ namespace Meldatec.Tests
             return album;
         }
 
+        internal static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 400 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
         // Images made on the service (no upload) and brought down by the periodic sync.
         internal static void NewServerImages(Engine engine, long albumServiceId, ImageInfo[] images)
         {
@@ -115,13 +122,12 @@ namespace Meldatec.Tests
                 Assert.Equal(PreimportStatus.Success, preimport.Status);
                 engine.Cache.Importer.ImportFiles(album, section, null, preimport, false);
                 LocalImage image = null;
-                for (int i = 0; i < 300 && (image == null || image.PendingImport); i++)
+                WaitFor(() =>
                 {
-                    Thread.Sleep(100);
                     using (DataConnection dc = DataConnection.OneUse(engine.Cache.DataCache))
                         image = engine.Cache.DataCache.GetObject<LocalImage>(dc, section.Images[0].UniqueID, 1);
-                }
-                Assert.False(image.PendingImport);
+                    return !image.PendingImport;
+                });
                 Assert.Equal(new FileInfo(clip).Length, image.FullRendition.FileSize);
                 Assert.NotNull(image.ThumbnailRendition);
 
@@ -129,13 +135,11 @@ namespace Meldatec.Tests
                 // service makes its thumbnails from those bytes. (The upload then hands the
                 // full-size file to FullSizeQueue, which Engine cannot build.)
                 engine.Cache.WorkQueue.Resume();
-                ImageInfo server = null;
-                for (int i = 0; i < 300 && (server == null || !server.renditions.Any(r => r.rendition_type == ImageRenditionType.Thumbnail640x480)); i++)
+                WaitFor(() =>
                 {
-                    Thread.Sleep(100);
-                    server = ServerAlbum(engine, album.ServiceID.Value).sections[0].image_infos?.FirstOrDefault();
-                }
-                Assert.Contains(server.renditions, r => r.rendition_type == ImageRenditionType.Thumbnail640x480);
+                    ImageInfo server = ServerAlbum(engine, album.ServiceID.Value).sections[0].image_infos?.FirstOrDefault();
+                    return server != null && server.renditions.Any(r => r.rendition_type == ImageRenditionType.Thumbnail640x480);
+                });
                 File.Delete(clip);
             }
         }
