@@ -55,6 +55,12 @@ namespace Meldatec.UI
             _editorPage = new EditorPage(this);
             _captionerPage = new CaptionerPage(this);
             _nuxPage = new NuxPage(this);
+            // The pages stay in the window from the start, so their Loaded and Unloaded run once.
+            foreach (UIElement page in new UIElement[] { _albumsPage, _albumEditPage, _editorPage, _captionerPage, _nuxPage })
+            {
+                page.Visibility = Visibility.Collapsed;
+                PageHost.Children.Add(page);
+            }
 
             Loaded += MainWindow_Loaded;
             ContentRendered += MainWindow_ContentRendered;
@@ -101,9 +107,12 @@ namespace Meldatec.UI
 
             IPage page = GetPage(view);
             if (_currentPage != null)
+            {
                 _currentPage.OnTransitionFrom();
+                ((UIElement)_currentPage).Visibility = Visibility.Collapsed;
+            }
             _currentPage = page;
-            PageHost.Child = (UIElement)page;
+            ((UIElement)page).Visibility = Visibility.Visible;
             page.OnTransitionTo();
         }
 

@@ -810,7 +810,6 @@ namespace Meldatec.UI.Dialogs
                 return;
 
             String caption = this.Caption.Text;
-            double aspectRatio = _aspectRatios[this.AspectRatio.SelectedIndex];
             LocalImage image = this.ActiveImage;
             ObjectChange[] changes;
             // Changes are recorded inside the context, which tracks the property sets on the image
@@ -820,7 +819,7 @@ namespace Meldatec.UI.Dialogs
                 if (_captionChanged)
                     image.Caption = caption;
                 if (_aspectChanged)
-                    image.VideoAspectRatio = aspectRatio;
+                    image.VideoAspectRatio = _aspectRatios[this.AspectRatio.SelectedIndex];
 
                 changes = context.Changes.ToArray();
             }

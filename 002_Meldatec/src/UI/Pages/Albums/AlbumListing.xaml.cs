@@ -674,6 +674,10 @@ namespace Meldatec.UI.Pages.Albums
             {
                 return;
             }
+
+            // The thumbnail panel's name box renames the album
+            EnsureSelected(targetAlbum);
+            MainWindow.AlbumsPage.thumbnailPanel.BeginEditFromListing(null, false);
         }
         
         /// <summary>
@@ -887,6 +891,10 @@ namespace Meldatec.UI.Pages.Albums
             {
                 return;
             }
+
+            // The section's name box in the thumbnail panel renames it
+            EnsureSelected(MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 0));
+            MainWindow.AlbumsPage.thumbnailPanel.BeginEditFromListing(targetSection, false);
         }
 
         private void DeleteSectionCommand_CanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -1021,6 +1029,10 @@ namespace Meldatec.UI.Pages.Albums
             {
                 return;
             }
+
+            // The section's edit control in the thumbnail panel, as its "edit section" opens it
+            EnsureSelected(MainWindow.Cache.DataCache.GetObject<LocalAlbum>(targetSection.AlbumID, 0));
+            MainWindow.AlbumsPage.thumbnailPanel.BeginEditFromListing(targetSection, true);
         }
 
         private void ExportSectionCommand_Executed(object sender, ExecutedRoutedEventArgs e)

@@ -3137,6 +3137,33 @@ namespace Meldatec.UI.Pages.Albums
          EndEditSection(cp, control);
       }
 
+      /// <summary>
+      /// The album listing's Rename, Rename Section and Edit Section, once the album is selected
+      /// and laid out (after the context menu has given the focus back): the album's or the
+      /// section's name box takes the focus, and saves on LostFocus or Enter, or the section's edit
+      /// control opens.
+      /// </summary>
+      public void BeginEditFromListing(LocalSection section, bool editSection)
+      {
+         Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(delegate
+         {
+            if (section == null)
+            {
+               albumNameTextBox.Focus();
+               return;
+            }
+
+            SelectedSection = section;
+            ContentPresenter container = SectionsContainer.ItemContainerGenerator.ContainerFromItem(section) as ContentPresenter;
+            if (container == null) return;
+
+            if (editSection)
+               BeginEditSection(container);
+            else
+               ((TextBox)container.ContentTemplate.FindName("sectionNameTextBox", container)).Focus();
+         }));
+      }
+
       private void BeginEditSection(ContentPresenter p)
       {
          if (ActiveAlbum.AlbumType == AlbumType.RecycleBin)
