@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Meldatec.UI.Dialogs.MusicLibrary;
 using Xunit;
 
@@ -57,6 +59,27 @@ namespace Meldatec.Tests
             Assert.Equal("Coastlines", info.Album);
             Assert.Equal(7, info.TrackNumber);
             Assert.False(info.IsProtected);
+        }
+
+        [Fact]
+        public void ReadsTheId3v2TagsFfmpegWrites()
+        {
+            // A title of over 127 bytes, not all ASCII: ID3v2.3 holds it as UTF-16 after a byte-order mark,
+            // ID3v2.4 as UTF-8 in a frame of syncsafe size; ffmpeg ends every text with a zero.
+            string title = "Mar\u00e9e du matin" + string.Concat(Enumerable.Repeat(", and the long swell", 10));
+            foreach (int version in new[] { 3, 4 })
+            {
+                string path = Path.Combine(_dir, "v" + version + ".mp3");
+                using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -nostdin -y -f lavfi -i anullsrc -t 0.5 -id3v2_version " + version
+                    + " -metadata \"title=" + title + "\" -metadata \"artist=The Harbour Band\" -metadata album=Coastlines \"" + path + "\"") { UseShellExecute = false }))
+                {
+                    ffmpeg.WaitForExit();
+                    Assert.Equal(0, ffmpeg.ExitCode);
+                }
+
+                AudioInfo info = AudioTagParser.ParseFile(path);
+                Assert.Equal(new[] { title, "The Harbour Band", "Coastlines" }, new[] { info.Title, info.Artist, info.Album });
+            }
         }
     }
 }

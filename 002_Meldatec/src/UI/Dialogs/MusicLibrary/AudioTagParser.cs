@@ -150,8 +150,15 @@ namespace Meldatec.UI.Dialogs.MusicLibrary {
 			// shorter. If the frame size is 1, the length becomes 0, and ReadString then reads up
 			// to a null byte instead.
 			maxLength--;
+			// UTF-16 text starts with a byte-order mark, which gives its byte order and is not
+			// part of the text.
+			if (encoding == Encoding.Unicode && maxLength > 2) {
+				encoding = (reader.ReadUInt16() == 0xFFFE) ? Encoding.BigEndianUnicode : Encoding.Unicode;
+				maxLength -= 2;
+			}
 
-			return (ReadString(reader, encoding, maxLength)).Trim();
+			// Text may end in a terminating zero (two bytes in UTF-16), which is not part of it.
+			return (ReadString(reader, encoding, maxLength)).TrimEnd('\0').Trim();
 		}
 
 		/// <summary>
@@ -496,8 +503,12 @@ namespace Meldatec.UI.Dialogs.MusicLibrary {
 				} else {
 					// Frames in v2.3 and v2.4 start with a four-byte ID, a four-byte big-endian
 					// size and two flag bytes, so the size is swapped to host order. For example,
-					// bytes 00 00 01 0A give a size of 266.
+					// bytes 00 00 01 0A give a size of 266. v2.4 writes the size syncsafe, seven bits
+					// to a byte, so there the same bytes give 138.
 					Size = IPAddress.NetworkToHostOrder(reader.ReadInt32());
+					if (version == 0x04) {
+						Size = (Size & 0x7F) | (Size >> 1 & 0x3F80) | (Size >> 2 & 0x1FC000) | (Size >> 3 & 0xFE00000);
+					}
 					Flags = (ushort)IPAddress.NetworkToHostOrder(reader.ReadInt16());
 				}
 
