@@ -1206,9 +1206,16 @@ namespace Meldatec.Backend.Queues
                 }
 
                 //
-                // Sync up the queue state, and re-save to database
+                // Sync up the queue state, and re-save to database. Dispose may interrupt the
+                // worker here too.
                 //
-                UpdateState();
+                try
+                {
+                    UpdateState();
+                }
+                catch (ThreadInterruptedException)
+                {
+                }
             }
         }
 
