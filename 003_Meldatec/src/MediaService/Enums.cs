@@ -57,7 +57,7 @@ namespace Meldatec.MediaService
         Premium = 1,
         [XmlIgnore] premium = Premium,
         [XmlIgnore] paid = Premium,
-        [XmlIgnore] VIPPremium = Premium,
+        VIPPremium = 2,
         [XmlIgnore] PrimaryMember = Premium,
     }
 
