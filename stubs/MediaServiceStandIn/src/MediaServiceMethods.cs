@@ -3,7 +3,8 @@
 // out from ServiceData: new ids and versions, moved and copied items, the recycle bin, reverted
 // and transformed images, search hits. A session must be valid and belong to the uid a call
 // names (BadSession / InvalidUser otherwise); a change sent with an album, audio, group or user
-// version other than the current one is refused with StaleVersion.
+// version other than the current one is refused with StaleVersion, and a style that is not in
+// the catalogue with GeneralError.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,6 +53,12 @@ namespace MediaServiceStandIn
         private static bool Names(string[] fields, string name)
         {
             return fields != null && fields.Any(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>False when the fields set a style that is not in the catalogue (no style, for an album, is the website's).</summary>
+        private bool KnownStyle(string[] fields, int? style)
+        {
+            return !Names(fields, "style") || !style.HasValue || Data.Styles.Any(s => s.style_id == style.Value);
         }
 
         /// <summary>Puts items in the order an ordinal string lists their ids; the rest keep their place at the end.</summary>
@@ -276,7 +283,7 @@ namespace MediaServiceStandIn
 
             results.style_version = 1;
             if (client.style_version != results.style_version)
-                results.styles = new Style[0];
+                results.styles = Data.Styles.ToArray();
             results.audio_version = user.AudioVersion;
             if (client.audio_version != user.AudioVersion)
                 results.audio_clips = user.AudioClips.Select(c => c.Info).ToArray();
@@ -366,7 +373,7 @@ namespace MediaServiceStandIn
             ReturnCode code = Data.Authorize(session_cookie, uid, out user);
             if (code != ReturnCode.Success)
                 return code;
-            if (album_ids == null || album_versions == null || album_ids.Length != album_versions.Length || album == null)
+            if (album_ids == null || album_versions == null || album_ids.Length != album_versions.Length || album == null || !KnownStyle(fields, album.style))
                 return ReturnCode.GeneralError;
             StoredAlbum[] albums = album_ids.Select(id => Data.FindAlbum(user, id, false)).ToArray();
             for (int i = 0; i < albums.Length; i++)
@@ -1097,6 +1104,11 @@ namespace MediaServiceStandIn
 
         public ReturnCode UpdateRegisteredUserWebsiteInfo(string session_cookie, long uid, RegisteredUserWebsiteInfo info, string[] fields, out int? new_version)
         {
+            if (!KnownStyle(fields, info.style))
+            {
+                new_version = null;
+                return ReturnCode.GeneralError;
+            }
             if (Names(fields, "featured_images"))
             {
                 UserAccount user;

@@ -1,11 +1,13 @@
 // Stand-in for the media service: everything it knows, kept in memory. Accounts, sessions,
 // albums with their sections and images, renditions with their bytes, audio clips, groups,
-// upload states and application settings. Every answer is worked out from what earlier requests
-// stored here. Sign-in is a plain stand-in: an e-mail address and password that a test or the
+// upload states, application settings and the style catalogue (from its settings; a new
+// account's website starts on its first style). Every answer is worked out from what earlier
+// requests stored here. Sign-in is a plain stand-in: an e-mail address and password that a test or the
 // command line sets up. Billing is a stand-in too: every account is free (not premium) unless
 // SetPremium says otherwise.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using Meldatec.MediaService;
 using MeldatecUtilities;
@@ -30,8 +32,23 @@ namespace MediaServiceStandIn
         internal readonly Dictionary<string, string> GlobalSettings = new Dictionary<string, string>();
         internal readonly List<EventItem> LoggedEvents = new List<EventItem>();
         internal readonly List<byte[]> DiagnosticLogs = new List<byte[]>();
+        internal readonly List<Style> Styles = new List<Style>();
 
         private long _nextId = 1000;
+
+        /// <summary>
+        /// Reads the style catalogue from the stand-in's own settings (App.config, Styles), from its
+        /// assembly's config file, so that a server started inside another process has it too.
+        /// </summary>
+        public ServiceData()
+        {
+            KeyValueConfigurationElement styles = ConfigurationManager.OpenExeConfiguration(typeof(ServiceData).Assembly.Location).AppSettings.Settings["Styles"];
+            foreach (string style in (styles != null ? styles.Value : string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] names = style.Split('|');
+                Styles.Add(new Style { style_id = (int)NewId(), simple_name = names[0], full_name = names[1], category = names[2], version = 1 });
+            }
+        }
 
         internal long NewId()
         {
@@ -67,7 +84,7 @@ namespace MediaServiceStandIn
                 user.Local = new RegisteredUserLocal { uid = uid, creation_time = now, last_modification_time = now, version = 1 };
                 user.AccountInfo = new RegisteredUserAccountInfo { uid = uid, version = 1, last_modification_time = now, auto_date = true, slideshow_time_per_image = 5 };
                 user.PublicProfile = new RegisteredUserPublicProfile { uid = uid, version = 1, last_modification_time = now, EmailAddress = email, vanity_url = user.Global.vanity_url };
-                user.WebsiteInfo = new RegisteredUserWebsiteInfo { uid = uid, version = 1, last_modification_time = now, featured_images = new RegisteredUserFeaturedImage[0], website_style_resources = new RegisteredUserStyleResourceView[0] };
+                user.WebsiteInfo = new RegisteredUserWebsiteInfo { uid = uid, version = 1, last_modification_time = now, style = Styles.Count > 0 ? Styles[0].style_id : 0, featured_images = new RegisteredUserFeaturedImage[0], website_style_resources = new RegisteredUserStyleResourceView[0] };
                 user.BillingInfo = new RegisteredUserBillingInfo { uid = uid, version = 1, last_modification_time = now, billing_type = BillingType.None, credit_cards = new StoredCreditCard[0], transactions = new RegisteredUserAccountTransaction[0] };
                 Users[uid] = user;
 
