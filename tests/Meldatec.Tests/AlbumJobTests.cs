@@ -121,6 +121,41 @@ namespace Meldatec.Tests
             }
         }
 
+        [Fact]
+        public void AnAlbumStylePickedFromTheCatalogueReachesTheServiceAndComesBackWithTheNextSync()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalRoot root = engine.Cache.GetLocalRoot();
+                // The style picker lists root.Styles, which the sync fills from the service's catalogue.
+                ServiceStyle style = root.Styles.First(s => s.ServiceID != root.WebsiteInfo.StyleID);
+                Assert.Equal("Harbour Blue", style.FullName);
+                LocalAlbum album = JobTests.NewAlbum(engine, "Trip");
+
+                // As StylePickerDialog.Save with a style picked for the album.
+                ObjectChange[] changes;
+                using (UpdateContext ctx = new UpdateContext(album))
+                {
+                    album.StyleID = style.ServiceID;
+                    changes = ctx.Changes.ToArray();
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateAlbum(album, changes));
+                engine.Settle();
+                Album server = JobTests.ServerAlbum(engine, album.ServiceID.Value);
+                Assert.Equal((int?)style.ServiceID, server.style);
+
+                // Renamed elsewhere, the album comes back whole with the next sync, and its style with it.
+                int[] versions;
+                using (MediaService.MediaService service = JobTests.Service(engine))
+                    Assert.Equal(ReturnCode.Success, service.UpdateAlbums(engine.Cache.SessionCookie, engine.Cache.UserID, new[] { server.album_id }, new[] { server.version }, new Album { name = "Trip 2024" }, new[] { "name" }, out versions));
+                Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
+                LocalAlbum local = engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID);
+                Assert.Equal("Trip 2024", local.Name);
+                Assert.Equal(style.ServiceID, local.StyleID);
+            }
+        }
+
         static ReturnCode TryServerAlbum(Engine engine, long albumServiceId, out Album album)
         {
             using (MediaService.MediaService service = JobTests.Service(engine))
