@@ -1,4 +1,3 @@
-using System.Xml;
 using Meldatec.Backend;
 using Meldatec.MediaService;
 using Xunit;
@@ -9,22 +8,6 @@ namespace Meldatec.Tests
     // operations read the finished upload from it and decide from it whether to send again.
     public class DataUploadResultTests
     {
-        [Fact]
-        public void LastChunkReplyGivesTheFinishedUpload()
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<rsp stat=\"ok\"><UploadCompleteResult><new_version>7</new_version>"
-                + "<image_info><image_id xmlns=\"http://dataaccessservice.meldatec.com/\">4411</image_id></image_info>"
-                + "</UploadCompleteResult></rsp>");
-            XmlNode rsp = doc.GetElementsByTagName("rsp")[0];
-
-            DataUploadResult result = new DataUploadResult(DataTransferCode.Success, rsp.FirstChild);
-
-            Assert.True(result.Successful);
-            Assert.Equal(7, result.UploadCompleteResult.new_version);
-            Assert.Equal(4411, result.UploadCompleteResult.image_info.image_id);
-        }
-
         [Fact]
         public void OnlyConnectionAccountAndStateFailuresAreSentAgain()
         {

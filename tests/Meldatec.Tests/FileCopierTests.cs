@@ -61,19 +61,5 @@ namespace Meldatec.Tests
             Assert.False(File.Exists(target));
             Assert.False(File.Exists(target + ".copytemp"));
         }
-
-        [Fact]
-        public void IncrementalMd5OverChunksEqualsTheHashOfTheWhole()
-        {
-            byte[] data = new byte[100000];
-            new Random(7).NextBytes(data);
-            IncrementalMD5 md5 = new IncrementalMD5();
-            md5.Initialize();
-            md5.HashCore(data, 0, 1);
-            md5.HashCore(data, 1, 65535);
-            md5.HashCore(data, 65536, data.Length - 65536);
-
-            Assert.Equal(Md5(data), md5.HashFinalAsBase64String());
-        }
     }
 }

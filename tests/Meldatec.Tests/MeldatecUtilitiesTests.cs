@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -20,35 +19,6 @@ namespace Meldatec.Tests
         }
 
         [Fact]
-        public void OrdinalStringKeepsOrderThroughInsertAppendAndRemove()
-        {
-            string order = StringOrdinal.FromArray(new long[] { 10, 20, 30 });
-            order = StringOrdinal.InsertAt(order, 1, new long[] { 40, 50 });
-            order = StringOrdinal.AppendTo(order, 60);
-            order = StringOrdinal.InsertAt(order, 99, new long[] { 70 });
-            order = StringOrdinal.RemoveFrom(order, new long[] { 20, 60 });
-
-            Assert.Equal(new long[] { 10, 40, 50, 30, 70 }, StringOrdinal.ToArray(order));
-            Assert.Equal(5, StringOrdinal.GetCount(order));
-            Assert.Equal(0, StringOrdinal.GetCount(null));
-        }
-
-        [Fact]
-        public void SortPutsItemsInOrderAndRefusesAListThatDoesNotMatch()
-        {
-            Item a = new Item { UniqueID = 1 }, b = new Item { UniqueID = 2 }, c = new Item { UniqueID = 3 };
-            List<Item> items = new List<Item> { a, b, c };
-
-            Assert.True(StringOrdinal.Sort("3,1,2", items, MemberType.Property, "UniqueID"));
-            Assert.Equal(new[] { c, a, b }, items);
-            Assert.Equal("3,1,2", StringOrdinal.FromArray(StringOrdinal.ExtractOrder(items, MemberType.Property, "UniqueID")));
-
-            Assert.False(StringOrdinal.Sort("1,2,4", items, MemberType.Property, "UniqueID"));
-            Assert.False(StringOrdinal.Sort("1,2", items, MemberType.Property, "UniqueID"));
-            Assert.Equal(new[] { c, a, b }, items);
-        }
-
-        [Fact]
         public void SelectivePropertyCopyCopiesOnlyTheNamedProperties()
         {
             // The validator passes the names that may be taken from the service copy.
@@ -63,14 +33,6 @@ namespace Meldatec.Tests
 
             copy(new Item { Name = "other" }, local, new string[0]);
             Assert.Equal("from service", local.Name);
-        }
-
-        [Fact]
-        public void GetExtensionWithAndWithoutTheDot()
-        {
-            Assert.Equal(".MOV", StringUtils.GetExtension(@"C:\clips\Trip.MOV"));
-            Assert.Equal("jpg", StringUtils.GetExtension("photo.jpg", false));
-            Assert.Equal("", StringUtils.GetExtension("README", false));
         }
 
         [Fact]

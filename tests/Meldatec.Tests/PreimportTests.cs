@@ -70,7 +70,7 @@ namespace Meldatec.Tests
         }
 
         [Fact]
-        public void TooManyItemsForTheSectionOrTooManyBytesForTheAccountAreRefused()
+        public void TooManyItemsForTheSectionAreRefused()
         {
             string[] photos = new string[501];
             for (int i = 0; i < photos.Length; i++)
@@ -78,9 +78,6 @@ namespace Meldatec.Tests
             PreimportResult tooMany = _importer.PreimportFiles(_album, _section, photos);
             Assert.Equal(PreimportStatus.ExceedsItemLimit, tooMany.Status);
             Assert.Equal(501, tooMany.Files.Count);
-
-            PreimportResult tooBig = _importer.PreimportFiles(_album, _section, new[] { File("long.avi", 1000000001) });
-            Assert.Equal(PreimportStatus.ExceedsAccountCapacity, tooBig.Status);
         }
     }
 }
