@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Threading;
 using Meldatec.Backend;
@@ -113,6 +114,25 @@ namespace Meldatec.Tests
                 Assert.True(cache.AddObject(dc, rendition));
             }
             return image;
+        }
+
+        // RemoveObjects puts its expression after WHERE in dc.Command; the value goes in as a
+        // parameter of that command, which is cleared after as the program clears it.
+        static bool RemoveObjects<T>(DataCache cache, DataConnection dc, string column, long value) where T : BaseObject
+        {
+            IDbDataParameter parameter = dc.Command.CreateParameter();
+            parameter.ParameterName = "@Value";
+            parameter.DbType = DbType.Int64;
+            parameter.Value = value;
+            dc.Command.Parameters.Add(parameter);
+            try
+            {
+                return cache.RemoveObjects<T>(dc, column + "=@Value");
+            }
+            finally
+            {
+                dc.Command.Parameters.Clear();
+            }
         }
 
         [Fact]
@@ -229,7 +249,7 @@ namespace Meldatec.Tests
                 // Nothing left to remove under that key.
                 Assert.False(cache.RemoveObject<LocalImage>(dc, removed.UniqueID));
 
-                Assert.True(cache.RemoveObjects<LocalImageRendition>(dc, "ImageID=" + removed.UniqueID));
+                Assert.True(RemoveObjects<LocalImageRendition>(cache, dc, "ImageID", removed.UniqueID));
                 Assert.Empty(cache.GetObjects<LocalImageRendition>(dc, "ImageID", removed.UniqueID, 0));
             }
 
@@ -294,7 +314,7 @@ namespace Meldatec.Tests
             for (int i = 0; i < 40; i++)
                 StoreImage(cache, album, album.Sections[0], 700000 + i, new string('x', 8000), "/photos/" + i + ".jpg");
             using (DataConnection dc = DataConnection.FromThreadContext(cache))
-                Assert.True(cache.RemoveObjects<LocalImage>(dc, "AlbumID=" + album.UniqueID));
+                Assert.True(RemoveObjects<LocalImage>(cache, dc, "AlbumID", album.UniqueID));
 
             string path = Paths.GetDatabasePath(userId);
             long before = new FileInfo(path).Length;
