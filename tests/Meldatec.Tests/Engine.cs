@@ -108,9 +108,9 @@ namespace Meldatec.Tests
                 if (code != ReturnCode.OK)
                     return code;
             }
-            // Online as Connectivity_Connected goes, but without queueing SetActive: it reports
-            // Cache.ClientVersion, read from the entry assembly's product version, which under the
-            // test host ("18.7.0-release-...") is no System.Version.
+            // Online as Connectivity_Connected goes, but without queueing SetActive (which loads the
+            // service's settings and queues a validation); a test that needs it queues it, as
+            // ErrorPathJobTests does.
             Cache.IsActive = true;
             Cache.WorkQueue.Resume();
             return ReturnCode.OK;

@@ -181,8 +181,8 @@ namespace Meldatec.Operations
             if (app != null)
             {
                 // The dialog is posted to the dispatcher at idle priority so it runs
-                // on the UI thread. With no WPF application there is nothing to show,
-                // and failures here are swallowed so they never fail the operation.
+                // on the UI thread. With no WPF application there is nothing to show.
+                // ExecuteCore swallows failures here so they never fail the operation.
                 app.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new ErrorDialogDelegate(ErrorDialog), errorBuckets);
             }
         }
