@@ -4,8 +4,8 @@
 // back typed by the declared column type (INT as Int32, TINYINT as Byte, BIT as Boolean), COUNT comes
 // back as Int32, a command joins its connection's open transaction, a transaction begun inside another
 // nests in it, a connection only opens an existing file, and SqlCeEngine creates, verifies, repairs and
-// compacts the database file. SQLite locks the whole file where SQL Server Compact locks rows, so the
-// connections one thread has open to a file at once share one SQLite connection and its transaction.
+// compacts the database file. SQLite locks the whole file where SQL Server Compact locks rows, so all
+// threads' connections to a file share one SQLite connection and its transaction.
 
 using System.Collections;
 using System.Collections.Generic;
@@ -23,16 +23,20 @@ namespace System.Data.SqlServerCe
 	public sealed class SqlCeConnection : DbConnection
 	{
 		private string _connectionString;
-		// SQLite locks the whole file for a writer where SQL Server Compact locks rows, so a second
-		// connection a thread opens to a file while its first is open (as DataConnection.OneUse does
-		// inside another's transaction) shares the first's SQLite connection and transaction.
+		// SQLite locks the whole file for a writer where SQL Server Compact locks rows, so every
+		// connection open to a file, on any thread, shares one SQLite connection and its transaction.
+		// SQLite (built serialized, as Debian's is) serialises the calls; a lock on the SQLite connection
+		// guards only Microsoft.Data.Sqlite's list of commands, a statement's count of changed rows and
+		// the state here, and is never held across a transaction.
 		private sealed class Shared
 		{
 			public string Key;
 			public SqliteConnection Connection;
-			public SqliteTransaction Transaction;
-			public int Depth;
 			public int Users;
+			public List<int> Threads = new List<int>(); // the thread of each open transaction
+			public bool Rollback;                       // the outermost one was rolled back
+			public int Named;
+			public List<string> Savepoints = new List<string>(); // SQLite's stack of savepoints
 		}
 
 		private static readonly Dictionary<string, Shared> _open = new Dictionary<string, Shared>();
@@ -55,20 +59,13 @@ namespace System.Data.SqlServerCe
 		public override void Open()
 		{
 			string path = GetPath(_connectionString);
-			string key = Threading.Thread.CurrentThread.ManagedThreadId + "|" + Path.GetFullPath(path);
+			string key = Path.GetFullPath(path);
 			lock (_open)
 			{
-				Shared shared;
-				if (_open.TryGetValue(key, out shared))
-				{
-					shared.Users++;
-					_shared = shared;
-					return;
-				}
+				if (!_open.TryGetValue(key, out _shared))
+					_open[key] = _shared = new Shared { Key = key, Connection = OpenSqlite(path, SqliteOpenMode.ReadWrite) };
+				_shared.Users++;
 			}
-			SqliteConnection connection = OpenSqlite(path, SqliteOpenMode.ReadWrite);
-			lock (_open)
-				_open[key] = _shared = new Shared { Key = key, Connection = connection, Users = 1 };
 		}
 
 		public override void Close()
@@ -91,35 +88,59 @@ namespace System.Data.SqlServerCe
 			throw new NotSupportedException();
 		}
 
-		// SQL Server Compact nests a transaction begun inside another; here the inner ones are savepoints.
+		// A transaction begun while another thread's is open waits for it to end, as SQL Server Compact waits
+		// for a locked row, up to its default lock timeout (2 s); one still open then may be waiting on this
+		// thread (as the work queue's AddImages waits for the import worker), so this one nests in it. A
+		// transaction begun inside another nests as a savepoint, and the outermost one commits (or rolls
+		// back) once every transaction begun inside it has ended.
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
 		{
-			if (_shared.Transaction == null)
+			lock (_connection)
 			{
-				_shared.Transaction = _connection.BeginTransaction();
-				_shared.Depth = 0;
-				return new SqlCeTransaction(this, null);
+				int thread = Threading.Thread.CurrentThread.ManagedThreadId;
+				for (int i = 0; i < 20 && _shared.Threads.Count > 0 && !_shared.Threads.Contains(thread); i++)
+					Threading.Monitor.Wait(_connection, 100);
+				string savepoint = null;
+				if (_shared.Threads.Count == 0)
+				{
+					Execute("BEGIN IMMEDIATE");
+					_shared.Rollback = false;
+				}
+				else
+				{
+					savepoint = "nested" + (++_shared.Named);
+					Execute("SAVEPOINT " + savepoint);
+					_shared.Savepoints.Add(savepoint);
+				}
+				_shared.Threads.Add(thread);
+				return new SqlCeTransaction(this, savepoint);
 			}
-			string savepoint = "nested" + (++_shared.Depth);
-			Execute("SAVEPOINT " + savepoint);
-			return new SqlCeTransaction(this, savepoint);
 		}
 
+		// Savepoints of several threads may end out of order: one still on SQLite's stack is released when
+		// it is on top, and a rollback also drops those begun after it (their work is undone with it).
 		internal void End(string savepoint, bool commit)
 		{
-			if (savepoint == null)
+			lock (_connection)
 			{
-				if (commit)
-					_shared.Transaction.Commit();
-				else
-					_shared.Transaction.Rollback();
-				_shared.Transaction = null;
-				return;
+				int index = _shared.Savepoints.IndexOf(savepoint);
+				if (savepoint == null)
+					_shared.Rollback = !commit;
+				else if (index >= 0 && (!commit || index == _shared.Savepoints.Count - 1))
+				{
+					if (!commit)
+						Execute("ROLLBACK TO " + savepoint);
+					Execute("RELEASE " + savepoint);
+					_shared.Savepoints.RemoveRange(index, _shared.Savepoints.Count - index);
+				}
+				_shared.Threads.Remove(Threading.Thread.CurrentThread.ManagedThreadId);
+				if (_shared.Threads.Count == 0)
+				{
+					_shared.Savepoints.Clear();
+					Execute(_shared.Rollback ? "ROLLBACK" : "COMMIT");
+					Threading.Monitor.PulseAll(_connection);
+				}
 			}
-			if (!commit)
-				Execute("ROLLBACK TO " + savepoint);
-			Execute("RELEASE " + savepoint);
-			_shared.Depth--;
 		}
 
 		private void Execute(string sql)
@@ -143,17 +164,15 @@ namespace System.Data.SqlServerCe
 			base.Dispose(disposing);
 		}
 
-		// A command run on this connection while a transaction is open takes part in it, as in SQL Server Compact.
+		// A command run on this connection while a transaction is open takes part in it, as in SQL Server Compact
+		// (the transaction is begun in SQL, so Microsoft.Data.Sqlite's commands need no Transaction).
 		internal SqliteCommand CreateSqliteCommand(DbTransaction transaction)
 		{
 			if (_connection == null)
 				throw new InvalidOperationException("The connection is not open.");
 
-			SqliteCommand command = _connection.CreateCommand();
-			SqliteTransaction current = _shared.Transaction;
-			if (current != null && current.Connection != null)
-				command.Transaction = current;
-			return command;
+			lock (_connection)
+				return _connection.CreateCommand();
 		}
 
 		internal static string GetPath(string connectionString)
@@ -256,8 +275,10 @@ namespace System.Data.SqlServerCe
 
 		public override int ExecuteNonQuery()
 		{
-			using (SqliteCommand command = CreateSqliteCommand())
-				return command.ExecuteNonQuery();
+			SqliteCommand command = CreateSqliteCommand();
+			lock (command.Connection)
+				using (command)
+					return command.ExecuteNonQuery();
 		}
 
 		// The first column of the first row, typed as the reader types it (so COUNT is an Int32); null without a row.
@@ -451,8 +472,11 @@ namespace System.Data.SqlServerCe
 
 		public override void Close()
 		{
-			_reader.Dispose();
-			_command.Dispose();
+			lock (_command.Connection)
+			{
+				_reader.Dispose();
+				_command.Dispose();
+			}
 		}
 
 		protected override void Dispose(bool disposing)
