@@ -114,10 +114,7 @@ namespace Meldatec.Tests
                 using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x480:rate=10:duration=2 -c:v mpeg4 \"" + clip + "\"") { UseShellExecute = false }))
                     ffmpeg.WaitForExit();
 
-                // As the add-files command does, while the work queue waits (as when offline):
-                // SQLite has one writer, so the queue's AddImages transaction must not wait on
-                // the import worker's (SQL Server Compact locks rows).
-                engine.Cache.WorkQueue.Pause();
+                // As the add-files command does, with the work queue running.
                 PreimportResult preimport = engine.Cache.Importer.PreimportFiles(album, section, new[] { clip });
                 Assert.Equal(PreimportStatus.Success, preimport.Status);
                 engine.Cache.Importer.ImportFiles(album, section, null, preimport, false);
@@ -134,7 +131,6 @@ namespace Meldatec.Tests
                 // The image is made on the service and its normal rendition uploaded; the
                 // service makes its thumbnails from those bytes. (The upload then hands the
                 // full-size file to FullSizeQueue, which Engine cannot build.)
-                engine.Cache.WorkQueue.Resume();
                 WaitFor(() =>
                 {
                     ImageInfo server = ServerAlbum(engine, album.ServiceID.Value).sections[0].image_infos?.FirstOrDefault();
