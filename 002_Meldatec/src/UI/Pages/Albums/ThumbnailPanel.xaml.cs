@@ -201,8 +201,8 @@ namespace Meldatec.UI.Pages.Albums
       }
 
       /// <summary>
-      /// Runs on every Loaded, not only the first one. The StateChanged, StyleLoaded and AddRange
-      /// calls below are repeated each time the panel is loaded again.
+      /// Runs once: the panel's page stays in the main window from its start, so it is loaded
+      /// once and the StateChanged, StyleLoaded and AddRange calls below are made once.
       /// </summary>
       private void ThumbnailPanel_Loaded(object sender, RoutedEventArgs e)
       {
