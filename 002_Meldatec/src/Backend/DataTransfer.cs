@@ -691,9 +691,9 @@ namespace Meldatec.Backend
 												// Check if the UI wants to stop the download
 												if (options.DownloadShouldContinue != null)
 												{
-													// A true return from this callback stops the
+													// A false return from this callback stops the
 													// download.
-													shouldStop = options.DownloadShouldContinue(options.Tag);
+													shouldStop = !options.DownloadShouldContinue(options.Tag);
 												}
 											}
 
@@ -747,7 +747,7 @@ namespace Meldatec.Backend
 														// Check if the UI wants to stop the download
 														if (options.DownloadShouldContinue != null)
 														{
-															shouldStop = options.DownloadShouldContinue(options.Tag);
+															shouldStop = !options.DownloadShouldContinue(options.Tag);
 														}
 													}
 

@@ -13,7 +13,7 @@ namespace Meldatec.Backend
     }
 
     /// <summary>
-    /// Asked after each chunk; true stops the download.
+    /// Asked after each chunk; false stops the download.
     /// </summary>
     public delegate bool DownloadShouldContinueCallback(object tag);
     public delegate void DownloadCompletedCallback(object tag, DataTransferCode code);
