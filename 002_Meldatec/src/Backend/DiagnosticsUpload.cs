@@ -66,7 +66,16 @@ namespace Meldatec.Backend
             var silent = (bool)data[1];
 
             // The whole file is read up front so its length can be sent as ContentLength.
-            var fileData = File.ReadAllBytes(localFile);
+            byte[] fileData;
+            try
+            {
+                fileData = File.ReadAllBytes(localFile);
+            }
+            catch (Exception ex)
+            {
+                Log.Write("DiagnosticsUpload::UploadFile: unable to read log file: " + ex.ToString());
+                return;
+            }
 
             var sessionCookie = Cache.SessionCookie;
             var ownerUid = Cache.UserID;
@@ -107,6 +116,11 @@ namespace Meldatec.Backend
                 // The session cookie is masked before the URL reaches the log.
                 Log.Write("DiagnosticsUpload::UploadFile: url = " + (string.IsNullOrEmpty(sessionCookie) ? url : url.Replace(sessionCookie, "***")));
 
+                const int maxTries = 3;
+                // tryCount runs from 0 through maxTries, so up to four attempts are made.
+                // A new request is built for each attempt.
+                for (var tryCount = 0; tryCount <= maxTries; tryCount++)
+                {
                 HttpWebRequest request;
                 try
                 {
@@ -145,10 +159,6 @@ namespace Meldatec.Backend
                 request.SendChunked = false;
                 request.ContentLength = fileData.Length;
 
-                const int maxTries = 3;
-                // tryCount runs from 0 through maxTries, so up to four attempts are made.
-                for (var tryCount = 0; tryCount <= maxTries; tryCount++)
-                {
                     try
                     {
                         try
