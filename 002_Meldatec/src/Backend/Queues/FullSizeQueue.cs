@@ -662,6 +662,19 @@ namespace Meldatec.Backend.Queues
                     }
 
                     LocalImageRendition rendition = image.FullImportRendition;
+                    if (rendition != null && rendition.IsPresent == false)
+                    {
+                        // A record whose file is gone is replaced by one for the fresh copy.
+                        image.Renditions.Remove(rendition);
+                        rendition.RemoveFromMemoryCache();
+                        using (DataConnection c = DataConnection.FromThreadContext(Cache.DataCache))
+                        {
+                            Cache.DataCache.RemoveObject<LocalImageRendition>(c, rendition.UniqueID);
+                        }
+
+                        rendition = null;
+                    }
+
                     if (rendition == null)
                     {
                         rendition = Factory.Create<LocalImageRendition>(Cache.DataCache);
