@@ -209,6 +209,8 @@ namespace Meldatec.Backend.Queues
 
             foreach (OperationChange change in changes)
             {
+                if (change.ChangeType != changeType)
+                    continue;
                 if (change.AllPropertiesChanged)
                     return true;
                 if (change.PropertiesChanged != null)
@@ -373,7 +375,7 @@ namespace Meldatec.Backend.Queues
 
         public bool IsSafeToExit
         {
-            get { return GetWriteStatus(true); }
+            get { return !GetWriteStatus(true); }
         }
 
         private bool GetWriteStatus(bool ignoreInternal)
@@ -634,10 +636,18 @@ namespace Meldatec.Backend.Queues
                             _operations.Enqueue(operation);
                             break;
 
-                        // Normal goes to the head, ahead of all queued work. The most recently
-                        // enqueued Normal runs first.
+                        // Normal goes ahead of all High and Low work but behind the Normal work
+                        // already queued, so Normal operations run in the order they were enqueued.
                         case OperationPriority.Normal:
-                            _operations.InsertAtHead(operation);
+                            {
+                                LinkedListEntry<Operation> entry = _operations.HeadEntry;
+                                while (entry != null && entry.Value.Priority <= OperationPriority.Normal)
+                                    entry = entry.Next;
+                                if (entry == null)
+                                    _operations.Enqueue(operation);
+                                else
+                                    _operations.InsertBefore(operation, entry);
+                            }
                             break;
                     }
                 }
