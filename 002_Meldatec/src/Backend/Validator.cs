@@ -141,14 +141,14 @@ namespace Meldatec.Backend
                 LogInfo("Validate", "validate {0} detected another validate running; waiting", callCount);
                 // A caller that finds a run in progress waits for that run to release the
                 // semaphore, then releases it again straight away and reports success without
-                // syncing. The running pass is taken to cover this request. While it waits, this
-                // caller still holds the monitor, so _count cannot be decremented under a plain
-                // lock until it gets through.
+                // syncing. The running pass is taken to cover this request. This caller releases
+                // the monitor before it waits, so the running pass can take the lock to decrement
+                // _count and release the semaphore.
+                Monitor.Exit(this);
                 _semaphore.WaitOne(Timeout.Infinite, true);
                 _semaphore.Release();
-                // The monitor is released only after the semaphore has been handed back. A third
-                // caller arriving now sees _count at zero and starts a fresh run.
-                Monitor.Exit(this);
+                // A third caller arriving after the run has ended sees _count at zero and starts
+                // a fresh run.
                 LogInfo("Validate", "validate {0} waited on another validate and is now returning", callCount);
                 return ReturnCode.Success;
             }
@@ -1411,8 +1411,8 @@ namespace Meldatec.Backend
         {
             foreach (MediaService.Section section in album.sections)
             {
-                // image_infos must not be null for any section of an album passed here.
-                if (section.num_images != section.image_infos.Length)
+                // A section without image_infos means the album has no contents.
+                if (section.image_infos == null || section.num_images != section.image_infos.Length)
                     return false;
             }
 
@@ -1534,15 +1534,15 @@ namespace Meldatec.Backend
                                 if (findSectionLeadImageId && serviceSection.image_infos[i].image_id == serviceSection.lead_image_id)
                                 {
                                     LocalImage sectionImage;
-                                    if (newImageMapping.TryGetValue(serviceSection.image_infos[i], out sectionImage))
+                                    if (newImageMapping.TryGetValue(serviceSection.image_infos[i], out sectionImage) && serviceSection.lead_image_id == serviceLeadImageId)
                                     {
-                                        // A matched section lead image also becomes the album's
-                                        // local lead image when no album match has been made yet.
+                                        // A matched section lead image that is also the album's
+                                        // lead image sets the album's local lead image.
                                         localLeadImageId = sectionImage.UniqueID;
                                         findLocalLeadImageId = false;
                                     }
 
-                                    section.LeadImage = new ServiceReference(typeof(LocalImage), serviceSection.lead_image_id, sectionImage.UniqueID);
+                                    section.LeadImage = new ServiceReference(typeof(LocalImage), serviceSection.lead_image_id, sectionImage != null ? (long?)sectionImage.UniqueID : null);
                                     findSectionLeadImageId = false;
                                 }
 
