@@ -52,13 +52,14 @@ namespace Meldatec
                     // otherwise the section's BackupSize stands in for them.
                     if (album.IsPresent)
                     {
+                        int firstImageIndex = removedImageIDs.Count;
                         foreach (LocalImage image in section.Images)
                         {
                             freedSpace += image.OriginalFileSize;
                             removedImageIDs.Add(image.UniqueID);
                             image.RemoveFromMemoryCache();
                         }
-                        removedImageIDsBySection.Add(section.UniqueID, removedImageIDs.ToArray());
+                        removedImageIDsBySection.Add(section.UniqueID, removedImageIDs.GetRange(firstImageIndex, removedImageIDs.Count - firstImageIndex).ToArray());
                     }
                     else
                     {
