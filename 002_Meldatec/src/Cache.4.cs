@@ -20,14 +20,19 @@ namespace Meldatec
     public partial class Cache : IDisposable, ISink
     {
         /// <summary>
-        /// Only quarter turns do anything here. Rotate0 and Rotate180 return Success without
-        /// touching the image, and any other value falls through to a right turn.
+        /// Rotate0 returns Success without touching the image, Rotate180 applies two right turns,
+        /// and any other value falls through to a right turn.
         /// </summary>
         public CacheResult RotateImage(LocalImage image, bool isMassOperation, Rotation rotation)
         {
-            if (rotation == Rotation.Rotate0 || rotation == Rotation.Rotate180)
+            if (rotation == Rotation.Rotate0)
             {
                 return CacheResult.Success;
+            }
+
+            if (rotation == Rotation.Rotate180)
+            {
+                return TransformImage(image, isMassOperation, new TransformAction(TransformType.RotateRight), new TransformAction(TransformType.RotateRight));
             }
 
             TransformAction action;
