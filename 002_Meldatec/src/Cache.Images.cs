@@ -356,10 +356,9 @@ namespace Meldatec
                     // Update the target section with refreshed data
                     using (UpdateContext targetSectionUpdate = new UpdateContext(targetSection))
                     {
-                        // LocalOrder always receives the single id at _targetOrdinal, which does
-                        // not advance, whereas Images inserts at targetOrdinalIndex, which does.
-                        // With several copies at a middle ordinal, the two sequences can differ.
-                        targetSection.LocalOrder = StringOrdinal.InsertAt(targetSection.LocalOrder, _targetOrdinal, targetImageIds);
+                        // LocalOrder receives the single id at the same slot this copy took in
+                        // Images, so the two sequences stay in the same order.
+                        targetSection.LocalOrder = StringOrdinal.InsertAt(targetSection.LocalOrder, _targetOrdinal + i, targetImageIds);
                         targetSection.LocalSize += overallImageSizesMoved;
 
                         // Changes is replaced on each pass. Every task receives only the snapshot
@@ -368,7 +367,7 @@ namespace Meldatec
                     }
 
                     // Record operation
-                    Operation op = CopyImagesImpl.Create(_dataCache, sourceAlbumId, sourceSection.UniqueID, sourceImageIds, targetAlbumId, targetSection.UniqueID, targetImageIds, _targetOrdinal);
+                    Operation op = CopyImagesImpl.Create(_dataCache, sourceAlbumId, sourceSection.UniqueID, sourceImageIds, targetAlbumId, targetSection.UniqueID, targetImageIds, _targetOrdinal + i);
 
                     // Enqueue services request and ensure all final property modifications are synced to the data socket
                     EnqueueBackgroundTask(new OperationBackgroundTask(CopyImagesCoreBackgroundTask), op, targetSection.UniqueID, changes, images, renditions, copyableRenditions);
