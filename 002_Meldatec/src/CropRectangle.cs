@@ -103,12 +103,10 @@ namespace Meldatec {
                 } else if(keepTopRight) {
                   double width = bounds.Height / ratioValue ;
                   double dx = bounds.Width - width ;
-                  bounds.X -= dx ;
+                  bounds.X += dx ;
                   bounds.Width = width ;
                 } else if(keepBottomLeft) {
                   double width = bounds.Height / ratioValue ;
-                  double dx = bounds.Width - width ;
-                  bounds.X += dx ;
                   bounds.Width = width ;
                 } else if(keepBottomRight) {
                   double width = bounds.Height / ratioValue ;
@@ -125,10 +123,7 @@ namespace Meldatec {
                   bounds.Width = width ;
                   bounds.Height = height ;
                 } else if(keepTopRight) {
-                  double height = bounds.Height * ratioValue ;
-                  double width = height / ratioValue ;
-                  double dx = bounds.Width - width ;
-                  bounds.X -= dx ;
+                  double height = bounds.Width * ratioValue ;
                   bounds.Height = height ;
                 } else if(keepBottomLeft) {
                   double height = bounds.Width * ratioValue ;
@@ -175,7 +170,7 @@ namespace Meldatec {
             // caps this at three passes, since refitting and clamping can keep undoing each other.
             if(f) { UpdateToAspectRatio() ;
               if(r < 2) EnsureBounds(r+1) ;
-              else { b.X = b.Y = 0.0 ; b.Width = smallestW ; b.Height = smallestH ; }
+              else { b.X = b.Y = 0.0 ; b.Width = smallestW ; b.Height = smallestH ; Bounds = b ; }
               Update() ; } }
 
           /// <summary>
