@@ -172,7 +172,7 @@ namespace Meldatec.Imaging
 					// sets the event.
 					if (renditions.Count == 0)
 						_pendingEvent.WaitOne();
-					else
+					else try
 					{
 						Int64? albumId = null;
 						Boolean nonSingleAlbum = false;
@@ -190,7 +190,11 @@ namespace Meldatec.Imaging
 
 								images.Add(image);
 							}
-							else images.Add(null);
+							else
+							{
+								images.Add(null);
+								nonSingleAlbum = true;
+							}
 
 							bitmaps.Add(null);
 						}
@@ -315,6 +319,17 @@ namespace Meldatec.Imaging
 									System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.DataBind, new InvalidateImagesDelegate(InvalidateImages), renditions.ToArray(), bitmaps.ToArray(), images);
 							}
 							catch { }
+						}
+						renditions.Clear();
+						bitmaps.Clear();
+						images.Clear();
+					}
+					catch (Exception)
+					{
+						lock (_syncRoot)
+						{
+							foreach (LocalImageRendition rendition in renditions)
+								_processing.Remove(rendition);
 						}
 						renditions.Clear();
 						bitmaps.Clear();
