@@ -242,7 +242,7 @@ namespace Meldatec.Imaging
         private void ReleaseLevel(ImageRenditionType type)
         {
             MultiImageLevel level = MultiImage.GetLevel(type);
-            if (_levels.ContainsKey(level))
+            if (_levels.ContainsKey(level) && !Image.Renditions.Cast<LocalImageRendition>().Any(r => MultiImage.GetLevel(r.RenditionType) == level))
             {
                 _levels.Remove(level);
             }
