@@ -78,8 +78,8 @@ namespace Meldatec.Imaging {
 			// Bytes per pixel, e.g. 32 bits gives 4.
 			Bpp    = bitmap.Format.BitsPerPixel / 8;
 			Scan0  = buffer.Buffer;
-			// Stride assumes tightly packed rows, e.g. width 100 at 3 bytes gives 300.
-			Stride = _wicBitmap.PixelWidth * Bpp;
+			// Stride includes row padding to a 4-byte boundary, e.g. width 101 at 3 bytes gives 304.
+			Stride = ((_wicBitmap.PixelWidth * bitmap.Format.BitsPerPixel + 31) / 32) * 4;
 			
 			PixelOrder = PixelOrder.RGB;
 
