@@ -2,6 +2,7 @@ using System;
 using System.Windows.Media.Imaging;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Drawing.Drawing2D;
 
 using Meldatec.MediaService;
 using Meldatec.Utilities;
@@ -64,7 +65,7 @@ namespace Meldatec.Imaging {
 					pixelHeight = ((desiredWidth / pixelWidth) * pixelHeight);
 					pixelWidth = desiredWidth;
 					
-				} else if(pixelHeight > pixelWidth) {
+				} else {
 					pixelWidth = ((desiredWidth / pixelHeight) * pixelWidth);
 					pixelHeight = desiredWidth;
 				}
@@ -123,7 +124,16 @@ namespace Meldatec.Imaging {
 			unsafe {
 				fixed(byte* pscan0 = _buffer.Buffer) {
 					IntPtr scan0 = new IntPtr(pscan0);
-					return (new Bitmap(width, height, stride, source.Format.BitsPerPixel == 32 ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb, scan0));
+					PixelFormat format = source.Format.BitsPerPixel == 32 ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb;
+					// The view reads the shared buffer, so its pixels are drawn into a bitmap that owns its memory.
+					using(Bitmap view = new Bitmap(width, height, stride, format, scan0)) {
+						Bitmap copy = new Bitmap(width, height, format);
+						using(Graphics g = Graphics.FromImage(copy)) {
+							g.CompositingMode = CompositingMode.SourceCopy;
+							g.DrawImage(view, 0, 0, width, height);
+						}
+						return copy;
+					}
 				}
 			}
 		}
