@@ -29,7 +29,7 @@ namespace Meldatec.Operations
             long[] sectionIds = new long[newSections.Length];
             for (int i = 0; i < newSections.Length; ++i)
             {
-                changes[1 + i] = OperationChange.Create<LocalAlbum>(newSections[i].UniqueID, ChangeType.Add);
+                changes[1 + i] = OperationChange.Create<LocalSection>(newSections[i].UniqueID, ChangeType.Add);
                 sectionIds[i] = newSections[i].UniqueID;
             }
 
