@@ -23,7 +23,7 @@ namespace Meldatec.Operations
         /// </summary>
         public static Operation Create(DataCache dataCache, long albumId, LocalSection newSection)
         {
-            OperationChange[] changes = new OperationChange[] { OperationChange.Create<LocalAlbum>(newSection.UniqueID, ChangeType.Add) };
+            OperationChange[] changes = new OperationChange[] { OperationChange.Create<LocalSection>(newSection.UniqueID, ChangeType.Add) };
             Operation operation = Operation.Create(dataCache, typeof(AddSectionImpl), OperationPriority.Low, changes, albumId, newSection.UniqueID, null, null, null);
 
             // Create parameters
