@@ -61,7 +61,7 @@ namespace Meldatec.Operations
         protected bool DownloadShouldContinueCallback(object tag)
         {
             ExportEntry entry = tag as ExportEntry;
-            return Cache.Exporter.QueryEntryCancelled(entry);
+            return !Cache.Exporter.QueryEntryCancelled(entry);
         }
 
         private delegate void DummyDelegate();
