@@ -111,7 +111,10 @@ namespace Meldatec.Operations
             // it.
             bool cancelled = Cache.Exporter.QueryEntryCancelled(entry);
             if (cancelled)
+            {
+                _cancelled = true;
                 return OperationResult.Success;
+            }
 
             Cache.Exporter.OnEntryStarted(entry);
 
