@@ -46,6 +46,7 @@ namespace Meldatec.Operations
 
         private long _totalSize;
         private long _basePosition;
+        private bool _moveFailed;
 
         protected override OperationResult ExecuteCore()
         {
@@ -123,7 +124,10 @@ namespace Meldatec.Operations
             // a cancelled entry.
             bool cancelled = Cache.Exporter.QueryEntryCancelled(entry);
             if (cancelled)
+            {
+                _cancelled = true;
                 return OperationResult.Success;
+            }
             Cache.Exporter.OnEntryStarted(entry);
 
 
@@ -149,7 +153,7 @@ namespace Meldatec.Operations
                         return OperationResult.Success;
                     }
 
-                    if (!imageSetResult.Successful)
+                    if (!imageSetResult.Successful || _moveFailed)
                         return GeneralError(Meldatec.MediaService.ReturnCode.PC_GENERAL);
 
                     // Don't bother futzing with individual cached/markpresent files - we will get those after the export
@@ -182,8 +186,8 @@ namespace Meldatec.Operations
 
         /// <summary>
         /// IDs not in the lookup are ignored. Otherwise the item's size is added to the progress
-        /// base and the temp file is moved to its filename. A failed move is swallowed, and false
-        /// is returned in every case.
+        /// base and the temp file is moved to its filename, replacing a file already there. A failed
+        /// move deletes the temp file and fails the operation, and false is returned in every case.
         /// </summary>
         private bool DownloadImageCompletedCallback(object tag, long imageId, string tempFile)
         {
@@ -196,9 +200,15 @@ namespace Meldatec.Operations
             Paths.EnsureDirectoryExists(Path.GetDirectoryName(item.Filename));
             try
             {
+                if (File.Exists(item.Filename))
+                    File.Delete(item.Filename);
                 File.Move(tempFile, item.Filename);
             }
-            catch { }
+            catch
+            {
+                _moveFailed = true;
+                try { File.Delete(tempFile); } catch { }
+            }
 
             return false;
         }
