@@ -73,7 +73,7 @@ namespace Meldatec.Operations {
 
 			// The update is sent against the locally recorded group version; without one no
 			// request can be built, so execution stops with a parameter error.
-			int? localVersion = Cache.WorkQueue.GetVersion<ServiceGroup>(Connection);
+			int? localVersion = Cache.WorkQueue.GetVersions<ServiceGroup>(Connection, new long[] {parameters.GroupID})[0];
 			if (!AssertParameter(localVersion != null)) return ParameterError("version == null");
 			#endregion
 
