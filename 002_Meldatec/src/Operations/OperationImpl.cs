@@ -656,13 +656,12 @@ namespace Meldatec.Operations
                     }
                 }
 
-                // A thumbnail is compared against the same list it sits on, so it always finds
-                // itself and is never inserted here.
+                // A thumbnail is inserted only when the image holds no kept thumbnail row already.
                 if (r.rendition_type == Meldatec.MediaService.ImageRenditionType.ThumbNail)
                 {
-                    foreach (Meldatec.MediaService.ImageRendition x in incomingRenditions)
+                    foreach (Meldatec.ObjectModel.LocalImageRendition x in image.Renditions)
                     {
-                        if (x.rendition_type == Meldatec.MediaService.ImageRenditionType.ThumbNail)
+                        if (x.RenditionType == Meldatec.MediaService.ImageRenditionType.ThumbNail && !missing.Contains(x))
                         {
                             match = true;
                             break; 
