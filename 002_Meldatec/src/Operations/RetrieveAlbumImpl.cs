@@ -158,7 +158,7 @@ namespace Meldatec.Operations
                             {
                                 foreach (ImageRendition r in imageData.renditions)
                                 {
-                                    if (r.rendition_type == ImageRenditionType.Large)
+                                    if (r.rendition_type == ImageRenditionType.FullSize)
                                     {
                                         bSkipFullSizeNew = true;
                                         break;
