@@ -97,7 +97,13 @@ namespace Meldatec.Operations
 					switch (rv)
 					{
 						case ReturnCode.PC_VANITY_URL_TOO_SHORT:
+							_isVanityUpdate = true;
+							_errorMessage = "The custom name you tried to set is too short.";
+							break;
 						case ReturnCode.PC_VANITY_URL_TOO_LONG:
+							_isVanityUpdate = true;
+							_errorMessage = "The custom name you tried to set is too long.";
+							break;
 						case ReturnCode.PC_VANITY_URL_RESERVED:
 							_isVanityUpdate = true;
 							_errorMessage = "The custom name you tried to set is already in use.";
