@@ -105,7 +105,7 @@ namespace Meldatec.UI.Controls
 		{
 			AudioClipsProperty = DependencyProperty.Register("AudioClips", typeof(SynchronizedObservableCollection<LocalAudioClip>), typeof(AudioPickerControl), new UIPropertyMetadata(null, new PropertyChangedCallback(OnAudioClipsChanged)));
 			PickerAlbumProperty = DependencyProperty.Register("PickerAlbum", typeof(AudioPickerAlbum), typeof(AudioPickerControl), new UIPropertyMetadata(null));
-			PickerSectionsProperty = DependencyProperty.Register("PickerSections", typeof(SynchronizedObservableCollection<AudioPickerSection>), typeof(AudioPickerControl), new UIPropertyMetadata(new SynchronizedObservableCollection<AudioPickerSection>()));
+			PickerSectionsProperty = DependencyProperty.Register("PickerSections", typeof(SynchronizedObservableCollection<AudioPickerSection>), typeof(AudioPickerControl), new UIPropertyMetadata(null));
 			
 			MusicLibraryCommand = new RoutedUICommand("Add tracks to your music library", "MusicLibraryCommand", typeof(AudioPickerControl));
 			PreviewCommand = new RoutedUICommand("Preview the currently selected music", "PreviewCommand", typeof(AudioPickerControl));
@@ -114,6 +114,7 @@ namespace Meldatec.UI.Controls
 		
 		public AudioPickerControl()
 		{
+			PickerSections = new SynchronizedObservableCollection<AudioPickerSection>();
 			InitializeComponent();
 			
 			this.CommandBindings.Add(new CommandBinding(MusicLibraryCommand, new ExecutedRoutedEventHandler(MusicLibraryCommand_Executed)));
