@@ -425,7 +425,7 @@ namespace Meldatec.UI.Controls
             new FrameworkPropertyMetadata(new Size(),
             FrameworkPropertyMetadataOptions.AffectsMeasure |
             FrameworkPropertyMetadataOptions.AffectsArrange,
-            OnParentVerticalOffsetChanged));
+            OnParentSizeChanged));
         /// <summary>
         /// Gets or sets the parent scroller size associated with this panel.
         /// </summary>
@@ -449,7 +449,7 @@ namespace Meldatec.UI.Controls
             DependencyPropertyChangedEventArgs args)
         {
             FilmstripItemPanel panel = sender as FilmstripItemPanel;
-            if (panel != null)
+            if (panel != null && panel.ScrollOwner != null)
             {
                 panel.ScrollOwner.InvalidateMeasure();
             }
@@ -759,8 +759,9 @@ namespace Meldatec.UI.Controls
                                     // Cache the desired size.
                                     if (itemIndex < _cachedAspectRatios.Count)
                                     {
+                                        double newRatio = child.DesiredSize.Width / child.DesiredSize.Height;
                                         _cachedAspectRatios[itemIndex] =
-                                            child.DesiredSize.Width / child.DesiredSize.Height;
+                                            (Double.IsNaN(newRatio) || Double.IsInfinity(newRatio)) ? 0.0 : newRatio;
                                     }
                                 }
                                 else
@@ -782,8 +783,9 @@ namespace Meldatec.UI.Controls
                                     // Cache the desired size.
                                     if (itemIndex < _cachedAspectRatios.Count)
                                     {
+                                        double newRatio = child.DesiredSize.Width / child.DesiredSize.Height;
                                         _cachedAspectRatios[itemIndex] =
-                                            child.DesiredSize.Width / child.DesiredSize.Height;
+                                            (Double.IsNaN(newRatio) || Double.IsInfinity(newRatio)) ? 0.0 : newRatio;
                                     }
                                 }
                             }
@@ -1026,9 +1028,13 @@ namespace Meldatec.UI.Controls
 
             double itemX = FindX(itemIndex);
             double itemY = 0.0; // always displayed centered in the filmstrip.
-            // The width comes from the cached ratio, so itemIndex must be inside the list.
+            // The width comes from the cached ratio; if FindX has just cleared a stale list, the
+            // ratio is looked up directly.
             // ItemSize 200 and ratio 1.5 give a 300 by 200 rect.
-            return new Rect(itemX, itemY, this.ItemSize * _cachedAspectRatios[itemIndex], this.ItemSize);
+            double ratio = itemIndex < _cachedAspectRatios.Count
+                ? _cachedAspectRatios[itemIndex]
+                : GetChildAspectRatio(itemsControl, itemIndex);
+            return new Rect(itemX, itemY, this.ItemSize * ratio, this.ItemSize);
         }
 
         #endregion Item Members
@@ -1134,9 +1140,9 @@ namespace Meldatec.UI.Controls
                 generator.Remove(new GeneratorPosition(childIndex, 0), 1);
             }
 
-            // 0/0 gives NaN. Storing 0.0 instead marks the ratio as unknown, so it is looked up
-            // again later.
-            if (Double.IsNaN(childAspectRatio))
+            // 0/0 gives NaN and n/0 infinity. Storing 0.0 instead marks the ratio as unknown, so
+            // it is looked up again later.
+            if (Double.IsNaN(childAspectRatio) || Double.IsInfinity(childAspectRatio))
             {
                 childAspectRatio = 0.0;
             }
