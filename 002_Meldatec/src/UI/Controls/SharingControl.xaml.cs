@@ -39,6 +39,7 @@ namespace Meldatec.UI.Controls
         public SharingControl()
         {
             InitializeComponent();
+            Groups = new List<GroupEntry>();
 
             CommandBindings.Add(new CommandBinding(AdjustNotificationsCommand,AdjustNotificationsCommand_Executed,AdjustNotificationsCommand_CanExecute));
             CommandBindings.Add(new CommandBinding(EditGroupCommand,EditGroupCommand_Executed));
@@ -77,8 +78,8 @@ namespace Meldatec.UI.Controls
         public void Setup(Cache cache, LocalRoot root, bool isNewAlbum)
         {
             // Both collections are cleared before being filled so repeated Setup calls don't stack
-            // entries. Groups here may be the shared default list from the property metadata,
-            // which is then filled in place.
+            // entries. Groups here is this control's own list, set in the constructor, which is
+            // then filled in place.
             _groups.Clear();
             Groups.Clear();
 
@@ -224,13 +225,13 @@ namespace Meldatec.UI.Controls
             if (_friendUserIds != null)
             {
                 // A custom friend list is dropped entirely when the friends box is unchecked; with
-                // no custom list, the loop below adds every friend member whatever the box says.
+                // no custom list, the loop below adds every friend member only if the box is checked.
                 if (ShareMyFriendsCheckBox.IsChecked.Value)
                 {
                     shmotificationList.AddRange((IEnumerable<long>)_friendUserIds);
                 }
             }
-            else
+            else if (ShareMyFriendsCheckBox.IsChecked.Value)
             {
                 // No saved friend selection means everyone in the friend group is notified.
                 foreach (ServiceGroupMember member in _root.FriendGroup.Members)
@@ -246,7 +247,7 @@ namespace Meldatec.UI.Controls
                     shmotificationList.AddRange((IEnumerable<long>)_familyUserIds);
                 }
             }
-            else
+            else if (ShareMyFamilyCheckBox.IsChecked.Value)
             {
                 foreach (ServiceGroupMember member in _root.FamilyGroup.Members)
                 {
