@@ -247,7 +247,7 @@ namespace Meldatec.UI.Controls
     public static readonly DependencyProperty ParentSizeProperty = DependencyProperty.Register("ParentSize", typeof(Size), typeof(VirtualizingItemPanel),
             new FrameworkPropertyMetadata(new Size(),
               FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange,
-              OnParentVerticalOffsetChanged));
+              OnParentSizeChanged));
     public Size ParentSize
     {
       get { return (Size)this.GetValue(ParentSizeProperty); }
@@ -258,7 +258,8 @@ namespace Meldatec.UI.Controls
       VirtualizingItemPanel panel = sender as VirtualizingItemPanel;
       if( panel != null )
       {
-        panel.ScrollOwner.InvalidateMeasure();
+        if( panel.ScrollOwner != null )
+          panel.ScrollOwner.InvalidateMeasure();
       }
     }
 
@@ -570,7 +571,8 @@ namespace Meldatec.UI.Controls
 
     public Rect GetItemBounds(int index, bool guessOnFailure)
     {
-      int newGen = this.ItemContainerGenerator.IndexFromGeneratorPosition(new GeneratorPosition(index, 0));
+      GeneratorPosition itemPos = this.ItemContainerGenerator.GeneratorPositionFromIndex(index);
+      int newGen = (itemPos.Offset == 0) ? itemPos.Index : -1;
       if( newGen < 0 )
       {
         // With no realized container, the cell is computed from the layout maths against the
