@@ -51,8 +51,8 @@ namespace Meldatec.UI.Dialogs
 		private void CreateCommand_CanExecute( object sender, CanExecuteRoutedEventArgs e )
 		{
 			e.Handled = true;
-			// Both Create and Cancel are disabled while a service call is in flight; nothing
-			// resets this flag, so the dialog must close once the call completes.
+			// Both Create and Cancel are disabled while a service call is in flight; once a call
+			// is made nothing resets this flag, so the dialog must close once the call completes.
 			e.CanExecute = !_isCallingService;
 		}
 
@@ -113,8 +113,11 @@ namespace Meldatec.UI.Dialogs
 				if (null != result.ButtonData && 0 == result.ButtonData.Value)
 				{
 					Backend.Connectivity.BeginTestNow();
-					// _isCallingService stays true and the wait cursor stays on along this path,
-					// so Create and Cancel remain disabled.
+					// _isCallingService and the wait cursor are cleared along this path, so
+					// Create and Cancel become available again.
+					_isCallingService = false;
+					CommandManager.InvalidateRequerySuggested();
+					this.Cursor = null;
 					return;
 				}
 
@@ -136,6 +139,16 @@ namespace Meldatec.UI.Dialogs
 			MediaService.MediaService service = this.Cache.GetService( false );
 			if (null != service)
 				service.NewGroupCompleted -= new NewGroupCompletedEventHandler( service_NewGroupCompleted );
+
+			if (null != e.Error)
+			{
+				Log.Write( "CreateGroupDialog::service_NewGroupCompleted: failed with error " + e.Error.Message );
+				TaskDialog.Show( this, "An error occured creating the group", "The group could not be created, please try again later or contact support.", "Meldatec", TaskDialogButtons.None, TaskDialogIcon.Warning, true,
+					new TaskDialogButtonData( 0, "Close", true ) );
+				this.DialogResult = false;
+				this.Close();
+				return;
+			}
 
 			ReturnCode result = e.Result;
 			if (ReturnCode.SUCCESS == result)
@@ -192,6 +205,7 @@ namespace Meldatec.UI.Dialogs
 								}
 							}
 						}
+						trans.Commit();
 					}
 					catch
 					{
