@@ -204,6 +204,14 @@ namespace Meldatec.UI.Dialogs
             MediaService.MediaService service = (MediaService.MediaService)sender;
             service.GetExternalLinkCompleted -= new GetExternalLinkCompletedEventHandler(service_GetExternalLinkCompleted);
             object[] state = (object[])e.UserState;
+            if (e.Error != null || e.Cancelled)
+            {
+                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (DummyDelegate)delegate()
+                {
+                    TaskDialog.Show(this, "Unable to Get External Link", "Meldatec could not retrieve the external link. Please try again later.", "Meldatec External Link", TaskDialogButtons.OK, TaskDialogIcon.Error);
+                });
+                return;
+            }
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (FinishGetExternalLinkDelegate)FinishGetExternalLink, state[0] as LocalAlbum, state[1] as LocalSection, state[2] as LocalImage, e.image_url, e.Result);
         }
 
