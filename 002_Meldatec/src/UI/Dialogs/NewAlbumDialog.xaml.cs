@@ -94,9 +94,11 @@ namespace Meldatec.UI.Dialogs
             // The range is applied on Loaded, which runs after the constructor has already copied
             // the album's dates into the pickers.
             this.StartDatePicker.MinDate = new DateTime(1900, 1, 1);
-            this.StartDatePicker.MaxDate = new DateTime(2010, 12, 31);
-            this.EndDatePicker.MinDate = new DateTime(1900, 1, 1);
-            this.EndDatePicker.MaxDate = new DateTime(2010, 12, 31);
+            this.StartDatePicker.MaxDate = DateTimePicker.MaximumDateTime;
+            bool endChecked = this.EndDatePicker.Checked;
+            this.EndDatePicker.MinDate = this.StartDatePicker.Value;
+            this.EndDatePicker.MaxDate = DateTimePicker.MaximumDateTime;
+            this.EndDatePicker.Checked = endChecked;
 
             this.StartDatePicker.Format = DateTimePickerFormat.Long;
             this.EndDatePicker.Format = DateTimePickerFormat.Long;
