@@ -406,7 +406,9 @@ namespace Meldatec.UI.Pages.AlbumOptions
          }
 
          // DateTimePicker throws if Value is set outside MinDate..MaxDate, so album dates outside
-         // the picker range are clamped to the nearest bound instead of assigned directly.
+         // the picker range are clamped to the nearest bound instead of assigned directly. A date
+         // saved from the pickers is local midnight in UTC and is shown in local time; a calendar
+         // day kept at 00:00 UTC (automatic dates) is shown as it is.
          if(localAlbum.StartDate < StartDatePicker.MinDate)
          {
             StartDatePicker.Value = StartDatePicker.MinDate;
@@ -417,7 +419,7 @@ namespace Meldatec.UI.Pages.AlbumOptions
          }
          else
          {
-            StartDatePicker.Value = localAlbum.StartDate;
+            StartDatePicker.Value = (localAlbum.StartDate.TimeOfDay == TimeSpan.Zero) ? localAlbum.StartDate : localAlbum.StartDate.ToLocalTime();
          }
 
          // Setting the start value above may already have raised EndDatePicker.MinDate to the
@@ -433,7 +435,7 @@ namespace Meldatec.UI.Pages.AlbumOptions
          }
          else
          {
-            EndDatePicker.Value = localAlbum.EndDate;
+            EndDatePicker.Value = (localAlbum.EndDate.TimeOfDay == TimeSpan.Zero) ? localAlbum.EndDate : localAlbum.EndDate.ToLocalTime();
          }
 
          // The end picker is ticked only for a multi-day range. Save uses the start date as the
