@@ -192,7 +192,7 @@ namespace Meldatec.UI.Pages.Albums
         void AlbumListing_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // Remove possible PropertyChanged listener from old UserGlobal object
-            if (e.OldValue != null)
+            if ((e.OldValue != null) && (((LocalRoot)e.OldValue).UserGlobal != null))
             {
                 ((LocalRoot)e.OldValue).UserGlobal.PropertyChanged -= UserGlobal_PropertyChanged;
             }
@@ -915,9 +915,8 @@ namespace Meldatec.UI.Pages.Albums
             {
                 return;
             }
-            // A null RecycleAlbum throws here. In the album commands, by contrast, it is compared
-            // as a value.
-            if (localRoot.RecycleAlbum.UniqueID == targetSection.AlbumID)
+            // A null RecycleAlbum skips this check, as the value comparison in the album commands does.
+            if ((localRoot.RecycleAlbum != null) && (localRoot.RecycleAlbum.UniqueID == targetSection.AlbumID))
             {
                 int sectionIndex = localRoot.RecycleAlbum.Sections.IndexOf(targetSection);
                 // Recycle bin will have only 1 section at index 0.  Any subsequent section will be at index > 0, which *can* be removed
