@@ -271,10 +271,11 @@ namespace Meldatec.UI.Pages.Albums
             LocalAlbum album = args.NewValue as LocalAlbum;
             if (album != null)
             {
-                // Choosing a real album closes search. OnIsSearchVisibleChanged then restores
-                // PreviousAlbum and sets SelectedAlbum again while this callback is still running.
+                // Choosing a real album closes search. PreviousAlbum is pointed at the chosen album
+                // first, so OnIsSearchVisibleChanged restores the same value and changes nothing.
                 if (page.IsSearchVisible == true)
                 {
+                    page.searchResultsPanel.PreviousAlbum = album;
                     page.IsSearchVisible = false;
                 }
 
