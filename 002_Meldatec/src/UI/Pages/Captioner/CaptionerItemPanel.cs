@@ -52,7 +52,7 @@ namespace Meldatec.UI.Pages.Captioner
           "ParentSize", typeof(Size), typeof(CaptionerItemPanel),
           new FrameworkPropertyMetadata(new Size(), FrameworkPropertyMetadataOptions.AffectsMeasure |
                                                     FrameworkPropertyMetadataOptions.AffectsArrange,
-          new PropertyChangedCallback(OnParentVerticalOffsetChanged)));
+          new PropertyChangedCallback(OnParentSizeChanged)));
 
         public static readonly DependencyProperty ParentPanelWidthProperty = DependencyProperty.Register(
           "ParentPanelWidth", typeof(double), typeof(CaptionerItemPanel),
@@ -220,7 +220,8 @@ namespace Meldatec.UI.Pages.Captioner
             CaptionerItemPanel panel = sender as CaptionerItemPanel;
             if (panel != null)
             {
-                panel.ScrollOwner.InvalidateMeasure();
+                if (panel.ScrollOwner != null)
+                    panel.ScrollOwner.InvalidateMeasure();
             }
         }
 
