@@ -1103,7 +1103,8 @@ namespace Meldatec.UI.Pages.Editor
             e.Handled = true;
             e.CanExecute = (this.ActiveAlbum != null &&
                 this.ActiveAlbum.AlbumType != AlbumType.Deleted &&
-                !this.ActiveAlbum.IsHidden);
+                !this.ActiveAlbum.IsHidden &&
+                this.ActiveImage != null);
         }
 
         /// <summary>
@@ -1301,6 +1302,11 @@ namespace Meldatec.UI.Pages.Editor
             LocalAlbum album = this.ActiveAlbum;
             LocalSection section = this.ActiveSection;
             LocalImage edit = this.ActiveImage;
+
+            if (album == null || section == null || edit == null)
+            {
+                return;
+            }
 
             int curImage = section.Images.IndexOf(edit);
 
@@ -2682,7 +2688,7 @@ namespace Meldatec.UI.Pages.Editor
             this.IsToolNonexclusive = false;
             this.IsUnsharpMasking = true;
             CommandManager.InvalidateRequerySuggested();
-            this.BeginIncrementalTransform(IncrementalTransform.UnsharpMask);
+            this.BeginIncrementalTransform(IncrementalTransform.UnsharpMask, (int)Math.Round(this.UnsharpValue.Value), 0);
         }
 
         /// <summary>
