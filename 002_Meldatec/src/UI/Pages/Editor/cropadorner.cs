@@ -424,9 +424,10 @@ namespace Meldatec.UI.Pages.Editor
             ApplyRectChanges(ref rect, dx, dy, dw, dh, isCustom);
 
             CropRectangle.Bounds = rect;
-            // Unlike the other handlers, this one does not call EnsureBounds, so ApplyRectChanges
-            // alone keeps the result inside the image.
+            // As in the other handlers, EnsureBounds keeps the result inside the image after the
+            // aspect ratio is reapplied.
             CropRectangle.UpdateToAspectRatio();
+            CropRectangle.EnsureBounds();
         }
 
         /// <summary>
