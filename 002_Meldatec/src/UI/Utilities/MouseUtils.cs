@@ -39,7 +39,7 @@ namespace Meldatec.UI.Utilities
 			// Offset of the element's origin within the root visual, e.g. an element at (20, 30)
 			// turns a client point (100, 100) into (80, 70).
 			GeneralTransform transform = relativeTo.TransformToAncestor(presentationSource.RootVisual);
-			Point offset = transform.Transform(new Point(0, 0));
+			Point offset = presentationSource.CompositionTarget.TransformToDevice.Transform(transform.Transform(new Point(0, 0)));
 			return new Point(mouse.X - offset.X, mouse.Y - offset.Y);
 		}
 	}
