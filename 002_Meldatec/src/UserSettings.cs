@@ -36,7 +36,7 @@ namespace Meldatec
         {
             get
             {
-                if (_localSettings == null) { _localSettings = GetLocalSettings(LastUserID); }
+                if (_localSettings == null || _localSettings.UserID != LastUserID) { _localSettings = GetLocalSettings(LastUserID); }
                 return _localSettings;
             }
         }
@@ -66,6 +66,7 @@ namespace Meldatec
             IsFirstLogin = false;
             Positions = new WindowPositions();
             LocalSettings.Clear();
+            _localSettings = null;
 
             Save();
         }
