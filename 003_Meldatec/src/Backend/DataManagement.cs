@@ -153,10 +153,11 @@ namespace Meldatec.Backend
 				if (!engine.Verify()) {
 					// See if we can repair it
 					try {
-						// Corrupted rows are dropped, and a failed repair is ignored, so a
-						// database that fails verification is still reported as Ok.
+						// Corrupted rows are dropped; a file that cannot be repaired is reported
+						// as Corrupt, so Cache.Load deletes it and a fresh cache is built.
 						engine.Repair(connectionString, RepairOption.DeleteCorruptedRows);
 					} catch (Exception) {
+						return DatabaseFileStatus.Corrupt;
 					}
 
 					return DatabaseFileStatus.Ok;
