@@ -228,7 +228,11 @@ namespace Meldatec.Backend
                     // The existing target is removed first, since File.Move throws if the
                     // destination exists.
                     if (File.Exists(targetLocalPath))
+                    {
+                        long targetSize = new FileInfo(targetLocalPath).Length;
                         File.Delete(targetLocalPath);
+                        lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize -= targetSize; }
+                    }
 
                     File.Move(sourceLocalPath, targetLocalPath);
                 }
@@ -316,9 +320,10 @@ namespace Meldatec.Backend
                     if (!File.Exists(sourceLocalPath))
                         return false;
 
+                    long oldSize = File.Exists(targetLocalPath) ? new FileInfo(targetLocalPath).Length : 0;
                     File.Copy(sourceLocalPath, targetLocalPath, true);
 
-                    long sizeDelta = new FileInfo(targetLocalPath).Length;
+                    long sizeDelta = new FileInfo(targetLocalPath).Length - oldSize;
                     // The target bin's total is adjusted under the target's own lock. Only that
                     // bin is enforced afterward, since only it grew.
                     lock (targetBin._sizeSyncRoot) { if (targetBin._totalSize != null) targetBin._totalSize += sizeDelta; }
@@ -681,9 +686,10 @@ namespace Meldatec.Backend
             {
                 using (new FileLock(targetPath))
                 {
+                    long oldSize = File.Exists(targetPath) ? new FileInfo(targetPath).Length : 0;
                     File.Copy(sourceFile, targetPath, true);
                     
-                    lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += (new FileInfo(targetPath)).Length; }
+                    lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += (new FileInfo(targetPath)).Length - oldSize; }
                 }
                 EnforceCachePolicy();
             }
@@ -706,9 +712,10 @@ namespace Meldatec.Backend
                 {
                     using (new FileLock(targetPath))
                     {
+                        long oldSize = File.Exists(targetPath) ? new FileInfo(targetPath).Length : 0;
                         File.Copy(sourceFile, targetPath, true);
                         
-                        lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += (new FileInfo(targetPath)).Length; }
+                        lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += (new FileInfo(targetPath)).Length - oldSize; }
                     }
                     EnforceCachePolicy();
                 }
@@ -731,8 +738,10 @@ namespace Meldatec.Backend
                 {
                     // In this FileStream overload the final bool is useAsync, so false selects
                     // synchronous I/O.
+                    long oldSize = File.Exists(targetPath) ? new FileInfo(targetPath).Length : 0;
                     using (FileStream fs = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useFileLocking))
                         fs.Write(source, offset, count);
+                    lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize -= oldSize; }
 
                     // Adds count, the number of bytes just written. This matches the new file
                     // length because FileMode.Create truncates any previous content.
@@ -758,6 +767,7 @@ namespace Meldatec.Backend
             {
                 using (new FileLock(targetPath))
                 {
+                    long oldSize = File.Exists(targetPath) ? new FileInfo(targetPath).Length : 0;
                     using (FileStream fs = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useFileLocking))
                     {
                         byte[] buffer = new byte[BufferSize];
@@ -771,6 +781,7 @@ namespace Meldatec.Backend
                             fs.Write(buffer, 0, count);
                         }
                     }
+                    lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize -= oldSize; }
 
                     lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += (new FileInfo(targetPath)).Length; }
                 }
@@ -794,13 +805,14 @@ namespace Meldatec.Backend
                 using (new FileLock(sourceFile))
                 using (new FileLock(targetPath))
                 {
+                    long oldSize = File.Exists(targetPath) ? new FileInfo(targetPath).Length : 0;
                     result = FileCopier.Copy(sourceFile, targetPath, true, buffer);
                     // The total is adjusted and the policy enforced only on a successful copy. Any
                     // other result code leaves both untouched.
                     if (result.Code == FileCopyResultCode.Success)
                     {
                         long fileSize = (new FileInfo(targetPath)).Length;
-                        lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += fileSize; }
+                        lock (_sizeSyncRoot) { if (_totalSize != null) _totalSize += fileSize - oldSize; }
                     }
                 }
 
