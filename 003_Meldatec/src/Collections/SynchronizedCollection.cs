@@ -44,11 +44,15 @@ namespace Meldatec.Collections
         }
 
         /// <summary>
-        /// Reads the inner list without taking the lock.
+        /// Reads the inner list while holding the lock.
         /// </summary>
         public T[] ToArray()
         {
-            return _innerList.ToArray();
+            T[] value;
+
+            lock (_syncRoot)
+                value = _innerList.ToArray();
+            return value;
         }
 
         /// <summary>
