@@ -143,6 +143,7 @@ namespace Meldatec.ObjectModel
 
         internal void BeginEdit(EditContext context)
         {
+            Interlocked.CompareExchange(ref _threadLock, new object(), null);
             Monitor.Enter(_threadLock);
 
             lock (this)
