@@ -347,13 +347,13 @@ namespace Meldatec.ObjectModel
             if (root == null)
                 return;
 
-            // When Groups is null, the built-in flags are not sent either and the target gets an
-            // empty membership list.
-            if (Groups != null)
+            // When Groups is null and no built-in flag is set, the target gets an empty
+            // membership list.
+            if (Groups != null || InFamilyGroup || InFriendsGroup || InPublicGroup)
             {
                 // Capacity covers only the custom groups; up to three built-in entries may grow
                 // the list.
-                System.Collections.Generic.List<MediaService.GroupAlbumMembership> targetGroup = new System.Collections.Generic.List<MediaService.GroupAlbumMembership>(Groups.Length);
+                System.Collections.Generic.List<MediaService.GroupAlbumMembership> targetGroup = new System.Collections.Generic.List<MediaService.GroupAlbumMembership>(Groups == null ? 0 : Groups.Length);
 
                 if (InFamilyGroup)
                     targetGroup.Add(new MediaService.GroupAlbumMembership
@@ -376,7 +376,7 @@ namespace Meldatec.ObjectModel
                                                     owner_uid = root.UserID
                                                 });
 
-                foreach (long group in Groups)
+                foreach (long group in Groups ?? new long[0])
                     targetGroup.Add(new MediaService.GroupAlbumMembership
                                                 {
                                                     group_id = group,
