@@ -46,7 +46,13 @@ namespace Meldatec.Utilities
         else
         {
           // Move the temp file into its permanent place.
-          try { File.Move(tempTargetPath, targetPath); }
+          try
+          {
+            if (File.Exists(targetPath))
+              File.Replace(tempTargetPath, targetPath, null);
+            else
+              File.Move(tempTargetPath, targetPath);
+          }
           catch 
           {
             try { File.Delete(tempTargetPath); }
