@@ -44,7 +44,10 @@ namespace Meldatec.Utilities
       if (_busyCount == 0)
         return false;
       while (_busyCount > 0)
+      {
         _semaphore.WaitOne();
+        _semaphore.Release();
+      }
       return true;
     }
 
