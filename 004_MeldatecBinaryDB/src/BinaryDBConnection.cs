@@ -107,7 +107,15 @@ namespace Meldatec.BinaryDB
       Reader = new BinaryReader(File.Open(fileName, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite));
       if (exists)
       {
-        OpenResult result = InitialRead();
+        OpenResult result;
+        try
+        {
+          result = InitialRead();
+        }
+        catch (EndOfStreamException)
+        {
+          result = OpenResult.DBError;
+        }
         // Recreating deletes every stored item. The recursive call passes false so a second
         // failure is returned instead of looping.
         if (recreateOnFailure && (result == OpenResult.InvalidVersion || result == OpenResult.DBError))
@@ -587,13 +595,22 @@ namespace Meldatec.BinaryDB
         if (createIfMissing)
         {
           InlineContainerCreateCount++;
+          // A full list is refused before the container's tables are allocated, so no space is
+          // left without an owner.
+          if (ContainerList.Count == ContainerList.MaximumCount)
+          {
+            return AccessResult.Full;
+          }
           try
           {
             // Must be constructed before it is registered, because construction advances
             // EmptyOffset past the new container's tables.
             container = new Container(this, EmptyOffset, containerId);
-            _containerCache[containerId] = container;
             var containerResult = ContainerList.AddContainer(containerId, container.FileOffset);
+            if (containerResult == AccessResult.Success)
+            {
+              _containerCache[containerId] = container;
+            }
 
             return containerResult;
           }
@@ -628,7 +645,7 @@ namespace Meldatec.BinaryDB
     internal UInt32 Allocate(int size)
     {
       // this is the escape offset into the file where there is space reserved
-      if (EmptyOffset + size > _fileSize)
+      while (EmptyOffset + size > _fileSize)
       {
         if (!GrowFile())
         {
