@@ -21,17 +21,17 @@ namespace Meldatec.Shell.Utilities {
         [PreserveSig]
         int GetData(ref FORMATETC format, ref STGMEDIUM medium);
         [PreserveSig]
-        void GetDataHere(int format, out STGMEDIUM medium);
+        int GetDataHere(ref FORMATETC format, ref STGMEDIUM medium);
         [PreserveSig]
         int QueryGetData(ref FORMATETC format);
         [PreserveSig]
-        int GetCanonicalFormatEtc(FORMATETC formatIn, out FORMATETC formatOut);
+        int GetCanonicalFormatEtc(ref FORMATETC formatIn, out FORMATETC formatOut);
         [PreserveSig]
         int SetData(ref FORMATETC format, ref STGMEDIUM medium, [In][MarshalAs(UnmanagedType.Bool)] bool release);
         [PreserveSig]
         int EnumFormatEtc(UInt32 direction, ref object enumerator);
         [PreserveSig]
-        int DAdvise(Int32 format, UInt32 advf, object adviseSink, ref UInt32 connection);
+        int DAdvise(ref FORMATETC format, UInt32 advf, object adviseSink, ref UInt32 connection);
         [PreserveSig]
         int DUnadvise(UInt32 connection);
         [PreserveSig]
@@ -48,12 +48,12 @@ namespace Meldatec.Shell.Utilities {
         /// pdwEffect is passed by ref so the target can write back the effect it accepts.
         /// </summary>
         [PreserveSig]
-        int DragEnter(IntPtr pDataObj, UInt64 grfKeyState, POINTL pt, ref UInt64 pdwEffect);
+        int DragEnter(IntPtr pDataObj, UInt32 grfKeyState, POINTL pt, ref UInt32 pdwEffect);
         [PreserveSig]
-        int DragOver(UInt64 grfKeyState, POINTL pt, ref UInt64 pdwEffect);
+        int DragOver(UInt32 grfKeyState, POINTL pt, ref UInt32 pdwEffect);
         [PreserveSig]
         int DragLeave();
         [PreserveSig]
-        int Drop(IntPtr pDataObj, UInt64 grfKeyState, POINTL pt, ref UInt64 pdwEffect);
+        int Drop(IntPtr pDataObj, UInt32 grfKeyState, POINTL pt, ref UInt32 pdwEffect);
     }
 }
