@@ -17,7 +17,7 @@ namespace Seltazo {
 
         #region external methods
 
-        [DllImport("kernel32.dll", EntryPoint = "CopyMemory", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         static extern void CopyMemory(IntPtr destination, IntPtr source, UInt32 length);
 
         #endregion external methods
