@@ -255,11 +255,10 @@ namespace Seltazo
 							{
                                 if( !useThumbnailFile )
                                 {
+                                    // The stream is not disposed, because GDI+ reads from the stream for
+                                    // as long as the image is alive.
                                     MemoryStream imageStream = new MemoryStream(jpegBuffer, 0, bytesWritten);
-                                    using (imageStream)
-                                    {
-                                        result.Thumbnail = Image.FromStream(imageStream);
-                                    }
+                                    result.Thumbnail = Image.FromStream(imageStream);
                                 }
                                 else
                                 {
@@ -432,7 +431,8 @@ namespace Seltazo
 				// Grabs the frame at 1.0 seconds, at the size DirectShow reported.
 				mediaDetector.WriteBitmapBits( 1.0, width, height, tempFile );
 				if(!useThumbnailFile)
-				    result.Thumbnail = Image.FromFile(tempFile);
+				    // The image reads from a copy in memory, so the temp file is not held open.
+				    result.Thumbnail = Image.FromStream(new MemoryStream(File.ReadAllBytes(tempFile)));
 			}
 			catch( Exception e )
 			{
