@@ -68,7 +68,8 @@ namespace Meldatec.UI.Pages.Albums
 
             // The first section of the recycle bin album can never be dragged out; every other
             // section, including other recycle bin sections, can.
-            if (section.AlbumID == albumListing.LocalRoot.RecycleAlbum.UniqueID
+            if (albumListing.LocalRoot.RecycleAlbum != null
+                && section.AlbumID == albumListing.LocalRoot.RecycleAlbum.UniqueID
                 && albumListing.LocalRoot.RecycleAlbum.Sections.IndexOf(section) == 0)
                 return null;
 
@@ -592,7 +593,7 @@ namespace Meldatec.UI.Pages.Albums
             {
                 // The comparer options are only set when website info exists; otherwise
                 // AlbumComparer's defaults apply.
-                _comparer.AlbumComparer.RecycleBinAlbumID = Root.RecycleAlbum.UniqueID;
+                _comparer.AlbumComparer.RecycleBinAlbumID = (Root.RecycleAlbum != null ? Root.RecycleAlbum.UniqueID : 0);
                 _comparer.AlbumComparer.TimelessFirst = websiteInfo.TimelessFirst;
                 _comparer.AlbumComparer.ReverseWithinYear = websiteInfo.ReverseChronological;
                 _groupDescription.TimelessGroupName = _timelessGroupName;
