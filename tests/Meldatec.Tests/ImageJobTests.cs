@@ -104,6 +104,25 @@ namespace Meldatec.Tests
             }
         }
 
+        [Fact]
+        public void SeveralImagesCopiedIntoASectionKeepTheirOrder()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalSection source = AlbumWithImages(engine, "From", "one", "two", "three");
+                LocalSection target = Section(engine, JobTests.NewAlbum(engine, "To").UniqueID);
+                LocalImage[] images = source.Images.OrderBy(i => i.ServiceID).ToArray();
+
+                Assert.Equal(CacheResult.Success, engine.Cache.CopyImages(source.AlbumID, source, new[] { images[0], images[1] }, target.AlbumID, target, null));
+                engine.Settle();
+
+                Assert.Equal(new[] { "one", "two" }, ServerImages(engine, target).Select(i => i.caption));
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(new[] { "one", "two" }, Section(engine, target.AlbumID).Images.Select(i => i.Caption));
+            }
+        }
+
         static SynchronizeClientResults ServerUser(Engine engine)
         {
             SynchronizeClientResults results;

@@ -120,5 +120,46 @@ namespace Meldatec.Tests
                 Assert.Equal(new StringOrdinal(new[] { a.Sections[1].ServiceID.Value, a.Sections[0].ServiceID.Value }).ToString(), onService.section_order);
             }
         }
+
+        [Fact]
+        public void NormalWorkRunsInTheOrderItWasQueuedAndExitIsUnsafeWhileWritesWait()
+        {
+            using (Account account = new Account())
+            {
+                LocalAlbum a = account.Album("A");
+                LocalSection section = a.Sections[0];
+                Assert.True(account.Cache.WorkQueue.IsSafeToExit);
+
+                // As Cache.UpdateSection does, twice in a row: the later name must win.
+                section.Name = "X";
+                account.Enqueue(UpdateSectionsImpl.Create(account.Cache.DataCache, a.UniqueID, new[] { section.UniqueID }, section, new[] { "name" }));
+                Assert.False(account.Cache.WorkQueue.IsSafeToExit);
+                section.Name = "Y";
+                account.Enqueue(UpdateSectionsImpl.Create(account.Cache.DataCache, a.UniqueID, new[] { section.UniqueID }, section, new[] { "name" }));
+
+                while (account.Cache.WorkQueue.RunOne())
+                {
+                }
+
+                Assert.Equal("Y", account.OnService(a).sections[0].name);
+            }
+        }
+
+        [Fact]
+        public void ASectionWaitingToBeAddedIsAPendingSectionAdd()
+        {
+            using (Account account = new Account())
+            {
+                LocalAlbum a = account.Album("A");
+                LocalSection section = Factory.Create<LocalSection>();
+                section.UniqueID = account.Cache.AllocateID();
+                section.Name = "Three";
+
+                // As Cache.AddSection's background task queues it; the Validator keeps the section while this holds.
+                account.Enqueue(AddSectionImpl.Create(account.Cache.DataCache, a.UniqueID, section));
+
+                Assert.True(account.Cache.WorkQueue.HasPendingChange<LocalSection>(section.UniqueID, ChangeType.Add));
+            }
+        }
     }
 }
