@@ -79,5 +79,30 @@ namespace Meldatec.Tests
                 Assert.NotEqual(AccessResult.Success, db.Read(3, 9, 5, 50, buffer, out size));
             }
         }
+
+        [Fact]
+        public void AnEmptyExistingFileIsRecreatedOnOpen()
+        {
+            File.WriteAllBytes(_file, new byte[0]);
+            using (var db = NewConnection(false))
+            {
+                Assert.Equal(OpenResult.Success, db.Open(_file, true));
+                Assert.Equal(AccessResult.Success, db.Write(1, 1, 1, 10, Bytes(10, 0)));
+            }
+        }
+
+        [Fact]
+        public void WritesToAContainerBeyondAFullContainerListAreRefusedEveryTime()
+        {
+            // room for a single container
+            using (var db = new BinaryDBConnection(new int[] { 8192 }, 16, 1, 16, false))
+            {
+                Assert.Equal(OpenResult.Success, db.Open(_file, true));
+                Assert.Equal(AccessResult.Success, db.Write(1, 1, 1, 10, Bytes(10, 0)));
+                Assert.Equal(AccessResult.Full, db.Write(2, 1, 1, 10, Bytes(10, 1)));
+                Assert.Equal(AccessResult.Full, db.Write(2, 1, 1, 10, Bytes(10, 1)));
+                Assert.False(db.Contains(2, 1, 1, 10));
+            }
+        }
     }
 }

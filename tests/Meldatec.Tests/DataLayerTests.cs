@@ -306,6 +306,33 @@ namespace Meldatec.Tests
         }
 
         [Fact]
+        public void ADatabaseFileThatCannotBeRepairedIsReportedCorrupt()
+        {
+            long userId = NewUser();
+            byte[] garbage = new byte[8192];
+            for (int i = 0; i < garbage.Length; i++)
+                garbage[i] = 0xA5;
+            File.WriteAllBytes(Paths.GetDatabasePath(userId), garbage);
+
+            Assert.Equal(DatabaseFileStatus.Corrupt, DataManagement.QueryDatabaseFileStatus(userId));
+        }
+
+        // Overwriting a file in a capped bin counts only the new size, so the file is not evicted.
+        [Fact]
+        public void OverwritingAFileInACappedBinKeepsItAndCountsItOnce()
+        {
+            long userId = NewUser();
+            FileBin bin = new FileBin(new FileCache(userId), "Capped", FileAccessBehavior.LeastRecentlyUsed, 1000, Paths.GetFileCachePath(userId));
+            byte[] data = new byte[600];
+
+            Assert.True(bin.Write(1, 2, data, 0, data.Length));
+            Assert.True(bin.Write(1, 2, data, 0, data.Length));
+
+            Assert.True(bin.Exists(1, 2));
+            Assert.Equal(600, bin.GetTotalSize());
+        }
+
+        [Fact]
         public void PackDatabaseGivesBackTheSpaceOfRemovedRows()
         {
             long userId = NewUser();

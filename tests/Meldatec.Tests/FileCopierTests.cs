@@ -51,6 +51,19 @@ namespace Meldatec.Tests
         }
 
         [Fact]
+        public void ReplacesAnExistingTarget()
+        {
+            string source = WriteSource("src", 5000, 1);
+            string target = WriteSource("dst", 3000, 2);
+
+            FileCopyResult result = FileCopier.Copy(source, target, true, null);
+
+            Assert.Equal(FileCopyResultCode.Success, result.Code);
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
+            Assert.False(File.Exists(target + ".copytemp"));
+        }
+
+        [Fact]
         public void ReportsAMissingSourceAsNotFoundAndLeavesNoTarget()
         {
             string target = Path.Combine(_dir, "dst");

@@ -41,5 +41,25 @@ namespace Meldatec.Tests
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void LocalSettingsFollowTheSignedInUser()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "Meldatec.Settings." + Path.GetRandomFileName() + ".xml");
+            try
+            {
+                UserSettings.Load(file);
+                UserSettings.Instance.LastUserID = 1;
+                UserSettings.Instance.Local.LastAlbumID = 11;
+
+                UserSettings.Instance.LastUserID = 2;
+                Assert.Equal(2, UserSettings.Instance.Local.UserID);
+                Assert.Equal(0, UserSettings.Instance.Local.LastAlbumID);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
