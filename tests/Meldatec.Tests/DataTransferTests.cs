@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using Meldatec.Backend;
 using Meldatec.Credentials;
@@ -8,7 +13,8 @@ using Xunit;
 namespace Meldatec.Tests
 {
     // DataTransfer.UploadChunk sends a chunk of an upload state to the service's transfer address
-    // on the home node and turns the reply into a DataUploadResult.
+    // on the home node and turns the reply into a DataUploadResult; DownloadImageSet reads an
+    // album's renditions back.
     [Collection("Service settings")]
     public class DataTransferTests
     {
@@ -61,6 +67,38 @@ namespace Meldatec.Tests
 
                 // No home node before sign-in: nothing is sent.
                 Assert.Equal(DataTransferCode.Disconnected, new DataTransfer(new Cache(new UserCredentials(uid.Value, StandIn.Email))).UploadChunk(cookie, uid.Value, stateId, 0, clip).Code);
+            }
+        }
+
+        [Fact]
+        public void DownloadsEveryImageOfAnAlbumWhileTheCallerSaysToGoOn()
+        {
+            using (Engine engine = new Engine())
+            using (Bitmap picture = new Bitmap(8, 6))
+            using (MemoryStream jpeg = new MemoryStream())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                picture.Save(jpeg, ImageFormat.Jpeg);
+                Album album = JobTests.ServerAlbum(engine, JobTests.NewAlbum(engine, "Two").ServiceID.Value);
+                int? version;
+                ImageInfo[] added;
+                FileUploadState[] states;
+                using (MediaService.MediaService service = JobTests.Service(engine))
+                    Assert.Equal(ReturnCode.Success, service.NewImages(engine.Cache.SessionCookie, engine.Cache.UserID, album.album_id, album.version, new[] { new ImageInfo { section_id = album.sections[0].section_id }, new ImageInfo { section_id = album.sections[0].section_id } }, null, null, new[] { jpeg.Length, jpeg.Length }, false, null, out version, out added, out states));
+                // The service makes each image's thumbnails from its uploaded picture.
+                foreach (FileUploadState state in states)
+                    Assert.True(engine.Cache.DataTransfer.UploadChunk(engine.Cache.SessionCookie, engine.Cache.UserID, state.upload_state_id, 0, jpeg.ToArray()).Successful);
+
+                // Thumbnails are read whole, web renditions into a file; the callback says to go on after each read.
+                foreach (ImageRenditionType type in new[] { ImageRenditionType.Thumbnail100x100, ImageRenditionType.Web })
+                {
+                    List<long> arrived = new List<long>();
+                    ImageSetResult result = engine.Cache.DataTransfer.DownloadImageSet(engine.Cache.SessionCookie, engine.Cache.UserID, album.album_id, null, type,
+                        new DownloadImageSetOptions { DownloadShouldContinue = tag => true, DownloadImageCompleted = (tag, id, path) => { arrived.Add(id); return false; } });
+                    Assert.Equal(DataTransferCode.Success, result.Code);
+                    Assert.Equal(added.Select(i => i.image_id), arrived);
+                    Assert.False(result.Cancelled);
+                }
             }
         }
     }

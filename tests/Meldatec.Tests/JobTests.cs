@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Meldatec.Backend;
 using Meldatec.Backend.Queues;
@@ -99,6 +100,29 @@ namespace Meldatec.Tests
 
                 Assert.Equal(ReturnCode.OK, engine.Cache.Validator.Validate());
                 Assert.Equal("Summer 2024", engine.Cache.GetLocalRoot().GetAlbum(album.UniqueID).Name);
+            }
+        }
+
+        [Fact]
+        public void AValidateCalledWhileAnotherRunsWaitsForItAndBothReturn()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                Validator validator = engine.Cache.Validator;
+                FieldInfo running = typeof(Validator).GetField("_count", BindingFlags.Instance | BindingFlags.NonPublic);
+                ReturnCode[] codes = new ReturnCode[2];
+                Thread[] calls = Enumerable.Range(0, 2).Select(i => new Thread(() => codes[i] = validator.Validate()) { IsBackground = true }).ToArray();
+                // The service, its data locked, holds the first run in its sync call until the second waits.
+                lock (engine.StandIn.Server.Data.SyncRoot)
+                {
+                    calls[0].Start();
+                    WaitFor(() => (int)running.GetValue(validator) == 1);
+                    calls[1].Start();
+                    WaitFor(() => (calls[1].ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0);
+                }
+                Assert.True(calls[0].Join(30000) && calls[1].Join(30000), "a Validate did not return");
+                Assert.Equal(new[] { ReturnCode.OK, ReturnCode.OK }, codes);
             }
         }
 
