@@ -57,11 +57,11 @@ namespace Meldatec
 		bool _isActive;
 		MeldatecNode _homeNode;
 		MeldatecNode _mediaNode;
-		// background tasks (Cache.6)
+		// background tasks (Cache.LoginAndTasks.cs)
 		object _syncRoot;
 		Queue<BackgroundTask> _pendingTasks;
 		AutoResetEvent _taskRequest;
-		// handlers behind the retrieval events (Cache.5) and CredentialsChanged (Cache.6)
+		// handlers behind the retrieval events (Cache.ServiceAndRetrieval.cs) and CredentialsChanged (Cache.LoginAndTasks.cs)
 		EventHandler<ItemRetrievedEventArgs<LocalAlbum>> bl;
 		EventHandler<RenditionRetrievedEventArgs> bm;
 		EventHandler<AlbumRenditionsRetrievedEventArgs> bn;
