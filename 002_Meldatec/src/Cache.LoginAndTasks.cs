@@ -404,12 +404,12 @@ namespace Meldatec
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                bq += value;
+                _credentialsChanged += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                bq -= value;
+                _credentialsChanged -= value;
             }
         }
 
@@ -531,7 +531,7 @@ namespace Meldatec
         {
             // Copying the delegate first means a handler removed on another thread cannot null it
             // between the check and the call.
-            EventHandler handler = bq;
+            EventHandler handler = _credentialsChanged;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);

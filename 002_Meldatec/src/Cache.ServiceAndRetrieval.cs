@@ -25,37 +25,37 @@ namespace Meldatec
 		public event EventHandler<ItemRetrievedEventArgs<LocalAlbum>> AlbumRetrieved
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { bl += value; }
+			add { _albumRetrieved += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { bl -= value; }
+			remove { _albumRetrieved -= value; }
 		}
 		public event EventHandler<RenditionRetrievedEventArgs> RenditionRetrieved
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { bm += value; }
+			add { _renditionRetrieved += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { bm -= value; }
+			remove { _renditionRetrieved -= value; }
 		}
 		public event EventHandler<AlbumRenditionsRetrievedEventArgs> AlbumRenditionsRetrieved
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { bn += value; }
+			add { _albumRenditionsRetrieved += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { bn -= value; }
+			remove { _albumRenditionsRetrieved -= value; }
 		}
 		public event EventHandler<ItemRetrievedEventArgs<LocalImageExif>> ExifRetrieved
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { bo += value; }
+			add { _exifRetrieved += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { bo -= value; }
+			remove { _exifRetrieved -= value; }
 		}
 		public event EventHandler<ItemRetrievedEventArgs<ServiceStyle>> StyleRetrieved
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { bp += value; }
+			add { _styleRetrieved += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { bp -= value; }
+			remove { _styleRetrieved -= value; }
 		}
 
 		/// <summary>
@@ -594,8 +594,8 @@ namespace Meldatec
 		internal void OnAlbumRetrieved(LocalAlbum album, bool successful)
 		{
 			SignalRetrievalWaiters<LocalAlbum>(album.UniqueID);
-			if (bl != null)
-				bl(this, new ItemRetrievedEventArgs<LocalAlbum>(album, successful));
+			if (_albumRetrieved != null)
+				_albumRetrieved(this, new ItemRetrievedEventArgs<LocalAlbum>(album, successful));
 		}
 
 		public CacheResult RetrieveRendition(LocalImage image, ImageRenditionType renditionType)
@@ -708,8 +708,8 @@ namespace Meldatec
 				}
 				SignalRetrievalWaiters<LocalImage>(imageId);
 
-				if (image != null && bm != null)
-					bm(this, new RenditionRetrievedEventArgs(image, renditionType, successful));
+				if (image != null && _renditionRetrieved != null)
+					_renditionRetrieved(this, new RenditionRetrievedEventArgs(image, renditionType, successful));
 			}
 		}
 
@@ -720,8 +720,8 @@ namespace Meldatec
 			if (album == null)
 				return;
 
-			if (bn != null)
-				bn(this, new AlbumRenditionsRetrievedEventArgs(album, renditionType, successful));
+			if (_albumRenditionsRetrieved != null)
+				_albumRenditionsRetrieved(this, new AlbumRenditionsRetrievedEventArgs(album, renditionType, successful));
 		}
 
 		public CacheResult RetrieveExif(long albumId, long sectionId, long imageId)
@@ -767,8 +767,8 @@ namespace Meldatec
 		{
 			SignalRetrievalWaiters<LocalImageExif>(exif.ImageID);
 
-			if (bo != null)
-				bo(this, new ItemRetrievedEventArgs<LocalImageExif>(exif, successful));
+			if (_exifRetrieved != null)
+				_exifRetrieved(this, new ItemRetrievedEventArgs<LocalImageExif>(exif, successful));
 		}
 
 		public CacheResult RetrieveStyle(long styleId, int version)
@@ -834,8 +834,8 @@ namespace Meldatec
 			// Style waiters are keyed by ServiceID, the same value passed to RetrieveStyle.
 			SignalRetrievalWaiters<ServiceStyle>(style.ServiceID);
 
-			if (bp != null)
-				bp(this, new ItemRetrievedEventArgs<ServiceStyle>(style, successful));
+			if (_styleRetrieved != null)
+				_styleRetrieved(this, new ItemRetrievedEventArgs<ServiceStyle>(style, successful));
 		}
    }
 }

@@ -62,12 +62,12 @@ namespace Meldatec
 		Queue<BackgroundTask> _pendingTasks;
 		AutoResetEvent _taskRequest;
 		// handlers behind the retrieval events (Cache.ServiceAndRetrieval.cs) and CredentialsChanged (Cache.LoginAndTasks.cs)
-		EventHandler<ItemRetrievedEventArgs<LocalAlbum>> bl;
-		EventHandler<RenditionRetrievedEventArgs> bm;
-		EventHandler<AlbumRenditionsRetrievedEventArgs> bn;
-		EventHandler<ItemRetrievedEventArgs<LocalImageExif>> bo;
-		EventHandler<ItemRetrievedEventArgs<ServiceStyle>> bp;
-		EventHandler bq;
+		EventHandler<ItemRetrievedEventArgs<LocalAlbum>> _albumRetrieved;
+		EventHandler<RenditionRetrievedEventArgs> _renditionRetrieved;
+		EventHandler<AlbumRenditionsRetrievedEventArgs> _albumRenditionsRetrieved;
+		EventHandler<ItemRetrievedEventArgs<LocalImageExif>> _exifRetrieved;
+		EventHandler<ItemRetrievedEventArgs<ServiceStyle>> _styleRetrieved;
+		EventHandler _credentialsChanged;
 
 		#endregion
 
