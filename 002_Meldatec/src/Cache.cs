@@ -721,7 +721,7 @@ namespace Meldatec
         {
             // Calculate export targets
             FastDictionaryList<ImageRenditionType, ExportSectionItem> exportItems = new FastDictionaryList<ImageRenditionType, ExportSectionItem>();
-            List<long> fillRenditionIDs = new List<long>(section.Images.Count); // local rendition IDs we should fill
+            List<long> imageIDs = new List<long>(section.Images.Count); // local image IDs we should fill
             foreach (var image in section.Images)
             {
                 ImageRenditionType destType = ImageRenditionType.Full;
@@ -790,14 +790,12 @@ namespace Meldatec
                     item.Size = originalRendition.FileSize;
                     exportItems.Add(destType, item);
 
-                    // The image UniqueID is what goes into this list, even though the variable is
-                    // named for rendition IDs.
-                    fillRenditionIDs.Add(image.UniqueID);
+                    imageIDs.Add(image.UniqueID);
                 }
             }
 
             // Queue export
-            EnqueueBackgroundTask(ExportSectionBackgroundTask, section, entry, fillRenditionIDs.ToArray(), exportItems);
+            EnqueueBackgroundTask(ExportSectionBackgroundTask, section, entry, imageIDs.ToArray(), exportItems);
 
             return CacheResult.Success;
         }
@@ -811,7 +809,7 @@ namespace Meldatec
             // Decode background parameters
             LocalSection section = (LocalSection)parameters[0];
             ExportEntry exportEntry = (ExportEntry)parameters[1];
-            long[] fillRenditionIDs = (long[])parameters[2];
+            long[] imageIDs = (long[])parameters[2];
             var exportItems = (FastDictionaryList<ImageRenditionType, ExportSectionItem>)parameters[3];
 
             // Insert into database is subject to transactions
@@ -821,7 +819,7 @@ namespace Meldatec
                 try
                 {
                     // Queue export
-                    var op = ExportSectionImpl.Create(DataCache, section.AlbumID, section.UniqueID, fillRenditionIDs, exportItems, exportEntry);
+                    var op = ExportSectionImpl.Create(DataCache, section.AlbumID, section.UniqueID, imageIDs, exportItems, exportEntry);
                     bool success = WorkQueue.Enqueue(dc, op);
                     if (!success)
                         throw new ApplicationException("Unable to enqueue operation " + op);
