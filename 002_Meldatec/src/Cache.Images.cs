@@ -604,11 +604,11 @@ namespace Meldatec
             }
             if (sectionsModifieds.KeyCount > 0)
             {
-                LocalSection sectionModifed = Factory.Create<LocalSection>();
+                LocalSection sectionModified = Factory.Create<LocalSection>();
                 foreach (long albumId in sectionsModifieds.Keys)
                 {
                     this.UpdateSections(albumId, sectionsModifieds[albumId].ToArray(),
-                        sectionModifed, new ObjectChange("SlideshowAudioClipID", null));
+                        sectionModified, new ObjectChange("SlideshowAudioClipID", null));
                 }
             }
 

@@ -214,7 +214,7 @@ namespace Meldatec
 
             // Read before the graph is released below; the background task multiplies stored
             // rendition sizes by it.
-            double hackFactor = graph.SourceKernel.Source.AspectRatio;
+            double sourceAspectRatio = graph.SourceKernel.Source.AspectRatio;
 
             // Garbage collect to try to prevent the "file is in use by another process error
             thumb = null;
@@ -229,7 +229,7 @@ namespace Meldatec
             image.Invalidate();
 
             // The parameter order must match the indices unpacked in TransformImageBackgroundTask.
-            EnqueueBackgroundTask(TransformImageBackgroundTask, image, actions, sizes, stillPresent, tempFiles, imageChanges, renditionChanges, hackFactor, canCarveMin);
+            EnqueueBackgroundTask(TransformImageBackgroundTask, image, actions, sizes, stillPresent, tempFiles, imageChanges, renditionChanges, sourceAspectRatio, canCarveMin);
 
             return CacheResult.Success;
         }
@@ -320,7 +320,7 @@ namespace Meldatec
             Dictionary<LocalImageRendition, string> tempFiles = (Dictionary<LocalImageRendition, string>)parameters[4];
             ObjectChange[] imageChanges = (ObjectChange[])parameters[5];
             Dictionary<LocalImageRendition, ObjectChange[]> renditionChanges = (Dictionary<LocalImageRendition, ObjectChange[]>)parameters[6];
-            double hackFactor = (double)parameters[7];
+            double sourceAspectRatio = (double)parameters[7];
             bool canCarveMin = (bool)parameters[8];
 
             TransformLog[] logs = ActionsToLog(actions);
@@ -361,8 +361,8 @@ namespace Meldatec
                                 float prefRenSize = Transformer.GetPreferredSize(rendition.RenditionType);
                                 float renditionWidth = (prefRenSize == -1) ? rendition.Width : prefRenSize;
                                 float renditionHeight = (prefRenSize == -1) ? rendition.Height : prefRenSize;
-                                renditionWidth = (float)(renditionWidth * hackFactor);
-                                renditionHeight = (float)(renditionHeight * hackFactor);
+                                renditionWidth = (float)(renditionWidth * sourceAspectRatio);
+                                renditionHeight = (float)(renditionHeight * sourceAspectRatio);
                                 //  If the prefRenSize was -1, then we just used its preexisting height and width.
                                 //  ScaleDimensions will check if its okay with these values.
                                 if (prefRenSize == -1)
@@ -576,7 +576,7 @@ namespace Meldatec
         /// </summary>
         private CacheResult UpdateAccountInfoBackgroundTask(object[] parameters)
         {
-            ServiceUserAccountInfo aha = (ServiceUserAccountInfo)parameters[0];
+            ServiceUserAccountInfo accountInfo = (ServiceUserAccountInfo)parameters[0];
             ObjectChange[] changes = (ObjectChange[])parameters[1];
 
             using (DataConnection connection = DataConnection.FromThreadContext(this._dataCache))
@@ -585,9 +585,9 @@ namespace Meldatec
                 try
                 {
                     // === COMMIT BEGIN ===
-                    DataCache.UpdateObject(connection, aha, changes);
+                    DataCache.UpdateObject(connection, accountInfo, changes);
 
-                    Operation op = UpdateAccountInfoImpl.Create(DataCache, aha, ObjectModel.BaseObject.GetChangeFields<ServiceUserAccountInfo>(changes));
+                    Operation op = UpdateAccountInfoImpl.Create(DataCache, accountInfo, ObjectModel.BaseObject.GetChangeFields<ServiceUserAccountInfo>(changes));
 
                     bool enqueued = _workQueue.Enqueue(connection, op);
                     if (!enqueued)
