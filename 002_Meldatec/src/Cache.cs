@@ -421,12 +421,11 @@ namespace Meldatec
 			_validateTimer.Elapsed += new System.Timers.ElapsedEventHandler(_validateTimer_Elapsed);
 
 			_fileCache.FileRemoved += new FileRemovedEventHandler(_fileCache_FileRemoved);
-            // Default quotas when the user has set none: 200L*1024*1024 = 209715200 bytes for
-            // thumbnails, 500 MB for normal files and 1000 MB for large files. The L suffix keeps
-            // the 1000 MB product in long arithmetic.
-            _fileCache.Thumbnails.MaximumCapacity = UserSettings.Instance.Local.ThumbnailsSizeQuota ?? 200L * 1024 * 1024;
-            _fileCache.NormalFiles.MaximumCapacity = UserSettings.Instance.Local.NormalFilesSizeQuota ?? 500L * 1024 * 1024;
-            _fileCache.LargeFiles.MaximumCapacity = UserSettings.Instance.Local.LargeFilesSizeQuota ?? 1000L * 1024 * 1024;
+            // Default quotas when the user has set none: 209715200 bytes (200 MB) for
+            // thumbnails, 500 MB for normal files and 1000 MB for large files.
+            _fileCache.Thumbnails.MaximumCapacity = UserSettings.Instance.Local.ThumbnailsSizeQuota ?? FileCache.ThumbnailBinCapacity;
+            _fileCache.NormalFiles.MaximumCapacity = UserSettings.Instance.Local.NormalFilesSizeQuota ?? FileCache.NormalFileBinCapacity;
+            _fileCache.LargeFiles.MaximumCapacity = UserSettings.Instance.Local.LargeFilesSizeQuota ?? FileCache.LargeFileBinCapacity;
 
 			Acquisition.ImportRequested += new EventHandler<AcquisitionEventArgs>(Acquisition_ImportRequested);
 			Acquisition.ImportWaiting += new EventHandler(Acquisition_ImportWaiting);
