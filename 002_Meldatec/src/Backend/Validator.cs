@@ -53,10 +53,10 @@ namespace Meldatec.Backend
         }
 
         /// <summary>
-        /// Despite the name, the returned array is the list of property names to exclude from a
-        /// copy. It is the fixed exclusions plus any properties with pending local updates. The
-        /// copier leaves those properties alone, so a service value never overwrites a local edit
-        /// that is still queued.
+        /// The returned array is the list of property names to copy. It leaves out the fixed
+        /// exclusions and any properties with pending local updates. The copier leaves those
+        /// properties alone, so a service value never overwrites a local edit that is still
+        /// queued.
         /// </summary>
         private string[] GetPropertiesWithoutChanges<T>(long uniqueId, string[] excludeProperties)
             where T : BaseObject
@@ -1903,7 +1903,7 @@ namespace Meldatec.Backend
                     // These fields are never taken from the service. They include the local ids,
                     // presence, the local order (rebuilt in ReconcileUpdates) and the version. Any
                     // property with a pending local edit is excluded as well.
-                    string[] excludeProperties = GetPropertiesWithoutChanges<LocalAlbum>(localAlbum.UniqueID, new string[]
+                    string[] propertiesToCopy = GetPropertiesWithoutChanges<LocalAlbum>(localAlbum.UniqueID, new string[]
                     {
                         "UniqueID",
                         "PrimaryKey",
@@ -1913,7 +1913,7 @@ namespace Meldatec.Backend
                         "Version"
                     });
 
-                    vac.AlbumCopier(convertedAlbum, localAlbum, excludeProperties);
+                    vac.AlbumCopier(convertedAlbum, localAlbum, propertiesToCopy);
 
                     LogInfo("HandleUpdatedAlbums", "album {0}/{1} itself had {2} changes", localAlbum.ServiceID, localAlbum.UniqueID, updateContext.Changes.Count);
 
@@ -2043,7 +2043,7 @@ namespace Meldatec.Backend
             {
                 // AlbumID is excluded so a section move is only ever applied by ReconcileUpdates.
                 // LocalOrder is rebuilt there as well.
-                string[] excludeProperties = GetPropertiesWithoutChanges<LocalSection>(section.UniqueID, new string[]
+                string[] propertiesToCopy = GetPropertiesWithoutChanges<LocalSection>(section.UniqueID, new string[]
                 {
                     "UniqueID",
                     "PrimaryKey",
@@ -2052,7 +2052,7 @@ namespace Meldatec.Backend
                     "LocalOrder"
                 });
 
-                vac.SectionCopier(convertedSection, section, excludeProperties);
+                vac.SectionCopier(convertedSection, section, propertiesToCopy);
 
                 LogInfo("HandleUpdatedSection", "section {0}/{1} itself had {2} changes", (long)section.ServiceID, section.UniqueID, updateContext.Changes.Count);
 
@@ -2082,7 +2082,7 @@ namespace Meldatec.Backend
                 // The parent ids, the import flag, the order and the version are never copied from
                 // the service. Moves are applied in ReconcileUpdates, and the version is written
                 // through the work queue just below.
-                string[] excludeProperties = GetPropertiesWithoutChanges<LocalImage>(image.UniqueID, new string[]
+                string[] propertiesToCopy = GetPropertiesWithoutChanges<LocalImage>(image.UniqueID, new string[]
                 {
                     "UniqueID",
                     "PrimaryKey",
@@ -2094,7 +2094,7 @@ namespace Meldatec.Backend
                     "Version"
                 });
 
-                vac.ImageCopier(convertedImage, image, excludeProperties);
+                vac.ImageCopier(convertedImage, image, propertiesToCopy);
 
                 if (updateContext.Changes.Count > 0)
                 {
@@ -2144,7 +2144,7 @@ namespace Meldatec.Backend
                         // update rendition
                         LocalImageRendition newRendition = Cache.DataCache.ConvertFrom<LocalImageRendition, MediaService.ImageRendition>(serviceRendition);
 
-                        string[] excludeProperties = GetPropertiesWithoutChanges<LocalImageRendition>(localRendition.UniqueID, new string[]
+                        string[] propertiesToCopy = GetPropertiesWithoutChanges<LocalImageRendition>(localRendition.UniqueID, new string[]
                         {
                             "UniqueID",
                             "PrimaryKey",
@@ -2154,7 +2154,7 @@ namespace Meldatec.Backend
 
                         using (UpdateContext updateContext = new UpdateContext(localRendition))
                         {
-                            vac.RenditionCopier(newRendition, localRendition, excludeProperties);
+                            vac.RenditionCopier(newRendition, localRendition, propertiesToCopy);
 
                             if (updateContext.Changes.Count > 0)
                             {
