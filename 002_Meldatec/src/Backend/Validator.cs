@@ -69,7 +69,7 @@ namespace Meldatec.Backend
             where T : BaseObject
         {
             List<string> exclude = new List<string>(excludeProperties);
-            List<string> withoutPendingChanges = new List<string>();
+            List<string> pendingChangeProperties = new List<string>();
 
             if (pendingChanges != null)
             {
@@ -86,8 +86,8 @@ namespace Meldatec.Backend
 
                         foreach (string propName in change.PropertiesChanged)
                         {
-                            if (!withoutPendingChanges.Contains(propName))
-                                withoutPendingChanges.Add(propName);
+                            if (!pendingChangeProperties.Contains(propName))
+                                pendingChangeProperties.Add(propName);
                         }
                     }
                 }
@@ -107,7 +107,7 @@ namespace Meldatec.Backend
                         Attribute.IsDefined(info, typeof(ValidateVisibleAttribute)))
                     {
                         if (!exclude.Contains(info.Name) &&
-                             !withoutPendingChanges.Contains(info.Name))
+                             !pendingChangeProperties.Contains(info.Name))
                             result.Add(info.Name);
                     }
                 }
