@@ -2866,7 +2866,7 @@ namespace Meldatec.Backend.Queues
                         }                        
                         else
                         {
-                            // Bug 33538 - when a pending operation gets updated (HideAlbum for example), and the object caused to be created
+                            // When a pending operation gets updated (HideAlbum for example), and the object caused to be created
                             // (CreateAlbum) finishes first, then this section would write a new operation mapping with the original id
                             // of the record, and not the new id. Then, when the now-redundant create album operation finishes sometime later,
                             // it breaks the mapping.
@@ -3085,7 +3085,7 @@ namespace Meldatec.Backend.Queues
                         {
                             missingEntryIndices[i] = true;
                             
-                            // Bug 33538 - when a pending operation gets updated (HideAlbum for example), and the object caused to be created
+                            // When a pending operation gets updated (HideAlbum for example), and the object caused to be created
                             // (CreateAlbum) finishes first, then this section would write a new operation mapping with the original id
                             // of the record, and not the new id. Then, when the now-redundant create album operation finishes sometime later,
                             // it breaks the mapping.
