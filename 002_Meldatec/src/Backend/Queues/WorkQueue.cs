@@ -507,7 +507,7 @@ namespace Meldatec.Backend.Queues
         /// operation is neither queued nor announced, and UpdateState is skipped. Mappings
         /// preloaded before the failure stay in place.
         /// </summary>
-        public bool Enqueue(DataConnection dc, Operation operation, Operation enqueur)
+        public bool Enqueue(DataConnection dc, Operation operation, Operation enqueuer)
         {
             try
             {
@@ -566,7 +566,7 @@ namespace Meldatec.Backend.Queues
                                 bool inserted = false;
                                 for (LinkedListEntry<Operation> entry = _operations.HeadEntry; entry != null; entry = entry.Next)
                                 {
-                                    if (entry.Value == enqueur)
+                                    if (entry.Value == enqueuer)
                                     {
                                         _operations.InsertAfter(operation, entry);
                                         inserted = true;
