@@ -158,7 +158,7 @@ namespace Meldatec.Backend.Queues
 					if(!section.ServiceID.HasValue)
 						continue;
 
-					int sectionWithRendition = 0;
+					int sectionMissingRenditions = 0;
 					int sectionMaxRenditions = 0;
 
 					foreach(LocalImage image in section.Images)
@@ -174,10 +174,7 @@ namespace Meldatec.Backend.Queues
 
 							if(!rendition.IsPresent)
 							{
-								// Despite its name, this counts renditions that are absent
-								// locally; sectionMaxRenditions counts all renditions known for
-								// the section.
-								sectionWithRendition++;
+								sectionMissingRenditions++;
 
 								totalSizeToFetchInAlbum += rendition.FileSize;
 
@@ -186,7 +183,7 @@ namespace Meldatec.Backend.Queues
 						}
 					}
 
-					albumsWithRenditions += sectionWithRendition;
+					albumsWithRenditions += sectionMissingRenditions;
 
 					albumsMaxRenditions += sectionMaxRenditions;
 				}
