@@ -148,7 +148,7 @@ namespace Meldatec.Backend.Queues
 				if(!album.ServiceID.HasValue)
 					continue;
 
-				int albumsWithRenditions = 0;
+				int albumMissingRenditions = 0;
 				int albumsMaxRenditions = 0;
 				List<long> missingUniqueIDs = new List<long>();
 				long totalSizeToFetchInAlbum = 0;
@@ -183,7 +183,7 @@ namespace Meldatec.Backend.Queues
 						}
 					}
 
-					albumsWithRenditions += sectionMissingRenditions;
+					albumMissingRenditions += sectionMissingRenditions;
 
 					albumsMaxRenditions += sectionMaxRenditions;
 				}
@@ -198,7 +198,7 @@ namespace Meldatec.Backend.Queues
 				numberOfAlbumsWithFetching++;
 
 				// When every rendition is missing, one album-wide request replaces a list of IDs.
-				if(albumsWithRenditions == albumsMaxRenditions)
+				if(albumMissingRenditions == albumsMaxRenditions)
 				{
 					// all members of this album has missing renditions, go and get'em
 					Cache.RetrieveRenditions(album.UniqueID, renditionType);
@@ -212,7 +212,7 @@ namespace Meldatec.Backend.Queues
 				{
 					// The threshold is truncated, so with 15 renditions 13 missing (15 * 0.9 =
 					// 13.5 -> 13) already triggers the album-wide request.
-					if(albumsWithRenditions >= (int)(albumsMaxRenditions * 0.9))
+					if(albumMissingRenditions >= (int)(albumsMaxRenditions * 0.9))
 					{
 						// if at least 90% of the renditions are missing, then recover all
 						Cache.RetrieveRenditions(album.UniqueID, renditionType);
