@@ -189,7 +189,7 @@ namespace Meldatec.Backend.Queues
             Dictionary<string, PreimportFile> deferThmBecauseMoveToAboveMayNotAlreadyExist = new Dictionary<string, PreimportFile>();
             // Maps a path without its extension to the .thm file picked with it. Thumbnail files
             // are never imported as items of their own.
-            Dictionary<string, string> thi = new Dictionary<string, string>();
+            Dictionary<string, string> thmFiles = new Dictionary<string, string>();
             FastLookupList<string> videoExtensions = new FastLookupList<string>(CommonSettings.WindowsClient.VideoExtensions);
             FastLookupList<string> imageExtensions = new FastLookupList<string>(CommonSettings.WindowsClient.ImageExtensions);
 
@@ -211,7 +211,7 @@ namespace Meldatec.Backend.Queues
                     {
                         continue;
                     }
-                    thi[mediaName] = fileName;
+                    thmFiles[mediaName] = fileName;
                     continue;
                 }
 
@@ -303,7 +303,7 @@ namespace Meldatec.Backend.Queues
             // Attaches a picked .thm only to a video with the same path minus extension. Example:
             // "F:\DCIM\MVI_0001.thm" pairs with "F:\DCIM\MVI_0001.avi". A .thm with no matching
             // video is ignored.
-            foreach (KeyValuePair<string, string> thmEntry in thi)
+            foreach (KeyValuePair<string, string> thmEntry in thmFiles)
             {
                 PreimportFile mediaFile;
                 if (deferThmBecauseMoveToAboveMayNotAlreadyExist.TryGetValue(thmEntry.Key, out mediaFile))
