@@ -1645,9 +1645,9 @@ namespace Meldatec.Backend.Queues
                 // it gets an AlternateFull rendition at 1400, then an AlternateNormal at 700, then
                 // a thumbnail at 119.
                 int greaterDimension = bitmap.Width > bitmap.Height ? bitmap.Width : bitmap.Height;
-                bool peerGreater100 = greaterDimension > 700 && !image.IsVideo;
-                bool peerGreater75 = greaterDimension > 575;
-                bool peerGreater20 = greaterDimension > 45;
+                bool largerThanWeb = greaterDimension > 700 && !image.IsVideo;
+                bool largerThanSmallWeb = greaterDimension > 575;
+                bool largerThanSmallThumbnail = greaterDimension > 45;
 
                 if (image.FullRendition == null && image.FullImportRendition == null)
                 {
@@ -1677,7 +1677,7 @@ namespace Meldatec.Backend.Queues
 
                 System.Drawing.Bitmap newBitmap = bitmap;
 
-                if (peerGreater100 && image.FindRendition(IPCMedia.ImageRenditionType.AlternateFull) == null)
+                if (largerThanWeb && image.FindRendition(IPCMedia.ImageRenditionType.AlternateFull) == null)
                 {
                     LocalImageRendition rendition = Factory.Create<LocalImageRendition>(_cache.DataCache);
                     rendition.UniqueID = _cache.AllocateID();
@@ -1697,7 +1697,7 @@ namespace Meldatec.Backend.Queues
                     newRenditions.Add(rendition);
                 }
 
-                if (peerGreater75 || peerGreater20)
+                if (largerThanSmallWeb || largerThanSmallThumbnail)
                 {
                     IPCMedia.ImageRenditionType renditionType;
                     float resolution;
@@ -1705,7 +1705,7 @@ namespace Meldatec.Backend.Queues
                     // An item whose larger side is from 46 to 575 pixels gets a thumbnail-class
                     // alternate. Larger items get the normal alternate. Videos also take this path
                     // when they have a thumbnail frame.
-                    if (!peerGreater75 && peerGreater20)
+                    if (!largerThanSmallWeb && largerThanSmallThumbnail)
                     {
                         // Thumb renditions
                         renditionType = IPCMedia.ImageRenditionType.AlternateThumbnail;
