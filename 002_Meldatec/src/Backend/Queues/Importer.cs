@@ -1903,8 +1903,8 @@ namespace Meldatec.Backend.Queues
                 srcInfo = new FileInfo(_cache.FileCache.Imports.GetFilePath(image.UniqueID, recycledRenditionId.Value));
                 hash = Convert.ToBase64String(Hash.HashByteArray(buffer.Buffer, 0, size));
 
-                MemoryStream rotatedMemstrea = new MemoryStream(buffer.Buffer, false);
-                bitmap = System.Drawing.Image.FromStream(rotatedMemstrea, true, true) as System.Drawing.Bitmap;
+                MemoryStream rotatedMemstream = new MemoryStream(buffer.Buffer, false);
+                bitmap = System.Drawing.Image.FromStream(rotatedMemstream, true, true) as System.Drawing.Bitmap;
             }
         }
 
