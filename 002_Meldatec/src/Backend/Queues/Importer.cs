@@ -1645,9 +1645,9 @@ namespace Meldatec.Backend.Queues
                 // it gets an AlternateFull rendition at 1400, then an AlternateNormal at 700, then
                 // a thumbnail at 119.
                 int greaterDimension = bitmap.Width > bitmap.Height ? bitmap.Width : bitmap.Height;
-                bool largerThanWeb = greaterDimension > 700 && !image.IsVideo;
-                bool largerThanSmallWeb = greaterDimension > 575;
-                bool largerThanSmallThumbnail = greaterDimension > 45;
+                bool largerThanWeb = greaterDimension > ImageConstants.WebSize && !image.IsVideo;
+                bool largerThanSmallWeb = greaterDimension > ImageConstants.SmallWebSize;
+                bool largerThanSmallThumbnail = greaterDimension > ImageConstants.SmallThumbnailSize;
 
                 if (image.FullRendition == null && image.FullImportRendition == null)
                 {
@@ -1709,14 +1709,14 @@ namespace Meldatec.Backend.Queues
                     {
                         // Thumb renditions
                         renditionType = IPCMedia.ImageRenditionType.AlternateThumbnail;
-                        resolution = 575;
-                        quality = 80;
+                        resolution = ImageConstants.SmallWebSize;
+                        quality = ImageConstants.SmallWebJpegQuality;
                     }
                     else
                     {
                         renditionType = IPCMedia.ImageRenditionType.AlternateNormal;
-                        resolution = 700;
-                        quality = 90;
+                        resolution = ImageConstants.WebSize;
+                        quality = ImageConstants.WebJpegQuality;
                     }
 
                     if (image.FindRendition(renditionType) == null)
@@ -1745,7 +1745,7 @@ namespace Meldatec.Backend.Queues
                     rendition.RenditionType = IPCMedia.ImageRenditionType.Thumbnail;
                     rendition.MediaType = IPCMedia.RenditionMediaType.Image;
 
-                    bool success = CreateRendition(dc, image.AlbumID, rendition, newBitmap, 119, 85, buffer, out newBitmap);
+                    bool success = CreateRendition(dc, image.AlbumID, rendition, newBitmap, ImageConstants.ThumbnailSize, ImageConstants.ThumbnailJpegQuality, buffer, out newBitmap);
                     if (!success)
                     {
                         return false;
