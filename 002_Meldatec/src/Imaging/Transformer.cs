@@ -6,6 +6,7 @@ using System.Drawing.Drawing2D;
 
 using Meldatec.MediaService;
 using Meldatec.Utilities;
+using Seltazo;
 
 namespace Meldatec.Imaging {
 	public class Transformer {
@@ -22,13 +23,13 @@ namespace Meldatec.Imaging {
 		public static float GetPreferredSize(ImageRenditionType renditionType) {
 			switch(renditionType) {
 				case ImageRenditionType.Thumb:
-					return  45.0f;
+					return ImageConstants.SmallThumbnailSize;
 				case ImageRenditionType.Small:
-					return 119.0f;
+					return ImageConstants.ThumbnailSize;
 				case ImageRenditionType.Large:
-					return 575.0f;
+					return ImageConstants.SmallWebSize;
 				case ImageRenditionType.Medium:
-					return 700.0f;
+					return ImageConstants.WebSize;
 				case ImageRenditionType.XLarge:
 					return 1400.0f;
 				default:
@@ -39,13 +40,13 @@ namespace Meldatec.Imaging {
 		public static int GetPreferredQuality(ImageRenditionType renditionType) {
 			switch(renditionType) {
 				case ImageRenditionType.Thumb:
-					return 85;
+					return ImageConstants.SmallThumbnailJpegQuality;
 				case ImageRenditionType.Small:
-					return 85;
+					return ImageConstants.ThumbnailJpegQuality;
 				case ImageRenditionType.Large:
-					return 80;
+					return ImageConstants.SmallWebJpegQuality;
 				case ImageRenditionType.Medium:
-					return 90;
+					return ImageConstants.WebJpegQuality;
 				case ImageRenditionType.XLarge:
 					return 80;
 				default:
