@@ -56,9 +56,9 @@ namespace Seltazo
 		}
 		
 		/// <summary>
-		/// Matches ImageConstants.ThumbnailSize; the two have to be changed together.
+		/// Matches ImageConstants.ThumbnailSize.
 		/// </summary>
-		public const int MaximumThumbnailDim = 119;
+		public const int MaximumThumbnailDim = ImageConstants.ThumbnailSize;
 		
 #region QuickTime code
 		
