@@ -14,7 +14,7 @@ namespace Meldatec.Imaging {
 	public class TransformGraph : IDisposable {
 
 		/// <summary>
-		/// TrimCache uses the literals 4 and 2, which match these values.
+		/// How many of the last kernels TrimCache keeps cached, on a normal and on a slow machine.
 		/// </summary>
 		public const int GoodCacheDepth = 4;
 		public const int BadCacheDepth = 2;
@@ -258,7 +258,7 @@ namespace Meldatec.Imaging {
 		internal void TrimCache() {
 			// Only the last 2 (slow machine) or 4 kernels keep cached results. Example: with 6
 			// kernels and depth 4, kernels 0 and 1 are evicted.
-			int goodDepth = (System.Windows.SystemParameters.IsSlowMachine) ? 2 : 4;
+			int goodDepth = (System.Windows.SystemParameters.IsSlowMachine) ? BadCacheDepth : GoodCacheDepth;
 			if(Kernels.Count > goodDepth) {
 				for(int i = 0; i < Kernels.Count - goodDepth; i++) {
 					ActionKernel kernel = Kernels[i];
