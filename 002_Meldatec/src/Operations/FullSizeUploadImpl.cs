@@ -43,12 +43,12 @@ namespace Meldatec.Operations
 		#region Methods
 		protected override OperationResult ExecuteCore()
 		{
-			long? imageId = this.ServiceImageID;
+			long? serviceImageId = this.ServiceImageID;
 			FullSizeUploadParameters parms = (Operation.TemporaryParameters as FullSizeUploadParameters);
 			FullSizeEntry entry = parms.Entry;
 			// Without a service ID for the image, the queue entry is dropped and the run reports
 			// success rather than failing again and again.
-			if (!AssertParameter((imageId != null), "imageId == null"))
+			if (!AssertParameter((serviceImageId != null), "serviceImageId == null"))
 			{
 				this.Cache.FullSizeQueue.Abort(Operation.ImageID.Value);
 				return OperationResult.Success;
@@ -73,7 +73,7 @@ namespace Meldatec.Operations
 				{
 					try
 					{
-						result = this.Service.FileUploadCreateNewState(this.SessionCookie, this.UserID, FileUploadType.FullSize, imageId.Value, entry.IsReupload, out uploadState, out errCode);
+						result = this.Service.FileUploadCreateNewState(this.SessionCookie, this.UserID, FileUploadType.FullSize, serviceImageId.Value, entry.IsReupload, out uploadState, out errCode);
 					}
 					catch (Exception ex)
 					{
