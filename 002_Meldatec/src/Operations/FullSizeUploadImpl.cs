@@ -57,7 +57,7 @@ namespace Meldatec.Operations
 			{
 				return ParameterError("entry == null");
 			}
-			long imageId2 = Operation.ImageID.Value;
+			long localImageId = Operation.ImageID.Value;
 			long renditionId = Operation.RenditionID.Value;
 			long? stateId = entry.StateID;
 			// No upload state yet: one is created and stored, then the same run goes on to send
@@ -128,13 +128,13 @@ namespace Meldatec.Operations
 					}
 					if (abort)
 					{
-						this.Cache.FullSizeQueue.Abort(imageId2);
-						FileBin bin = this.Cache.FileCache[imageId2, renditionId];
+						this.Cache.FullSizeQueue.Abort(localImageId);
+						FileBin bin = this.Cache.FileCache[localImageId, renditionId];
 						// Only a copy still in the imports bin is deleted; a copy already in a
 						// cache bin is kept.
 						if ((bin == this.Cache.FileCache.Imports))
 						{
-							bin.Delete(imageId2, renditionId);
+							bin.Delete(localImageId, renditionId);
 						}
 					}
 					if (fail)
@@ -144,12 +144,12 @@ namespace Meldatec.Operations
 					return OperationResult.Success;
 				}
 			}
-			FileBin r_bin = this.Cache.FileCache[imageId2, renditionId];
+			FileBin r_bin = this.Cache.FileCache[localImageId, renditionId];
 			// The local file is gone, so the rendition record is removed too and the entry is
 			// dropped, since nothing is left to send.
 			if ((r_bin == null))
 			{
-				LocalImage lr_image = this.Cache.DataCache.GetObject<LocalImage>(this.Connection, imageId2, 1);
+				LocalImage lr_image = this.Cache.DataCache.GetObject<LocalImage>(this.Connection, localImageId, 1);
 				if ((lr_image != null))
 				{
 					LocalImageRendition lr_lir = this.Cache.DataCache.GetObject<LocalImageRendition>(this.Connection, renditionId, 0);
@@ -159,10 +159,10 @@ namespace Meldatec.Operations
 						lr_image.Renditions.Remove(lr_lir);
 					}
 				}
-				this.Cache.FullSizeQueue.Abort(imageId2);
+				this.Cache.FullSizeQueue.Abort(localImageId);
 				return OperationResult.Success;
 			}
-			long lr_fileSize = r_bin.GetFileSize(imageId2, renditionId);
+			long lr_fileSize = r_bin.GetFileSize(localImageId, renditionId);
 			// The chunk is capped by what is left of the file. With 10,000,000 bytes, position
 			// 8,000,000 and a suggested 4,194,304, it sends 2,000,000; with small data on,
 			// 131,072.
@@ -176,7 +176,7 @@ namespace Meldatec.Operations
 			{
 				lr_uploadChunkSize = Math.Min(lr_uploadChunkSize, 131072);
 			}
-			byte[] lr_chunk = r_bin.Read(imageId2, renditionId, entry.Position, lr_uploadChunkSize);
+			byte[] lr_chunk = r_bin.Read(localImageId, renditionId, entry.Position, lr_uploadChunkSize);
 			DataUploadResult lr_uploadResult = this.Cache.DataTransfer.UploadChunk(this.SessionCookie, this.UserID, entry.StateID.Value, entry.Position, lr_chunk);
 			if (lr_uploadResult.Successful)
 			{
@@ -188,13 +188,13 @@ namespace Meldatec.Operations
 				{
 					// The entry is completed before the result is checked, so an unreadable result
 					// still does not cause the file to be sent again.
-					this.Cache.FullSizeQueue.Complete(imageId2);
+					this.Cache.FullSizeQueue.Complete(localImageId);
 					UploadCompleteResult uploadCompleteResult = lr_uploadResult.UploadCompleteResult;
 					if (!AssertParameter((uploadCompleteResult != null), "Unable to deserialize UploadCompleteResult from rsp; xml: {0}", lr_uploadResult.ResultNode.OuterXml))
 					{
 						return OperationResult.SuccessError;
 					}
-					LocalImage image = this.Cache.DataCache.GetObject<LocalImage>(this.Connection, imageId2, 1);
+					LocalImage image = this.Cache.DataCache.GetObject<LocalImage>(this.Connection, localImageId, 1);
 					LocalImageRendition rendition = this.Cache.DataCache.GetObject<LocalImageRendition>(this.Connection, renditionId, 0);
 					if (((image == null) 
 								|| (rendition == null)))
@@ -359,11 +359,11 @@ namespace Meldatec.Operations
 				{
 					// A failure that cannot be retried ends this full-size upload and removes only
 					// its imports copy.
-					this.Cache.FullSizeQueue.Abort(imageId2);
-					FileBin bin = this.Cache.FileCache[imageId2, renditionId];
+					this.Cache.FullSizeQueue.Abort(localImageId);
+					FileBin bin = this.Cache.FileCache[localImageId, renditionId];
 					if ((bin == this.Cache.FileCache.Imports))
 					{
-						bin.Delete(imageId2, renditionId);
+						bin.Delete(localImageId, renditionId);
 					}
 				}
 			}
