@@ -73,13 +73,13 @@ namespace Meldatec.Operations
                 album.ChildFillDepth = 3;
 
                 // IDs come back so we can update the head section with their local references.
-                Dictionary<long, LocalSection> serviceIDToLocaSection = new Dictionary<long, LocalSection>(album.Sections.Count);
+                Dictionary<long, LocalSection> serviceIDToLocalSection = new Dictionary<long, LocalSection>(album.Sections.Count);
                 foreach (LocalSection section in album.Sections)
                 {
                     // Sections with no service ID cannot be matched to service data and are left
                     // out. Service sections with no local match are skipped later.
                     if (section.ServiceID != null)
-                        serviceIDToLocaSection[section.ServiceID.Value] = section;
+                        serviceIDToLocalSection[section.ServiceID.Value] = section;
                 }
 
                 // We will only set this if we add the lead image below.
@@ -117,7 +117,7 @@ namespace Meldatec.Operations
                 foreach (Meldatec.MediaService.Section sectionData in albumData.sections)
                 {
                     LocalSection localSection;
-                    if (!serviceIDToLocaSection.TryGetValue(sectionData.section_id, out localSection)) continue;
+                    if (!serviceIDToLocalSection.TryGetValue(sectionData.section_id, out localSection)) continue;
                     StringOrdinal sectionImageOrder = new StringOrdinal();
 
                     // Now collect each image.
