@@ -23,7 +23,7 @@ namespace Meldatec.Imaging
 	{
 		private const Int32 LargeCacheSize = 450;
 		private const Int32 SmallCacheSize = 250;
-		private const Int32 MaximimumPending = LargeCacheSize;
+		private const Int32 MaximumPending = LargeCacheSize;
 		private const Int32 SmallBatchSize = 15;
 		private const Int32 LargeBatchSize = 5;
 
@@ -708,7 +708,7 @@ namespace Meldatec.Imaging
 				else
 				{
 					pending.Enqueue(rendition);
-					while (pending.Count > MaximimumPending)
+					while (pending.Count > MaximumPending)
 						pending.Dequeue();
 
 					_pendingEvent.Set();
