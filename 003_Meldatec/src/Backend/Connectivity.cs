@@ -142,14 +142,14 @@ namespace Meldatec.Backend
         /// Speed is in bytes per second when duration is in seconds. The first sample is taken as
         /// is; each later sample is averaged half and half with the running value.
         /// </summary>
-        public static void UpdateDownloadBandwidth(long bytesTransfered, double duration)
+        public static void UpdateDownloadBandwidth(long bytesTransferred, double duration)
         {
             // A zero or negative duration is replaced by a tiny one to avoid dividing by zero,
             // which yields a very high speed for that sample.
             if (duration <= 0)
                 duration = .0001;
 
-            double speed = (double)bytesTransfered / duration;
+            double speed = (double)bytesTransferred / duration;
             if (_downloadSpeed <= 0)
                 _downloadSpeed = speed;
             else
@@ -158,12 +158,12 @@ namespace Meldatec.Backend
             OnEstimatedSpeedChanged();
         }
 
-        public static void UpdateUploadBandwidth(long bytesTransfered, double duration)
+        public static void UpdateUploadBandwidth(long bytesTransferred, double duration)
         {
             if (duration <= 0)
                 duration = .0001;
 
-            double speed = (double)bytesTransfered / duration;
+            double speed = (double)bytesTransferred / duration;
             if (_uploadSpeed <= 0)
                 _uploadSpeed = speed;
             else
