@@ -198,7 +198,7 @@ namespace Meldatec.Utilities
         case MediaService.AudioFormat.MP3:
           return ".mp3";
         case MediaService.AudioFormat.OOG:
-          return ".oog";
+          return ".ogg";
         case MediaService.AudioFormat.WMA:
           return ".wma";
         default:
