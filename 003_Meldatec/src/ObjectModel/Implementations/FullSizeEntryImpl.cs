@@ -78,9 +78,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._ImageID != value)
                 {
-                    long num1 = this._ImageID;
+                    long oldValue = this._ImageID;
                     this._ImageID = value;
-                    this.RaisePropertyChanged("ImageID", num1, value);
+                    this.RaisePropertyChanged("ImageID", oldValue, value);
                 }
             }
         }
@@ -96,9 +96,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._IsReupload != value)
                 {
-                    bool flag1 = this._IsReupload;
+                    bool oldValue = this._IsReupload;
                     this._IsReupload = value;
-                    this.RaisePropertyChanged("IsReupload", flag1, value);
+                    this.RaisePropertyChanged("IsReupload", oldValue, value);
                 }
             }
         }
@@ -114,9 +114,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._IsVideo != value)
                 {
-                    bool flag1 = this._IsVideo;
+                    bool oldValue = this._IsVideo;
                     this._IsVideo = value;
-                    this.RaisePropertyChanged("IsVideo", flag1, value);
+                    this.RaisePropertyChanged("IsVideo", oldValue, value);
                 }
             }
         }
@@ -132,9 +132,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Priority != value)
                 {
-                    FullSizePriority priority1 = this._Priority;
+                    FullSizePriority oldValue = this._Priority;
                     this._Priority = value;
-                    this.RaisePropertyChanged("Priority", priority1, value);
+                    this.RaisePropertyChanged("Priority", oldValue, value);
                 }
             }
         }
@@ -153,9 +153,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Position != value)
                 {
-                    long num1 = this._Position;
+                    long oldValue = this._Position;
                     this._Position = value;
-                    this.RaisePropertyChanged("Position", num1, value);
+                    this.RaisePropertyChanged("Position", oldValue, value);
                 }
             }
         }
@@ -169,15 +169,15 @@ namespace Meldatec.ObjectModel.Implementations
             }
             set
             {
-                long? num2;
-                long? num1 = this._RenditionID;
+                long? newValue;
+                long? oldValue = this._RenditionID;
                 // Null and 0 share a default value, so the HasValue check is what makes a change
                 // between them raise an event.
-                if ((((long) num1.GetValueOrDefault()) != ((long) (num2 = value).GetValueOrDefault())) || (num1.HasValue != num2.HasValue))
+                if ((((long) oldValue.GetValueOrDefault()) != ((long) (newValue = value).GetValueOrDefault())) || (oldValue.HasValue != newValue.HasValue))
                 {
-                    num1 = this._RenditionID;
+                    oldValue = this._RenditionID;
                     this._RenditionID = value;
-                    this.RaisePropertyChanged("RenditionID", num1, value);
+                    this.RaisePropertyChanged("RenditionID", oldValue, value);
                 }
             }
         }
@@ -193,9 +193,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Size != value)
                 {
-                    long num1 = this._Size;
+                    long oldValue = this._Size;
                     this._Size = value;
-                    this.RaisePropertyChanged("Size", num1, value);
+                    this.RaisePropertyChanged("Size", oldValue, value);
                 }
             }
         }
@@ -209,13 +209,13 @@ namespace Meldatec.ObjectModel.Implementations
             }
             set
             {
-                long? num2;
-                long? num1 = this._StateID;
-                if ((((long) num1.GetValueOrDefault()) != ((long) (num2 = value).GetValueOrDefault())) || (num1.HasValue != num2.HasValue))
+                long? newValue;
+                long? oldValue = this._StateID;
+                if ((((long) oldValue.GetValueOrDefault()) != ((long) (newValue = value).GetValueOrDefault())) || (oldValue.HasValue != newValue.HasValue))
                 {
-                    num1 = this._StateID;
+                    oldValue = this._StateID;
                     this._StateID = value;
-                    this.RaisePropertyChanged("StateID", num1, value);
+                    this.RaisePropertyChanged("StateID", oldValue, value);
                 }
             }
         }
@@ -231,9 +231,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._UniqueID != value)
                 {
-                    long num1 = this._UniqueID;
+                    long oldValue = this._UniqueID;
                     this._UniqueID = value;
-                    this.RaisePropertyChanged("UniqueID", num1, value);
+                    this.RaisePropertyChanged("UniqueID", oldValue, value);
                 }
             }
         }

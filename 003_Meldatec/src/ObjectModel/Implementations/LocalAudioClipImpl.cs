@@ -123,9 +123,9 @@ namespace Meldatec.ObjectModel.Implementations
                 // different instance raises no event.
                 if (this._Album != value)
                 {
-                    string text1 = this._Album;
+                    string oldValue = this._Album;
                     this._Album = value;
-                    this.RaisePropertyChanged("Album", text1, value);
+                    this.RaisePropertyChanged("Album", oldValue, value);
                 }
             }
         }
@@ -141,9 +141,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Artist != value)
                 {
-                    string text1 = this._Artist;
+                    string oldValue = this._Artist;
                     this._Artist = value;
-                    this.RaisePropertyChanged("Artist", text1, value);
+                    this.RaisePropertyChanged("Artist", oldValue, value);
                 }
             }
         }
@@ -159,9 +159,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Converted != value)
                 {
-                    MediaService.AudioStatus status1 = this._Converted;
+                    MediaService.AudioStatus oldValue = this._Converted;
                     this._Converted = value;
-                    this.RaisePropertyChanged("Converted", status1, value);
+                    this.RaisePropertyChanged("Converted", oldValue, value);
                 }
             }
         }
@@ -177,9 +177,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Copyright != value)
                 {
-                    string text1 = this._Copyright;
+                    string oldValue = this._Copyright;
                     this._Copyright = value;
-                    this.RaisePropertyChanged("Copyright", text1, value);
+                    this.RaisePropertyChanged("Copyright", oldValue, value);
                 }
             }
         }
@@ -195,9 +195,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Duration != value)
                 {
-                    int num1 = this._Duration;
+                    int oldValue = this._Duration;
                     this._Duration = value;
-                    this.RaisePropertyChanged("Duration", num1, value);
+                    this.RaisePropertyChanged("Duration", oldValue, value);
                 }
             }
         }
@@ -213,9 +213,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Format != value)
                 {
-                    MediaService.AudioFormat format1 = this._Format;
+                    MediaService.AudioFormat oldValue = this._Format;
                     this._Format = value;
-                    this.RaisePropertyChanged("Format", format1, value);
+                    this.RaisePropertyChanged("Format", oldValue, value);
                 }
             }
         }
@@ -231,9 +231,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Filename != value)
                 {
-                    string text1 = this._Filename;
+                    string oldValue = this._Filename;
                     this._Filename = value;
-                    this.RaisePropertyChanged("Filename", text1, value);
+                    this.RaisePropertyChanged("Filename", oldValue, value);
                 }
             }
         }
@@ -249,9 +249,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._FileSize != value)
                 {
-                    long num1 = this._FileSize;
+                    long oldValue = this._FileSize;
                     this._FileSize = value;
-                    this.RaisePropertyChanged("FileSize", num1, value);
+                    this.RaisePropertyChanged("FileSize", oldValue, value);
                 }
             }
         }
@@ -267,9 +267,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Hash != value)
                 {
-                    string text1 = this._Hash;
+                    string oldValue = this._Hash;
                     this._Hash = value;
-                    this.RaisePropertyChanged("Hash", text1, value);
+                    this.RaisePropertyChanged("Hash", oldValue, value);
                 }
             }
         }
@@ -283,15 +283,15 @@ namespace Meldatec.ObjectModel.Implementations
             }
             set
             {
-                long? num2;
-                long? num1 = this._ServiceID;
+                long? newValue;
+                long? oldValue = this._ServiceID;
                 // The HasValue test is needed because GetValueOrDefault maps null to 0: changing
                 // from null to 0 must still count as a change and raise the event.
-                if ((((long) num1.GetValueOrDefault()) != ((long) (num2 = value).GetValueOrDefault())) || (num1.HasValue != num2.HasValue))
+                if ((((long) oldValue.GetValueOrDefault()) != ((long) (newValue = value).GetValueOrDefault())) || (oldValue.HasValue != newValue.HasValue))
                 {
-                    num1 = this._ServiceID;
+                    oldValue = this._ServiceID;
                     this._ServiceID = value;
-                    this.RaisePropertyChanged("ServiceID", num1, value);
+                    this.RaisePropertyChanged("ServiceID", oldValue, value);
                 }
             }
         }
@@ -307,9 +307,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Title != value)
                 {
-                    string text1 = this._Title;
+                    string oldValue = this._Title;
                     this._Title = value;
-                    this.RaisePropertyChanged("Title", text1, value);
+                    this.RaisePropertyChanged("Title", oldValue, value);
                 }
             }
         }
@@ -325,9 +325,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._UniqueID != value)
                 {
-                    long num1 = this._UniqueID;
+                    long oldValue = this._UniqueID;
                     this._UniqueID = value;
-                    this.RaisePropertyChanged("UniqueID", num1, value);
+                    this.RaisePropertyChanged("UniqueID", oldValue, value);
                 }
             }
         }

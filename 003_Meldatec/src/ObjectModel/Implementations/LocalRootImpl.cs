@@ -142,9 +142,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._AudioVersion != value)
                 {
-                    int num1 = this._AudioVersion;
+                    int oldValue = this._AudioVersion;
                     this._AudioVersion = value;
-                    base.RaisePropertyChanged("AudioVersion", num1, value);
+                    base.RaisePropertyChanged("AudioVersion", oldValue, value);
                 }
             }
         }
@@ -160,9 +160,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._CompletedSpaceDelta != value)
                 {
-                    long num1 = this._CompletedSpaceDelta;
+                    long oldValue = this._CompletedSpaceDelta;
                     this._CompletedSpaceDelta = value;
-                    base.RaisePropertyChanged("CompletedSpaceDelta", num1, value);
+                    base.RaisePropertyChanged("CompletedSpaceDelta", oldValue, value);
                 }
             }
         }
@@ -178,9 +178,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._InvitationVersion != value)
                 {
-                    int num1 = this._InvitationVersion;
+                    int oldValue = this._InvitationVersion;
                     this._InvitationVersion = value;
-                    base.RaisePropertyChanged("InvitationVersion", num1, value);
+                    base.RaisePropertyChanged("InvitationVersion", oldValue, value);
                 }
             }
         }
@@ -196,9 +196,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._PendingSpaceDelta != value)
                 {
-                    long num1 = this._PendingSpaceDelta;
+                    long oldValue = this._PendingSpaceDelta;
                     this._PendingSpaceDelta = value;
-                    base.RaisePropertyChanged("PendingSpaceDelta", num1, value);
+                    base.RaisePropertyChanged("PendingSpaceDelta", oldValue, value);
                 }
             }
         }
@@ -214,9 +214,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._SettingsVersion != value)
                 {
-                    int num1 = this._SettingsVersion;
+                    int oldValue = this._SettingsVersion;
                     this._SettingsVersion = value;
-                    base.RaisePropertyChanged("SettingsVersion", num1, value);
+                    base.RaisePropertyChanged("SettingsVersion", oldValue, value);
                 }
             }
         }
@@ -232,9 +232,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._ServiceSpaceUsed != value)
                 {
-                    long num1 = this._ServiceSpaceUsed;
+                    long oldValue = this._ServiceSpaceUsed;
                     this._ServiceSpaceUsed = value;
-                    base.RaisePropertyChanged("ServiceSpaceUsed", num1, value);
+                    base.RaisePropertyChanged("ServiceSpaceUsed", oldValue, value);
                 }
             }
         }
@@ -250,9 +250,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._StyleVersion != value)
                 {
-                    int num1 = this._StyleVersion;
+                    int oldValue = this._StyleVersion;
                     this._StyleVersion = value;
-                    base.RaisePropertyChanged("StyleVersion", num1, value);
+                    base.RaisePropertyChanged("StyleVersion", oldValue, value);
                 }
             }
         }
@@ -268,9 +268,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._UserID != value)
                 {
-                    long num1 = this._UserID;
+                    long oldValue = this._UserID;
                     this._UserID = value;
-                    base.RaisePropertyChanged("UserID", num1, value);
+                    base.RaisePropertyChanged("UserID", oldValue, value);
                 }
             }
         }

@@ -116,9 +116,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._AutoRenew != value)
                 {
-                    bool flag1 = this._AutoRenew;
+                    bool oldValue = this._AutoRenew;
                     this._AutoRenew = value;
-                    this.RaisePropertyChanged("AutoRenew", flag1, value);
+                    this.RaisePropertyChanged("AutoRenew", oldValue, value);
                 }
             }
         }
@@ -132,16 +132,15 @@ namespace Meldatec.ObjectModel.Implementations
             }
             set
             {
-                DateTime? time2;
-                DateTime? time1 = this._BilledThrough;
+                DateTime? oldValue = this._BilledThrough;
                 DateTime? time3 = value;
                 // Two values differ when exactly one is null, or when both hold dates that differ;
                 // null to null raises no event.
-                if (((time1.HasValue != time3.HasValue) || (time1.HasValue && (time1.GetValueOrDefault() != time3.GetValueOrDefault()))))
+                if (((oldValue.HasValue != time3.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != time3.GetValueOrDefault()))))
                 {
-                    time2 = this._BilledThrough;
+                    oldValue = this._BilledThrough;
                     this._BilledThrough = value;
-                    this.RaisePropertyChanged("BilledThrough", time2, value);
+                    this.RaisePropertyChanged("BilledThrough", oldValue, value);
                 }
             }
         }
@@ -157,9 +156,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._BillingRate != value)
                 {
-                    double num1 = this._BillingRate;
+                    double oldValue = this._BillingRate;
                     this._BillingRate = value;
-                    this.RaisePropertyChanged("BillingRate", num1, value);
+                    this.RaisePropertyChanged("BillingRate", oldValue, value);
                 }
             }
         }
@@ -175,9 +174,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._BillingType != value)
                 {
-                    MediaService.BillingType type1 = this._BillingType;
+                    MediaService.BillingType oldValue = this._BillingType;
                     this._BillingType = value;
-                    this.RaisePropertyChanged("BillingType", type1, value);
+                    this.RaisePropertyChanged("BillingType", oldValue, value);
                 }
             }
         }
@@ -191,14 +190,13 @@ namespace Meldatec.ObjectModel.Implementations
             }
             set
             {
-                DateTime? time2;
-                DateTime? time1 = this._LastBilled;
+                DateTime? oldValue = this._LastBilled;
                 DateTime? time3 = value;
-                if (((time1.HasValue != time3.HasValue) || (time1.HasValue && (time1.GetValueOrDefault() != time3.GetValueOrDefault()))))
+                if (((oldValue.HasValue != time3.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != time3.GetValueOrDefault()))))
                 {
-                    time2 = this._LastBilled;
+                    oldValue = this._LastBilled;
                     this._LastBilled = value;
-                    this.RaisePropertyChanged("LastBilled", time2, value);
+                    this.RaisePropertyChanged("LastBilled", oldValue, value);
                 }
             }
         }
@@ -214,9 +212,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._UserID != value)
                 {
-                    long num1 = this._UserID;
+                    long oldValue = this._UserID;
                     this._UserID = value;
-                    this.RaisePropertyChanged("UserID", num1, value);
+                    this.RaisePropertyChanged("UserID", oldValue, value);
                 }
             }
         }
@@ -232,9 +230,9 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 if (this._Version != value)
                 {
-                    int num1 = this._Version;
+                    int oldValue = this._Version;
                     this._Version = value;
-                    this.RaisePropertyChanged("Version", num1, value);
+                    this.RaisePropertyChanged("Version", oldValue, value);
                 }
             }
         }
