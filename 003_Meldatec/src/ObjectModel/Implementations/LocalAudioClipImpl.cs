@@ -57,25 +57,25 @@ namespace Meldatec.ObjectModel.Implementations
 
         public override MediaService.AudioClip ConvertTo(Backend.DataCache dataCache)
         {
-            MediaService.AudioClip clip1 = new MediaService.AudioClip();
+            MediaService.AudioClip clip = new MediaService.AudioClip();
             base.DataCache = dataCache;
             // With no service id, audio_clip_id keeps the service type's default, so the service
             // sees the clip as not yet known to it.
             if (this._ServiceID.HasValue)
             {
-                clip1.audio_clip_id = this._ServiceID.Value;
+                clip.audio_clip_id = this._ServiceID.Value;
             }
-            clip1.title = this._Title;
-            clip1.format = this._Format;
-            clip1.duration = this._Duration;
-            clip1.artist = this._Artist;
-            clip1.album = this._Album;
-            clip1.copyright = this._Copyright;
-            clip1.converted = this._Converted;
-            clip1.filename = this._Filename;
-            clip1.filesize = this._FileSize;
-            clip1.hash = this._Hash;
-            return clip1;
+            clip.title = this._Title;
+            clip.format = this._Format;
+            clip.duration = this._Duration;
+            clip.artist = this._Artist;
+            clip.album = this._Album;
+            clip.copyright = this._Copyright;
+            clip.converted = this._Converted;
+            clip.filename = this._Filename;
+            clip.filesize = this._FileSize;
+            clip.hash = this._Hash;
+            return clip;
         }
 
         public override bool LoadFrom(System.Data.IDataReader reader)

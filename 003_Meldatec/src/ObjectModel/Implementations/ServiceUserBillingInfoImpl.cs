@@ -56,16 +56,16 @@ namespace Meldatec.ObjectModel.Implementations
         /// </summary>
         public override MediaService.RegisteredUserBillingInfo ConvertTo(Backend.DataCache dataCache)
         {
-            MediaService.RegisteredUserBillingInfo info1 = new MediaService.RegisteredUserBillingInfo();
+            MediaService.RegisteredUserBillingInfo billingInfo = new MediaService.RegisteredUserBillingInfo();
             base.DataCache = dataCache;
-            info1.billing_type = this._BillingType;
-            info1.billing_rate = (double) this._BillingRate;
-            info1.last_billed = this._LastBilled;
-            info1.billed_through = this._BilledThrough;
-            info1.auto_renew = this._AutoRenew;
-            info1.version = this._Version;
-            info1.uid = this._UserID;
-            return info1;
+            billingInfo.billing_type = this._BillingType;
+            billingInfo.billing_rate = (double) this._BillingRate;
+            billingInfo.last_billed = this._LastBilled;
+            billingInfo.billed_through = this._BilledThrough;
+            billingInfo.auto_renew = this._AutoRenew;
+            billingInfo.version = this._Version;
+            billingInfo.uid = this._UserID;
+            return billingInfo;
         }
 
         /// <summary>
