@@ -67,22 +67,22 @@ namespace Meldatec.ObjectModel.Implementations
             base._PublicProfile = base.DataCache.GetObject<ServicePublicProfile>(dc, base.PrimaryKey, maxDepth - 1);
             // A null filter fetches every row of the type, so each collection holds all cached
             // rows of that kind.
-            System.Collections.Generic.List<LocalFeaturedImage> local1 = base.DataCache.GetObjects<LocalFeaturedImage>(dc, null, maxDepth - 1, null);
+            System.Collections.Generic.List<LocalFeaturedImage> featuredImages = base.DataCache.GetObjects<LocalFeaturedImage>(dc, null, maxDepth - 1, null);
             // Collections are replaced only while ChildFillDepth is zero or less; otherwise the
             // fetched lists are discarded and the current contents stay.
             if (base.ChildFillDepth <= 0)
             {
-                base._FeaturedImages.ClearAndAdd(local1);
+                base._FeaturedImages.ClearAndAdd(featuredImages);
             }
-            System.Collections.Generic.List<ServicePublicProfile> list1 = base.DataCache.GetObjects<ServicePublicProfile>(dc, null, maxDepth - 1, null);
+            System.Collections.Generic.List<ServicePublicProfile> publicProfiles = base.DataCache.GetObjects<ServicePublicProfile>(dc, null, maxDepth - 1, null);
             if (base.ChildFillDepth <= 0)
             {
-                base._PublicProfiles.ClearAndAdd(list1);
+                base._PublicProfiles.ClearAndAdd(publicProfiles);
             }
-            System.Collections.Generic.List<ServiceGroup> list2 = base.DataCache.GetObjects<ServiceGroup>(dc, null, maxDepth - 1, null);
+            System.Collections.Generic.List<ServiceGroup> groups = base.DataCache.GetObjects<ServiceGroup>(dc, null, maxDepth - 1, null);
             if (base.ChildFillDepth <= 0)
             {
-                base._Groups.ClearAndAdd(list2);
+                base._Groups.ClearAndAdd(groups);
             }
             // Albums are fetched at depth 0 so each album skips its own relation load; their
             // sections are then filled in one joined query below.
@@ -116,15 +116,15 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 base._Albums.ClearAndAdd(child);
             }
-            System.Collections.Generic.List<LocalAudioClip> list3 = base.DataCache.GetObjects<LocalAudioClip>(dc, null, maxDepth - 1, null);
+            System.Collections.Generic.List<LocalAudioClip> audioClips = base.DataCache.GetObjects<LocalAudioClip>(dc, null, maxDepth - 1, null);
             if (base.ChildFillDepth <= 0)
             {
-                base._AudioClips.ClearAndAdd(list3);
+                base._AudioClips.ClearAndAdd(audioClips);
             }
-            System.Collections.Generic.List<ServiceStyle> list4 = base.DataCache.GetObjects<ServiceStyle>(dc, null, maxDepth - 1, null);
+            System.Collections.Generic.List<ServiceStyle> styles = base.DataCache.GetObjects<ServiceStyle>(dc, null, maxDepth - 1, null);
             if (base.ChildFillDepth <= 0)
             {
-                base._Styles.ClearAndAdd(list4);
+                base._Styles.ClearAndAdd(styles);
             }
             base.OnReadRelations(dc);
             return true;
