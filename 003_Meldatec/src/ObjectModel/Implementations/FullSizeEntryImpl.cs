@@ -173,7 +173,7 @@ namespace Meldatec.ObjectModel.Implementations
                 long? oldValue = this._RenditionID;
                 // Null and 0 share a default value, so the HasValue check is what makes a change
                 // between them raise an event.
-                if ((((long) oldValue.GetValueOrDefault()) != ((long) (newValue = value).GetValueOrDefault())) || (oldValue.HasValue != newValue.HasValue))
+                if ((oldValue.GetValueOrDefault() != (newValue = value).GetValueOrDefault()) || (oldValue.HasValue != newValue.HasValue))
                 {
                     oldValue = this._RenditionID;
                     this._RenditionID = value;
@@ -211,7 +211,7 @@ namespace Meldatec.ObjectModel.Implementations
             {
                 long? newValue;
                 long? oldValue = this._StateID;
-                if ((((long) oldValue.GetValueOrDefault()) != ((long) (newValue = value).GetValueOrDefault())) || (oldValue.HasValue != newValue.HasValue))
+                if ((oldValue.GetValueOrDefault() != (newValue = value).GetValueOrDefault()) || (oldValue.HasValue != newValue.HasValue))
                 {
                     oldValue = this._StateID;
                     this._StateID = value;

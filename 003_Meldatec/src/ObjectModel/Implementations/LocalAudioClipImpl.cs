@@ -287,7 +287,7 @@ namespace Meldatec.ObjectModel.Implementations
                 long? oldValue = this._ServiceID;
                 // The HasValue test is needed because GetValueOrDefault maps null to 0: changing
                 // from null to 0 must still count as a change and raise the event.
-                if ((((long) oldValue.GetValueOrDefault()) != ((long) (newValue = value).GetValueOrDefault())) || (oldValue.HasValue != newValue.HasValue))
+                if ((oldValue.GetValueOrDefault() != (newValue = value).GetValueOrDefault()) || (oldValue.HasValue != newValue.HasValue))
                 {
                     oldValue = this._ServiceID;
                     this._ServiceID = value;

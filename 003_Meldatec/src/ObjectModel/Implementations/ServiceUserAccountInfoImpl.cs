@@ -435,30 +435,30 @@ namespace Meldatec.ObjectModel.Implementations
             // Only ordinals 13 and 18 are checked for DBNull. A NULL in any other column makes its
             // Get call throw and aborts the load partway, leaving earlier fields already
             // overwritten.
-            _Searchable = (bool)reader.GetBoolean(1);
-            _SearchShowName = (bool)reader.GetBoolean(2);
-            _SearchShowHometown = (bool)reader.GetBoolean(3);
-            _RelationshipsSeeGroups = (bool)reader.GetBoolean(4);
-            _NewsFeedRelationshipChangePublished = (bool)reader.GetBoolean(5);
-            _NewsFeedGroupChangePublished = (bool)reader.GetBoolean(6);
-            _EmailOnUserAction = (bool)reader.GetBoolean(7);
-            _EmailOnNewContent = (bool)reader.GetBoolean(8);
-            _EmailOnVisitors = (bool)reader.GetBoolean(9);
-            _EmailOnHelpTips = (bool)reader.GetBoolean(10);
-            _AutoDate = (bool)reader.GetBoolean(11);
-            _AutoCaption = (bool)reader.GetBoolean(12);
+            _Searchable = reader.GetBoolean(1);
+            _SearchShowName = reader.GetBoolean(2);
+            _SearchShowHometown = reader.GetBoolean(3);
+            _RelationshipsSeeGroups = reader.GetBoolean(4);
+            _NewsFeedRelationshipChangePublished = reader.GetBoolean(5);
+            _NewsFeedGroupChangePublished = reader.GetBoolean(6);
+            _EmailOnUserAction = reader.GetBoolean(7);
+            _EmailOnNewContent = reader.GetBoolean(8);
+            _EmailOnVisitors = reader.GetBoolean(9);
+            _EmailOnHelpTips = reader.GetBoolean(10);
+            _AutoDate = reader.GetBoolean(11);
+            _AutoCaption = reader.GetBoolean(12);
             // A NULL becomes an empty Nullable<long>. Otherwise the 64-bit value is read and
             // wrapped.
             _SlideshowAudioClipID = reader.IsDBNull(13) ? (Nullable<long>)null : (Nullable<long>)reader.GetInt64(13);
-            _SlideshowEffects = (bool)reader.GetBoolean(14);
-            _SlideshowIncludeVideo = (bool)reader.GetBoolean(15);
-            _SlideshowLoop = (bool)reader.GetBoolean(16);
-            _SlideshowTimePerImage = (double)reader.GetDouble(17);
+            _SlideshowEffects = reader.GetBoolean(14);
+            _SlideshowIncludeVideo = reader.GetBoolean(15);
+            _SlideshowLoop = reader.GetBoolean(16);
+            _SlideshowTimePerImage = reader.GetDouble(17);
             _BannedAutoCaptionStrings = reader.IsDBNull(18) ? (string)null : (string)reader.GetValue(18);
-            _Version = (int)reader.GetInt32(19);
-            _NewsFeedHideNewAlbumPublished = (bool)reader.GetBoolean(20);
-            _AutoCaptionFromFilename = (bool)reader.GetBoolean(21);
-            _UserID = (long)reader.GetInt64(0);
+            _Version = reader.GetInt32(19);
+            _NewsFeedHideNewAlbumPublished = reader.GetBoolean(20);
+            _AutoCaptionFromFilename = reader.GetBoolean(21);
+            _UserID = reader.GetInt64(0);
 #pragma warning restore 0168
             OnLoad();
             return true;

@@ -40,9 +40,7 @@ namespace Meldatec.ObjectModel.Implementations
         {
             base.DataCache = dataCache;
             this._BillingType = source.billing_type;
-            // The cast to double is a no-op when billing_rate is already a double, and a widening
-            // conversion otherwise.
-            this._BillingRate = (double) source.billing_rate;
+            this._BillingRate = source.billing_rate;
             this._LastBilled = source.last_billed;
             this._BilledThrough = source.billed_through;
             this._AutoRenew = source.auto_renew;
@@ -59,7 +57,7 @@ namespace Meldatec.ObjectModel.Implementations
             MediaService.RegisteredUserBillingInfo billingInfo = new MediaService.RegisteredUserBillingInfo();
             base.DataCache = dataCache;
             billingInfo.billing_type = this._BillingType;
-            billingInfo.billing_rate = (double) this._BillingRate;
+            billingInfo.billing_rate = this._BillingRate;
             billingInfo.last_billed = this._LastBilled;
             billingInfo.billed_through = this._BilledThrough;
             billingInfo.auto_renew = this._AutoRenew;
@@ -77,7 +75,7 @@ namespace Meldatec.ObjectModel.Implementations
             // BillingType is stored as its integer value, so a stored number with no matching enum
             // member still loads without error.
             this._BillingType = (MediaService.BillingType) reader.GetInt32(1);
-            this._BillingRate = (double) reader.GetDouble(2);
+            this._BillingRate = reader.GetDouble(2);
             // A NULL column becomes a null DateTime, which the service type carries through
             // unchanged.
             this._LastBilled = reader.IsDBNull(3) ? null : new DateTime?(reader.GetDateTime(3));

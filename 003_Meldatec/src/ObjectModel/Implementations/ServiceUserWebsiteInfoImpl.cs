@@ -274,15 +274,15 @@ namespace Meldatec.ObjectModel.Implementations
             _Title = reader.IsDBNull(1) ? (string)null : (string)reader.GetValue(1);
             _Description = reader.IsDBNull(2) ? (string)null : (string)reader.GetValue(2);
             _TimelessHeader = reader.IsDBNull(3) ? (string)null : (string)reader.GetValue(3);
-            _TimelessFirst = (bool)reader.GetBoolean(4);
-            _ReverseChronological = (bool)reader.GetBoolean(5);
-            _InteractionModelID = (int)reader.GetInt32(6);
-            _StyleID = (long)reader.GetInt64(7);
+            _TimelessFirst = reader.GetBoolean(4);
+            _ReverseChronological = reader.GetBoolean(5);
+            _InteractionModelID = reader.GetInt32(6);
+            _StyleID = reader.GetInt64(7);
             _LeadImageMode = (FeaturedImageMode)reader.GetByte(8);
-            _AllowComments = (bool)reader.GetBoolean(9);
-            _DisableGPS = (bool)reader.GetBoolean(11);
-            _Version = (int)reader.GetInt32(10);
-            _UserID = (long)reader.GetInt64(0);
+            _AllowComments = reader.GetBoolean(9);
+            _DisableGPS = reader.GetBoolean(11);
+            _Version = reader.GetInt32(10);
+            _UserID = reader.GetInt64(0);
 #pragma warning restore 0168
             OnLoad();
             return true;
