@@ -131,10 +131,9 @@ namespace Meldatec.ObjectModel.Implementations
             set
             {
                 DateTime? oldValue = this._BilledThrough;
-                DateTime? time3 = value;
                 // Two values differ when exactly one is null, or when both hold dates that differ;
                 // null to null raises no event.
-                if (((oldValue.HasValue != time3.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != time3.GetValueOrDefault()))))
+                if (((oldValue.HasValue != value.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != value.GetValueOrDefault()))))
                 {
                     oldValue = this._BilledThrough;
                     this._BilledThrough = value;
@@ -189,8 +188,7 @@ namespace Meldatec.ObjectModel.Implementations
             set
             {
                 DateTime? oldValue = this._LastBilled;
-                DateTime? time3 = value;
-                if (((oldValue.HasValue != time3.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != time3.GetValueOrDefault()))))
+                if (((oldValue.HasValue != value.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != value.GetValueOrDefault()))))
                 {
                     oldValue = this._LastBilled;
                     this._LastBilled = value;
