@@ -482,12 +482,11 @@ namespace Meldatec.ObjectModel
 			AudioClips.Sort(comparer);
 		}
 
-		public LocalFeaturedImage HasFeaturedImageSet(long uniqueImageId)
+		public LocalFeaturedImage FindFeaturedImage(long uniqueImageId)
 		{
 			foreach (LocalFeaturedImage fi in _FeaturedImages)
 			{
-				// Despite the name, returns the featured image with this local ID, or null;
-				// entries with no LocalID never match ID 0.
+				// Entries with no LocalID never match ID 0.
 				if ((fi.LocalID ?? 0) == uniqueImageId && fi.LocalID != null)
 				{
 					return fi;

@@ -2150,7 +2150,7 @@ namespace Meldatec.UI.Pages.Albums
          {
              // Images that already have a featured entry are skipped, so repeating the command
              // adds no duplicates.
-             if (root.HasFeaturedImageSet(image.UniqueID) == null)
+             if (root.FindFeaturedImage(image.UniqueID) == null)
              {
                  LocalFeaturedImage featImage = Factory.Create<LocalFeaturedImage>(root.DataCache);
                  featImage.UniqueID = MainWindow.Cache.AllocateID();
