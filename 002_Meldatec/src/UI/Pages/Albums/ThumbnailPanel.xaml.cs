@@ -2223,27 +2223,24 @@ namespace Meldatec.UI.Pages.Albums
 
          // Is the lead image supposed to be unset or changed?
 
-         bool leadMatchesTarget;
+         bool makeLead;
 
-         // Despite the names, "unsetting" is true when the item is set as the new lead, and false
-         // when the clicked item already is the lead. In that case the lead is cleared, which
-         // makes the command a toggle. Only selection[0] is used.
+         // When the clicked item already is the lead, the lead is cleared, which makes the
+         // command a toggle. Only selection[0] is used.
          if (album.LeadImage != null)
          {
-            leadMatchesTarget = (album.LeadImage.UniqueID != selection[0].UniqueID);
+            makeLead = (album.LeadImage.UniqueID != selection[0].UniqueID);
          }
          else
          {
-            leadMatchesTarget = true;
+            makeLead = true;
          }
-
-         bool unsetting = leadMatchesTarget;
 
          ObjectChange[] changes;
 
          using (UpdateContext ctx = new UpdateContext(album))
          {
-            if (unsetting)
+            if (makeLead)
             {
                album.LeadImage = Backend.ServiceReference.FromUniqueID<LocalImage>(selection[0].UniqueID);
             }
@@ -2261,7 +2258,7 @@ namespace Meldatec.UI.Pages.Albums
             MainWindow.Cache.UpdateAlbum(album, changes);
          }
 
-         if (unsetting)
+         if (makeLead)
          {
             // Invalidate new lead
             selection[0].IsAlbumLead = true;
@@ -2293,24 +2290,22 @@ namespace Meldatec.UI.Pages.Albums
 
          // Is the lead image supposed to be unset or changed?
 
-         bool leadMatchesTarget;
+         bool makeLead;
 
          if (section.LeadImage != null)
          {
-            leadMatchesTarget = (section.LeadImage.UniqueID != selection[0].UniqueID);
+            makeLead = (section.LeadImage.UniqueID != selection[0].UniqueID);
          }
          else
          {
-            leadMatchesTarget = true;
+            makeLead = true;
          }
-
-         bool unsetting = leadMatchesTarget;
 
          ObjectChange[] changes;
 
          using (UpdateContext ctx = new UpdateContext(section))
          {
-            if (unsetting)
+            if (makeLead)
             {
                section.LeadImage = Backend.ServiceReference.FromUniqueID<LocalImage>(selection[0].UniqueID);
             }
@@ -2327,7 +2322,7 @@ namespace Meldatec.UI.Pages.Albums
             MainWindow.Cache.UpdateSection(section, changes);
          }
 
-         if (unsetting)
+         if (makeLead)
          {
             // Invalidate new lead
             selection[0].IsSectionLead = true;
