@@ -114,7 +114,7 @@ namespace Meldatec.UI.Pages.Albums
          CommandBindings.Add(new CommandBinding(PreviewVideoCommand, PreviewVideoCommand_Executed, this.PreviewVideoCommand_CanExecute));
 
          // SelectAll
-         CommandBindings.Add(new CommandBinding(SelectAllCommand, SelectAllImagesCommand_Exceuted, this.HasAlbum_CanExecute));
+         CommandBindings.Add(new CommandBinding(SelectAllCommand, SelectAllImagesCommand_Executed, this.HasAlbum_CanExecute));
 
          // SortByDate
          CommandBindings.Add(new CommandBinding(SortByDateCommand, SortByDateCommand_Executed, this.CanSort_CanExecute));
@@ -2049,7 +2049,7 @@ namespace Meldatec.UI.Pages.Albums
          ClipboardHelpers.PasteImages(this.MainWindow, this.MainWindow.Cache, album, targetSection);
       }
 
-      private void SelectAllImagesCommand_Exceuted(object sender, ExecutedRoutedEventArgs e)
+      private void SelectAllImagesCommand_Executed(object sender, ExecutedRoutedEventArgs e)
       {
          ThumbnailListBox list = _focusedListBox;
          if (list == null) return;
