@@ -493,16 +493,16 @@ namespace Meldatec.UI.Controls
 
         private void ShareRadioChanged(object sender, RoutedEventArgs e)
         {
-            // Despite its name, this flag is true when Everyone is selected; the boxes are forced
-            // on and locked so public sharing always includes family and friends.
-            bool me = (bool)ShareEveryoneRadioButton.IsChecked;
-            if (me)
+            // With Everyone selected the boxes are forced on and locked, so public sharing always
+            // includes family and friends.
+            bool everyone = (bool)ShareEveryoneRadioButton.IsChecked;
+            if (everyone)
             {
                 ShareMyFamilyCheckBox.IsChecked = true;
                 ShareMyFriendsCheckBox.IsChecked = true;
             }
-            ShareMyFamilyCheckBox.IsEnabled = !me;
-            ShareMyFriendsCheckBox.IsEnabled = !me;
+            ShareMyFamilyCheckBox.IsEnabled = !everyone;
+            ShareMyFriendsCheckBox.IsEnabled = !everyone;
             InvalidatePrivateMessage();
         }
 
