@@ -653,17 +653,17 @@ namespace Meldatec.UI.Pages.AlbumOptions
 
          shmotificationList = Sharing.GetShmotificationList();
 
-         string serializedSmotificationList = null;
+         string serializedShmotificationList = null;
          if (shmotificationList != null)
          {
-            serializedSmotificationList = StringOrdinal.FromArray(shmotificationList);
+            serializedShmotificationList = StringOrdinal.FromArray(shmotificationList);
          }
 
          // The sharing list is rebuilt so that a newly created group appears, with the earlier
          // selection and notification list restored onto it.
          this.Sharing.Setup(this.MainWindow.Cache, root, false);
          this.Sharing.SetSelectedGroups(family, friend, pub, filteredIds.ToArray());
-         this.Sharing.SetupShmotificationList(serializedSmotificationList);
+         this.Sharing.SetupShmotificationList(serializedShmotificationList);
       }
 
       private void ManageConnectionsCommand_Executed(object sender,
