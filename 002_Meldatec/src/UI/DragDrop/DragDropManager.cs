@@ -301,9 +301,9 @@ namespace Meldatec.UI.DragDrop
             // 4-pixel minimum, a 5-pixel horizontal move starts a drag and a 4-pixel move does
             // not.
             bool hGesture = Math.Abs(point.X - startPoint.X) > SystemParameters.MinimumHorizontalDragDistance;
-            bool vGetsure = Math.Abs(point.Y - startPoint.Y) > SystemParameters.MinimumVerticalDragDistance;
+            bool vGesture = Math.Abs(point.Y - startPoint.Y) > SystemParameters.MinimumVerticalDragDistance;
 
-            return (hGesture || vGetsure);
+            return (hGesture || vGesture);
         }
         #endregion
 
