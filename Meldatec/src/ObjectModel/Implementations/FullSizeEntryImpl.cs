@@ -175,7 +175,6 @@ namespace Meldatec.ObjectModel.Implementations
                 // between them raise an event.
                 if ((oldValue.GetValueOrDefault() != (newValue = value).GetValueOrDefault()) || (oldValue.HasValue != newValue.HasValue))
                 {
-                    oldValue = this._RenditionID;
                     this._RenditionID = value;
                     this.RaisePropertyChanged("RenditionID", oldValue, value);
                 }
@@ -213,7 +212,6 @@ namespace Meldatec.ObjectModel.Implementations
                 long? oldValue = this._StateID;
                 if ((oldValue.GetValueOrDefault() != (newValue = value).GetValueOrDefault()) || (oldValue.HasValue != newValue.HasValue))
                 {
-                    oldValue = this._StateID;
                     this._StateID = value;
                     this.RaisePropertyChanged("StateID", oldValue, value);
                 }

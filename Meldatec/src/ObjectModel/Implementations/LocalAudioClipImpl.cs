@@ -289,7 +289,6 @@ namespace Meldatec.ObjectModel.Implementations
                 // from null to 0 must still count as a change and raise the event.
                 if ((oldValue.GetValueOrDefault() != (newValue = value).GetValueOrDefault()) || (oldValue.HasValue != newValue.HasValue))
                 {
-                    oldValue = this._ServiceID;
                     this._ServiceID = value;
                     this.RaisePropertyChanged("ServiceID", oldValue, value);
                 }

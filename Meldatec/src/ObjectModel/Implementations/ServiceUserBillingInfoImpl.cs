@@ -135,7 +135,6 @@ namespace Meldatec.ObjectModel.Implementations
                 // null to null raises no event.
                 if (((oldValue.HasValue != value.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != value.GetValueOrDefault()))))
                 {
-                    oldValue = this._BilledThrough;
                     this._BilledThrough = value;
                     this.RaisePropertyChanged("BilledThrough", oldValue, value);
                 }
@@ -190,7 +189,6 @@ namespace Meldatec.ObjectModel.Implementations
                 DateTime? oldValue = this._LastBilled;
                 if (((oldValue.HasValue != value.HasValue) || (oldValue.HasValue && (oldValue.GetValueOrDefault() != value.GetValueOrDefault()))))
                 {
-                    oldValue = this._LastBilled;
                     this._LastBilled = value;
                     this.RaisePropertyChanged("LastBilled", oldValue, value);
                 }
