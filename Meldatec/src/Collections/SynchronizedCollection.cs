@@ -48,11 +48,8 @@ namespace Meldatec.Collections
         /// </summary>
         public T[] ToArray()
         {
-            T[] value;
-
             lock (_syncRoot)
-                value = _innerList.ToArray();
-            return value;
+                return _innerList.ToArray();
         }
 
         /// <summary>
