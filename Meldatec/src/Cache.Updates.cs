@@ -514,7 +514,8 @@ namespace Meldatec
                     }
                     else
                     {
-                        section.LocalOrder = StringOrdinal.InsertAt(section.LocalOrder, targetOrdinal.Value, ids.ToArray());
+                        // baseOrdinal is already past this chunk, so each chunk follows the one before.
+                        section.LocalOrder = StringOrdinal.InsertAt(section.LocalOrder, baseOrdinal - ids.Count, ids.ToArray());
                     }
                     
                     // LocalSize grows by the sum of OriginalFileSize of this chunk only.
@@ -742,9 +743,11 @@ namespace Meldatec
                     // it.
                     recycleBinSection.LocalOrder = StringOrdinal.AppendTo(recycleBinSection.LocalOrder, recycleBinOrder.ToArray());
                     recycleBinSection.LocalSize += newSize;
-                }
 
-                recycleBinChanges = context.Changes.ToArray();
+                    // Left null when nothing was moved into the bin, which tells the background
+                    // task that the recycle was skipped.
+                    recycleBinChanges = context.Changes.ToArray();
+                }
             }
 
             ObjectChange[] sectionChanges = null;
