@@ -188,9 +188,9 @@ namespace Meldatec.Backend.Queues
 					albumsMaxRenditions += sectionMaxRenditions;
 				}
 
-				// Albums without any known rendition of this type do not count toward the album
-				// limit.
-				if(albumsMaxRenditions == 0)	// no image renditions at all in album
+				// Albums without any known rendition of this type, or with none missing, do not
+				// count toward the album limit.
+				if(albumsMaxRenditions == 0 || albumMissingRenditions == 0)	// no image renditions at all in album, or all present
 					continue;
 
 				totalSizeToFetch += totalSizeToFetchInAlbum;
