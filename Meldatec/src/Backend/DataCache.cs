@@ -495,7 +495,7 @@ namespace Meldatec.Backend
 
             value.DataCache = this;
 
-            if (ShouldReadRelations(cacheEntry, value.ChildFillDepth, maxDepth))
+            if (ShouldReadRelations(cacheEntry, 0, maxDepth))
                 value.ReadRelations(dc, maxDepth);
 
             // Depth only ever grows: filling at depth 1 after depth 2 leaves the object at 2.
