@@ -169,14 +169,14 @@ namespace Meldatec.ObjectModel
 
 		/// <summary>
 		/// Child addresses are evicted one by one only when they were loaded (ChildFillDepth of at
-		/// least 1); the final call then clears the user-keyed address entry either way.
+		/// least 1); the final call then clears this user's own entry either way.
 		/// </summary>
 		public override void RemoveFromMemoryCache()
 		{
 			if (ChildFillDepth >= 1)
 				foreach (var email in EmailAddresses)
 					email.RemoveFromMemoryCache();
-			this.DataCache.RemoveFromMemoryCache<ServiceUserEmailAddress>(this.UserID);
+			this.DataCache.RemoveFromMemoryCache<ServiceUserGlobal>(this.UserID);
 		}
 
 		/// <summary>
