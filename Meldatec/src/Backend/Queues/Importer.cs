@@ -763,9 +763,9 @@ namespace Meldatec.Backend.Queues
                         }
                     }
 
-                    // This fallback caption is not checked against the built-in camera strings or
-                    // the 2000-character limit. PopulateItem still applies the account's banned
-                    // list and truncates the caption.
+                    // This fallback caption is checked against the built-in camera strings, but
+                    // not the 2000-character limit. PopulateItem still applies the account's
+                    // banned list and truncates the caption.
                     if (caption == null)
                     {
                         if (exifDescription != null)
@@ -777,7 +777,7 @@ namespace Meldatec.Backend.Queues
                             caption = exifUserComment.Convert().ReturnString();
                         }
 
-                        if (string.IsNullOrEmpty(caption))
+                        if (string.IsNullOrEmpty(caption) || Regex.IsMatch(caption, string.Join("|", Array.ConvertAll(bannedAutocaptionStrings, Regex.Escape)), RegexOptions.IgnoreCase))
                         {
                             caption = null;
                         }
@@ -2020,10 +2020,10 @@ namespace Meldatec.Backend.Queues
                 return false;
             }
             rendition.Quality = desiredQuality;
-            // The size recorded is the bitmap's size before any resize, not the size of the
+            // The size recorded is the bitmap's size after any resize, not the size of the
             // encoded output.
-            rendition.Width = width;
-            rendition.Height = height;
+            rendition.Width = newBitmap.Width;
+            rendition.Height = newBitmap.Height;
             rendition.FileSize = result;
             rendition.IsPresent = true;
 
