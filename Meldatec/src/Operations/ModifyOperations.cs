@@ -259,41 +259,45 @@ namespace Meldatec.Operations {
             if ( !AssertParameter( serviceClip != null, "Could not convert audio clip to service type" ) ) {
                 return ParameterError( "serviceClip == null" );
             }
-            serviceClip.audio_clip_id = clipIDsNN[0];
+            // Each clip is sent in turn, expecting the root audio version the one before left.
+            for ( int c = 0; c < clipIDsNN.Length; c++ ) {
+                serviceClip.audio_clip_id = clipIDsNN[c];
 
-            // Send to the server
-            int? newRootVersion = null;
-            MediaService.ReturnCode serviceCode = MediaService.ReturnCode.UnknownTransientError;
-            for ( int attempts = 0; attempts <= 3; attempts++ ) {
-                try {
-                    serviceCode = Service.UpdateAudioClip( SessionCookie, UserID,
-                            rootVersion,
-                            serviceClip,
-                            fields,
-                            out newRootVersion );
-                } catch ( Exception e ) {
-                    NetworkFailure( e );
-                    if ( attempts == 3 ) {
-                        return ServiceError( e );
+                // Send to the server
+                int? newRootVersion = null;
+                MediaService.ReturnCode serviceCode = MediaService.ReturnCode.UnknownTransientError;
+                for ( int attempts = 0; attempts <= 3; attempts++ ) {
+                    try {
+                        serviceCode = Service.UpdateAudioClip( SessionCookie, UserID,
+                                rootVersion,
+                                serviceClip,
+                                fields,
+                                out newRootVersion );
+                    } catch ( Exception e ) {
+                        NetworkFailure( e );
+                        if ( attempts == 3 ) {
+                            return ServiceError( e );
+                        }
+                        continue;
                     }
-                    continue;
+                    break;
                 }
-                break;
-            }
 
-            // State management
-            if ( serviceCode == MediaService.ReturnCode.Success ) {
-                if ( !AssertParameter( newRootVersion != null,
-                        "Audio version from service is null" ) ) {
-                    return SuccessError( "newAudioVersion == null" );
+                // State management
+                if ( serviceCode == MediaService.ReturnCode.Success ) {
+                    if ( !AssertParameter( newRootVersion != null,
+                            "Audio version from service is null" ) ) {
+                        return SuccessError( "newAudioVersion == null" );
+                    }
+                    // The same root audio version that a delete updates is updated here as well.
+                    using ( UpdateContext context = new UpdateContext( root ) ) {
+                        root.AudioVersion = newRootVersion.Value;
+                        context.Commit<LocalRoot>( Connection );
+                    }
+                } else {
+                    return GeneralError( serviceCode );
                 }
-                // The same root audio version that a delete updates is updated here as well.
-                using ( UpdateContext context = new UpdateContext( root ) ) {
-                    root.AudioVersion = newRootVersion.Value;
-                    context.Commit<LocalRoot>( Connection );
-                }
-            } else {
-                return GeneralError( serviceCode );
+                rootVersion = root.AudioVersion;
             }
 
             return OperationResult.Success;
