@@ -1565,7 +1565,7 @@ namespace Meldatec.UI.Controls
         /// </param>
         public void SetHorizontalOffset(double offset)
         {
-            this._offset.Y = offset;
+            this._offset.X = offset;
             this.InvalidateMeasure();
         }
 
