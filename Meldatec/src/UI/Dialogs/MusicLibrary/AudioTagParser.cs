@@ -327,7 +327,7 @@ namespace Meldatec.UI.Dialogs.MusicLibrary {
 		/// <returns></returns>
 		private static AudioInfo ExtractWMA(string fileName) {
 
-			WindowsMediaPlayerClass player = new WindowsMediaPlayerClass();
+			WindowsMediaPlayerClass player = null;
             try
             {
                 player = new WindowsMediaPlayerClass();
@@ -495,10 +495,8 @@ namespace Meldatec.UI.Dialogs.MusicLibrary {
 				byte[] idBuffer = reader.ReadBytes((version == 0x02) ? 3 : 4);
 				FrameID = Encoding.ASCII.GetString(idBuffer);
 				if (version == 0x02) {
-					// This reads only the high byte of the three-byte v2.2 size; the size is then
-					// taken from the next two bytes in little-endian order.
-					reader.ReadByte();
-					Size = reader.ReadUInt16();
+					// The three-byte v2.2 size is big-endian.
+					Size = (reader.ReadByte() << 16) | (reader.ReadByte() << 8) | reader.ReadByte();
 					Flags = 0x0000;
 				} else {
 					// Frames in v2.3 and v2.4 start with a four-byte ID, a four-byte big-endian
