@@ -1107,8 +1107,8 @@ namespace Meldatec.UI.Pages.Albums
          // Force a re-layout on the thumbnail panel
          PrimaryScrollViewer.InvalidateMeasure();
 
-         // Before Loaded the accessor is null. The call then requeues itself at DataBind priority
-         // until Loaded sets the accessor.
+         // Before Loaded the accessor is null. The call then requeues itself at Loaded priority,
+         // below layout and the Loaded event, until Loaded sets the accessor.
          if (_itemCacheAccessor != null)
          {
             // Triggers the size key to be refreshed in the ItemCacheItemsHostLoader
@@ -1117,7 +1117,7 @@ namespace Meldatec.UI.Pages.Albums
          else
          {
             // The accessor is not available until the resources are loaded, so retry later
-            Dispatcher.BeginInvoke(DispatcherPriority.DataBind, (DummyDelegate)delegate()
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (DummyDelegate)delegate()
             {
                ForceRedrawThumbnails();            
             });
