@@ -24,7 +24,7 @@ namespace Seltazo
 
                 // FileMode.Open throws FileNotFoundException if the file is absent. The reader and
                 // the file are both closed before the bitmap is returned.
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
 				{
 					using (BinaryReader br = new BinaryReader(fs))
 					{
