@@ -44,7 +44,7 @@ namespace Meldatec.UI.Dialogs
 			}
 			else if (cache.IsActive && cache.SessionCookie != null)
 			{
-				_mpc.SourceUrl = string.Format( "http://{3}/mediaservice/x.transfer?method=GetAudio&target_uid={0}&session_cookie={1}&audio_clip_id={2}", cache.UserID, cache.SessionCookie, clip.ServiceID.Value, cache.MediaNode.hostname );
+				_mpc.SourceUrl = string.Format( "https://{3}/mediaservice/x.transfer?method=GetAudio&target_uid={0}&session_cookie={1}&audio_clip_id={2}", cache.UserID, cache.SessionCookie, clip.ServiceID.Value, cache.MediaNode.hostname );
 			}
 			else
 			{

@@ -829,7 +829,7 @@ namespace Meldatec.UI.Dialogs.MusicLibrary
 				string mediaNodeHostname = this._cache.MediaNode.hostname;
 				if ( sessionCookie == null )
 					return;
-				_mpc.SourceUrl = string.Format( "http://{3}/mediaservice/x.transfer?method=GetAudio&target_uid={0}&session_cookie={1}&audio_clip_id={2}", userId, sessionCookie, clip.ServiceID.Value, mediaNodeHostname );
+				_mpc.SourceUrl = string.Format( "https://{3}/mediaservice/x.transfer?method=GetAudio&target_uid={0}&session_cookie={1}&audio_clip_id={2}", userId, sessionCookie, clip.ServiceID.Value, mediaNodeHostname );
 			}
 			else if ( !clip.IsUserTrack )
 			{
