@@ -62,6 +62,33 @@ namespace Meldatec.Tests
         }
 
         [Fact]
+        public void ReadsTheId3v22TagOfAnMp3()
+        {
+            // ID3v2.2: three-letter frame IDs, each followed by a three-byte big-endian size, then encoding 0 (Latin-1) and the text.
+            var frames = new MemoryStream();
+            foreach (string[] frame in new[] { new[] { "TT2", "Morning Tide" }, new[] { "TP1", "The Harbour Band" }, new[] { "TAL", "Coastlines" } })
+            {
+                byte[] text = System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(frame[1]);
+                frames.Write(System.Text.Encoding.ASCII.GetBytes(frame[0]), 0, 3);
+                frames.Write(new byte[] { 0, 0, (byte)(text.Length + 1), 0 }, 0, 4);
+                frames.Write(text, 0, text.Length);
+            }
+            frames.Write(new byte[16], 0, 16);
+
+            string path = Path.Combine(_dir, "v2.mp3");
+            using (var stream = File.Create(path))
+            {
+                stream.Write(new byte[] { (byte)'I', (byte)'D', (byte)'3', 2, 0, 0, 0, 0, 0, (byte)frames.Length }, 0, 10);
+                frames.WriteTo(stream);
+                stream.Write(new byte[] { 0xFF, 0xFB, 0x90, 0x64 }, 0, 4);
+                stream.Write(new byte[4096], 0, 4096);
+            }
+
+            AudioInfo info = AudioTagParser.ParseFile(path);
+            Assert.Equal(new[] { "Morning Tide", "The Harbour Band", "Coastlines" }, new[] { info.Title, info.Artist, info.Album });
+        }
+
+        [Fact]
         public void ReadsTheId3v2TagsFfmpegWrites()
         {
             // A title of over 127 bytes, not all ASCII: ID3v2.3 holds it as UTF-16 after a byte-order mark,

@@ -72,5 +72,30 @@ namespace Meldatec.Tests
                 Assert.DoesNotContain(engine.Cache.GetLocalRoot().AudioClips, c => c.UniqueID == clip.UniqueID);
             }
         }
+
+        [Fact]
+        public void SeveralClipsRenamedTogetherAllChangeOnTheService()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalAudioClip first = NewClip("Rain", 1024), second = NewClip("Wind", 2048);
+                Assert.Equal(CacheResult.Success, engine.Cache.AddAudioClips(first, second));
+                engine.Settle();
+
+                ObjectChange[] changes;
+                using (UpdateContext context = new UpdateContext(first))
+                {
+                    first.Title = "Weather";
+                    changes = context.Changes.ToArray();
+                }
+                Assert.Equal(CacheResult.Success, engine.Cache.UpdateAudioClips(new[] { first.UniqueID, second.UniqueID }, first, changes));
+                engine.Settle();
+
+                AudioClip[] clips = Service(engine).audio_clips;
+                Assert.Equal("Weather", clips.Single(c => c.audio_clip_id == first.ServiceID.Value).title);
+                Assert.Equal("Weather", clips.Single(c => c.audio_clip_id == second.ServiceID.Value).title);
+            }
+        }
     }
 }
