@@ -11,7 +11,7 @@ namespace Meldatec.Operations
         public LocalSection[] Sections;
     }
 
-    [OperationOpcode(OperationOpcode.CreateAlbum)]
+    [OperationOpcode(OperationOpcode.ADD_SECTION)]
     public class AddAlbumImpl : OperationImpl
     {
         public AddAlbumImpl(Cache cache, Operation operation) : base(cache, operation)
