@@ -264,6 +264,22 @@ namespace Meldatec.Tests
         }
 
         [Fact]
+        public void AUserGlobalRemovedAndStoredAgainIsReadBackWithItsNewValues()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            Func<RegisteredUserType, ServiceUserGlobal> global = type => cache.ConvertFrom<ServiceUserGlobal, RegisteredUserGlobal>(new RegisteredUserGlobal { uid = userId, type = type, email_addresses = new RegisteredUserEmailAddress[0] });
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                Assert.True(cache.AddObject(dc, global(RegisteredUserType.Free)));
+                Assert.True(cache.RemoveObject<ServiceUserGlobal>(dc, userId));
+                Assert.True(cache.AddObject(dc, global(RegisteredUserType.Premium)));
+                Assert.Equal(RegisteredUserType.Premium, cache.GetObject<ServiceUserGlobal>(dc, userId, 1).Type);
+            }
+        }
+
+        [Fact]
         public void DatabaseFileStatusTellsAGoodAMissingAndARepairedFile()
         {
             long userId = NewUser();

@@ -151,6 +151,8 @@ namespace Meldatec.Tests
                 });
                 Assert.Equal(new FileInfo(clip).Length, image.FullRendition.FileSize);
                 Assert.NotNull(image.ThumbnailRendition);
+                // The thumbnail records its own size, scaled down from the clip's 640x480 frame.
+                Assert.Equal(new[] { 119, 89 }, new[] { image.ThumbnailRendition.Width, image.ThumbnailRendition.Height });
 
                 // The image is made on the service and its normal rendition uploaded; the
                 // service makes its thumbnails from those bytes. (The upload then hands the
