@@ -1,8 +1,14 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using Meldatec.Backend;
+using Meldatec.Backend.Queues;
+using Meldatec.Collections;
 using Meldatec.MediaService;
 using Meldatec.ObjectModel;
 using Xunit;
@@ -120,6 +126,68 @@ namespace Meldatec.Tests
                 Assert.Equal(new[] { "one", "two" }, ServerImages(engine, target).Select(i => i.caption));
                 Assert.Equal(ReturnCode.OK, engine.SignInAgain());
                 Assert.Equal(new[] { "one", "two" }, Section(engine, target.AlbumID).Images.Select(i => i.Caption));
+            }
+        }
+
+        [Fact]
+        public void SeveralFilesAddedAtAPlaceInASectionKeepTheirOrder()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                LocalSection section = AlbumWithImages(engine, "Clips", "first", "last");
+                LocalAlbum album = engine.Cache.GetLocalRoot().GetAlbum(section.AlbumID);
+                string folder = Path.Combine(Path.GetTempPath(), "meldatec-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                string[] clips = Enumerable.Range(1, 6).Select(i => Path.Combine(folder, "clip" + i + ".mp4")).ToArray();
+                using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=160x120:rate=10:duration=1 -c:v mpeg4 \"" + clips[0] + "\"") { UseShellExecute = false }))
+                    ffmpeg.WaitForExit();
+                foreach (string clip in clips.Skip(1))
+                    File.Copy(clips[0], clip);
+
+                // As a drop of files between the section's two images does.
+                engine.Cache.Importer.ImportFiles(album, section, 1, engine.Cache.Importer.PreimportFiles(album, section, clips), false);
+                engine.Settle();
+
+                string[] expected = { "first", "clip1", "clip2", "clip3", "clip4", "clip5", "clip6", "last" };
+                Assert.Equal(expected, section.Images.Select(i => Path.GetFileNameWithoutExtension(i.OriginalFilename)));
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(expected, Section(engine, section.AlbumID).Images.Select(i => Path.GetFileNameWithoutExtension(i.OriginalFilename)));
+                Directory.Delete(folder, true);
+            }
+        }
+
+        // Cache.Load's full-size upload queue, which a removal asks to drop the removed images'
+        // uploads. Its constructor names WPF's Application, so it is made here as that constructor
+        // makes it where there is no Application, less its work-queue hooks.
+        static void AddFullSizeQueue(Engine engine)
+        {
+            FullSizeQueue queue = (FullSizeQueue)FormatterServices.GetUninitializedObject(typeof(FullSizeQueue));
+            typeof(FullSizeQueue).GetField("Cache").SetValue(queue, engine.Cache);
+            typeof(FullSizeQueue).GetField("_syncRoot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(queue, new object());
+            typeof(FullSizeQueue).GetField("_queue", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(queue, new FastLinkedList<FullSizeEntry>());
+            typeof(Cache).GetField("_fullSizeQueue", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(engine.Cache, queue);
+        }
+
+        [Fact]
+        public void AnImageRemovedToATrashNotKeptOnThisComputerLeavesTheLocalDatabase()
+        {
+            using (Engine engine = new Engine())
+            {
+                Assert.Equal(ReturnCode.OK, engine.SignIn(StandIn.Password));
+                AddFullSizeQueue(engine);
+                LocalSection section = AlbumWithImages(engine, "Trip", "one", "two");
+                LocalImage image = section.Images[0];
+                // The trash listed without its contents, as the Validator keeps an album whose image infos did not all come.
+                engine.Cache.GetLocalRoot().RecycleAlbum.IsPresent = false;
+
+                // As CommonCommands.RemoveImages with "Move to Trash".
+                Assert.Equal(CacheResult.Success, engine.Cache.RemoveImages(section, new[] { image }, DeleteMode.ToTrash));
+                engine.Settle();
+
+                Assert.Null(engine.Cache.DataCache.GetObject<LocalImage>(image.UniqueID, 1));
+                Assert.Equal(ReturnCode.OK, engine.SignInAgain());
+                Assert.Equal(new[] { "two" }, Section(engine, section.AlbumID).Images.Select(i => i.Caption));
             }
         }
 
