@@ -279,6 +279,55 @@ namespace Meldatec.Tests
             }
         }
 
+        // A list fetch of more rows than its first row-marking array holds.
+        [Fact]
+        public void AListOfMoreThan10240ImagesIsFetchedWhole()
+        {
+            long userId = NewUser();
+            DataCache cache = new DataCache(userId);
+            LocalAlbum album = StoreAlbum(cache, "Many", new[] { "Main" });
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+            {
+                using (IDbTransaction transaction = dc.BeginTransaction())
+                {
+                    for (int i = 0; i < 10241; i++)
+                    {
+                        LocalImage image = Factory.Create<LocalImage>(cache);
+                        image.UniqueID = cache.AllocateID();
+                        image.AlbumID = album.UniqueID;
+                        image.SectionID = album.Sections[0].UniqueID;
+                        Assert.True(cache.AddObject(dc, image));
+                    }
+                    transaction.Commit();
+                }
+            }
+
+            // A new DataCache has an empty memory store, so every row is read from the file.
+            DataCache reopened = new DataCache(userId);
+            using (DataConnection dc = DataConnection.FromThreadContext(reopened))
+                Assert.Equal(10241, reopened.GetObjects<LocalImage>(dc, "AlbumID", album.UniqueID, 0).Count);
+        }
+
+        [Fact]
+        public void AnUpdateTheDatabaseRefusesIsReportedAsFailed()
+        {
+            DataCache cache = new DataCache(NewUser());
+            LocalAlbum album = StoreAlbum(cache, "Dated", new[] { "Main" });
+
+            using (DataConnection dc = DataConnection.FromThreadContext(cache))
+                Assert.False(cache.UpdateObject<LocalAlbum>(dc, album.UniqueID, new[] { new ObjectChange("StartDate", null) }));
+        }
+
+        [Fact]
+        public void EachUsersThreadConnectionOpensThatUsersDatabase()
+        {
+            long first = NewUser(), second = NewUser();
+            new DataCache(first).GetThreadConnection();
+
+            Assert.Equal(Paths.GetConnectionString(second), new DataCache(second).GetThreadConnection().ConnectionString);
+        }
+
         [Fact]
         public void DatabaseFileStatusTellsAGoodAMissingAndARepairedFile()
         {

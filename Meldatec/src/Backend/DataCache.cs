@@ -212,15 +212,20 @@ namespace Meldatec.Backend
 		}
         
         /// <summary>
-        /// Each thread gets one connection, created on first use. It is static and not tied to
-        /// _userId, so every DataCache on a thread shares the first user's connection.
+        /// Each thread keeps one connection, created on first use, for the user it was opened for.
+        /// A DataCache of another user on the same thread opens a connection to its own database.
         /// </summary>
         [ThreadStatic]
         private static IDbConnection _threadConnection;
+        [ThreadStatic]
+        private static long _threadConnectionUserId;
 		public IDbConnection GetThreadConnection()
 		{
-			if (_threadConnection == null)
+			if (_threadConnection == null || _threadConnectionUserId != _userId)
+			{
 				_threadConnection = CreateConnection();
+				_threadConnectionUserId = _userId;
+			}
 
 			return _threadConnection;
 		}
@@ -541,8 +546,8 @@ namespace Meldatec.Backend
         private List<T> GetObjectsCore<T>(DataConnection dc, TypeCacheEntry cacheEntry, IDbCommand cmd, int maxDepth) where T : BaseObject
         {
             List<T> values = new List<T>();
-            // One bit per returned row marks which rows still need relations read. The array holds
-            // 10240 bits, so indexing fails once a result set has more than 10240 rows.
+            // One bit per returned row marks which rows still need relations read. The array starts
+            // at 10240 bits and doubles whenever a result set fills it.
             BitArray cacheMisses = new BitArray(10240, false);
             bool relationsToRead = ShouldReadRelations(cacheEntry, 0, maxDepth);
 
@@ -556,6 +561,9 @@ namespace Meldatec.Backend
 
                         if (value.LoadFrom(r))
                         {
+                            if (values.Count == cacheMisses.Length)
+                                cacheMisses.Length *= 2;
+
                             if (cacheEntry.PrimaryKey != null)
                             {
                                 long key = value.PrimaryKey;
@@ -972,8 +980,7 @@ namespace Meldatec.Backend
                 }
             }
 
-            // A failed UPDATE is only logged: the method continues to the array changes and can
-            // still return true.
+            // A failed UPDATE is logged and returns false, before the array changes.
             try
             {
                 if (changeString.Length > 0)
@@ -989,6 +996,7 @@ namespace Meldatec.Backend
             catch 
             {
                 Log.Write("DataCache::UpdateObject<" + typeof(T).Name + ">: exception during execute; command text: " + cmd.CommandText);
+                return false;
             }
             finally
             {
