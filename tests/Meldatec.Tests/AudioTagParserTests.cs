@@ -52,13 +52,30 @@ namespace Meldatec.Tests
         [Fact]
         public void ReadsTheId3v2TagOfAnMp3()
         {
-            AudioInfo info = AudioTagParser.ParseFile(WriteMp3("Morning Tide", "The Harbour Band", "Coastlines"));
+            AudioInfo info = AudioTagParser.ParseFile(WriteMp3("Mar\u00e9e du matin", "The Harbour Band", "Coastlines"));
 
-            Assert.Equal("Morning Tide", info.Title);
+            Assert.Equal("Mar\u00e9e du matin", info.Title);
             Assert.Equal("The Harbour Band", info.Artist);
             Assert.Equal("Coastlines", info.Album);
             Assert.Equal(7, info.TrackNumber);
             Assert.False(info.IsProtected);
+        }
+
+        [Fact]
+        public void ReadsTheId3v1TagOfAnMp3()
+        {
+            var tag = new TagLib.Id3v1.Tag { Title = "Mar\u00e9e du matin", Performers = new[] { "The Harbour Band" }, Album = "Coastlines" };
+            string path = Path.Combine(_dir, "v1.mp3");
+            using (var stream = File.Create(path))
+            {
+                stream.Write(new byte[] { 0xFF, 0xFB, 0x90, 0x64 }, 0, 4);
+                stream.Write(new byte[4096], 0, 4096);
+                byte[] data = tag.Render().Data;
+                stream.Write(data, 0, data.Length);
+            }
+
+            AudioInfo info = AudioTagParser.ParseFile(path);
+            Assert.Equal(new[] { "Mar\u00e9e du matin", "The Harbour Band", "Coastlines" }, new[] { info.Title, info.Artist, info.Album });
         }
 
         [Fact]

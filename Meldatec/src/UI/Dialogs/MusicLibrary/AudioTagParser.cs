@@ -48,7 +48,7 @@ namespace Meldatec.UI.Dialogs.MusicLibrary {
 			// 30-byte artist, 30-byte album and 4-byte year. The offsets below follow that layout.
 			stream.Seek(-128, SeekOrigin.End);
 			stream.Read(buffer, 0, buffer.Length);
-			string tag = Encoding.ASCII.GetString(buffer);
+			string tag = Encoding.GetEncoding("ISO-8859-1").GetString(buffer);
 
 			//if it's 128 characters, and starts with TAG, we've found something
 			if (tag.Substring(0, 3) == "TAG") {
@@ -86,7 +86,7 @@ namespace Meldatec.UI.Dialogs.MusicLibrary {
 				/// ISO 8859-1
 				/// </summary>
 				case (byte)0x00:
-					return Encoding.ASCII;
+					return Encoding.GetEncoding("ISO-8859-1");
 
 				/// <summary>
 				/// UTF-16, with BOM
