@@ -1328,7 +1328,8 @@ namespace Meldatec.UI.Pages.Albums
                Keyboard.Focus(targetList);
 
                // A single pending target is kept. A second request made before generation finishes
-               // overwrites the first and adds one more handler.
+               // overwrites the first and adds one more handler; only the handler of the target's
+               // list acts on it.
                _navigationListBox = targetList;
                _navigationTargetItem = targetItem;              
 
@@ -1360,6 +1361,10 @@ namespace Meldatec.UI.Pages.Albums
 
             ThumbnailListBox list = _navigationListBox;
             object target = _navigationTargetItem;
+
+            // A handler left by an earlier request finds nothing pending, or a target in another list.
+            if (list == null || list.FindChild<VirtualizingItemPanel>().ItemContainerGenerator != gen)
+               return;
 
             _navigationListBox = null;
             _navigationTargetItem = null;
